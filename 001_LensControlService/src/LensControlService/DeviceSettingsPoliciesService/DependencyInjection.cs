@@ -1,0 +1,12 @@
+using LensControlService.DeviceSettingsPoliciesService;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LensControlService;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection UseDeviceSettingsPolicies(this IServiceCollection services)
+    {
+        return services.AddHostedService<DeviceSettingsPoliciesBackgroundService>();
+    }
+}

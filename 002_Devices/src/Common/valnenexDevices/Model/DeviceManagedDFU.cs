@@ -1,0 +1,11 @@
+namespace LensControlService.Devices.Device;
+
+using LensControlService.Utilities;
+using Messages.Runtime;
+
+public sealed class DeviceManagedDFUStatus 
+{
+    public DeviceDFUState State { get; set; } = DeviceDFUState.NotInstalled;
+    public bool Success { get; init; }
+    public string Version { get; init; } = "";
+}

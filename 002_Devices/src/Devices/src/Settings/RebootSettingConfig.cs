@@ -1,0 +1,30 @@
+using System.Threading.Tasks;
+using LensControlService.DeviceLibraries;
+using LensControlService.Devices.Device;
+
+namespace LensControlService.Devices.Settings;
+
+/// <summary>
+/// Represents an action-only setting that initiates a device reboot.
+/// </summary>
+/// <remarks>
+/// This setting intentionally does not support reading its value from the device.
+/// Its purpose is to expose a reboot action via the settings API.
+/// Rebooting is initiated by calling <see cref="IAttachedDevice.Reboot"/>.
+/// </remarks>
+internal sealed class RebootSettingConfig : DependentCameraBasicSettingConfigBase
+{
+    public RebootSettingConfig(string settingName, IDeviceOperations deviceOperations) : base(settingName, deviceOperations)
+    {
+        RenamedSettingName = "Restart Device";
+        DefaultCameraSettingName = "Restart Device";
+        DependentSettingName = "Simple Password Value";
+        OriginalCameraSettingName = "Reboot";
+    }
+
+    public override async Task<bool?> SetAsync(DeviceSettingRequestData data, IAttachedDevice device, System.Threading.CancellationToken cancellationToken)
+    {
+        device.Reboot();
+        return true;
+    }
+}

@@ -1,0 +1,12 @@
+using LensControlService.ValnenexDeviceApi;
+
+namespace LensControlService.Devices.Favorites;
+
+public record FavoriteEntry
+{
+    public required string          DeviceId         { get; init; }
+    public required string          Value            { get; init; }
+    public required List<string>    PossibleValues   { get; init; }
+    public required List<SettingDefaultValue> DefaultSettings { get; init; }
+    public required List<FavoriteSettings> FavoriteSettings { get; init; }
+}

@@ -1,0 +1,12 @@
+namespace LensControlService.Utilities;
+
+public enum CallDeviceEvent
+{
+    Unknown,
+    Docked,
+    Undocked,
+    TalkButtonPress,
+    NoDevice,
+    BaseButtonPress,
+    IdleTalkButtonPress
+}

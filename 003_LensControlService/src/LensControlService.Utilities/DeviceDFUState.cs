@@ -1,0 +1,9 @@
+namespace LensControlService.Utilities;
+
+public enum DeviceDFUState
+{
+    Available,
+    Started,
+    Completed,
+    Unknown
+}

@@ -1,0 +1,10 @@
+namespace LensControlService.Utilities;
+
+public enum DeviceDfuProtocol
+{
+    Unknown,
+    DfuGeneric,
+    UsbDfuNormal,
+    UsbDfuActive,
+    DfuExclusiveMode
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.Utilities;
+
+public enum DeviceEncryption
+{
+    Unknown = -1,
+    Unencrypted = 0,
+    Encrypted = 1
+}

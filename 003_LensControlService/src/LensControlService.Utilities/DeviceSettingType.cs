@@ -1,0 +1,9 @@
+namespace LensControlService.Utilities;
+
+public enum DeviceSettingType
+{
+    Bool,
+    Enum,
+    Int,
+    String
+}

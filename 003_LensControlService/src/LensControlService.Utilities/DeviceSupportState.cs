@@ -1,0 +1,10 @@
+namespace LensControlService.Utilities;
+
+public enum DeviceSupportState
+{
+    Prerelease,
+    ReleasedUpdateRequired,
+    Released,
+    NearEndOfLife,
+    EndOfLife
+}

@@ -1,0 +1,11 @@
+namespace LensControlService.Utilities;
+
+public enum ErrorSource
+{
+    Unknown,
+    MtrOnboarding,
+    Dfu,
+    LanguageSelectionSetting,
+    DeviceSettings,
+    CloudSpeedTest
+}

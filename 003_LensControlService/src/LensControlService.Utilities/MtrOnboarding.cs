@@ -1,0 +1,9 @@
+namespace LensControlService.Utilities;
+
+public enum MtrOnboarding
+{
+    Unselected,
+    PinCodeSelected,
+    PinCodeReceived,
+    OnboardedWithPinCode
+}

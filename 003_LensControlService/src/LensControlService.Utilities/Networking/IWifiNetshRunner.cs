@@ -1,0 +1,6 @@
+namespace LensControlService.Utilities.Networking;
+
+public interface IWifiNetshRunner
+{
+    Task<(string, string)> ExecuteAsync();
+}

@@ -1,0 +1,10 @@
+namespace LensControlService.Utilities;
+
+public enum PairingResultStatus
+{
+    Paired,
+    AlreadyPaired,
+    NotPaired,
+    PairingCanceled,
+    Failed
+}

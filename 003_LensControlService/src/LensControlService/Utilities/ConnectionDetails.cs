@@ -1,0 +1,8 @@
+namespace LensControlService.Utilities;
+
+public record ConnectionDetails
+{
+    public ConnectionDetails() { }
+    public DeviceConnection Type { get; init; }
+    public string HandledBy { get; init; } = "";
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.Utilities;
+
+public enum CallDirection
+{
+    Unknown,
+    Incoming,
+    Outgoing
+}

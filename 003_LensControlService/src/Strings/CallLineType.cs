@@ -1,0 +1,9 @@
+namespace LensControlService.Utilities;
+
+public enum CallLineType
+{
+    Unknown,
+    VOIP,
+    Mobile,
+    PSTN
+}

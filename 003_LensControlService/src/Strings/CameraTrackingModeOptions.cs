@@ -1,0 +1,7 @@
+namespace LensControlService.Utilities;
+
+public enum CameraMovement
+{
+    Cut,
+    AutoPan
+}

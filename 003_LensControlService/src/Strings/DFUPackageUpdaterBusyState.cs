@@ -1,0 +1,7 @@
+namespace LensControlService.Utilities;
+
+public enum DfuRunningState
+{
+    NotRunning,
+    Running
+}

@@ -1,0 +1,6 @@
+namespace LensControlService.Utilities.ProcessWatcher;
+
+public interface IAppMonitorFactory
+{
+    IAppMonitor CreateAppMonitor();
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.Utilities.DeviceStructures
+{
+    public sealed class Log
+    {
+        public string Path { get; set; } = "";
+        public int LogLevel { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.Utilities.ConfigurationOptions;
+
+public sealed class ValnenexBusOptions
+{
+    public const string OptionsSection = "ValnenexBus";
+
+    public string[] ExcludeLibraries { get; set; } = [];
+}

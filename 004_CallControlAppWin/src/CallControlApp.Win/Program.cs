@@ -1,0 +1,76 @@
+using System.Reflection;
+
+using CallControl.CallControlProvider;
+using CallControl.CallControlProvider.Services;
+using CallControl.Devices;
+using CallControl.Plugin.AvayaOneXAgent;
+using CallControl.Plugin.AvayaWorkplace;
+using CallControl.Plugin.Jabber;
+using CallControl.Plugin.Webex;
+using CallControl.Plugin.Zoom;
+using CallControl.Softphones;
+using CallControl.Utilities;
+
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace CallControl.CallControlApp.Win;
+
+internal sealed class Program : ProgramBase
+{
+    private static void Main(string[] args)
+    {
+        // Ensure Messages.dll is loaded into the AppDomain so that source-generated JSON contexts
+        // can locate Messages.JsonMessageRegistryContext via AppDomain.GetAssemblies(). Without this,
+        // message deserialization throws "Cannot find MessageRegistryContext in any assembly".
+        Assembly.Load("Messages");
+
+        Program app = new();
+        app.RunHostAsync(args).GetAwaiter().GetResult();
+    }
+
+    protected override string GetLogsDirectory()
+    {
+        string logsDirectory = string.Empty;
+
+        try
+        {
+            logsDirectory = Directory.GetCurrentDirectory();
+            string companyDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Fabrikam");
+            logsDirectory = Path.Combine(companyDir, "Call Control App", "Logs");
+        }
+        catch { }
+
+        return logsDirectory;
+    }
+
+    protected override string GetProgramDataPath()
+    {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fabrikam");
+    }
+
+    protected override void AddPlatformServices(IServiceCollection services)
+    {
+        services.AddSingleton<IMicrophoneControllerFactory, MicrophoneControllerFactory>();
+        services.AddSingleton<IDeviceConnectionManager, DeviceConnectionManager>();
+        services.AddSingleton<ISystemAudioDeviceWatcher, WinSystemAudioDeviceWatcher>();
+        services.AddSingleton<IDeviceContainerIdResolver, WindowsDeviceContainerIdResolver>();
+        services.AddSingleton<IProcessEventWatcher, WmiProcessEventWatcher>();
+        services.AddSingleton<IZoomSdkDll, ZoomSdkDll>();
+        services.AddSingleton<IAvayaIpcFactory, AvayaIpcFactory>();
+        services.AddHostedService<WindowsShutdownSignalService>();
+
+        services.AddSingleton<ISoftphonePluginFactory>(sp => new AvayaOneXAgentPluginFactory(
+            sp.GetRequiredService<ILoggerFactory>(),
+            GetLogsDirectory()));
+        services.AddSingleton<ISoftphonePluginFactory, JabberPluginFactory>();
+        services.AddSingleton<ISoftphonePluginFactory, WebexPluginFactory>();
+    }
+
+    protected override Task OnHostBuiltAsync(IHost host)
+    {
+        host.Run();
+        return Task.CompletedTask;
+    }
+}

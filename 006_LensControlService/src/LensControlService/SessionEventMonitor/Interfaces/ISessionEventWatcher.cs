@@ -1,0 +1,11 @@
+using System;
+
+namespace LensControlService.SessionEventMonitor.Interfaces;
+
+public interface ISessionEventWatcher
+{
+    event EventHandler SessionLogin;
+    event EventHandler SessionLogout;
+    event EventHandler SessionLock;
+    event EventHandler SessionUnlock;
+}

@@ -1,0 +1,11 @@
+namespace SessionEventMonitor.Interfaces;
+
+public interface ISessionWindow
+{
+    event EventHandler SessionLogin;
+    event EventHandler SessionLogout;
+    event EventHandler SessionLock;
+    event EventHandler SessionUnlock;
+    void StartWindow();
+    void ShutdownWindow();
+}

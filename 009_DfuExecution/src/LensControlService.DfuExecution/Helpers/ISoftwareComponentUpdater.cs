@@ -1,0 +1,6 @@
+namespace LensControlService.DfuExecution;
+
+public interface ISoftwareComponentUpdater
+{
+    Task TryUpdateAllSoftwareComponentsAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+using LensControlService.DfuExecution.Helpers;
+
+namespace LensControlService.DfuExecution.SoftwareUpdate.LensDesktop;
+
+public interface ILensDesktopInstaller
+{
+    Task<bool> InstallAsync(string installable, PostInstallConfig config, CancellationToken cancellationToken);
+}

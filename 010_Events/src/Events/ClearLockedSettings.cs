@@ -1,0 +1,14 @@
+using Utilities;
+
+namespace LensControlService.Events
+{
+    public record ClearLockedSettings : IEvent
+    {
+        public string DeviceId { get; set; }
+
+        public ClearLockedSettings()
+        {
+            DeviceId = string.Empty;
+        }
+    }
+}

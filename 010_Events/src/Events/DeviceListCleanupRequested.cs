@@ -1,0 +1,5 @@
+using Utilities;
+
+namespace LensControlService.Events;
+
+public record DeviceListCleanupRequested : IEvent;

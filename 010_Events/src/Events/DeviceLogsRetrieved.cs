@@ -1,0 +1,14 @@
+using System;
+using Utilities;
+
+namespace LensControlService.Events
+{
+    public record RequestMIRIVOLogs : IEvent
+    {
+        public Guid RequestId { get; init; }
+        public RequestMIRIVOLogs()
+        {
+            RequestId = Guid.Empty;
+        }
+    }
+}

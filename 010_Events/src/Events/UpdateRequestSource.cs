@@ -1,0 +1,7 @@
+namespace LensControlService.Events;
+
+public enum UpdateRequestSource
+{
+    Client,
+    Policy,
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.Events;
+public enum WatchdogCommand
+{
+    Status,
+    Start,
+    Stop,
+    Restart    
+}

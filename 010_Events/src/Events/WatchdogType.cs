@@ -1,0 +1,6 @@
+namespace LensControlService.Events;
+public enum WatchdogType
+{
+  LegacyHost,
+  CallControl,
+}

@@ -1,0 +1,13 @@
+using Microsoft.Extensions.DependencyInjection;
+
+using LensControlService.DevicePolicies;
+
+namespace LensControlService;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection UseDevicePolicies(this IServiceCollection services)
+    {
+        return services.AddHostedService<DeviceFirmwareUpdatePolicyBackgroundService>();
+    }
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.BluetoothDeviceWatcher;
+
+public struct DetectedBluetoothDevice
+{
+    public string macAddress;
+    public string deviceId;
+    public string devBtType;
+}

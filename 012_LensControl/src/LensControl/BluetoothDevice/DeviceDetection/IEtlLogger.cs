@@ -1,0 +1,8 @@
+namespace LensControlService.BluetoothDeviceWatcher;
+
+public interface IEtlLogger
+{
+    void Start();
+
+    void Stop();
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.BluetoothDeviceWatcher.DeviceDetection;
+
+public interface ILowerFiltersSettingWatchdog
+{
+    bool Start();
+    void Stop();
+    bool Started { get; }
+}

@@ -1,0 +1,15 @@
+using LensControlService.AnalyticsTelemetry;
+using LensControlService.AnalyticsTelemetry.Reporters;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LensControlService;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection UseAnalyticsTelemetry(this IServiceCollection services)
+    {
+        services.AddSingleton<IAnalyticsReporterFactory, AnalyticsReporterFactory>();
+        services.AddHostedService<AnalyticsTelemetryService>();
+        return services;
+    }
+}

@@ -1,0 +1,8 @@
+using LensControlService.Utilities;
+
+namespace LensControlService.AnalyticsTelemetry.Reporters;
+
+public interface IAnalyticsReporterFactory
+{
+    public IDfuStatusReporter CreateDfuStatusReporter(DeviceData deviceData);
+}

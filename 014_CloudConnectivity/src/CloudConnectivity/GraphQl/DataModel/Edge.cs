@@ -1,0 +1,6 @@
+namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
+
+public record Edge
+{
+    public Node? Node { get; init; }
+}

@@ -1,0 +1,3 @@
+namespace CallControl.Services.LcsEventHandler;
+
+public sealed record KeepLinkUpSettingChanged(string DeviceId, string Value);

@@ -1,0 +1,6 @@
+namespace CallControl.CallControlProvider;
+
+public interface ICallControlSoftphoneFactory
+{
+    ICallControlSoftphoneAdapter Create();
+}

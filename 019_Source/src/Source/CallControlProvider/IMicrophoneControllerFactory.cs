@@ -1,0 +1,6 @@
+namespace CallControl.CallControlProvider;
+
+public interface IMicrophoneControllerFactory
+{
+    IMicrophoneController Create();
+}

@@ -1,0 +1,6 @@
+namespace CallControl.Calls;
+
+public enum EventType
+{
+    Call = 0
+}

@@ -1,0 +1,6 @@
+namespace CallControl.Devices;
+
+public interface IBlockedDevicePolicy
+{
+    bool IsBlocked(string vid, string pid);
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace CallControl.Devices;
+
+public interface IDeviceContainerIdResolver
+{
+    Guid? TryResolveContainerId(LcsDeviceDescriptor lcsDevice);
+}

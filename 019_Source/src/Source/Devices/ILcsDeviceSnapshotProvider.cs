@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace CallControl.Devices
+{
+    public interface ILcsDeviceSnapshotProvider
+    {
+        IReadOnlyList<LcsDeviceDescriptor> GetDevices();
+    }
+}

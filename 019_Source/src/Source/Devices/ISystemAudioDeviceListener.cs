@@ -1,0 +1,9 @@
+namespace CallControl.Devices
+{
+    public interface ISystemAudioDeviceListener
+    {
+        void SystemDeviceAttached(ISystemAudioDevice device);
+        void SystemDeviceDetached(string systemDeviceId);
+
+    }
+}

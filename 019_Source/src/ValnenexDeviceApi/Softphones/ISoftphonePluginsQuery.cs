@@ -1,0 +1,7 @@
+namespace CallControl.Softphones;
+
+public interface ISoftphonePluginsQuery
+{
+    ISoftphonePlugin GetPlugin(Guid pluginGuid);
+    IReadOnlyList<ISoftphonePlugin> GetPluginList();
+}

@@ -1,0 +1,8 @@
+namespace CallControl.Softphones;
+
+public interface ISoftphoneProcessWatcher : IDisposable
+{
+    IEnumerable<SoftphoneProcessType> GetRunningSoftphones();
+    event Action<SoftphoneProcessType> SoftphoneProcessStarted;
+    event Action<SoftphoneProcessType> SoftphoneProcessStopped;
+}

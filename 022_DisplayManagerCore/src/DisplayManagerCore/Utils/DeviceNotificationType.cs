@@ -1,0 +1,8 @@
+namespace DisplayManagerCore.Utils
+{
+    public enum DeviceNotificationType
+    {
+        DeviceListUpdate,
+        DeviceSettingUpdate
+    }
+}

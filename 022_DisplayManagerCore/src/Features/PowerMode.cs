@@ -1,0 +1,90 @@
+using DisplayManagerCore.Defines;
+using IXVEVO.ExternalDisplayControl.Enumerations;
+using IXVEVO.ExternalDisplayControl.Model;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DisplayManagerCore.Features
+{
+    public class PowerMode : EnumFeatureDefinition
+    {
+        private IFeatureDevice _device;
+        public PowerMode(IFeatureDevice device) : base(FeatureName.PowerMode, FeatureNameDefines.GetFeatureLabel(FeatureName.PowerMode))
+        {
+            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
+
+            Initialize();
+
+            if (IsSupported && GetFeatureValueFromDisplay(out var value))
+                SetValueLocal(value);
+        }
+
+        public override void Initialize()
+        {
+            var supportedFeatures = _device.GetDisplayControlsV2().GetSupportedFeatures(_device.GetDeviceId())?.Find(s => s.MasterFeature == FeatureNameDefines.GetVCPMasterFunction((FeatureName)this.Name));
+            var subFunctions = supportedFeatures?.SubFeatures;
+            if (subFunctions == null) { return; }
+            List<string> newList = new List<string>();
+            foreach (var sf in subFunctions)
+                if (FeatureValuesDefines.GetVCPSubFunctionString((FeatureName)this.Name, sf, out var newLabel))
+                    newList.Add(newLabel);
+
+            if (!UpdatePossibleValues(newList)) return;
+
+            IsSupported = true;
+        }
+
+        public override void Dispose()
+        {
+            _device = null;
+            IsSupported = false;
+            base.Dispose();
+        }
+
+        public override bool GetFeatureValueFromDisplay(out object value)
+        {
+            value = null;
+
+            VCPSubFunction powerMode = default;
+            if (_device.GetDisplayControlsV2().GetPowerMode(_device.GetDeviceId(), ref powerMode) != VCPErrorCode.SUCCESS)
+                return false;
+
+            // Ignore this response from the API, middleware, or driver because it is a bug.
+            if ((int)powerMode == 0xAAAA)
+                return true;
+
+            if (!FeatureValuesDefines.GetVCPSubFunctionString((FeatureName)this.Name, powerMode, out var stringValue))
+                return false;
+
+            value = stringValue;
+
+            return true;
+        }
+
+        public override bool SetFeatureValueToDisplay(object value)
+        {
+            if (!IsValidValue(value))
+                return false;
+
+            string stringValue = value as string;
+
+            var setting = FeatureValuesDefines.GetVCPSubFunction((FeatureName)this.Name, stringValue);
+
+            if (setting == VCPSubFunction.INVALID)
+                return false;
+
+            return _device.GetDisplayControlsV2().SetPowerMode(_device.GetDeviceId(), setting) == VCPErrorCode.SUCCESS;
+        }
+
+        public override bool SetValue(object newValue)
+        {
+            return SetFeatureValueToDisplay(newValue) && SetValueLocal(newValue);
+        }
+
+        public override object GetValue()
+        {
+            return GetValueLocal();
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace CallControlSDK;
+
+public delegate void InternalEventHandlerDelegate(InternalEvent internalEvent, uint handle);

@@ -1,0 +1,3 @@
+namespace CallControlSDK;
+
+public delegate void EventHandlerDelegate(SdkEvent sdkEvent);

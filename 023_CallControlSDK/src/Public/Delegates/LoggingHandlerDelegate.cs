@@ -1,0 +1,3 @@
+namespace CallControlSDK;
+
+public delegate void LoggingHandlerDelegate(string message);

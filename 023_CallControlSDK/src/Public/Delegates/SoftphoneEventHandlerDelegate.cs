@@ -1,0 +1,3 @@
+namespace CallControlSDK;
+
+public delegate void SoftphoneEventHandlerDelegate(SdkEvent sdkEvent, uint handle);

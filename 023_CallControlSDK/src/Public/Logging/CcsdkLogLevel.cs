@@ -1,0 +1,9 @@
+namespace CallControlSDK;
+
+public enum CcsdkLogLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error
+}

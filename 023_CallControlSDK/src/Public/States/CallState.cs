@@ -1,0 +1,12 @@
+namespace CallControlSDK;
+
+public enum CallState
+{
+    Idle,
+    Incoming,
+    Outgoing,
+    Active,
+    ActiveAndIncoming,
+    ActiveAndHeld,
+    Held
+}

@@ -1,0 +1,7 @@
+namespace LensControlService.SystemEventMonitor;
+public interface IPowerEventWatcher
+{
+    event EventHandler SystemSleeping;
+    event EventHandler SystemResuming;
+    event EventHandler PowerStatusChanged;
+}

@@ -1,0 +1,8 @@
+namespace LensControlService.Utilities
+{
+    public enum DfuActionType
+    {
+        Detach,
+        Attach,
+    }
+}

@@ -1,0 +1,5 @@
+using Microsoft.Extensions.Logging;
+
+namespace LensControlService.DfuValidation;
+
+public sealed record ProcessedFirmwareVersionComparisonResult(TargetFirmwareSource Source, VersionComparisonResult ComparisonResult, string ComparableTargetVersion);

@@ -1,0 +1,10 @@
+namespace LensControlService.DfuValidation;
+
+public enum TargetFirmwareSource
+{
+    CloudNewestAvailable,
+    Cloudless,
+    DeviceCurrent,
+    Policy,
+    Wus
+}

@@ -1,0 +1,10 @@
+namespace LensControlService.DfuValidation;
+
+public enum VersionComparisonResult
+{
+    Higher,
+    Equal,
+    Lower,
+    Empty,
+    Error
+}
