@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
 	public static IServiceCollection UseDeviceSettingsMonitor(
 		this IServiceCollection services,

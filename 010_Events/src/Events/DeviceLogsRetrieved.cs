@@ -1,5 +1,4 @@
 using System;
-using Utilities;
 
 namespace LensControlService.Events
 {

@@ -1,5 +1,4 @@
 using System.Reflection.Metadata;
-using Utilities;
 
 namespace LensControlService.Events
 {

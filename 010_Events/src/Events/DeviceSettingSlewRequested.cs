@@ -1,4 +1,3 @@
-using Utilities;
 
 namespace LensControlService.Events
 {

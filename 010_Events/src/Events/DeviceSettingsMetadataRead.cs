@@ -1,4 +1,3 @@
-using Utilities;
 using LensControlService.PolyDeviceApi;
 using System.Collections.Immutable;
 

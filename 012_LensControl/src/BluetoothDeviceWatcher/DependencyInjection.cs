@@ -13,7 +13,7 @@ namespace LensControlService
     /// <summary>
     /// Provides extension methods to register BluetoothDeviceWatcher services.
     /// </summary>
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection UseBluetoothDeviceWatcher(this IServiceCollection services)
         {

@@ -6,7 +6,7 @@ using SessionEventMonitor;
 using SessionEventMonitor.Interfaces;
 
 namespace LensControlService;
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseWindowsSessionEvents(this IServiceCollection services)
     {

@@ -4,7 +4,7 @@ using LensControlService.DevicePolicies;
 
 namespace LensControlService;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection UseDevicePolicies(this IServiceCollection services)
     {

@@ -24,7 +24,7 @@ using StaticProcess = LensControlService.Utilities.Wrappers.Process.StaticProces
 
 namespace LensControlService
 {
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection UseDfuExecution(this IServiceCollection services)
         {

@@ -3,7 +3,7 @@ using LensControlService.SystemEventMonitor;
 
 namespace LensControlService
 {
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection UseWindowsSystemEvents(this IServiceCollection services)
         {

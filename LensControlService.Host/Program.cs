@@ -1,0 +1,93 @@
+using LensControlService.Events;
+using LensControlService.Events.Implementation;
+using LensControlService.Interfaces;
+using LensControlService.Utilities.ConfigurationOptions;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Serilog;
+
+namespace LensControlService.Host;
+
+/// <summary>
+/// The Lens Control Service's start: a generic host that runs as a Windows service on Windows and as a console
+/// program elsewhere, with Serilog file logging, the "Constants" paths and each part's registration.
+/// </summary>
+public static class Program
+{
+    private const string ServiceName = "Lens Control Service";
+    private const string AppSettingsFileName = "appsettings.json";
+
+    public static async Task Main(string[] args)
+    {
+        var configFilesErrorMessages = new List<string>();
+        using var host = CreateHostBuilder(args, configFilesErrorMessages).Build();
+        var logger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(Program));
+        logger.LogInformation("{ServiceName} is starting", ServiceName);
+        ConfigurationLogger.LogConfigurationSettings(logger, host.Services.GetRequiredService<IConfiguration>(), configFilesErrorMessages);
+        await host.RunAsync();
+        logger.LogInformation("{ServiceName} has stopped", ServiceName);
+    }
+
+    public static HostApplicationBuilder CreateHostBuilder(string[] args, List<string> configFilesErrorMessages)
+    {
+        var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
+        {
+            Args = args,
+            ContentRootPath = AppContext.BaseDirectory,
+            DisableDefaults = true,
+        });
+
+        // A malformed settings file is reported at start instead of stopping the service.
+        if (JsonConfigValidator.IsValid(AppSettingsFileName, AppContext.BaseDirectory, configFilesErrorMessages))
+        {
+            builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, AppSettingsFileName), optional: true);
+        }
+
+        builder.Configuration.AddCommandLine(args);
+        InjectConstantsConfiguration(builder.Configuration);
+
+        var configuration = builder.Configuration;
+        builder.Services.AddWindowsService(options => options.ServiceName = ServiceName);
+        builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = ShutdownTimeouts.ServiceHost);
+        builder.Logging.AddConfiguration(configuration.GetSection("Logging")).AddConsole();
+        builder.Services.AddSerilog(
+            (services, loggerConfiguration) => loggerConfiguration
+                .MinimumLevel.Debug()
+                .Enrich.FromLogContext()
+                .WriteTo.File(
+                    Path.Combine(configuration["Constants:ServiceLogsProgramDataPath"]!, "LensControlService.log"),
+                    rollingInterval: RollingInterval.Day,
+                    retainedFileCountLimit: 7),
+            writeToProviders: true);
+
+        builder.Services.UseConstantsOptions(configuration);
+        builder.Services.AddSingleton<IBus, ConcurrentBus>();
+
+        return builder;
+    }
+
+    /// <summary>
+    /// Puts the paths that the parts keep under ProgramData below one folder, "ProgramDataPath" in the configuration
+    /// (ProgramData\Valnenex by default), unless the configuration sets them itself.
+    /// </summary>
+    private static void InjectConstantsConfiguration(IConfigurationManager configuration)
+    {
+        var programDataPath = configuration["ProgramDataPath"]
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valnenex");
+        var serviceProgramDataPath = Path.Combine(programDataPath, ServiceName);
+        var defaults = new Dictionary<string, string?>
+        {
+            ["Constants:ValnenexParentFolder"] = "Valnenex",
+            ["Constants:ProgramDataPath"] = programDataPath,
+            ["Constants:ServiceProgramDataPath"] = serviceProgramDataPath,
+            ["Constants:DfuProgramDataPath"] = Path.Combine(serviceProgramDataPath, "Dfu"),
+            ["Constants:ProgramdataLogsPath"] = Path.Combine(programDataPath, "Logs"),
+            ["Constants:ServiceLogsProgramDataPath"] = Path.Combine(serviceProgramDataPath, "Logs"),
+            ["Constants:DevicesDataLogsPath"] = Path.Combine(serviceProgramDataPath, "Logs", "Devices"),
+            ["Constants:LocalDataPath"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valnenex"),
+        };
+        configuration.AddInMemoryCollection(defaults.Where(entry => configuration[entry.Key] is null));
+    }
+}
