@@ -25,5 +25,21 @@ public enum DFUWarning
     OperationCancelled,
     DeviceShouldBeConnectedOnlyViaUSBCable,
     MultipleDevicesError,
-    Error
+    Error,
+    UpdatePostponeTime,
+    UpdatePostponeUnlimited,
+    AllowUpdatePostpone,
+    NewerVersionAvailable,
+    EqualOrNewerFirmwareExist,
+    ActivatedDiagnostic,
+    AudioReduced,
+    ProductDegraded,
+    ShortUpdateReboot,
+    IsNewerFirmwareAvailable,
+    IsDeviceFirmwareSameAsNewestAvailable,
+    ReadyNoNewerFirmwareAvailable,
+    OperationFailed,
+    FirmwareNotAvailable,
+    NoPolicyForCurrentProductVersion,
+    UserInPolicyExperience
 }

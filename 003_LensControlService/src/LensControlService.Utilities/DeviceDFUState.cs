@@ -5,5 +5,9 @@ public enum DeviceDFUState
     Available,
     Started,
     Completed,
-    Unknown
+    Unknown,
+    NotInstalled,
+    DeviceDfuUpdateAvailable,
+    DeviceDfuStatusUpdate,
+    DeviceDfuStatus
 }

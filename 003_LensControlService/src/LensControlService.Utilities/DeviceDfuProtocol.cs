@@ -6,5 +6,10 @@ public enum DeviceDfuProtocol
     DfuGeneric,
     UsbDfuNormal,
     UsbDfuActive,
-    DfuExclusiveMode
+    DfuExclusiveMode,
+    Dfuv1_1,
+    Bladerunner,
+    RecoveryViaBladerunner,
+    PolyBusDfu,
+    Bluetooth
 }

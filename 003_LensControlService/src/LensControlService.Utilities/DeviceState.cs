@@ -14,5 +14,16 @@ public enum DeviceState
     StuckDfuMode,
     Unresponsive,
     DfuUnresponsive,
-    PreparingForDFU
+    PreparingForDFU,
+    Unknown,
+    Removed,
+    PreOnline,
+    DfuReady,
+    Available,
+    NotAttached,
+    Attaching,
+    Attached,
+    Detached,
+    Upgrading,
+    UpgradeCompleted
 }

@@ -6,5 +6,9 @@ public enum DeviceSupportState
     ReleasedUpdateRequired,
     Released,
     NearEndOfLife,
-    EndOfLife
+    EndOfLife,
+    Supported,
+    DeviceIsEndOfLife,
+    NotSupportedByProduct,
+    SupportLevelRequiresUpgrade
 }

@@ -26,5 +26,16 @@ public enum DeviceType
     ValnenexBthDevice,
     ValnenexUsbDevice,
     Dock,
-    Display
+    Display,
+    Monitor,
+    DisplayManager,
+    DisplaySync,
+    HUB,
+    Speakerphone,
+    BaseStation,
+    CryptoDevice,
+    EagleEye4,
+    VoyagerPta,
+    VoyagerSurcoupf,
+    VoyagerIpDect
 }

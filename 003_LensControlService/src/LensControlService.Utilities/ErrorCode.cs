@@ -18,5 +18,7 @@ public enum ErrorCode
     ReadingFromGraphQlTimeout = 4001,
     ReadingRulesJsonDocumentForFirmwareVersionFromGraphQlFailed = 4002,
     ExceptionThrownDuringGraphQlRequest = 4003,
-    SettingValueReadFailed = 4004
+    SettingValueReadFailed = 4004,
+    DeviceNotFound,
+    FailedToGetSetting
 }

@@ -7,5 +7,6 @@ public enum ErrorSource
     Dfu,
     LanguageSelectionSetting,
     DeviceSettings,
-    CloudSpeedTest
+    CloudSpeedTest,
+    Device
 }

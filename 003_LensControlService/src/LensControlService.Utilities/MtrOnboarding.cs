@@ -5,5 +5,7 @@ public enum MtrOnboarding
     Unselected,
     PinCodeSelected,
     PinCodeReceived,
-    OnboardedWithPinCode
+    OnboardedWithPinCode,
+    AadJoined,
+    MtrOnlineStatus_Online
 }

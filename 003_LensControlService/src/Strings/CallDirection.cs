@@ -4,5 +4,6 @@ public enum CallDirection
 {
     Unknown,
     Incoming,
-    Outgoing
+    Outgoing,
+    None
 }

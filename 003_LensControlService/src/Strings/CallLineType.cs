@@ -5,5 +5,7 @@ public enum CallLineType
     Unknown,
     VOIP,
     Mobile,
-    PSTN
+    PSTN,
+    Personal,
+    Public
 }

@@ -7,5 +7,7 @@ public enum CallUserAction
 {
     Unknown,
     DeviceEvent, // Action trigerred from device UI
-    SoftphoneUI // Action trigerred from softphone UI
+    SoftphoneUI, // Action trigerred from softphone UI
+    StartedByClient,
+    None
 }

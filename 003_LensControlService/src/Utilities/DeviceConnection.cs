@@ -8,5 +8,8 @@ public enum DeviceConnection
     ValnenexAPI = 3,
     LocalPipe = 4,
     Legacy32 = 5,
-    Other = 6
+    Other = 6,
+    Ethernet = 7,
+    USBMassStorage = 8,
+    Network = 9
 }

@@ -220,7 +220,7 @@ namespace LensControlService.DfuExecution
                     continue;
                 }
 
-                if (device.State == DeviceState.Uninitialized || device.IsThirdPartyDevice)
+                if (device.State == DeviceState.Initializing || device.IsThirdPartyDevice)
                 {
                     this.logger.LogDebug("{DeviceDeviceid} is in invalid state or doesn't support DFU, skipping", device.DeviceId);
                     continue;

@@ -1,4 +1,4 @@
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using System.Collections.Immutable;
 
 namespace LensControlService.Events;

@@ -3,7 +3,7 @@ using LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 using LensControlService.DeviceSettingsPolicies.DataModel;
 using LensControlService.Events;
 using LensControlService.Interfaces;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;

@@ -17,7 +17,7 @@ using LensControlService.Devices.Device.Certificates;
 using LensControlService.Devices.Settings;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Device;
 using LensControlService.Utilities.DeviceStructures;
@@ -105,7 +105,7 @@ internal sealed class AttachedDevice : IAttachedDevice
     public DeviceDfuProtocol DfuProtocol { get; private set; }
     public string BladerunnerDfuProtocolType { get; private set; }
 
-    public DeviceType DeviceType { get; private set; } = DeviceType.Undefined;
+    public DeviceType DeviceType { get; private set; } = DeviceType.Unknown;
 
     public ProductImages ProductImages { get; private set; } = new ProductImages();
     public string ManufacturerName { get; private set; } = "";
@@ -136,7 +136,7 @@ internal sealed class AttachedDevice : IAttachedDevice
     public bool HasChargeCase { get; private set; }
     public string RecoveryArchivePath { get; private set; } = "";
     public HardwareModel HardwareModel { get; private set; } = new();
-    public DeviceEncryption DeviceEncryption { get; private set; } = DeviceEncryption.IdentityUnknown;
+    public DeviceEncryption DeviceEncryption { get; private set; } = DeviceEncryption.Unknown;
     public DfuRunningState DfuExecutorState { get; private set; }
     public DfuRunningState DfuRunningState => DfuExecutorState;
     public bool DetachWasBlocked { get; private set; }
@@ -464,12 +464,12 @@ internal sealed class AttachedDevice : IAttachedDevice
 
     public void PrepareBeforeDfu()
     {
-        State = DeviceState.PreparingForDfu;
+        State = DeviceState.PreparingForDFU;
     }
 
     public void ReleaseFromDfu()
     {
-        DfuExecutorState = DfuRunningState.Idle;
+        DfuExecutorState = DfuRunningState.NotRunning;
         if (State != DeviceState.DfuMode)
         {
             return;
@@ -1304,7 +1304,7 @@ internal sealed class AttachedDevice : IAttachedDevice
     private void GetDeviceType(DeviceNotificationData data)
     {
         DeviceType = data.DeviceType;
-        if (DeviceType == DeviceType.Undefined && Enum.TryParse<DeviceType>(
+        if (DeviceType == DeviceType.Unknown && Enum.TryParse<DeviceType>(
                 LoadTextProperty(DeviceProperty.ProductFunction),
                 out var deviceTypeFromProperty))
         {

@@ -2,7 +2,7 @@ using LensControlService.DeviceLibraries;
 using LensControlService.Events;
 using LensControlService.Interfaces;
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;

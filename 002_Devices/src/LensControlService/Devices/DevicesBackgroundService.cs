@@ -266,7 +266,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
 
             var shouldFinalizeDetach = ProcessDfuStatus(device, dfuStatusChanged);
 
-            if (dfuStatusChanged.ScheduleStatus == DfuStatus.Running && device.State == DeviceState.StuckInDfu)
+            if (dfuStatusChanged.ScheduleStatus == DfuStatus.Running && device.State == DeviceState.StuckDfuMode)
             {
                 device.StuckInDfuRecoveredToDfu();
                 PublishDeviceUpdated(device);
@@ -630,7 +630,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
 
     private bool CheckIfSettingIsLocked(DeviceSettingUpdateRequested incomingEvent)
     {
-        if (incomingEvent.Source != UpdateRequestSource.User)
+        if (incomingEvent.Source != UpdateRequestSource.Client)
         {
             return false;
         }

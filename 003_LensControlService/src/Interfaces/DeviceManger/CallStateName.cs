@@ -21,5 +21,11 @@ public enum CallStateName
     Idle,
     DTMFKey, // For Logging call anomalies
     MakeCall,
-    ZoomEndCallNotification
+    ZoomEndCallNotification,
+    Created,
+    Active,
+    Outgoing,
+    Connected,
+    Disconnecting,
+    Disconnected
 }

@@ -20,5 +20,15 @@ public enum SettingStatus
     DFUFirmwareVersionError,
     DisabledByParent,
     DeviceSettingsPolicy,
-    UserIsInCall
+    UserIsInCall,
+    Locked,
+    PolicyLocked,
+    DisabledByChildLocked,
+    EnabledTiedToAnotherSetting,
+    Reduced,
+    ActivatedDiagnostic,
+    AudioReduced,
+    ProductDegraded,
+    ShortUpdateReboot,
+    UnmanagedByDfu
 }

@@ -1,8 +1,8 @@
-using Interfaces;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.Validation;
 using Microsoft.Extensions.Logging;
 using System.Management;
+using ManagementEventArgs = LensControlService.Interfaces.ManagementEventArgs;
 using System.Runtime.Versioning;
 using System.Text;
 

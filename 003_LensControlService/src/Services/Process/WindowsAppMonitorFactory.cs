@@ -1,4 +1,3 @@
-using Interfaces;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.Validation;
 using Microsoft.Extensions.Logging;

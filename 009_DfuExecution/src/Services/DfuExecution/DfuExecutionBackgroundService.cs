@@ -199,7 +199,7 @@ namespace LensControlService.DfuExecution
 
                 switch (dfuStatus.State)
                 {
-                    case DeviceDFUState.DeviceDFUState_FirmwareUpdateStarted:
+                    case DeviceDFUState.Started:
                         this.logger.LogInformation("[Device Update] Display manager firmware update started for device {DeviceId} - version {FirmwareVersion}", dfuStatus.DeviceId, dfuStatus.FirmwareVersion);
                         this.PublishDfuStatusChanged(new DfuStatusChanged()
                         {
@@ -209,7 +209,7 @@ namespace LensControlService.DfuExecution
                             DfuFileDownloadStatus = DownloadStatus.Downloaded
                         });
                         break;
-                    case DeviceDFUState.DeviceDFUState_FirmwareUpdateFinished:
+                    case DeviceDFUState.Completed:
                         this.logger.LogInformation("[Device Update] Display manager firmware update completed for device {DeviceId} - version {FirmwareVersion}, success: {Success}", dfuStatus.DeviceId, dfuStatus.FirmwareVersion, dfuStatus.Success);
                         this.PublishDfuStatusChanged(new DfuStatusChanged()
                         {
@@ -658,7 +658,7 @@ namespace LensControlService.DfuExecution
                 return false;
             }
 
-            return deviceData.DeviceType == DeviceType.DeviceType_Monitor;
+            return deviceData.DeviceType == DeviceType.Monitor;
         }
 
         private void HandleGetAvailableDeviceFirmwareRequest(GetAvailableDeviceFirmwareRequested requestEvent)

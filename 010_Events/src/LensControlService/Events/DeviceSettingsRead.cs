@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
-using Messages.Storage;
-using LensControlService.PolyDeviceApi;
-using Utilities;
+using LensControlService.ValnenexDeviceApi;
 
 namespace LensControlService.Events;
 

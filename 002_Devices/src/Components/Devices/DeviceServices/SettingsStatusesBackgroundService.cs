@@ -67,11 +67,11 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
 	{
 		if (inCallUpdated.IsInCall)
 		{
-			AddStatusToAllDevices(SettingStatus.InCall | SettingStatus.Reduced);
+			AddStatusToAllDevices(SettingStatus.UserIsInCall | SettingStatus.Reduced);
 		}
 		else
 		{
-			RemoveStatusFromAllDevices(SettingStatus.InCall | SettingStatus.Reduced);
+			RemoveStatusFromAllDevices(SettingStatus.UserIsInCall | SettingStatus.Reduced);
 		}
 	}
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Logging;
 using LensControlService.Utilities;
 

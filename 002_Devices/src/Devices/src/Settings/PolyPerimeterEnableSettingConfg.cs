@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using LensControlService.Devices.Device;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 namespace LensControlService.Devices.Settings;
 

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.Devices.Settings;

@@ -1,4 +1,4 @@
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 
 namespace LensControlService.Devices.Settings;

@@ -1,4 +1,4 @@
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 namespace LensControlService.Devices.Settings;
 

@@ -1,6 +1,6 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 

@@ -1,7 +1,7 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Settings.SettingConfigInheritanceBases;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 
 namespace LensControlService.Devices.Settings;

@@ -5,7 +5,7 @@ using LensControlService.DeviceLibraries;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using LensControlService.Utilities;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 namespace LensControlService.Devices.Favorites;
 

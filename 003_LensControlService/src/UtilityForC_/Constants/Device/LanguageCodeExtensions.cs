@@ -8,22 +8,22 @@ namespace LensControlService.Utilities.Device
     {
         private static readonly Dictionary<int, string> languageDictionary = new()
         {
-            { (int)LanguageCode.LocaleDanish, "Danish" },
-            { (int)LanguageCode.LocaleGerman, "German" },
-            { (int)LanguageCode.LocaleEnUs, "English US" },
-            { (int)LanguageCode.LocaleFrench, "French" },
-            { (int)LanguageCode.LocaleItalian, "Italian" },
-            { (int)LanguageCode.LocaleJapanese, "Japanese" },
-            { (int)LanguageCode.LocaleKorean, "Korean" },
-            { (int)LanguageCode.LocaleNorwegian, "Norwegian" },
-            { (int)LanguageCode.LocaleRussian, "Russian" },
-            { (int)LanguageCode.LocaleSwedish, "Swedish" },
-            { (int)LanguageCode.LocaleThai, "Thai" },
-            { (int)LanguageCode.LocaleIndonesian, "Indonesian" },
-            { (int)LanguageCode.LocaleChineseSimplified, "Mandarin" },
-            { (int)LanguageCode.LocaleEnGb, "English UK" },
-            { (int)LanguageCode.LocaleChineseTraditional, "Cantonese" },
-            { (int)LanguageCode.LocaleSpanish, "Spanish" }
+            { (int)LanguageCode.Danish, "Danish" },
+            { (int)LanguageCode.German, "German" },
+            { (int)LanguageCode.EnglishUS, "English US" },
+            { (int)LanguageCode.French, "French" },
+            { (int)LanguageCode.Italian, "Italian" },
+            { (int)LanguageCode.Japanese, "Japanese" },
+            { (int)LanguageCode.Korean, "Korean" },
+            { (int)LanguageCode.Norwegian, "Norwegian" },
+            { (int)LanguageCode.Russian, "Russian" },
+            { (int)LanguageCode.Swedish, "Swedish" },
+            { (int)LanguageCode.Thai, "Thai" },
+            { (int)LanguageCode.Indonesian, "Indonesian" },
+            { (int)LanguageCode.Mandarin, "Mandarin" },
+            { (int)LanguageCode.EnglishUK, "English UK" },
+            { (int)LanguageCode.Cantonese, "Cantonese" },
+            { (int)LanguageCode.Spanish, "Spanish" }
         };
 
         public static string ToLanguageString(this LanguageCode languageCode)

@@ -109,7 +109,7 @@ public sealed class WindowsRegistrySystemDatabase : ISystemDatabase
 
             value = _registryTool.GetValue(subKey, valueName) as string;
             _logger.LogInformation("Valnenex Studio product version read. Version={Version}",
-                System.Web.HttpUtility.HtmlEncode(value ?? ""));
+                global::System.Web.HttpUtility.HtmlEncode(value ?? ""));
             return value;
         }
         catch (Exception ex)
@@ -304,7 +304,7 @@ public sealed class WindowsRegistrySystemDatabase : ISystemDatabase
 
             value = _registryTool.GetValue(subKey, valueName) as string;
             _logger.LogInformation("LD combined installer version read. Version={Version}",
-                System.Web.HttpUtility.HtmlEncode(value ?? ""));
+                global::System.Web.HttpUtility.HtmlEncode(value ?? ""));
             return value;
         }
         catch (Exception ex)
@@ -324,25 +324,25 @@ public sealed class WindowsRegistrySystemDatabase : ISystemDatabase
             using IRegistryKey subKey = _registryTool.OpenSubKey(Registry.LocalMachine, roomSubKeyPath);
             if (subKey is null)
             {
-                return Context.Teams;
+                return Context.RoomPcMtr;
             }
 
             object value = subKey.GetValue(valueName);
             if (value is null)
             {
-                return Context.Teams;
+                return Context.RoomPcMtr;
             }
 
-            if ((value?.ToString()?.ToLower() ?? "") == Context.Zoom.ToString().ToLower())
+            if ((value?.ToString()?.ToLower() ?? "") == "zoom")
             {
-                return Context.Zoom;
+                return Context.RoomPcZoom;
             }
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error getting room context");
         }
-        return Context.Teams;
+        return Context.RoomPcMtr;
     }
 
     public string GetRoomLoginlessToken()
@@ -420,7 +420,7 @@ public sealed class WindowsRegistrySystemDatabase : ISystemDatabase
 
             value = _registryTool.GetValue(subKey, valueName) as string;
             _logger.LogInformation("LD combined installer version read. Version={Version}",
-                System.Web.HttpUtility.HtmlEncode(value ?? ""));
+                global::System.Web.HttpUtility.HtmlEncode(value ?? ""));
             return value;
         }
         catch (Exception ex)
@@ -446,7 +446,7 @@ public sealed class WindowsRegistrySystemDatabase : ISystemDatabase
                 value = _registryTool.GetValue(subKey, valueName) as string;
             }
             _logger.LogInformation("Preload registry value read. Value={Value}",
-                System.Web.HttpUtility.HtmlEncode(value ?? ""));
+                global::System.Web.HttpUtility.HtmlEncode(value ?? ""));
             return value == "1";
         }
         catch (Exception ex)

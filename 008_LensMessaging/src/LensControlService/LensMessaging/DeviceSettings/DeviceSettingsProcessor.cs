@@ -1054,7 +1054,7 @@ internal sealed class DeviceSettingsProcessor
 
 	private AudioServiceSchema? GetMtrAudioService(MtrSettingsRead mtrSettingsRead, bool includeNullValues)
 	{
-		if (this.context != Context.Mtr)
+		if (this.context != Context.RoomPcMtr)
 		{
 			return !includeNullValues ? null : new AudioServiceSchema
 			{

@@ -35,7 +35,7 @@ public static class KeepLinkUpSettingParser
             return null;
         }
 
-        LensControlService.PolyDeviceApi.Setting? setting = message.Setting;
+        LensControlService.ValnenexDeviceApi.Setting? setting = message.Setting;
         if (setting is null)
         {
             return null;

@@ -3,7 +3,7 @@ using CallControl.Services.LcsConnection;
 using CallControl.Softphones;
 
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 using Microsoft.Extensions.Logging;
 

@@ -32,7 +32,7 @@ public static class QuickDisconnectActionParser
             return null;
         }
 
-        LensControlService.PolyDeviceApi.Setting? setting = message.Setting;
+        LensControlService.ValnenexDeviceApi.Setting? setting = message.Setting;
         if (setting is null)
         {
             return null;

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using LensControlService.Events;
 using LensControlService.Interfaces;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.CallControl.InCallStateHandling;

@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using ManagementEventArgs = LensControlService.Interfaces.ManagementEventArgs;
 using System.Runtime.Versioning;
 
 using LensControlService.Interfaces;

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.Configuration;
 

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Logging;
+
 namespace LensControlService.Utilities.Logging;
 
 /// <summary>

@@ -255,7 +255,7 @@ internal sealed class LensDeviceDataCollection : ILensDeviceDataCollection
                 ComponentVersions = new ComponentVersions()
             },
             ConnectionTypeToHostPc = protocol,
-            State = connected ? DeviceState.Ready : DeviceState.Offline,
+            State = connected ? DeviceState.Online : DeviceState.Offline,
             Connected = connected,
             Connections = isRemoved ? new List<LensControlService.CloudConnectivity.LensMessaging.DataModel.Connection>()
                 : [
@@ -307,7 +307,7 @@ internal sealed class LensDeviceDataCollection : ILensDeviceDataCollection
                     ProductName = connectedDevice.ProductName,
                     DeviceName = connectedDevice.SystemName,
                     SoftwareVersion = connectedDevice.SoftwareVersion,
-                    State = connected ? DeviceState.Ready : DeviceState.Offline,
+                    State = connected ? DeviceState.Online : DeviceState.Offline,
                     Connected = connected,
                     DeviceSpecificInfo = new DeviceSpecificInfo
                     {

@@ -44,13 +44,13 @@ public sealed class StuckDfuRecoveryBackgroundService : EventHandlingBackgroundS
 
     private void RecoverIfNeeded(DeviceData deviceData)
     {
-        if (deviceData.State == DeviceState.InDfuMode)
+        if (deviceData.State == DeviceState.DfuMode)
         {
             stuckDeviceRecoveryCount[deviceData.DeviceId] = 0;
             return;
         }
 
-        if (deviceData.State != DeviceState.StuckInDfuMode)
+        if (deviceData.State != DeviceState.StuckDfuMode)
         {
             return;
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using LensControlService.Messages.Models;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 

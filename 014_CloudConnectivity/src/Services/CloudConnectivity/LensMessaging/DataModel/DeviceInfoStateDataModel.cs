@@ -168,7 +168,7 @@ namespace LensControlService.CloudConnectivity.LensMessaging.DataModel
                 From = from.ToLower(),
                 To = to.ToLower(),
                 TargetEntityType = "device",
-                Connected = state != DeviceState.Undefined,
+                Connected = state != DeviceState.Unknown,
                 Type = "peer"
             });
         }

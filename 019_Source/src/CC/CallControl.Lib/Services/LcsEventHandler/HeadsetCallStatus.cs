@@ -1,5 +1,5 @@
 using LensControlService.LensServiceApi.Messages;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 
 namespace CallControl.Services.LcsEventHandler;
 

@@ -6,7 +6,7 @@ using Interfaces.Loggers;
 using LensControlService.Caches;
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Settings;
-using LensControlService.PolyDeviceApi;
+using LensControlService.ValnenexDeviceApi;
 using Packages.Configs.Configs;
 using Utilities.Threading;
 

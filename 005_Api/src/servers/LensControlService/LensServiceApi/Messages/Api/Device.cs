@@ -63,7 +63,7 @@ public record Device
         LastAttachedUtc = deviceData.LastAttachedUtc;
         State = deviceData.State;
         ConnectionDetails = deviceData.ConnectionDetails
-            .Select(cd => new Api.ConnectionDetails
+            .Select(cd => new ConnectionDetails
                           {
                               Type = cd.Type,
                               HandledBy = cd.HandledBy
@@ -115,7 +115,7 @@ public record Device
     public bool DfuMode { get; init; }
     public DateTime LastAttachedUtc { get; init; }
     public DeviceState State { get; init; }
-    public ImmutableList<Api.ConnectionDetails> ConnectionDetails { get; init; } = ImmutableList<Api.ConnectionDetails>.Empty;
+    public ImmutableList<ConnectionDetails> ConnectionDetails { get; init; } = ImmutableList<ConnectionDetails>.Empty;
     public MultiComponentState? MultiComponentState { get; init; }
     public string BluetoothAddress { get; init; } = "";
     public DeviceType DeviceType { get; init; } = DeviceType.Unknown;

@@ -1,0 +1,15 @@
+namespace LensControlService.Utilities.Logging;
+
+/// <summary>
+/// Logging helpers for values that come from outside the service.
+/// </summary>
+public static class Logger
+{
+    /// <summary>
+    /// The value without newlines and control characters (see <see cref="LogSanitizer"/>); null becomes empty.
+    /// </summary>
+    public static string SanitizeForLogs(this string? value)
+    {
+        return LogSanitizer.Sanitize(value ?? "");
+    }
+}
