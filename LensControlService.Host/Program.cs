@@ -2,10 +2,13 @@ using LensControlService.Events;
 using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
 using LensControlService.Utilities.ConfigurationOptions;
+using LensControlService.Utilities.Security;
+using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Serilog;
 
 namespace LensControlService.Host;
@@ -64,6 +67,22 @@ public static class Program
 
         builder.Services.UseConstantsOptions(configuration);
         builder.Services.AddSingleton<IBus, ConcurrentBus>();
+
+        // Storage: files only in the allowed folders, which include the configured ProgramData folder.
+        builder.Services.AddSingleton(Options.Create(new FileSystemSecurityOptions
+        {
+            AllowedBasePaths = [.. PathSafety.DefaultAllowedBasePaths, configuration["Constants:ProgramDataPath"]!],
+        }));
+        builder.Services.AddSingleton<IFileSystem, SecureFileSystem>();
+        builder.Services.UseProgramDataDatabase(configuration).UseObjectDatabase().UseProtectedStorage();
+        if (OperatingSystem.IsWindows())
+        {
+            builder.Services.UseWindowsRegistrySystemDatabase();
+        }
+        else if (OperatingSystem.IsMacOS())
+        {
+            builder.Services.UseMacSystemDatabase();
+        }
 
         return builder;
     }

@@ -63,7 +63,7 @@ public sealed class ProtectedStorage : IProtectedStorage
 
                 byte[] plainData = await ReadFileDataAsync(fs, cancellationToken);
 
-                Aes aes = GenerateAes();
+                using Aes aes = GenerateAes();
                 byte[] encrypted = EncryptData(plainData, aes);
                 await SaveEncryptedDataToDatabaseAsync(database, logger, encrypted, aes.IV, cancellationToken);
 
@@ -149,7 +149,7 @@ public sealed class ProtectedStorage : IProtectedStorage
 
     private static Aes GenerateAes()
     {
-        using Aes aes = Aes.Create();
+        Aes aes = Aes.Create();
         aes.GenerateKey();
         aes.GenerateIV();
         aes.Mode = CipherMode.CBC;
