@@ -9,5 +9,6 @@ public enum DeviceDFUState
     NotInstalled,
     DeviceDfuUpdateAvailable,
     DeviceDfuStatusUpdate,
-    DeviceDfuStatus
+    DeviceDfuStatus,
+    dfuNone
 }

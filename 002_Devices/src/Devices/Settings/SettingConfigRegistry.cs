@@ -1,6 +1,5 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.Devices.Settings;
-using Messages.Logs.v1;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.Devices.Settings;

@@ -2,7 +2,6 @@ namespace LensControlService.Devices.Device;
 
 using System.Text.Json.Serialization;
 using LensControlService.Utilities;
-using Messages.Runtime;
 using DeviceLibraries;
 
 internal record Connection

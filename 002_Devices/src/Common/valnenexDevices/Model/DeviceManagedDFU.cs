@@ -1,7 +1,6 @@
 namespace LensControlService.Devices.Device;
 
 using LensControlService.Utilities;
-using Messages.Runtime;
 
 public sealed class DeviceManagedDFUStatus 
 {

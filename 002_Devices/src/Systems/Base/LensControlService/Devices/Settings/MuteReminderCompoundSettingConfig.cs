@@ -1,14 +1,8 @@
-using CloudConnectivity.CloudConnectivity;
-using CloudConnectivity.Messages;
 using LensControlService.DeviceLibraries;
-using Events.Events;
-using Interfaces.Loggers;
 using LensControlService.Caches;
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Settings;
 using LensControlService.ValnenexDeviceApi;
-using Packages.Configs.Configs;
-using Utilities.Threading;
 
 namespace LensControlService.Devices.Settings;
 

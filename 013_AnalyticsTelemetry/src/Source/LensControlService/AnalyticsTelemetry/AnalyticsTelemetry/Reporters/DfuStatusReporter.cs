@@ -99,7 +99,7 @@ public sealed class DfuStatusReporter : IDfuStatusReporter
                 ExecutingReported = false;
                 shouldReport = true;
                 break;
-            case DfuStatus.Canceled:
+            case DfuStatus.Cancelled:
             case DfuStatus.None:
                 ExecutingReported = false;
                 shouldReport = false;

@@ -1,0 +1,9 @@
+namespace LensControlService.Events.Events.CallControl;
+
+/// <summary>
+/// A device reports conversation analytics.
+/// </summary>
+public record ConversationAnalyticsEventOccurred : IEvent
+{
+    public string DeviceId { get; init; } = "";
+}
