@@ -1,0 +1,11 @@
+namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
+
+/// <summary>
+/// A hardware product's firmware in the catalogue: its releases, a page at a time, and its newest release.
+/// </summary>
+public record FirmwareHardwareProduct
+{
+    public SoftwareReleases? SoftwareReleases { get; init; }
+
+    public Node? AvailableProductSoftware { get; init; }
+}

@@ -1,0 +1,9 @@
+namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
+
+/// <summary>
+/// The cloud's firmware releases of a hardware product.
+/// </summary>
+public record FirmwareResponse
+{
+    public FirmwareHardwareProduct? HardwareProduct { get; init; }
+}

@@ -1,0 +1,11 @@
+namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
+
+/// <summary>
+/// The firmware version that the cloud matched to a device's component versions, with the product's releases.
+/// </summary>
+public record MatchedFirmwareResponse
+{
+    public string MatchedVersion { get; init; } = "";
+
+    public FirmwareHardwareProduct? HardwareProduct { get; init; }
+}
