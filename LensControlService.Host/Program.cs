@@ -1,6 +1,11 @@
+using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.Events;
 using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
+using LensControlService.Interfaces.ClientContext;
+using LensControlService.Interfaces.Database;
+using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Security;
 using LensControlService.Utilities.Wrappers;
@@ -9,6 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using LinuxHost;
 using Serilog;
 
 namespace LensControlService.Host;
@@ -75,14 +81,30 @@ public static class Program
         }));
         builder.Services.AddSingleton<IFileSystem, SecureFileSystem>();
         builder.Services.UseProgramDataDatabase(configuration).UseObjectDatabase().UseProtectedStorage();
-        if (OperatingSystem.IsWindows())
+        builder.Services.Configure<ServiceOptions>(configuration.GetSection(ServiceOptions.Service));
+        if (OperatingSystem.IsMacOS())
         {
-            builder.Services.UseWindowsRegistrySystemDatabase();
+            builder.Services.UseMacSystemDatabase().AddSingleton<IClientContextProvider, MacClientContextProvider>();
         }
-        else if (OperatingSystem.IsMacOS())
+        else
         {
-            builder.Services.UseMacSystemDatabase();
+            if (OperatingSystem.IsWindows())
+            {
+                builder.Services.UseWindowsRegistrySystemDatabase();
+            }
+            else
+            {
+                builder.Services.AddSingleton<ISystemDatabase, LinuxSystemDatabase>();
+            }
+
+            builder.Services.AddSingleton<IClientContextProvider, WindowsClientContextProvider>();
         }
+
+        // Without the cloud, product catalogue and firmware queries go to the local product catalogue.
+        builder.Services.Configure<LensOptions>(configuration.GetSection("Lens"))
+            .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
+            .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
+        builder.Services.UseDevices(configuration);
 
         return builder;
     }

@@ -9,7 +9,7 @@ public record DeviceSettingUpdateRequested : IEvent
 {
     public string DeviceId { get; init; } = "";
     public string SettingName { get; init; } = "";
-    public string SettingValue { get; init; } = "";
+    public object? SettingValue { get; init; }
     public List<BusListSettingsValueCompound>? SettingValueCompound { get; init; } = new();
     public bool AutoMode { get; init; }
     public bool? LockSetting { get; init; }

@@ -7,5 +7,5 @@ public record MIRIVOLogsReady : IEvent
 {
     public bool Status { get; init; }
     public string Error { get; init; } = "";
-    public string RequestId { get; init; } = "";
+    public Guid RequestId { get; init; }
 }

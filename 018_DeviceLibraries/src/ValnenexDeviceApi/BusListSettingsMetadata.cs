@@ -14,6 +14,7 @@ public record BusListSettingsMetadata
     public bool Enabled { get; set; } = true;
     public bool Visible { get; set; } = true;
     public bool ReadOnly { get; set; }
+    public bool IsAutoSupported { get; set; }
     public IEnumerable<SettingStatus> Statuses { get; set; } = [];
     public long? MinRange { get; set; }
     public long? MaxRange { get; set; }

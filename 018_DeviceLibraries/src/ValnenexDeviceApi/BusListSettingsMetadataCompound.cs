@@ -8,4 +8,5 @@ public record BusListSettingsMetadataCompound
     public string Name { get; set; } = "";
     public string Type { get; set; } = "";
     public List<string> PossibleValues { get; set; } = new();
+    public bool? IsReadable { get; set; }
 }

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.DataModel;
 using LensControlService.DeviceLibraries;
-using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
 using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
 using LensControlService.Devices.Configuration;
 using LensControlService.Devices.Device.Certificates;
@@ -21,7 +20,6 @@ using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Device;
 using LensControlService.Utilities.DeviceStructures;
-using LensControlService.Utilities.Exceptions;
 
 namespace LensControlService.Devices.Device;
 
@@ -226,10 +224,10 @@ internal sealed class AttachedDevice : IAttachedDevice
     public event Action<IAttachedDevice, Setting>? SettingChanged;
 
     public async Task<List<Setting>> GetSettingsAsync(CancellationToken cancellationToken) =>
-        await settingsProvider.GetSettingsAsync(PrimaryConnectionBusDeviceId, forceReload: true, cancellationToken);
+        await settingsProvider.GetSettingsAsync(PrimaryConnectionBusDeviceId, includeCurrentSettingValues: true, cancellationToken);
 
     public async Task<List<Setting>> GetSettingsMetadataAsync(CancellationToken cancellationToken) =>
-        await settingsProvider.GetSettingsAsync(PrimaryConnectionBusDeviceId, forceReload: false, cancellationToken);
+        await settingsProvider.GetSettingsAsync(PrimaryConnectionBusDeviceId, includeCurrentSettingValues: false, cancellationToken);
 
     public async Task<Setting> GetSettingAsync(string name, CancellationToken cancellationToken)
     {

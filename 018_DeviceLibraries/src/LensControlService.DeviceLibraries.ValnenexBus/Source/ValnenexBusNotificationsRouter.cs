@@ -1,9 +1,9 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 
-using LensControlService.DeviceLibraries.ValnenexBus.Dll;
-using LensControlService.DeviceLibraries.ValnenexBus.Dll.DataModel;
-using LensControlService.DeviceLibraries.ValnenexBus.Dll.Notifications;
+using LensControlService.DeviceLibraries.PolyBus.Dll;
+using LensControlService.DeviceLibraries.PolyBus.Dll.DataModel;
+using LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
 using LensControlService.DeviceLibraries.ValnenexBus.Statistics;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
@@ -16,7 +16,7 @@ namespace LensControlService.DeviceLibraries.ValnenexBus;
 /// <summary>
 /// Handles native ValnenexBusDll notifications and routes them to appropriate sections of code.
 /// </summary>
-internal sealed class ValnenexBusNotificationsRouter(ILogger<ValnenexBusLibrary> logger, IValnenexBusDll? dll = null) : IDisposable
+internal sealed class ValnenexBusNotificationsRouter(ILogger<ValnenexBusLibrary> logger, IPolyBusDll? dll = null) : IDisposable
 {
     private const string DeviceAttachedNotification = "DEVICE_ATTACHED";
     private const string DeviceDetachedNotification = "DEVICE_DETACHED";
@@ -38,7 +38,7 @@ internal sealed class ValnenexBusNotificationsRouter(ILogger<ValnenexBusLibrary>
     ];
 
     private readonly ILogger<ValnenexBusLibrary> logger = logger;
-    private readonly IValnenexBusDll dll = dll ?? new ValnenexBusDll();
+    private readonly IPolyBusDll dll = dll ?? new PolyBusDll();
     private readonly ConcurrentDictionary<int, (string path, int vid, int pid)> deviceHandleToPathVidPid = new();
     private BusDeviceNotificationCallback? deviceNotificationCallback;
 
@@ -352,9 +352,9 @@ internal sealed class ValnenexBusNotificationsRouter(ILogger<ValnenexBusLibrary>
         using var logScope = new PerformanceLogger(logger, nameof(CreateDeviceEventListener), LogLevel.Trace);
 
         deviceNotificationCallback = OnBusNotification;
-        ValnenexBusDllResultVerifier.Verify
+        PolyBusDllResultVerifier.Verify
         (
-            dll.valnenex_bus_register_notification_callback(apiNativeContext, deviceNotificationCallback),
+            dll.poly_bus_register_notification_callback(apiNativeContext, deviceNotificationCallback),
             "failed to register device event callback"
         );
     }

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 
 using LensControlService.CloudConnectivity.GraphQl;
+using LensControlService.Devices.Device;
 using LensControlService.Interfaces.Configuration;
 using LensControlService.Interfaces.Database;
 using LensControlService.Utilities;

@@ -1,5 +1,3 @@
-using LensControlService.CloudConnectivity.WebClients;
-using LensControlService.Devices.Messages.Certificate;
 using LensControlService.Utilities;
 
 using Microsoft.Extensions.Logging;

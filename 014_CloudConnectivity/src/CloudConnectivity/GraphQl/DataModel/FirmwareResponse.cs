@@ -5,5 +5,7 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
 /// </summary>
 public record FirmwareResponse
 {
-    public FirmwareHardwareProduct? HardwareProduct { get; init; }
+    public HardwareProduct? HardwareProduct { get; init; }
+
+    public GetSteppedProductSoftwareByDeviceId? GetSteppedProductSoftwareByDeviceId { get; init; }
 }

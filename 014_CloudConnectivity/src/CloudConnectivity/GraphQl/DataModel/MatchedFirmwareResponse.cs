@@ -7,5 +7,5 @@ public record MatchedFirmwareResponse
 {
     public string MatchedVersion { get; init; } = "";
 
-    public FirmwareHardwareProduct? HardwareProduct { get; init; }
+    public HardwareProduct? HardwareProduct { get; init; }
 }

@@ -1,11 +1,13 @@
 namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
 
 /// <summary>
-/// The build of a firmware release: where its archive is and the rules that describe it.
+/// The build of a firmware release: its version, where its archive is and the rules that describe it.
 /// </summary>
 public record ProductBuild
 {
+    public string Version { get; init; } = "";
+
     public string ArchiveUrl { get; init; } = "";
 
-    public ProductBuildRules? Rules { get; init; }
+    public Rules? Rules { get; init; }
 }

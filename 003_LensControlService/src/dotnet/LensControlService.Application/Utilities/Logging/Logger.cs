@@ -12,4 +12,12 @@ public static class Logger
     {
         return LogSanitizer.Sanitize(value ?? "");
     }
+
+    /// <summary>
+    /// The text on one line: each line break and the indentation after it are dropped (for logging JSON).
+    /// </summary>
+    public static string RemoveFormatting(this string? value)
+    {
+        return string.Concat((value ?? "").Split('\n').Select(line => line.Trim('\r').TrimStart()));
+    }
 }

@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
 namespace LensControlService.DeviceLibraries.PolyBus.Dll.Notifications;
@@ -24,6 +24,6 @@ public record DeviceSystemEventNotification : BusNotification
     public record SystemEvent
     {
         [JsonPropertyName("event_data")]
-        public JsonElement? EventData { get; init; }
+        public JsonNode? EventData { get; init; }
     }
 }

@@ -10,7 +10,7 @@ internal sealed class DeviceInfo
     public required DeviceConnection ConnectionType { get; set; }
     public required string SerialNumber { get; set; }
     public required DeviceType DeviceType { get; set; }
-    public required string FirmwareVersion { get; set; }
-    public required string DeviceAddress { get; set; }
+    public string FirmwareVersion { get; set; } = "";
+    public string DeviceAddress { get; set; } = "";
     public string? DevicePath { get; set; }
 }

@@ -1,0 +1,8 @@
+namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
+
+/// <summary>
+/// The analytics key of a product.
+/// </summary>
+public record AnalyticsKeyResponse
+{
+}

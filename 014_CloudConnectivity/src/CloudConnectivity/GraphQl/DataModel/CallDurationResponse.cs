@@ -1,0 +1,8 @@
+namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
+
+/// <summary>
+/// A tenant's call usage over a period.
+/// </summary>
+public record CallDurationResponse
+{
+}
