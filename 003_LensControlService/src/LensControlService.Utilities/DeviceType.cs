@@ -37,5 +37,6 @@ public enum DeviceType
     EagleEye4,
     VoyagerPta,
     VoyagerSurcoupf,
-    VoyagerIpDect
+    VoyagerIpDect,
+    ConnectBox
 }

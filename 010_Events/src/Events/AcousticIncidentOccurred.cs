@@ -6,12 +6,12 @@ namespace LensControlService.Events;
 public record AcousticIncidentOccurred : IEvent
 {
     public string DevicePath { get; init; } = "";
-    public string GainThreshold { get; init; } = "";
-    public string DurationThreshold { get; init; } = "";
-    public string ActiveLimiters { get; init; } = "";
-    public string Duration { get; init; } = "";
-    public string PreLimiterSplEstimate { get; init; } = "";
-    public string PostLimiterSplEstimate { get; init; } = "";
+    public float GainThreshold { get; init; }
+    public int DurationThreshold { get; init; }
+    public int ActiveLimiters { get; init; }
+    public int Duration { get; init; }
+    public float PreLimiterSplEstimate { get; init; }
+    public float PostLimiterSplEstimate { get; init; }
     public string CallId { get; init; } = "";
     public string EventTime { get; init; } = "";
 }

@@ -11,6 +11,7 @@ public record BusListSettingsMetadata
     public List<string> PossibleValues { get; set; } = new();
     public object? DefaultValue { get; set; }
     public string? DefaultEnumValue { get; set; }
+    public bool? DefaultBoolValue { get; set; }
     public bool Enabled { get; set; } = true;
     public bool Visible { get; set; } = true;
     public bool ReadOnly { get; set; }

@@ -235,7 +235,7 @@ internal sealed class SettingConfigRegistry : ISettingConfigRegistry, IDisposabl
         return descendants;
     }
 
-    public IReadOnlyList<(string SettingName, SettingConfigBase Config)> TransferOwnership(IReadOnlyDictionary<string, IReadOnlySet<string>>? precomputedDescendants = null)
+    public IReadOnlyList<(string Key, SettingConfigBase Config)> TransferOwnership(IReadOnlyDictionary<string, IReadOnlySet<string>>? precomputedDescendants = null)
     {
         // Compute descendants for all parents once, caching the results
         var descendantCache = new Dictionary<string, IReadOnlySet<string>>(StringComparer.Ordinal);

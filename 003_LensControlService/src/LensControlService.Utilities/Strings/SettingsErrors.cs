@@ -30,5 +30,6 @@ public enum SettingStatus
     AudioReduced,
     ProductDegraded,
     ShortUpdateReboot,
-    UnmanagedByDfu
+    UnmanagedByDfu,
+    UpdateInProgress
 }

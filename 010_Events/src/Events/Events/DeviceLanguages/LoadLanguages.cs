@@ -1,3 +1,5 @@
+using LensControlService.Utilities.Device;
+
 namespace LensControlService.Events.Events.DeviceLanguages;
 
 /// <summary>
@@ -9,6 +11,6 @@ public record LoadLanguages : IEvent
     public string PrimaryConnectionBusDeviceId { get; init; } = "";
     public string LensProductId { get; init; } = "";
     public string FirmwareVersion { get; init; } = "";
-    public string CurrentValue { get; init; } = "";
+    public LanguageCode CurrentValue { get; init; }
     public bool IsLanguageChangeForbidden { get; init; }
 }

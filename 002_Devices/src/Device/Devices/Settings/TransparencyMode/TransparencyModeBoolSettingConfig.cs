@@ -1,10 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using LensControlService.DeviceLibraries;
-using LensControlService.Interfaces.Devices;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
-using LensControlService.Utilities.Extensions;
 
 namespace LensControlService.Devices.Settings
 {

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using LensControlService.DeviceLibraries;
-using LensControlService.Interfaces.Devices;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
-using LensControlService.Utilities.Extensions;
 
 namespace LensControlService.Devices.Settings
 {

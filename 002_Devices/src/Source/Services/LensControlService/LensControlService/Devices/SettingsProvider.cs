@@ -110,7 +110,7 @@ namespace LensControlService.Devices
                     new InstaDockClearSettingConfig("InstaDock Clear", deviceOperations),
                     new WriteOnlySettingConfig("Delete All Paired Devices", deviceOperations),
                     new ProvisionServerSettingConfig("Provision Server", deviceOperations),
-                    new ValnenexPerimeterEnableSettingConfg("Valnenex Perimeter - Enable"),
+                    new PolyPerimeterEnableSettingConfg("Valnenex Perimeter - Enable"),
                     new ConnectionIndicationSettingConfig("Connection Indication", deviceOperations),
                     new ConnectionSettingConfig("Connection", deviceOperations, loggerFactory),
                     new AntiFlickerSettingConfig("Anti-flicker (50Hz / 60Hz) solution", deviceOperations, devicesDatabase, loggerFactory),

@@ -1,5 +1,4 @@
 using LensControlService.DeviceLibraries;
-using LensControlService.Caches;
 using LensControlService.Devices.Device;
 using LensControlService.Devices.Settings;
 using LensControlService.ValnenexDeviceApi;
