@@ -7,6 +7,7 @@ using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Database;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
+using LensControlService.Utilities.Networking;
 using LensControlService.Utilities.Security;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
@@ -90,11 +91,15 @@ public static class Program
         {
             if (OperatingSystem.IsWindows())
             {
-                builder.Services.UseWindowsRegistrySystemDatabase();
+                builder.Services.UseWindowsRegistrySystemDatabase()
+                    .AddSingleton<IWlanApi, WlanApi>()
+                    .AddSingleton<IWifiScanner, WifiScanner>()
+                    .AddSingleton<IWifiNetshRunner, WifiNetshRunner>();
             }
             else
             {
-                builder.Services.AddSingleton<ISystemDatabase, LinuxSystemDatabase>();
+                builder.Services.AddSingleton<ISystemDatabase, LinuxSystemDatabase>()
+                    .AddSingleton<IWifiScanner, LinuxWifiScanner>();
             }
 
             builder.Services.AddSingleton<IClientContextProvider, WindowsClientContextProvider>();
