@@ -132,6 +132,16 @@ public static class Program
             ["Constants:ProgramdataLogsPath"] = Path.Combine(programDataPath, "Logs"),
             ["Constants:ServiceLogsProgramDataPath"] = Path.Combine(serviceProgramDataPath, "Logs"),
             ["Constants:DevicesDataLogsPath"] = Path.Combine(serviceProgramDataPath, "Logs", "Devices"),
+            ["Constants:ClockworkLogsProgramDataPath"] = Path.Combine(serviceProgramDataPath, "Logs", "Clockwork"),
+            ["Constants:AudioServiceProgramDataPath"] = Path.Combine(programDataPath, "Audio Service"),
+            ["Constants:ValnenexLensRoomLogsProgramDataPath"] = Path.Combine(programDataPath, "Lens Room", "Logs"),
+            ["Constants:HpPairLogsProgramDataPath"] = Path.Combine(programDataPath, "HP Pair", "Logs"),
+            ["Constants:HpPairDriverLogsProgramDataPath"] = Path.Combine(programDataPath, "HP Pair", "Driver Logs"),
+            ["Constants:TC10LogPath"] = Path.Combine(programDataPath, "TC10", "Logs"),
+            ["Constants:MIRIVOLogPath"] = Path.Combine(programDataPath, "MIRIVO", "Logs"),
+            ["Constants:InstallerLogsTempPath"] = Path.Combine(Path.GetTempPath(), "Valnenex"),
+            ["Constants:NightlyInstallerLogsPath"] = Path.Combine(programDataPath, "Installer", "Nightly"),
+            ["Constants:AdminInstallerLogsPath"] = Path.Combine(programDataPath, "Installer", "Admin"),
             ["Constants:LocalDataPath"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valnenex"),
         };
         configuration.AddInMemoryCollection(defaults.Where(entry => configuration[entry.Key] is null));

@@ -14,7 +14,7 @@ public class StorageTests
     [Fact]
     public async Task TheKeyValueDatabaseSavesReadsAndDeletesValuesInTheServiceFolder()
     {
-        using var host = new StartedHost();
+        await using var host = new StartedHost();
         var database = host.Get<IKeyValueDatabase>();
 
         Assert.Equal("", database.Read("TenantId"));
@@ -31,7 +31,7 @@ public class StorageTests
     [Fact]
     public async Task TheObjectDatabaseRoundTripsAnObjectAndKeepsItsFilesInAllowedFolders()
     {
-        using var host = new StartedHost();
+        await using var host = new StartedHost();
         var database = host.Get<IObjectDatabase>();
         var favourite = new Favourite { DeviceId = "dev-1", Settings = ["Sidetone", "Answer Ignore"] };
 
@@ -47,7 +47,7 @@ public class StorageTests
     [Fact]
     public async Task ProtectedStorageGivesTheSecretsOfTheSecretsFile()
     {
-        using var host = new StartedHost();
+        await using var host = new StartedHost();
         var storage = host.Get<IProtectedStorage>();
         var secretsFile = Path.Combine(AppContext.BaseDirectory, "secrets.json");
         File.WriteAllText(secretsFile, """{ "GraphQlSecrets": { "ClientId": "client-7", "ClientSecret": "s3cret" } }""");

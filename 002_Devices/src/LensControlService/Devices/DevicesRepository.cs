@@ -139,6 +139,11 @@ namespace LensControlService.Devices
 
         public void Dispose()
         {
+            if (disposing.IsCancellationRequested)
+            {
+                return;
+            }
+
             deviceEnumeration.Enumerated -= OnEnumerated;
             deviceEnumeration.Attached -= OnAttached;
             deviceEnumeration.Detached -= OnDetached;
@@ -153,7 +158,6 @@ namespace LensControlService.Devices
             pendingDevices.Clear();
             deviceEnumeration.Dispose();
             subscription.Dispose();
-            disposing.Dispose();
         }
 
         private async Task LoadHistoricalDevicesAsync()

@@ -117,6 +117,8 @@ internal sealed class ValnenexBusLibrary : IDeviceLibrary, IDeviceOperations, ID
 
     public async Task<Setting> GetSettingAsync(string path, string name, CancellationToken cancellationToken = default)
     {
+        // The device's settings list (read once and cached) tells which settings it has.
+        await settingsMetadataCache.GetSettingsWithMetadataAsync(path, false, this, cancellationToken);
         if (!await settingsMetadataCache.ContainsSettingAsync(path, name, cancellationToken))
         {
             throw new SettingNotSupportedException(name);
