@@ -1,7 +1,6 @@
 using DisplayManagerCore.DisplayCamera;
 using DisplayManagerCore.Defines;
 using DisplayManagerCore.FirmwareUpdate;
-using HP.ExternalControl.Log;
 using DisplayControl = IXVEVO.ExternalDisplayControl.DisplayControlsV2;
 using IXVEVO.ExternalDisplayControl.Interfaces;
 using IXVEVO.ExternalDisplayControl.Model;
@@ -303,6 +302,8 @@ namespace DisplayManagerCore
             Log.Information("Tearing down DisplayControls...");
             _displayControls.WindowHandler.DeviceChanged -= new DeviceChangeNotification(OnDeviceChanged);
             _displayControls.WindowHandler.DisplayModeChanged -= new DisplayModeChangeNotification(OnDisplayModeChanged);
+            // The message thread makes the receiver: wait for it, or a Dispose right after construction waits for that thread for ever.
+            SpinWait.SpinUntil(() => _eventWindowReceiver != null || _appThread?.IsAlive != true);
             _eventWindowReceiver?.ExitThread();
             if (_appThread != null && _appThread.IsAlive)
             {

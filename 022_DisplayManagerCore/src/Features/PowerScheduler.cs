@@ -1,7 +1,5 @@
 using DisplayManagerCore.Defines;
 using IXVEVO.ExternalDisplayControl.Interfaces;
-using IXVEVO.ExternalDisplayControl.Interfaces.Model.Scheduler;
-using IXVEVO.ExternalDisplayControl.Model.Scheduler;
 using IXVEVO.ExternalDisplayControl.Enumerations;
 using Serilog;
 using System;

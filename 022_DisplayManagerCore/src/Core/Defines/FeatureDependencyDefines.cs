@@ -1,5 +1,3 @@
-using DisplayManagerCore.Services.NotificationHandlers;
-using DisplayManagerCore.Services.RequestHandlers;
 
 namespace DisplayManagerCore.Defines
 {

@@ -1,6 +1,5 @@
 using IXVEVO.ExternalDisplayControl.Enumerations;
 using IXVEVO.ExternalDisplayControl.Interfaces;
-using IXVEVO.ExternalDisplayControl.Interfaces.Model.Camera;
 using IXVEVO.ExternalDisplayControl.Model.Camera;
 using Serilog;
 using System;

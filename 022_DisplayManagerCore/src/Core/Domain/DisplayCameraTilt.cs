@@ -1,6 +1,4 @@
 using IXVEVO.ExternalDisplayControl.Interfaces;
-using IXVEVO.ExternalDisplayControl.Interfaces.Model.Camera;
-using IXVEVO.ExternalDisplayControl.Interfaces.Model.PowerManagement;
 using IXVEVO.ExternalDisplayControl.Model.Camera;
 using Serilog;
 using System;

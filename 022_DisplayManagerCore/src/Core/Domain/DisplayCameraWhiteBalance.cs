@@ -1,5 +1,4 @@
 using IXVEVO.ExternalDisplayControl.Interfaces;
-using IXVEVO.ExternalDisplayControl.Interfaces.Model.Camera;
 using IXVEVO.ExternalDisplayControl.Model.Camera;
 using Serilog;
 using System;

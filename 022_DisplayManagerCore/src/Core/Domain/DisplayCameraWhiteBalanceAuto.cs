@@ -1,4 +1,3 @@
-using IXVEVO.ExternalDisplayControl.Interfaces.Model.Camera;
 namespace DisplayManagerCore.DisplayCamera
 {
     public class DisplayCameraWhiteBalanceAuto : BoolFeatureDefinition

@@ -1,5 +1,4 @@
 using DisplayManagerCore.Defines;
-using DisplayManagerCore.Interface;
 
 namespace DisplayManagerCore.Features
 {

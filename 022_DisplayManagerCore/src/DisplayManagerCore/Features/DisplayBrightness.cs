@@ -1,5 +1,4 @@
 using DisplayManagerCore.Defines;
-using DisplayManagerCore.Interface;
 using IXVEVO.ExternalDisplayControl.Enumerations;
 
 namespace DisplayManagerCore.Features

@@ -1,7 +1,6 @@
 using IXVEVO.ExternalDisplayControl.Enumerations;
 using IXVEVO.ExternalDisplayControl.Interfaces;
 using IXVEVO.ExternalDisplayControl.Model;
-using libMSI;
 using System;
 using static DisplayManagerCore.Defines.FeatureNameDefines;
 using static DisplayManagerCore.Defines.FeatureValuesDefines;

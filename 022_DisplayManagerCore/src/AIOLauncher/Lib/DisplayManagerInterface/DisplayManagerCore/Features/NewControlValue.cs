@@ -2,7 +2,6 @@ using IXVEVO.ExternalDisplayControl.Enumerations;
 using IXVEVO.ExternalDisplayControl.Interfaces;
 using System;
 using System.Collections.Generic;
-using libMSI;
 using static DisplayManagerCore.Defines.FeatureNameDefines;
 
 namespace DisplayManagerCore.Features

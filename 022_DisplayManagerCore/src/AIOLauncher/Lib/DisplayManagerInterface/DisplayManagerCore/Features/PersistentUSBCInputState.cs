@@ -1,6 +1,5 @@
 using IXVEVO.ExternalDisplayControl.Enumerations;
 using IXVEVO.ExternalDisplayControl.Interfaces;
-using libMSI;
 using System;
 using static DisplayManagerCore.Defines.FeatureNameDefines;
 

@@ -1,6 +1,5 @@
 using DisplayManagerCore.Utils;
 using IXVEVO.ExternalDisplayControl.Interfaces;
-using IXVEVO.ExternalDisplayControl.Interfaces.Model.Camera;
 using IXVEVO.ExternalDisplayControl.Model.Camera;
 using System;
 using Serilog;

@@ -4,7 +4,6 @@ namespace DisplayManagerCore.Features
     using System.Collections.Generic;
     using System.Linq;
     using IXVEVO.ExternalDisplayControl.Interfaces;
-    using DisplayManagerCore.Defines.Features;
     using global::DisplayManagerCore.Defines;
     using global::IXVEVO.ExternalDisplayControl.Enumerations;
 

@@ -3,7 +3,6 @@ namespace DisplayManagerCore.Features
     using System;
     using System.Collections.Generic;
     using IXVEVO.ExternalDisplayControl.Interfaces;
-    using DisplayManagerCore.Defines.Features;
     using global::DisplayManagerCore.Defines;
     using global::IXVEVO.ExternalDisplayControl.Enumerations;
 

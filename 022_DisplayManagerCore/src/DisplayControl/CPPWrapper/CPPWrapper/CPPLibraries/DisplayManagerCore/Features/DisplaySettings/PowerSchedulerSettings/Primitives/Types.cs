@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Linq;
 using IXVEVO.ExternalDisplayControl.Enumerations;
-using DisplayManagerCore.Defines.Features;
 using global::DisplayManagerCore.Defines;
 using global::IXVEVO.ExternalDisplayControl.Interfaces;
 using System.Text;
