@@ -1,3 +1,4 @@
+using System.Reflection;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.Events;
@@ -31,6 +32,9 @@ public static class Program
 
     public static async Task Main(string[] args)
     {
+        // The socket API's messages find their source-generated JSON context, Messages.JsonMessageRegistryContext,
+        // through AppDomain.GetAssemblies(): the Messages assembly must be loaded.
+        Assembly.Load("Messages");
         var configFilesErrorMessages = new List<string>();
         using var host = CreateHostBuilder(args, configFilesErrorMessages).Build();
         var logger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(Program));
@@ -110,6 +114,7 @@ public static class Program
             .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
             .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
         builder.Services.UseDevices(configuration);
+        builder.Services.UseSocketServer();
 
         return builder;
     }

@@ -4,6 +4,7 @@ using LensControlService.LensServiceApi.Messages;
 using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
+using UpdateAppSettings = LensControlService.LensServiceApi.Messages.UpdateAppSettings;
 
 namespace LensControlService.LensServiceApi.SocketServer;
 

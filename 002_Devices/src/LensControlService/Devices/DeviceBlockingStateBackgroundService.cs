@@ -4,6 +4,8 @@ using LensControlService.Interfaces;
 using LensControlService.LensServiceApi.Messages;
 using LensControlService.ValnenexDeviceApi;
 using Microsoft.Extensions.Logging;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceDetached = LensControlService.Events.DeviceDetached;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

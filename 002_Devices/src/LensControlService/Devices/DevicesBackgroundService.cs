@@ -15,6 +15,11 @@ using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Device;
 using LensControlService.Utilities.Logging;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceDetached = LensControlService.Events.DeviceDetached;
+using DeviceSettings = LensControlService.Utilities.DeviceSettings;
+using DeviceSettingUpdated = LensControlService.Events.Devices.Settings.DeviceSettingUpdated;
+using DeviceUpdated = LensControlService.Events.DeviceUpdated;
 
 namespace LensControlService.Devices;
 

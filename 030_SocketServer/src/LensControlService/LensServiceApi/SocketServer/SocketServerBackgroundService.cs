@@ -26,6 +26,11 @@ using Microsoft.Extensions.Options;
 
 namespace LensControlService.LensServiceApi.SocketServer;
 
+using DeviceSetting = LensControlService.LensServiceApi.Messages.DeviceSetting;
+using DeviceSettings = LensControlService.LensServiceApi.Messages.DeviceSettings;
+using SystemInformation = LensControlService.LensServiceApi.Messages.SystemInformation;
+using UpdateAppSettings = LensControlService.LensServiceApi.Messages.UpdateAppSettings;
+
 public sealed class SocketServerBackgroundService : EventHandlingBackgroundService, IMessageProvider
 {
     private readonly ConcurrentDictionary<Guid, ClientHandler> clientHandlers = new();

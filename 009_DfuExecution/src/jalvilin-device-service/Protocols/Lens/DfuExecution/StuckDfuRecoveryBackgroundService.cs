@@ -9,6 +9,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceUpdated = LensControlService.Events.DeviceUpdated;
 
 namespace LensControlService.DfuExecution;
 

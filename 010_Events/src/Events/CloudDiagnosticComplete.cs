@@ -1,0 +1,6 @@
+namespace LensControlService.Events;
+
+/// <summary>
+/// The cloud connectivity diagnostic has finished.
+/// </summary>
+public record CloudDiagnosticComplete : IEvent;
