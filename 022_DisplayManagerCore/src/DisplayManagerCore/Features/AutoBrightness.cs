@@ -1,89 +1,15 @@
 using IXVEVO.ExternalDisplayControl.Enumerations;
-using System;
-using static DisplayManagerCore.Defines.FeatureNameDefines;
-using static DisplayManagerCore.Defines.FeatureValuesDefines;
 
 namespace DisplayManagerCore.Features
 {
     /// <summary>
     /// Lets the display set its brightness from its ambient light sensor. Setting the brightness switches it off.
     /// </summary>
-    public class AutoBrightness : BoolFeatureDefinition
+    public class AutoBrightness : VcpBoolFeatureDefinition
     {
-        IFeatureDevice _device;
-
         public AutoBrightness(IFeatureDevice device)
-            : base(Defines.FeatureName.AutoBrightness, GetFeatureLabel(Defines.FeatureName.AutoBrightness), false)
+            : base(device, Defines.FeatureName.AutoBrightness, VCPMasterFunction.AutoBrightness)
         {
-            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
-
-            Initialize();
-            if (IsSupported && GetFeatureValueFromDisplay(out object value))
-            {
-                SetValueLocal(value);
-            }
         }
-
-        public override void Initialize()
-        {
-            IsSupported = _device.GetDisplayControlsV2().IsFeatureSupported(_device.GetDeviceId(), VCPMasterFunction.AutoBrightness);
-        }
-
-        public override void Dispose()
-        {
-            _device = null;
-            IsSupported = false;
-            base.Dispose();
-        }
-
-        public override bool GetFeatureValueFromDisplay(out object value)
-        {
-            value = null;
-
-            var monitorHelper = _device.GetDisplayControlsV2().MonitorHelperInstance;
-            if (monitorHelper == null || !monitorHelper.GetNonContinuousVCPFeatureValue(_device.GetDeviceId(), VCPMasterFunction.AutoBrightness, out VCPSubFunction subFunction))
-            {
-                return false;
-            }
-            if (!GetVCPSubFunctionBool((Defines.FeatureName)Name, subFunction, out bool boolValue))
-            {
-                return false;
-            }
-            value = boolValue;
-            return true;
-        }
-
-        public override bool SetFeatureValueToDisplay(object value)
-        {
-            if (!IsValidValue(value))
-            {
-                return false;
-            }
-
-            VCPSubFunction subFunction = GetVCPSubFunction((Defines.FeatureName)Name, (bool)value);
-            if ((int)subFunction == -1)
-            {
-                return false;
-            }
-
-            return _device.GetDisplayControlsV2().MonitorHelperInstance?.SetContinuousVCPFeatureValue(VCPMasterFunction.AutoBrightness, _device.GetDeviceId(), (int)subFunction) == true;
-        }
-
-        public override bool SetValue(object newValue)
-        {
-            bool newBoolValue;
-            if (newValue is bool v)
-            {
-                newBoolValue = v;
-            }
-            else if (!bool.TryParse(newValue as string, out newBoolValue))
-            {
-                return false;
-            }
-
-            return SetFeatureValueToDisplay(newBoolValue) && SetValueLocal(newBoolValue);
-        }
-
-        public override object GetValue() => GetValueLocal();
     }
 }

@@ -1,89 +1,15 @@
-using IXVEVO.ExternalDisplayControl.Enumerations;
-using System;
 using static DisplayManagerCore.Defines.FeatureNameDefines;
-using static DisplayManagerCore.Defines.FeatureValuesDefines;
 
 namespace DisplayManagerCore.Features
 {
     /// <summary>
     /// Lets the display switch on its own to the input where a source is plugged in.
     /// </summary>
-    public class AutoSwitchInputSource : BoolFeatureDefinition
+    public class AutoSwitchInputSource : VcpBoolFeatureDefinition
     {
-        IFeatureDevice _device;
-
         public AutoSwitchInputSource(IFeatureDevice device)
-            : base(Defines.FeatureName.AutoSwitchInputSource, GetFeatureLabel(Defines.FeatureName.AutoSwitchInputSource), false)
+            : base(device, Defines.FeatureName.AutoSwitchInputSource, GetVCPMasterFunction(Defines.FeatureName.AutoSwitchInputSource))
         {
-            _device = device ?? throw new ArgumentNullException(nameof(device), "Feature Device cannot be null");
-
-            Initialize();
-            if (IsSupported && GetFeatureValueFromDisplay(out object value))
-            {
-                SetValueLocal(value);
-            }
         }
-
-        public override void Initialize()
-        {
-            IsSupported = _device.GetDisplayControlsV2().IsFeatureSupported(_device.GetDeviceId(), GetVCPMasterFunction((Defines.FeatureName)Name));
-        }
-
-        public override void Dispose()
-        {
-            _device = null;
-            IsSupported = false;
-            base.Dispose();
-        }
-
-        public override bool GetFeatureValueFromDisplay(out object value)
-        {
-            value = null;
-
-            var monitorHelper = _device.GetDisplayControlsV2().MonitorHelperInstance;
-            if (monitorHelper == null || !monitorHelper.GetNonContinuousVCPFeatureValue(_device.GetDeviceId(), GetVCPMasterFunction((Defines.FeatureName)Name), out VCPSubFunction subFunction))
-            {
-                return false;
-            }
-            if (!GetVCPSubFunctionBool((Defines.FeatureName)Name, subFunction, out bool boolValue))
-            {
-                return false;
-            }
-            value = boolValue;
-            return true;
-        }
-
-        public override bool SetFeatureValueToDisplay(object value)
-        {
-            if (!IsValidValue(value))
-            {
-                return false;
-            }
-
-            VCPSubFunction subFunction = GetVCPSubFunction((Defines.FeatureName)Name, (bool)value);
-            if ((int)subFunction == -1)
-            {
-                return false;
-            }
-
-            return _device.GetDisplayControlsV2().MonitorHelperInstance?.SetContinuousVCPFeatureValue(GetVCPMasterFunction((Defines.FeatureName)Name), _device.GetDeviceId(), (int)subFunction) == true;
-        }
-
-        public override bool SetValue(object newValue)
-        {
-            bool newBoolValue;
-            if (newValue is bool v)
-            {
-                newBoolValue = v;
-            }
-            else if (!bool.TryParse(newValue as string, out newBoolValue))
-            {
-                return false;
-            }
-
-            return SetFeatureValueToDisplay(newBoolValue) && SetValueLocal(newBoolValue);
-        }
-
-        public override object GetValue() => GetValueLocal();
     }
 }
