@@ -1,11 +1,17 @@
 using System.Reflection;
+using GraphQL.Client.Abstractions;
+using GraphQL.Client.Http;
+using GraphQL.Client.Serializer.SystemTextJson;
+using LensControlService.CloudConnectivity;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
+using LensControlService.CloudConnectivity.GraphQl.MemoryCache;
 using LensControlService.Events;
 using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Database;
+using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Networking;
@@ -18,6 +24,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using LinuxHost;
 using Serilog;
+using SystemEventMonitor;
 
 namespace LensControlService.Host;
 
@@ -109,14 +116,55 @@ public static class Program
             builder.Services.AddSingleton<IClientContextProvider, WindowsClientContextProvider>();
         }
 
-        // Without the cloud, product catalogue and firmware queries go to the local product catalogue.
-        builder.Services.Configure<LensOptions>(configuration.GetSection("Lens"))
-            .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
-            .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
+        // Product catalogue and firmware queries go to the Lens cloud when the settings name its GraphQL endpoint
+        // ("Lens:<Lens environment>:GraphQlEndPoint") and do not disable it, with the cloud's reachability watched;
+        // else to the local product catalogue.
+        var lensSection = configuration.GetSection("Lens");
+        builder.Services.Configure<LensOptions>(lensSection);
+        if (!lensSection.GetValue<bool>(nameof(LensOptions.DisableCloudConnectivity))
+            && lensSection.GetChildren().Any(environment => !string.IsNullOrEmpty(environment["GraphQlEndPoint"])))
+        {
+            builder.Services.Configure<MemoryCacheConfiguration>(configuration.GetSection("MemoryCache"))
+                .Configure<CloudNetworkAvailabilityOptions>(configuration.GetSection(CloudNetworkAvailabilityOptions.Section))
+                .AddSingleton<IEnvironmentProvider, EnvironmentProvider>()
+                .AddSingleton<IChannelProvider, ChannelProvider>()
+                .AddMemoryCache()
+                .AddSingleton<ICacheConfigurationProvider, CacheConfigurationProvider>()
+                .AddSingleton<ITrackableMemoryCache, TrackableMemoryCache>()
+                .AddSingleton<IGraphQLClient>(services => CreateGraphQlClient(services, configuration))
+                .AddSingleton<IGraphQlQuery, GraphQlQuery>()
+                .AddSingleton<IHttpClient, LensControlService.Utilities.Wrappers.HttpClient>()
+                .AddSingleton<IHttpClientWrapperFactory, HttpClientWrapperFactory>()
+                .AddSingleton<IDnsWrapper, DnsWrapper>()
+                .AddSingleton<INetworkAvailabilityStateSource, NetworkAvailabilityStateSource>()
+                .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>()
+                .AddHostedService<CloudNetworkAvailabilityService>();
+        }
+        else
+        {
+            builder.Services.AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
+                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
+        }
+
         builder.Services.UseDevices(configuration);
         builder.Services.UseSocketServer();
 
         return builder;
+    }
+
+    /// <summary>
+    /// The GraphQL client of the Lens environment's endpoint, each request limited to "Lens:GraphQlTimeoutInSeconds".
+    /// </summary>
+    private static GraphQLHttpClient CreateGraphQlClient(IServiceProvider services, IConfiguration configuration)
+    {
+        string environment = services.GetRequiredService<IEnvironmentProvider>().Lens;
+        string endpoint = configuration[$"Lens:{environment}:GraphQlEndPoint"]
+            ?? throw new InvalidOperationException($"The setting Lens:{environment}:GraphQlEndPoint names no endpoint");
+        var timeout = TimeSpan.FromSeconds(services.GetRequiredService<IOptions<LensOptions>>().Value.GraphQlTimeoutInSeconds);
+        return new GraphQLHttpClient(
+            new GraphQLHttpClientOptions { EndPoint = new Uri(endpoint) },
+            new SystemTextJsonSerializer(),
+            new System.Net.Http.HttpClient { Timeout = timeout });
     }
 
     /// <summary>

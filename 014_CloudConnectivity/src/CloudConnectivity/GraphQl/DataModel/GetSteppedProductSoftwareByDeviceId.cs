@@ -8,4 +8,6 @@ public record GetSteppedProductSoftwareByDeviceId
     public ProductSoftware? ProductSoftware { get; init; }
 
     public List<string> SteppedUpgradeVersionList { get; init; } = new();
+
+    public bool FoundSoftware { get; init; }
 }

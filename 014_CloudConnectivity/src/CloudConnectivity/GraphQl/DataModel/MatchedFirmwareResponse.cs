@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
 
 /// <summary>
@@ -5,6 +7,7 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
 /// </summary>
 public record MatchedFirmwareResponse
 {
+    [JsonPropertyName("getSoftServeMatchedVersion")]
     public string MatchedVersion { get; init; } = "";
 
     public HardwareProduct? HardwareProduct { get; init; }

@@ -1,8 +1,9 @@
 namespace LensControlService.CloudConnectivity.GraphQl.DataModel;
 
 /// <summary>
-/// The invitations that the user of a Lens account received.
+/// The invitations to tenants that the signed-in user has received.
 /// </summary>
 public record UserInvites
 {
+    public List<UserInvite> Invites { get; init; } = [];
 }

@@ -13,7 +13,7 @@ using GraphQL.Client.Http;
 using LensControlService.CloudConnectivity.GraphQl.DataModel;
 using LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel;
 using LensControlService.CloudConnectivity.GraphQl.DataModel.ExchangePublicKeyModel;
-using LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDeviceModel;
+using static LensControlService.CloudConnectivity.GraphQl.DataModel.RegisteredDeviceModel;
 using LensControlService.CloudConnectivity.GraphQl.MemoryCache;
 using LensControlService.Events;
 using LensControlService.Interfaces;
@@ -26,7 +26,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Polly;
 using Polly.Retry;
-using Jitterer = LensControlService.Utilities.Jitterer;
 
 namespace LensControlService.CloudConnectivity.GraphQl
 {
@@ -99,10 +98,10 @@ namespace LensControlService.CloudConnectivity.GraphQl
 
             double capSeconds = Math.Max(cap, 5.0);
             var planner = new ExponentialRetryWindowPlanner(
-                baseInterval: retryInterval,
+                baseDelaySeconds: retryInterval,
                 exponent: exponent,
                 capSeconds: capSeconds,
-                targetWindowHours: finalWindow);
+                window: finalWindow);
 
             var retryDelayList = planner.GetPlan().ToList();
             int computedRetryCount = retryDelayList.Count;

@@ -1,8 +1,9 @@
 namespace LensControlService.CloudConnectivity.GraphQl.DataModel.ClientCredentialsFromTenantTokenModel;
 
 /// <summary>
-/// The client credentials that the cloud issues for a tenant token.
+/// The cloud's answer to the client credentials mutation: the client id and secret that a tenant token gives.
 /// </summary>
 public sealed class ClientCredentialsFromTenantTokenModelRootObject
 {
+    public ClientCredentialsFromTenantToken ClientCredentialsFromTenantToken { get; set; } = new();
 }
