@@ -19,10 +19,17 @@ public sealed class StartedHost : IAsyncDisposable
     private ISubscription? probe;
 
     public StartedHost(params string[] args)
+        : this(_ => { }, args)
+    {
+    }
+
+    /// <summary>The host with the test's replacements of services that the start registers.</summary>
+    public StartedHost(Action<IServiceCollection> replace, params string[] args)
     {
         ProgramDataPath = Directory.CreateTempSubdirectory("lcs-test-").FullName;
         var builder = Program.CreateHostBuilder([$"--ProgramDataPath={ProgramDataPath}", .. args], new List<string>());
         builder.Services.AddSingleton<IPolyBusDll>(Bus);
+        replace(builder.Services);
         host = builder.Build();
     }
 
