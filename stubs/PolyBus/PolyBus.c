@@ -5,7 +5,9 @@
  * it lists the attached ones, keeps their settings in memory, answers each request from that state and reports
  * attach, detach, updates and setting changes through the registered callback, from a thread of its own.
  * Own code, written from the callers' requests and wire format, not from the vendor's library.
- * POST /simulator/attach and /simulator/detach plug the file's devices in and out.
+ * POST /simulator/attach and /simulator/detach plug the file's devices in and out, and so does changing a
+ * device's "attached" flag in the file while it runs: the file is read again when it changes (only that flag).
+ * A rebooted device detaches and attaches again a few seconds later.
  */
 #define _GNU_SOURCE
 #include <cjson/cJSON.h>
@@ -16,6 +18,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/stat.h>
+#include <time.h>
 
 #define API __attribute__((visibility("default")))
 #define get cJSON_GetObjectItemCaseSensitive
@@ -31,7 +35,8 @@ typedef struct {
     pthread_cond_t wake;
     pthread_t thread;
     cJSON *file, *devices; /* the device file, changed in place by requests */
-    char *primary;
+    char *primary, *path;
+    struct timespec changed; /* the device file's modification time when last read */
     callback cb;
     note *head, *tail;
     int delivering, stop;
@@ -79,6 +84,10 @@ static void post(bus *b, cJSON *msg)
     cJSON_Delete(msg);
 }
 
+static void replug_from_file(bus *b);
+
+static void restart_rebooted(bus *b);
+
 static void *pump(void *arg)
 {
     bus *b = arg;
@@ -86,7 +95,15 @@ static void *pump(void *arg)
     while (!b->stop) {
         note *n = b->head;
         if (!n) {
-            pthread_cond_wait(&b->wake, &b->lock);
+            struct timespec until;
+            clock_gettime(CLOCK_REALTIME, &until);
+            until.tv_nsec += 500000000L;
+            until.tv_sec += until.tv_nsec / 1000000000L;
+            until.tv_nsec %= 1000000000L;
+            if (pthread_cond_timedwait(&b->wake, &b->lock, &until)) {
+                replug_from_file(b);
+                restart_rebooted(b);
+            }
             continue;
         }
         if (!(b->head = n->next))
@@ -321,8 +338,12 @@ static int device_request(bus *b, cJSON *d, const char *method, const char *res,
     }
     if (!is(method, "POST"))
         FAIL(NOT_IMPLEMENTED, "unknown request");
-    if (is(res, "/device/reboot"))
+    if (is(res, "/device/reboot")) { /* the device leaves, and pump() brings it back when it has restarted */
+        put(d, "attached", cJSON_CreateFalse());
+        put(d, "rebooted_at", cJSON_CreateNumber((double)time(NULL)));
+        post(b, device_json(d, "DEVICE_DETACHED"));
         return OK;
+    }
     if (is(res, "/device/reset")) {
         cJSON_ArrayForEach(s, settings) {
             cJSON *before = cJSON_Duplicate(s, 1);
@@ -381,12 +402,12 @@ static int request(bus *b, const cJSON *req, cJSON **data, const char **error)
             FAIL(ILLEGAL_ARGUMENT, "params.device_id is missing");
         free(b->primary);
         b->primary = strdup(str(p, "device_id"));
-        return OK;
     }
-    if (is(res, "/extension/legacyhost/callcontrol/GetPrimaryDevice")) {
+    if (is(res, "/extension/legacyhost/callcontrol/SetPrimaryDevice") ||
+        is(res, "/extension/legacyhost/callcontrol/GetPrimaryDevice")) { /* both are answered with the primary */
         cJSON *msg = cJSON_CreateObject(), *inner = cJSON_CreateObject();
         const char *primary = b->primary ? b->primary : "";
-        cJSON_AddStringToObject(inner, "deviceId", primary);
+        cJSON_AddStringToObject(cJSON_AddObjectToObject(inner, "Data"), "Id", primary);
         char *text = cJSON_PrintUnformatted(inner);
         cJSON_AddStringToObject(msg, "event", "CALL_CONTROL_EVENT");
         cJSON_AddStringToObject(msg, "device_id", primary);
@@ -406,7 +427,8 @@ static int request(bus *b, const cJSON *req, cJSON **data, const char **error)
 
 static const char anchor; /* an address inside this library, for dladdr */
 
-static cJSON *load_devices(void)
+/* The device file's path (env POLYBUS_DEVICES, else devices.json beside this library), or NULL. */
+static char *devices_path(void)
 {
     const char *path = getenv("POLYBUS_DEVICES");
     char here[4096];
@@ -419,6 +441,15 @@ static cJSON *load_devices(void)
                  info.dli_fname);
         path = here;
     }
+    return strdup(path);
+}
+
+static cJSON *load_devices(const char *path, struct timespec *changed)
+{
+    struct stat st;
+    if (!path || stat(path, &st))
+        return NULL;
+    *changed = st.st_mtim;
     FILE *f = fopen(path, "rb");
     if (!f)
         return NULL;
@@ -436,17 +467,60 @@ static cJSON *load_devices(void)
     return doc;
 }
 
+/* Under the lock: attaches again each device whose reboot began REBOOT_SECONDS ago. */
+#define REBOOT_SECONDS 3
+static void restart_rebooted(bus *b)
+{
+    cJSON *d;
+    cJSON_ArrayForEach(d, b->devices) {
+        const cJSON *at = get(d, "rebooted_at");
+        if (cJSON_IsNumber(at) && time(NULL) - (time_t)at->valuedouble >= REBOOT_SECONDS) {
+            cJSON_DeleteItemFromObjectCaseSensitive(d, "rebooted_at");
+            put(d, "attached", cJSON_CreateTrue());
+            post(b, device_json(d, "DEVICE_ATTACHED"));
+        }
+    }
+}
+
+/* Under the lock: when the device file has changed, plugs each device in or out as its "attached" flag says. */
+static void replug_from_file(bus *b)
+{
+    struct stat st;
+    struct timespec changed;
+    if (!b->path || stat(b->path, &st) ||
+        (st.st_mtim.tv_sec == b->changed.tv_sec && st.st_mtim.tv_nsec == b->changed.tv_nsec))
+        return;
+    cJSON *file = load_devices(b->path, &changed), *d;
+    if (!file)
+        return; /* half written: read it again when it next changes */
+    b->changed = changed;
+    cJSON_ArrayForEach(d, get(file, "devices")) {
+        cJSON *mine = find(b->devices, "device_id", str(d, "device_id"));
+        int attach = cJSON_IsTrue(get(d, "attached"));
+        if (mine && cJSON_IsBool(get(d, "attached")) && cJSON_IsTrue(get(mine, "attached")) != attach) {
+            put(mine, "attached", cJSON_CreateBool(attach));
+            post(b, device_json(mine, attach ? "DEVICE_ATTACHED" : "DEVICE_DETACHED"));
+        }
+    }
+    cJSON_Delete(file);
+}
+
 API int poly_initialize_context_ex2(void **ctx, uint32_t flags, const char *filterData)
 {
     (void)flags, (void)filterData;
     if (!ctx)
         return ILLEGAL_ARGUMENT;
-    cJSON *file = load_devices(), *devices = get(file, "devices"), *d, *s;
+    struct timespec changed;
+    char *path = devices_path();
+    cJSON *file = load_devices(path, &changed), *devices = get(file, "devices"), *d, *s;
     bus *b = cJSON_IsArray(devices) ? calloc(1, sizeof *b) : NULL;
     if (!b) {
         cJSON_Delete(file);
+        free(path);
         return FAILURE;
     }
+    b->path = path;
+    b->changed = changed;
     cJSON_ArrayForEach(d, devices) {
         cJSON_ArrayForEach(s, get(d, "settings")) { /* the file gives "value": add its typed field */
             const cJSON *v = get(s, "value");
@@ -464,6 +538,7 @@ API int poly_initialize_context_ex2(void **ctx, uint32_t flags, const char *filt
     pthread_cond_init(&b->wake, NULL);
     if (pthread_create(&b->thread, NULL, pump, b)) {
         cJSON_Delete(file);
+        free(path);
         free(b);
         return FAILURE;
     }
@@ -490,6 +565,7 @@ API int poly_cleanup_context(void *ctx)
     }
     cJSON_Delete(b->file);
     free(b->primary);
+    free(b->path);
     pthread_mutex_destroy(&b->lock);
     pthread_cond_destroy(&b->wake);
     free(b);

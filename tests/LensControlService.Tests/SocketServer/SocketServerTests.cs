@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using LensControlService.Devices;
 using LensControlService.Events;
 using LensControlService.Interfaces.Database;
 using LensControlService.JsonMessageClient;
@@ -10,6 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using ClientRegistered = LensControlService.LensServiceApi.Messages.ClientRegistered;
 using ClientRegisteredEvent = LensControlService.Events.ClientRegistered;
 using DeviceAttached = LensControlService.Events.DeviceAttached;
+using NewPrimaryDeviceSet = LensControlService.LensServiceApi.Messages.NewPrimaryDeviceSet;
 
 namespace LensControlService.Tests.SocketServer;
 
@@ -36,6 +38,7 @@ public class SocketServerTests
         client.RegisterMessageHandler<DeviceList>(received.Enqueue);
         client.RegisterMessageHandler<DeviceSetting>(received.Enqueue);
         client.RegisterMessageHandler<DeviceSettingUpdated>(received.Enqueue);
+        client.RegisterMessageHandler<NewPrimaryDeviceSet>(received.Enqueue);
         client.Connected += () =>
         {
             var registration = new RegisterClient { Name = "test client" };
@@ -43,6 +46,7 @@ public class SocketServerTests
             registration.SubscribeTo<DeviceList>();
             registration.SubscribeTo<DeviceSetting>();
             registration.SubscribeTo<DeviceSettingUpdated>();
+            registration.SubscribeTo<NewPrimaryDeviceSet>();
             client.Send(registration);
         };
         client.Start();
@@ -114,6 +118,29 @@ public class SocketServerTests
         Assert.Contains(answers, a => a.Contains("invalid JSON"));
         client.Send(new GetDeviceSetting { DeviceId = headsetId, Name = "Ringtone" });
         await WaitFor<DeviceSetting>(received, s => s.Setting?.Name == "Ringtone");
+        client.Stop();
+    }
+
+    [Fact]
+    public async Task SelectingAPrimaryDeviceOrRenamingOneIsAnsweredWithTheNewStateOfTheDevice()
+    {
+        var (host, headsetId) = await StartAsync();
+        await using var _ = host;
+        var received = new ConcurrentQueue<JsonMessage>();
+        var client = Connect(host, received);
+        await WaitFor<ClientRegistered>(received, _ => true);
+        var camera = host.Get<IDevicesRepository>().GetAttachedDevices().Single(d => d.DeviceId != headsetId);
+        var headset = host.Get<IDevicesRepository>().GetAttachedDevice(headsetId);
+
+        client.Send(new SelectPrimaryDevice { DeviceId = camera.DeviceId });
+        await WaitFor<NewPrimaryDeviceSet>(received, p => p.DeviceId == camera.PrimaryConnectionBusDeviceId);
+        client.Send(new SelectPrimaryDevice { DeviceId = headsetId });
+        await WaitFor<NewPrimaryDeviceSet>(received, p => p.DeviceId == headset.PrimaryConnectionBusDeviceId);
+
+        client.Send(new UpdateDeviceName { DeviceId = headsetId, Name = "Desk headset" });
+        Assert.True((await WaitFor<DeviceSettingUpdated>(received, u => u.SettingName == "Custom Name")).Status);
+        client.Send(new GetDeviceList());
+        await WaitFor<DeviceList>(received, l => l.Devices.Any(d => d.DeviceId == headsetId && d.ProductName == "Desk headset"));
         client.Stop();
     }
 }

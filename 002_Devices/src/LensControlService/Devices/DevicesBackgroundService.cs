@@ -119,7 +119,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
         switch (notificationName)
         {
             case BusCallControlCommands.BusCallControlPrimaryDeviceUpdated:
-                PublishCallControlEvent<PrimaryDeviceUpdated>(notificationParams);
+                PublishCallControlEvent<Events.NewPrimaryDeviceSet>(notificationParams);
                 break;
             case BusCallControlCommands.BusCallControlTwaEventOccurred:
                 PublishCallControlEvent<TwaEventOccurred>(notificationParams);

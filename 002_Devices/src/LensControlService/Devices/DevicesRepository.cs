@@ -176,8 +176,6 @@ namespace LensControlService.Devices
             {
                 logger.LogError(ex, "Could not load the historical devices");
             }
-
-            HistoricalDevicesLoaded?.Invoke();
         }
 
         private ImmutableList<DeviceData> AllProperties() =>
