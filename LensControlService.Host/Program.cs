@@ -22,6 +22,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using LensControlService.LensMessaging;
 using LinuxHost;
 using Serilog;
 using SystemEventMonitor;
@@ -148,6 +149,18 @@ public static class Program
 
         builder.Services.UseDevices(configuration);
         builder.Services.UseSocketServer();
+
+        // Lens messaging when the settings name the cloud: registration with the Lens cloud (with the system
+        // database's tenant token) and its IoT hub, device reports, telemetry forwarding, log upload, and the cloud's
+        // device settings policies.
+        if (!lensSection.GetValue<bool>(nameof(LensOptions.DisableCloudConnectivity))
+            && lensSection.GetChildren().Any(environment => !string.IsNullOrEmpty(environment["GraphQlEndPoint"])))
+        {
+            builder.Services.UseLensOptions(configuration)
+                .UseTelemetryForwarderCompliance(configuration)
+                .UseLensMessaging()
+                .UseDeviceSettingsPolicies();
+        }
 
         return builder;
     }

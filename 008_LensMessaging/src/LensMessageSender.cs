@@ -1,10 +1,8 @@
-using LensControlService.CloudConnectivity.DeviceProvision;
 using LensControlService.CloudConnectivity.LensMessaging;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Outgoing;
 using LensControlService.Events;
-using LensControlService.Helpers;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.LensMessaging.TelemetryForwarder;

@@ -1,3 +1,5 @@
+using LensControlService.Interfaces.Database;
+
 namespace LensControlService.Utilities;
 
 /// <summary>
@@ -13,4 +15,11 @@ public static class ApplicationInfoProvider
     /// </summary>
     public static bool IsSoftwareComponent(string? deviceId) =>
         deviceId?.StartsWith(LensDesktopComponentPrefix, StringComparison.OrdinalIgnoreCase) == true;
+
+    /// <summary>
+    /// True for the Lens device id of this application, which registration with the Lens cloud keeps in the
+    /// key-value database ("DeviceId").
+    /// </summary>
+    public static bool IsLensDesktopApplication(string? deviceId, IKeyValueDatabase keyValueDatabase) =>
+        !string.IsNullOrEmpty(deviceId) && string.Equals(deviceId, keyValueDatabase.Read(Keys.DeviceId), StringComparison.OrdinalIgnoreCase);
 }

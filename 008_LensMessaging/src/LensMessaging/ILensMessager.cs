@@ -12,6 +12,7 @@ namespace LensControlService.LensMessaging;
 // Replicated as internal to LensMessaging - no dependency outside of service
 internal enum DevicePolicyRegistrationStatus
 {
+    DoNotSend,
     Pending,
     WaitingForResponse,
     Failed,

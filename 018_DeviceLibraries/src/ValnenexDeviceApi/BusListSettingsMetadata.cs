@@ -12,6 +12,9 @@ public record BusListSettingsMetadata
     public object? DefaultValue { get; set; }
     public string? DefaultEnumValue { get; set; }
     public bool? DefaultBoolValue { get; set; }
+    public int? DefaultIntValue { get; set; }
+    public string? DefaultStringValue { get; set; }
+    public BusListSettingsValueCompound[][]? DefaultStructArrayValue { get; set; }
     public bool Enabled { get; set; } = true;
     public bool Visible { get; set; } = true;
     public bool ReadOnly { get; set; }

@@ -10,5 +10,6 @@ public record BusListSettingsValueCompound
     public object? Value { get; set; }
     public string? ValueEnum { get; set; }
     public bool? ValueBool { get; set; }
+    public int? ValueInt { get; set; }
     public string? ValueString { get; set; }
 }

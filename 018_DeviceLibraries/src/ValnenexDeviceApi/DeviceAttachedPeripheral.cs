@@ -20,5 +20,6 @@ public record DeviceAttachedPeripheral
         public string SoftwareVersion { get; init; } = "";
         public List<PeripheralInfo>? ConnectedDevices { get; init; }
         public string DeviceType { get; init; } = "";
+        public string ConnectionType { get; init; } = "";
     }
 }

@@ -1,4 +1,3 @@
-using LensControlService.AppRegistration;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.Database;

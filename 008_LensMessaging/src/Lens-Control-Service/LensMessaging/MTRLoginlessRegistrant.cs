@@ -1,4 +1,3 @@
-using LensControlService.AppRegistration;
 using LensControlService.CloudConnectivity.GraphQl;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;

@@ -1,5 +1,6 @@
 using LensControlService.Events;
 using LensControlService.Interfaces.Database;
+using LensControlService.Utilities;
 using LensControlService.Utilities.Device;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel;
 using Microsoft.Extensions.Logging;

@@ -8,7 +8,6 @@ using LensControlService.Interfaces;
 using LensControlService.Interfaces.Configuration;
 using LensControlService.LensMessaging.DeviceData;
 using LensControlService.Utilities.ConfigurationOptions;
-using LensControlService.Utilities.LoggingTimer;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 

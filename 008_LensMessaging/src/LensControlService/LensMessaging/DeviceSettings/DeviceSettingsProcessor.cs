@@ -341,10 +341,10 @@ internal sealed class DeviceSettingsProcessor
 			schema = schema with
 			{
 				AncMode = schema.AncMode is { } ancModeProp
-					? ancModeProp with { Data = ancModeProp.Data is { } ancModeData ? ancModeData with { Value = ancMode } : ancModeData }
+					? ancModeProp with { Data = ancModeProp.Data is { } ancModeData ? ancModeData with { Value = ancMode } : ancModeProp.Data }
 					: schema.AncMode,
 				TransparencyMode = schema.TransparencyMode is { } transparencyModeProp
-					? transparencyModeProp with { Data = transparencyModeProp.Data is { } transparencyModeData ? transparencyModeData with { Value = transparencyMode } : transparencyModeData }
+					? transparencyModeProp with { Data = transparencyModeProp.Data is { } transparencyModeData ? transparencyModeData with { Value = transparencyMode } : transparencyModeProp.Data }
 					: schema.TransparencyMode
 			};
 

@@ -5,4 +5,17 @@ namespace LensControlService.CloudConnectivity.GraphQl.DataModel.ExchangePublicK
 /// </summary>
 public sealed class ExchangePublicKeyModelRootObject
 {
+    public ExchangePublicKey? ExchangePublicKey { get; set; }
+}
+
+/// <summary>
+/// The cloud's public key and vector, when it accepted the exchange.
+/// </summary>
+public sealed class ExchangePublicKey
+{
+    public bool Success { get; set; }
+
+    public string ServerPublicKey { get; set; } = "";
+
+    public string ServerVector { get; set; } = "";
 }

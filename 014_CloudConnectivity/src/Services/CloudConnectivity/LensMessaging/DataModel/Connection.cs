@@ -18,6 +18,11 @@ public record Connection
         TargetEntityType = other.TargetEntityType;
         Connected = other.Connected;
         Type = other.Type;
+        Mail = other.Mail;
+        FullName = other.FullName;
+        UserName = other.UserName;
+        Protocol = other.Protocol;
+        Stats = other.Stats;
     }
 
     [JsonPropertyName("from")]
@@ -34,4 +39,19 @@ public record Connection
 
     [JsonPropertyName("type")]
     public string? Type { get; init; }
+
+    [JsonPropertyName("mail")]
+    public string? Mail { get; init; }
+
+    [JsonPropertyName("full_name")]
+    public string? FullName { get; init; }
+
+    [JsonPropertyName("user_name")]
+    public string? UserName { get; init; }
+
+    [JsonPropertyName("protocol")]
+    public string? Protocol { get; init; }
+
+    [JsonPropertyName("stats")]
+    public DeviceConnectionStats? Stats { get; init; }
 }

@@ -40,7 +40,7 @@ namespace LensControlService.CloudConnectivity.LensMessaging.DataModel
         public string? UpdateVersion { get; init; }
 
         [JsonPropertyName("device_specific_info")]
-        public DeviceSpecificInfo? DeviceSpecificInfo { get; init; }
+        public DeviceSpecificInfo? DeviceSpecificInfo { get; set; }
 
         [JsonPropertyName("connections")]
         public List<Connection> Connections { get; init; } = [];

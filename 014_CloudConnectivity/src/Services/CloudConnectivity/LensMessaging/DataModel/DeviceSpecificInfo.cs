@@ -7,6 +7,21 @@ namespace LensControlService.CloudConnectivity.LensMessaging.DataModel;
 /// </summary>
 public record DeviceSpecificInfo
 {
+    public DeviceSpecificInfo()
+    {
+    }
+
+    /// <summary>A copy of the other's info, or an empty one.</summary>
+    public DeviceSpecificInfo(DeviceSpecificInfo? other)
+    {
+        if (other is not null)
+        {
+            (BuildCode, ComponentVersions, GenesSerialNumber, HeadsetType, ModelId, TattooSerialNumber, Type, VersionHash, MacAddress, Color, FormFactor, Ipv4Address) =
+                (other.BuildCode, other.ComponentVersions, other.GenesSerialNumber, other.HeadsetType, other.ModelId, other.TattooSerialNumber, other.Type,
+                    other.VersionHash, other.MacAddress, other.Color, other.FormFactor, other.Ipv4Address);
+        }
+    }
+
     [JsonPropertyName("build_code")]
     public string? BuildCode { get; init; }
 
@@ -39,4 +54,7 @@ public record DeviceSpecificInfo
 
     [JsonPropertyName("form_factor")]
     public string? FormFactor { get; init; }
+
+    [JsonPropertyName("ipv4_address")]
+    public string? Ipv4Address { get; init; }
 }

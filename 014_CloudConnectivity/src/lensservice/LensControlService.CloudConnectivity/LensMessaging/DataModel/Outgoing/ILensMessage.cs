@@ -1,4 +1,4 @@
-namespace LensControlService.CloudConnectivity.LensMessaging.DataModel.Outgoing;
+namespace LensControlService.CloudConnectivity.LensMessaging.DataModel;
 
 /// <summary>
 /// A message that the service sends to the cloud.

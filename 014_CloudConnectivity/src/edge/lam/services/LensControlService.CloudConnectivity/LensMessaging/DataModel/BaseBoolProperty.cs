@@ -9,4 +9,7 @@ public record BaseBoolProperty
 {
     [JsonPropertyName("_data")]
     public PropertyData<bool?>? Data { get; init; }
+
+    /// <summary>The property's value, as a device policy reads it.</summary>
+    public static implicit operator bool?(BaseBoolProperty? property) => property?.Data?.Value;
 }

@@ -66,7 +66,7 @@ namespace LensControlService.CloudConnectivity.LensMessaging.DataModel
         [JsonPropertyName("version")]
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         [SettingName(Name = "ConsoleControlServiceVersion")]
-        public BaseStringProperty? Version { get; init; }
+        public BaseStringProperty? Version { get; set; }
     }
 
     /// <summary>

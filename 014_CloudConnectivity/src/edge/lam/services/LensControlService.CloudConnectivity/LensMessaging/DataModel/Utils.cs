@@ -9,6 +9,9 @@ namespace LensControlService.CloudConnectivity.LensMessaging.DataModel
     {
         [JsonPropertyName("_data")]
         public PropertyData<string>? Data { get; init; }
+
+        /// <summary>The property's value, as a device policy reads it.</summary>
+        public static implicit operator string?(BaseStringProperty? property) => property?.Data?.Value;
     }
 
     /// <summary>
