@@ -6,6 +6,9 @@ using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Database;
+using LensControlService.SystemEventMonitor;
+using LensControlService.SystemInformation;
+using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Networking;
@@ -115,6 +118,28 @@ public static class Program
             .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
         builder.Services.UseDevices(configuration);
         builder.Services.UseSocketServer();
+
+        // The host's system information, its power, network and session events, the in-call state and the device
+        // settings monitors; on Linux the Mac modules, with the host's facts and power events from Linux stand-ins.
+        builder.Services.AddSingleton<IEnvironmentProvider, EnvironmentProvider>();
+        if (OperatingSystem.IsWindows())
+        {
+            builder.Services.UseWindowsSystemInformation().UseWindowsSystemEvents().UseWindowsSessionEvents();
+        }
+        else
+        {
+            builder.Services.UseMacSystemInformation();
+            if (OperatingSystem.IsMacOS())
+            {
+                builder.Services.UseMacSystemEvents();
+            }
+            else
+            {
+                builder.Services.AddSingleton<IInfoHelper, LinuxInfoHelper>().AddSingleton<IPowerEventWatcher, LinuxPowerEventWatcher>();
+            }
+        }
+
+        builder.Services.UseSystemEvents().UseInCallStateEvents().UseDeviceSettingsMonitor(configuration);
 
         return builder;
     }

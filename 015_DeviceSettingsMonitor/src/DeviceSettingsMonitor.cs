@@ -1,6 +1,7 @@
 using LensControlService.Events;
 using LensControlService.Utilities.ConfigurationOptions;
 
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LensControlService;

@@ -7,6 +7,7 @@ using LensControlService.ValnenexDeviceApi;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
 namespace LensControlService.DeviceSettingsMonitor;

@@ -12,4 +12,6 @@ public interface IGraphQlQuery
     Task<FirmwareResponse?> GetAllFirmwareVersionsAsync(string pid, CancellationToken cancellationToken);
 
     Task<MatchedFirmwareResponse?> GetMatchedFirmwareVersionAsync(List<DeviceComponentInput> deviceComponentsJson, string pid, string version, CancellationToken cancellationToken);
+
+    Task<RootGetMyIp?> GetMyPublicIpAsync(CancellationToken cancellationToken);
 }

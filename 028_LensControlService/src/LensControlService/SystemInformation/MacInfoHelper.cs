@@ -224,6 +224,21 @@ public sealed class MacInfoHelper : IInfoHelper
         return "";
     }
 
+    // The system information on Mac leaves these empty.
+    public string GetInstalledRamGb() => string.Empty;
+
+    public string GetUsableRamGb() => string.Empty;
+
+    public string GetCPUType() => string.Empty;
+
+    public string GetEdition() => string.Empty;
+
+    public string GetBiosSerialNumber() => string.Empty;
+
+    public string GetBaseBoardManufacturer() => string.Empty;
+
+    public string GetBaseBoardProduct() => string.Empty;
+
     public string GetHardwareRevision()
     {
         try

@@ -158,6 +158,12 @@ namespace LensControlService.SystemInformation
         }
 
         /// <inheritdoc/>
+        public bool GetOnBattery()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <inheritdoc/>
         public int GetTouchPoints()
         {
             return 0;

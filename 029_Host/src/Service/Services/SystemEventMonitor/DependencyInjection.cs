@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using SystemEventMonitor;
 using LensControlService.SystemEventMonitor;
 

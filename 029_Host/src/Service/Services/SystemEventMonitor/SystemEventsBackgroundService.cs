@@ -1,4 +1,5 @@
 using LensControlService.Events;
+using Microsoft.Extensions.Logging;
 
 namespace LensControlService.SystemEventMonitor;
 
