@@ -18,11 +18,17 @@ public sealed class StartedHost : IAsyncDisposable
     private readonly CancellationTokenSource stop = new();
     private ISubscription? probe;
 
-    public StartedHost(params string[] args)
+    public StartedHost(params string[] args) : this(null, args)
+    {
+    }
+
+    /// <summary>A host whose services <paramref name="configure"/> may replace, e.g. the host's context.</summary>
+    public StartedHost(Action<IServiceCollection>? configure, params string[] args)
     {
         ProgramDataPath = Directory.CreateTempSubdirectory("lcs-test-").FullName;
         var builder = Program.CreateHostBuilder([$"--ProgramDataPath={ProgramDataPath}", .. args], new List<string>());
         builder.Services.AddSingleton<IPolyBusDll>(Bus);
+        configure?.Invoke(builder.Services);
         host = builder.Build();
     }
 
@@ -52,6 +58,9 @@ public sealed class StartedHost : IAsyncDisposable
     }
 
     public void Publish(IEvent request) => probe!.Publish(request);
+
+    /// <summary>The recorded events of one type so far.</summary>
+    public IEnumerable<T> Events<T>() where T : IEvent => events.OfType<T>();
 
     public async Task<T> WaitFor<T>(Func<T, bool>? match = null) where T : IEvent
     {

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace LensControlService.ValnenexDeviceApi;
 
 /// <summary>
@@ -23,4 +25,16 @@ public record Setting
     /// </summary>
     public bool Empty => Value is null && ValueString is null && ValueBool is null && ValueInt is null && ValueLong is null
                          && ValueEnum is null && ValueCompound is null && ValueStructArray is null;
+
+    /// <summary>
+    /// Two readings of a setting are equal when they give the same name and value: the metadata read with them does
+    /// not count, and values (JSON elements from the device library) are compared by their JSON text.
+    /// </summary>
+    public virtual bool Equals(Setting? other) =>
+        other is not null && Name == other.Name && AutoMode == other.AutoMode && ValueText() == other.ValueText();
+
+    public override int GetHashCode() => HashCode.Combine(Name, AutoMode, ValueText());
+
+    private string ValueText() =>
+        JsonSerializer.Serialize(new[] { Value, ValueString, ValueBool, ValueInt, ValueLong, ValueEnum, ValueCompound, ValueStructArray });
 }

@@ -10,7 +10,7 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
 {
     private bool isDisposed;
 
-    private InCallUpdated lastEventPublished;
+    private InCallUpdated lastEventPublished = new();
 
     private readonly ConcurrentDictionary<string, bool> devicesCallStatusSupport = new();
 
