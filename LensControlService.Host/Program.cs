@@ -1,6 +1,11 @@
 using System.Reflection;
+using GraphQL.Client.Abstractions;
+using GraphQL.Client.Http;
+using GraphQL.Client.Serializer.SystemTextJson;
+using LensControlService.CloudConnectivity;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
+using LensControlService.CloudConnectivity.GraphQl.MemoryCache;
 using LensControlService.Events;
 using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
@@ -21,6 +26,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using LinuxHost;
 using Serilog;
+using SystemEventMonitor;
 
 namespace LensControlService.Host;
 
@@ -112,15 +118,38 @@ public static class Program
             builder.Services.AddSingleton<IClientContextProvider, WindowsClientContextProvider>();
         }
 
-        // Without the cloud, product catalogue and firmware queries go to the local product catalogue.
-        builder.Services.Configure<LensOptions>(configuration.GetSection("Lens"))
-            .AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
-            .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
+        // Product catalogue and firmware queries go to the Lens cloud when the settings name its GraphQL endpoint
+        // ("Lens:<Lens environment>:GraphQlEndPoint") and do not disable it, with the cloud's reachability watched;
+        // else to the local product catalogue.
+        var lensSection = configuration.GetSection("Lens");
+        builder.Services.Configure<LensOptions>(lensSection);
+        if (!lensSection.GetValue<bool>(nameof(LensOptions.DisableCloudConnectivity))
+            && lensSection.GetChildren().Any(environment => !string.IsNullOrEmpty(environment["GraphQlEndPoint"])))
+        {
+            builder.Services.Configure<MemoryCacheConfiguration>(configuration.GetSection("MemoryCache"))
+                .Configure<CloudNetworkAvailabilityOptions>(configuration.GetSection(CloudNetworkAvailabilityOptions.Section))
+                .AddSingleton<IChannelProvider, ChannelProvider>()
+                .AddMemoryCache()
+                .AddSingleton<ICacheConfigurationProvider, CacheConfigurationProvider>()
+                .AddSingleton<ITrackableMemoryCache, TrackableMemoryCache>()
+                .AddSingleton<IGraphQLClient>(services => CreateGraphQlClient(services, configuration))
+                .AddSingleton<IGraphQlQuery, GraphQlQuery>()
+                .AddSingleton<IHttpClient, LensControlService.Utilities.Wrappers.HttpClient>()
+                .AddSingleton<IHttpClientWrapperFactory, HttpClientWrapperFactory>()
+                .AddHostedService<CloudNetworkAvailabilityService>();
+        }
+        else
+        {
+            builder.Services.AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
+                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
+        }
+
         builder.Services.UseDevices(configuration);
         builder.Services.UseSocketServer();
 
         // The host's system information, its power, network and session events, the in-call state and the device
         // settings monitors; on Linux the Mac modules, with the host's facts and power events from Linux stand-ins.
+        // (These also register the name resolution and the network availability that the cloud's watch uses.)
         builder.Services.AddSingleton<IEnvironmentProvider, EnvironmentProvider>();
         if (OperatingSystem.IsWindows())
         {
@@ -142,6 +171,21 @@ public static class Program
         builder.Services.UseSystemEvents().UseInCallStateEvents().UseDeviceSettingsMonitor(configuration);
 
         return builder;
+    }
+
+    /// <summary>
+    /// The GraphQL client of the Lens environment's endpoint, each request limited to "Lens:GraphQlTimeoutInSeconds".
+    /// </summary>
+    private static GraphQLHttpClient CreateGraphQlClient(IServiceProvider services, IConfiguration configuration)
+    {
+        string environment = services.GetRequiredService<IEnvironmentProvider>().Lens;
+        string endpoint = configuration[$"Lens:{environment}:GraphQlEndPoint"]
+            ?? throw new InvalidOperationException($"The setting Lens:{environment}:GraphQlEndPoint names no endpoint");
+        var timeout = TimeSpan.FromSeconds(services.GetRequiredService<IOptions<LensOptions>>().Value.GraphQlTimeoutInSeconds);
+        return new GraphQLHttpClient(
+            new GraphQLHttpClientOptions { EndPoint = new Uri(endpoint) },
+            new SystemTextJsonSerializer(),
+            new System.Net.Http.HttpClient { Timeout = timeout });
     }
 
     /// <summary>

@@ -18,17 +18,18 @@ public sealed class StartedHost : IAsyncDisposable
     private readonly CancellationTokenSource stop = new();
     private ISubscription? probe;
 
-    public StartedHost(params string[] args) : this(null, args)
+    public StartedHost(params string[] args)
+        : this(_ => { }, args)
     {
     }
 
-    /// <summary>A host whose services <paramref name="configure"/> may replace, e.g. the host's context.</summary>
-    public StartedHost(Action<IServiceCollection>? configure, params string[] args)
+    /// <summary>The host with the test's replacements of services that the start registers.</summary>
+    public StartedHost(Action<IServiceCollection> replace, params string[] args)
     {
         ProgramDataPath = Directory.CreateTempSubdirectory("lcs-test-").FullName;
         var builder = Program.CreateHostBuilder([$"--ProgramDataPath={ProgramDataPath}", .. args], new List<string>());
         builder.Services.AddSingleton<IPolyBusDll>(Bus);
-        configure?.Invoke(builder.Services);
+        replace(builder.Services);
         host = builder.Build();
     }
 
