@@ -178,7 +178,7 @@ namespace CallControlSDK
             }
             CallControl.LogDebug($"WinVoipCallControl: Audio mute changed to {data.Muted}");
             eventHandler?.Invoke(
-                data.Muted ? SdkEvent.MuteActive : SdkEvent.MuteInactive,
+                data.Muted ? SdkEvent.Mute : SdkEvent.Unmute,
                 handleId);
         }
 

@@ -374,7 +374,7 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
             connected,
             string.Join(", ", supportedProtocols));
 
-        if (connected.HasFlag(InternalProtocol.REPLICANT))
+        if (connected.HasFlag(InternalProtocol.Replicant))
         {
             logger.LogInformation(
                 "Connected device {DeviceId} is already using Replicant protocol. Leaving protocol state unchanged.",
@@ -382,10 +382,10 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
             return;
         }
 
-        if (connected.HasFlag(InternalProtocol.HID2) && supported.HasFlag(InternalProtocol.REPLICANT))
+        if (connected.HasFlag(InternalProtocol.Exclusive) && supported.HasFlag(InternalProtocol.Replicant))
         {
             exclusiveModeEvent.Reset();
-            softphoneHandle.SendInternalCommand(InternalCommand.SET_EXCLUSIVE_MODE_ON);
+            softphoneHandle.SendInternalCommand(InternalCommand.ExclusiveClear);
             if (!exclusiveModeEvent.WaitOne(TimeSpan.FromMilliseconds(exclusiveModeEventTimeoutMs)))
             {
                 logger.LogWarning(
@@ -403,10 +403,10 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
             return;
         }
 
-        if (!connected.HasFlag(InternalProtocol.HID2) && supported.HasFlag(InternalProtocol.HID2))
+        if (!connected.HasFlag(InternalProtocol.Exclusive) && supported.HasFlag(InternalProtocol.Exclusive))
         {
             exclusiveModeEvent.Reset();
-            softphoneHandle.SendInternalCommand(InternalCommand.SET_EXCLUSIVE_MODE_OFF);
+            softphoneHandle.SendInternalCommand(InternalCommand.ExclusiveInc);
             if (!exclusiveModeEvent.WaitOne(TimeSpan.FromMilliseconds(exclusiveModeEventTimeoutMs)))
             {
                 logger.LogWarning(
@@ -619,17 +619,17 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
 
             logger.LogInformation("DisconnectController() called for device {DeviceId}", deviceId);
 
-            softphoneHandle?.SetCallState(CallState.IDLE);
+            softphoneHandle?.SetCallState(CallState.Idle);
 
             if (!isBluetooth)
             {
                 // Disable exclusive mode to restore mass storage on USB devices
                 // In Bluetooth devices there's no exclusive mode to disable
-                softphoneHandle?.SendInternalCommand(InternalCommand.SET_EXCLUSIVE_MODE_ON);
+                softphoneHandle?.SendInternalCommand(InternalCommand.ExclusiveClear);
             }
 
             // Unregister SDK event callbacks before closing the HID connection.
-            // After InternalCommand.SET_EXCLUSIVE_MODE_ON the SDK fires an
+            // After InternalCommand.ExclusiveClear the SDK fires an
             // InternalProtocol event when the BCD device resets to its mass-storage
             // PID (081E).  That callback then tries to open a new HID connection
             // with the same context after Disconnect() has already closed it,
@@ -665,42 +665,42 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
     public void Active()
     {
         microphoneController?.Open();
-        softphoneHandle?.SetCallState(CallState.ACTIVE);
+        softphoneHandle?.SetCallState(CallState.Active);
     }
 
     public void ActiveAndHeld()
     {
         microphoneController?.Open();
-        softphoneHandle?.SetCallState(CallState.ACTIVE_AND_HELD);
+        softphoneHandle?.SetCallState(CallState.ActiveAndHeld);
     }
 
     public void ActiveAndIncoming()
     {
         microphoneController?.Open();
-        softphoneHandle?.SetCallState(CallState.ACTIVE_AND_INCOMING);
+        softphoneHandle?.SetCallState(CallState.ActiveAndIncoming);
     }
 
     public void Held()
     {
         microphoneController?.Close();
-        softphoneHandle?.SetCallState(CallState.HELD);
+        softphoneHandle?.SetCallState(CallState.Held);
     }
 
     public void Idle()
     {
         microphoneController?.Close();
-        softphoneHandle?.SetCallState(CallState.IDLE);
+        softphoneHandle?.SetCallState(CallState.Idle);
     }
 
     public void Incoming()
     {
-        softphoneHandle?.SetCallState(CallState.INCOMING);
+        softphoneHandle?.SetCallState(CallState.Incoming);
     }
 
     public void Outgoing()
     {
         microphoneController?.Open();
-        softphoneHandle?.SetCallState(CallState.OUTGOING);
+        softphoneHandle?.SetCallState(CallState.Outgoing);
     }
 
     public void Muted()
@@ -777,9 +777,9 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
         // while mute state changes happen from the softphone softkey.
         switch (sdkEvent)
         {
-            case SdkEvent.UNMUTE_NOTIFICATION:
-            case SdkEvent.MUTE_NOTIFICATION:
-                if (muteCommandHandler.Contains(sdkEvent == SdkEvent.MUTE_NOTIFICATION ? MuteCommand.Mute : MuteCommand.Unmute))
+            case SdkEvent.Unmute:
+            case SdkEvent.Mute:
+                if (muteCommandHandler.Contains(sdkEvent == SdkEvent.Mute ? MuteCommand.Mute : MuteCommand.Unmute))
                 {
                     logger.LogInformation("Ignoring {SdkEvent} event from CCSDK for device {DeviceId} since it's already in the queue.", sdkEvent, deviceId);
                 }
@@ -788,8 +788,8 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
                     sdkEventHandler.Post(sdkEvent);
                 }
                 break;
-            case SdkEvent.REMARK_BLE_HID_CONNECTED:
-            case SdkEvent.REMARK_BLE_HID_DISCONNECTED:
+            case SdkEvent.ConnectSuccess:
+            case SdkEvent.ConnectFailed:
                 ProcessSdkEvent(sdkEvent);
                 break;
             default:
@@ -804,11 +804,11 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
         logger.LogInformation("Processing SDK event {sdkEvent} for device {DeviceId}", sdkEvent, deviceId);
         switch (sdkEvent)
         {
-            case SdkEvent.REMARK_BLE_HID_CONNECTED:
+            case SdkEvent.ConnectSuccess:
                 connectionSucceeded = true;
                 deviceConnectionEvent.Set();
                 break;
-            case SdkEvent.REMARK_BLE_HID_DISCONNECTED:
+            case SdkEvent.ConnectFailed:
                 // This event occurs for two reasons:
                 // 1) Null connection handle - occurs during initial BLE connect. Connection attempt failed.
                 // 2) Connection rejected - occurs when another device is connected while we also try to connect.
@@ -816,34 +816,34 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
                 connectionSucceeded = false;
                 deviceConnectionEvent.Set();
                 break;
-            case SdkEvent.SOFTPHONE_DISCONNECT:
+            case SdkEvent.Disconnect:
                 Disconnect?.Invoke();
                 break;
-            case SdkEvent.ANSWER:
+            case SdkEvent.Answer:
                 Answer?.Invoke();
                 break;
-            case SdkEvent.REJECT:
+            case SdkEvent.Reject:
                 Reject?.Invoke();
                 break;
-            case SdkEvent.HOLD:
+            case SdkEvent.Hold:
                 Hold?.Invoke();
                 break;
-            case SdkEvent.RESUME:
+            case SdkEvent.Resume:
                 Resume?.Invoke();
                 break;
-            case SdkEvent.REDIAL:
+            case SdkEvent.Redial:
                 Redial?.Invoke();
                 break;
-            case SdkEvent.FLASH:
+            case SdkEvent.Flash:
                 Flash?.Invoke();
                 break;
-            case SdkEvent.MUTE_NOTIFICATION:
+            case SdkEvent.Mute:
                 Mute?.Invoke();
                 break;
-            case SdkEvent.UNMUTE_NOTIFICATION:
+            case SdkEvent.Unmute:
                 Unmute?.Invoke();
                 break;
-            case SdkEvent.TERMINATE:
+            case SdkEvent.Terminate:
                 Terminate?.Invoke();
                 break;
         }
@@ -855,8 +855,8 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
 
         switch (internalEvent)
         {
-            case InternalEvent.SET_EXCLUSIVE_MODE:
-            case InternalEvent.SET_EXCLUSIVE_MODE_OFF:
+            case InternalEvent.ExclusiveEnabled:
+            case InternalEvent.ExclusiveDisabled:
                 ProcessInternalSdkEvent(internalEvent);
                 break;
             default:
@@ -872,24 +872,24 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
         // Handle exclusive mode toggle completion.
         switch (internalEvent)
         {
-            case InternalEvent.SET_EXCLUSIVE_MODE:
+            case InternalEvent.ExclusiveEnabled:
                 logger.LogInformation("Exclusive mode enabled for device {DeviceId}", deviceId);
                 exclusiveModeEvent.Set();
                 break;
-            case InternalEvent.SET_EXCLUSIVE_MODE_OFF:
+            case InternalEvent.ExclusiveDisabled:
                 logger.LogInformation("Exclusive mode disabled for device {DeviceId}", deviceId);
                 exclusiveModeEvent.Set();
                 break;
-            case InternalEvent.HID2_VOLUME_UP:
+            case InternalEvent.HID2VolumeUp:
                 systemAudioDevice?.VolumeUp();
                 break;
-            case InternalEvent.HID2_VOLUME_DOWN:
+            case InternalEvent.HID2VolumeDown:
                 systemAudioDevice?.VolumeDown();
                 break;
-            case InternalEvent.HID2_VOIP_LINK_ACTIVE:
+            case InternalEvent.HID2VoipRoutingLinkUp:
                 logger.LogInformation("HID2 VoIP routing link up for device {DeviceId}", deviceId);
                 break;
-            case InternalEvent.HID2_VOIP_LINK_INACTIVE:
+            case InternalEvent.HID2VoipRoutingLinkDown:
                 logger.LogInformation("HID2 VoIP routing link down for device {DeviceId}", deviceId);
                 break;
             default:
@@ -903,25 +903,25 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
         Active();
         switch (state)
         {
-            case CallState.IDLE:
+            case CallState.Idle:
                 Idle();
                 break;
-            case CallState.HELD:
+            case CallState.Held:
                 Held();
                 break;
-            case CallState.ACTIVE:
+            case CallState.Active:
                 Active();
                 break;
-            case CallState.INCOMING:
+            case CallState.Incoming:
                 Incoming();
                 break;
-            case CallState.ACTIVE_AND_INCOMING:
+            case CallState.ActiveAndIncoming:
                 ActiveAndIncoming();
                 break;
-            case CallState.ACTIVE_AND_HELD:
+            case CallState.ActiveAndHeld:
                 ActiveAndHeld();
                 break;
-            case CallState.OUTGOING:
+            case CallState.Outgoing:
                 Active();
                 break;
             default:

@@ -174,7 +174,7 @@ namespace CallControl.Calls
             ICall? call = callRegistry.FindById(callId);
             if (call == null)
             {
-                return CallControlSDK.CallState.Initialize;
+                return CallControlSDK.CallState.Idle;
             }
 
             string callDeviceId = pluginDeviceResolver.GetDeviceIdForPlugin(call.PluginId);
@@ -191,7 +191,7 @@ namespace CallControl.Calls
                            CallControlSDK.CallState.Incoming,
                 CallState.Held => otherCallsOnDevice.Any(c => c.State == CallState.Active) ? CallControlSDK.CallState.ActiveAndHeld :
                        CallControlSDK.CallState.Held,
-                _ => CallControlSDK.CallState.Initialize
+                _ => CallControlSDK.CallState.Idle
             };
         }
 
@@ -337,7 +337,7 @@ namespace CallControl.Calls
                                     CallControlSDK.CallState.Incoming,
                 CallState.Held => otherCalls.Any(c => c.State == CallState.Active) ? CallControlSDK.CallState.ActiveAndHeld :
                                     CallControlSDK.CallState.Held,
-                _ => CallControlSDK.CallState.Initialize
+                _ => CallControlSDK.CallState.Idle
             };
         }
 
@@ -382,7 +382,7 @@ namespace CallControl.Calls
             {
                 case CallControlSDK.CallState.Active: controller.Active(); break;
                 case CallControlSDK.CallState.Held: controller.Held(); break;
-                case CallControlSDK.CallState.Initialize: controller.Idle(); break;
+                case CallControlSDK.CallState.Idle: controller.Idle(); break;
                 case CallControlSDK.CallState.Incoming: controller.Incoming(); break;
                 case CallControlSDK.CallState.ActiveAndIncoming: controller.ActiveAndIncoming(); break;
                 case CallControlSDK.CallState.ActiveAndHeld: controller.ActiveAndHeld(); break;
@@ -414,8 +414,8 @@ namespace CallControl.Calls
             if (controllerResult.IsSuccess)
             {
                 logger.LogInformation("EnableHeadsetRadioLinkOnCallInProgress: Call in progress on device {DeviceId}; sending {Command}.",
-                        deviceId, InternalCommand.KeepHeadsetLinkUp);
-                controllerResult.Value.SendInternalCommand(InternalCommand.KeepHeadsetLinkUp);
+                        deviceId, InternalCommand.Hid2VoipRoutingLinkUp);
+                controllerResult.Value.SendInternalCommand(InternalCommand.Hid2VoipRoutingLinkUp);
             }
         }
 
@@ -441,8 +441,8 @@ namespace CallControl.Calls
         private void ApplyRadioLinkPreference(IDeviceCallController controller, string deviceId)
         {
             InternalCommand command = keepLinkUpAlwaysActive
-                    ? InternalCommand.KeepHeadsetLinkUp
-                    : InternalCommand.ReleaseHeadsetLinkUpAfterIdle;
+                    ? InternalCommand.Hid2VoipRoutingLinkUp
+                    : InternalCommand.Hid2VoipRoutingLinkDown;
             logger.LogInformation(
                 "ApplyRadioLinkPreference: No more calls on device {DeviceId}; Keep Link Up Always Active={AlwaysActive}; sending {Command}.",
                 deviceId, keepLinkUpAlwaysActive, command);

@@ -1,5 +1,3 @@
-using CallControl.JsonMessageClient;
-using CallControl.Messages;
 using System.Threading.Channels;
 
 namespace CallControl.Softphones;

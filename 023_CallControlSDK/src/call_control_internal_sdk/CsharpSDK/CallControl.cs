@@ -177,7 +177,7 @@ namespace CallControlSDK
         /// <param name="length">The length of the message</param>
         [LibraryImport(LIB_NAME, EntryPoint = "ccsdk_internal_log_msg",
             StringMarshalling = StringMarshalling.Utf8)]
-        private static partial void ccsdk_internal_log_msg(LogLevel level, string message, System.UInt16 length);
+        private static partial void ccsdk_internal_log_msg(CcsdkLogLevel level, string message, System.UInt16 length);
 
         // ========================================
         // Multi-instance API (new)
@@ -296,9 +296,9 @@ namespace CallControlSDK
         public static bool SetMuteState(bool muteState) { return set_mute_state(muteState) == 1; }
 
         // Logging helper methods (encode message length internally)
-        public static void LogDebug(string message) { ccsdk_internal_log_msg(LogLevel.Debug, message, (System.UInt16)System.Text.Encoding.UTF8.GetByteCount(message)); }
-        public static void LogInfo(string message) { ccsdk_internal_log_msg(LogLevel.Info, message, (System.UInt16)System.Text.Encoding.UTF8.GetByteCount(message)); }
-        public static void LogError(string message) { ccsdk_internal_log_msg(LogLevel.Error, message, (System.UInt16)System.Text.Encoding.UTF8.GetByteCount(message)); }
+        public static void LogDebug(string message) { ccsdk_internal_log_msg(CcsdkLogLevel.Debug, message, (System.UInt16)System.Text.Encoding.UTF8.GetByteCount(message)); }
+        public static void LogInfo(string message) { ccsdk_internal_log_msg(CcsdkLogLevel.Info, message, (System.UInt16)System.Text.Encoding.UTF8.GetByteCount(message)); }
+        public static void LogError(string message) { ccsdk_internal_log_msg(CcsdkLogLevel.Error, message, (System.UInt16)System.Text.Encoding.UTF8.GetByteCount(message)); }
 
         public static uint CreateSoftphoneHandle(SoftphoneEventHandlerDelegate eventHandler) { return ccsdk_internal_create_softphone_handle(eventHandler); }
 

@@ -104,7 +104,7 @@ public record LcsDeviceDescriptor
             Vid = device.Vid ?? string.Empty,
             ParentId = device.ParentId ?? string.Empty,
             DeviceType = device.DeviceType.ToString(),
-            IsOnline = device.State == LensControlService.Utilities.DeviceState.Active,
+            IsOnline = device.State == LensControlService.Utilities.DeviceState.Online,
             Attached = device.Attached,
             HasUsbConnection = device.ConnectionDetails?.Any(cd => cd.Type == LensControlService.Utilities.DeviceConnection.USB) == true,
             LastAttachedUtc = device.LastAttachedUtc,

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CallControl.Abstractions;
 using CallControl.Services;
 using CallControl.Softphones;
 using CallControl.Utilities;
@@ -93,7 +92,7 @@ public sealed class LcsDeviceFinder(
 
         var lcsDevice = connectionType switch
         {
-            SupportedDeviceConnectionType.Usb => this.FindLastConnectedUsbDevice(devices),
+            SupportedDeviceConnectionType.USB => this.FindLastConnectedUsbDevice(devices),
             SupportedDeviceConnectionType.Bluetooth => this.FindLastConnectedBluetoothDevice(devices),
             _ => this.FindLastConnectedDevice(devices)
         };

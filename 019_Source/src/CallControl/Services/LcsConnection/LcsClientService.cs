@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using CallControl.ActiveDevices;
 using CallControl.Events;
-using CallControl.Messages;
 using CallControl.Utilities;
-using Events;
 using LensControlService.Interfaces;
 using LensControlService.JsonMessageClient;
 using LensControlService.LensServiceApi.Messages;

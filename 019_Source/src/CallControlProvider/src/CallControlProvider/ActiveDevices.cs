@@ -173,7 +173,7 @@ public sealed class ActiveDeviceStore : IActiveDeviceStore
     }
 
     /// <inheritdoc/>
-    public IReadOnlyList<(Guid PluginId, ActiveAudioDeviceInfo DeviceInfo)> GetAllActiveDevices()
+    public IReadOnlyList<(Guid PluginGuid, ActiveAudioDeviceInfo Device)> GetAllActiveDevices()
     {
         lock (storeLock)
         {

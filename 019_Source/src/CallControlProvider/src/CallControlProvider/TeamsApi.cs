@@ -57,27 +57,27 @@ public class TeamsApi : ITeamsApi
         Task.Delay(200).Wait();
 
         // Convert Teams command to internal command
-        var internalCommand = InternalCommand.Unknown;
+        var internalCommand = InternalCommand.Invalid;
         switch (command)
         {
             case TeamsCommand.HookOff:
-                internalCommand = InternalCommand.HookOff;
+                internalCommand = InternalCommand.MocHookOff;
                 break;
             case TeamsCommand.HookOn:
-                internalCommand = InternalCommand.HookOn;
+                internalCommand = InternalCommand.MocHookOn;
                 break;
             case TeamsCommand.Flash:
-                internalCommand = InternalCommand.Flash;
+                internalCommand = InternalCommand.MocFlash;
                 break;
             case TeamsCommand.Reject:
-                internalCommand = InternalCommand.Reject;
+                internalCommand = InternalCommand.Hid2Reject;
                 break;
             default:
                 // Unknown commands are ignored
                 break;
         }
 
-        if (internalCommand != InternalCommand.Unknown)
+        if (internalCommand != InternalCommand.Invalid)
         {
             logger.LogInformation("Sending command {Command} as internal command {InternalCommand} for device {DeviceId}",
                 command, internalCommand, deviceId);
@@ -104,28 +104,28 @@ public class TeamsApi : ITeamsApi
         var teamsEventToSend = TeamsEvent.Unknown;
         switch (internalEvent)
         {
-            case InternalEvent.HandsetOffHook:
+            case InternalEvent.MirrorHookOff:
                 teamsEventToSend = TeamsEvent.HookOff;
                 break;
-            case InternalEvent.HandsetOnHook:
+            case InternalEvent.MirrorHookOn:
                 teamsEventToSend = TeamsEvent.HookOn;
                 break;
-            case InternalEvent.RingStart:
+            case InternalEvent.MirrorRingOn:
                 teamsEventToSend = TeamsEvent.RingOn;
                 break;
-            case InternalEvent.RingStop:
+            case InternalEvent.MirrorRingOff:
                 teamsEventToSend = TeamsEvent.RingOff;
                 break;
-            case InternalEvent.HoldOn:
+            case InternalEvent.MirrorHoldOn:
                 teamsEventToSend = TeamsEvent.HoldOn;
                 break;
-            case InternalEvent.HoldOff:
+            case InternalEvent.MirrorHoldOff:
                 teamsEventToSend = TeamsEvent.HoldOff;
                 break;
-            case InternalEvent.MicrophoneMuteOn:
+            case InternalEvent.MirrorMuteOn:
                 teamsEventToSend = TeamsEvent.MuteOn;
                 break;
-            case InternalEvent.MicrophoneMuteOff:
+            case InternalEvent.MirrorMuteOff:
                 teamsEventToSend = TeamsEvent.MuteOff;
                 break;
             default:

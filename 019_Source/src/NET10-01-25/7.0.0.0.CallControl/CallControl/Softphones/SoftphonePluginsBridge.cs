@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using CallControl.Events;
 using LensControlService.Events;
 using Microsoft.Extensions.Logging;
-using Utilities;
 
 namespace CallControl.Softphones;
 

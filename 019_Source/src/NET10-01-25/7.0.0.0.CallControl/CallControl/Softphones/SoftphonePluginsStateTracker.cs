@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Utilities;
 
 namespace CallControl.Softphones;
 
