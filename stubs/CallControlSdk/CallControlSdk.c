@@ -1,0 +1,371 @@
+/*
+ * Stand-in for the native Call Control SDK library "call_control_internal_sdk" that the Call Control App's SDK
+ * binding (023, CallControlSDK.CallControl) imports. It exports only the functions of the multi-instance API that the
+ * binding calls, and plays the headsets that the app connects to by serial number (USB) or Bluetooth address/name:
+ * each handle keeps its headset's call state, mute state and protocol as the app sets them, and the SDK events go to
+ * the registered handlers from a thread of its own, as the vendor's library raises them from its device threads.
+ * The headsets' buttons are a control input: a FIFO (env CALL_CONTROL_SDK_INPUT, else /tmp/call_control_sdk_input)
+ * that takes lines "<button> [serial]" (the serial picks one headset, else every connected one):
+ *   hook    the call button: answers an incoming call, ends an active, outgoing or held one
+ *   mute    the mute button: toggles the headset's mute and reports Mute or Unmute
+ *   answer terminate reject hold resume redial flash disconnect: that SDK event as it stands
+ * Own code, written from the binding's calls and comments, not from the vendor's library.
+ */
+#define _GNU_SOURCE
+#include <errno.h>
+#include <pthread.h>
+#include <stdarg.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <strings.h>
+#include <sys/stat.h>
+
+#define API __attribute__((visibility("default")))
+#define MAX_HANDLES 64
+
+/* The binding's enums, in their order (023). */
+enum sdk_event { ANSWER, TERMINATE, REJECT, HOLD, RESUME, REDIAL, FLASH, MUTE, UNMUTE, DISCONNECT, CONNECT_SUCCESS, CONNECT_FAILED };
+enum internal_event { EXCLUSIVE_ENABLED, EXCLUSIVE_DISABLED };
+enum internal_command { EXCLUSIVE_INC, EXCLUSIVE_DEC, EXCLUSIVE_CLEAR };
+enum protocol { STANDARD = 1, EXCLUSIVE = 2 };
+enum call_state { IDLE, INCOMING, OUTGOING, ACTIVE, ACTIVE_AND_INCOMING, ACTIVE_AND_HELD, HELD };
+enum log_level { LOG_DEBUG, LOG_INFO, LOG_WARNING, LOG_ERROR };
+static const char *const event_names[] = { "answer", "terminate", "reject", "hold", "resume", "redial", "flash",
+                                            "mute", "unmute", "disconnect", "connectsuccess", "connectfailed" };
+static const char *const state_names[] = { "Idle", "Incoming", "Outgoing", "Active", "ActiveAndIncoming", "ActiveAndHeld", "Held" };
+
+typedef void (*event_handler)(int event, uint32_t handle);
+typedef void (*logging_handler)(const char *message);
+
+typedef struct {
+    int used, connected, muted, exclusive;
+    int32_t call_state;
+    char device_id[128];
+    event_handler events;
+    event_handler internal_events;
+} softphone;
+
+typedef struct pending { struct pending *next; uint32_t handle; int event, internal; } pending;
+
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER; /* guards all below */
+static pthread_cond_t wake = PTHREAD_COND_INITIALIZER;
+static softphone phones[MAX_HANDLES + 1]; /* handle 0 means failure */
+static logging_handler log_handler;
+static pending *head, *tail;
+static int started;
+
+static void say(const char *format, ...)
+{
+    char message[512];
+    va_list args;
+    va_start(args, format);
+    vsnprintf(message, sizeof message, format, args);
+    va_end(args);
+    pthread_mutex_lock(&lock);
+    logging_handler handler = log_handler;
+    pthread_mutex_unlock(&lock);
+    if (handler)
+        handler(message);
+    else
+        fprintf(stderr, "call_control_internal_sdk: %s\n", message);
+}
+
+/* Queues an event for the delivery thread; the caller holds the lock. */
+static void raise_locked(uint32_t handle, int event, int internal)
+{
+    pending *p = calloc(1, sizeof *p);
+    if (!p)
+        return;
+    p->handle = handle;
+    p->event = event;
+    p->internal = internal;
+    if (tail)
+        tail->next = p;
+    else
+        head = p;
+    tail = p;
+    pthread_cond_signal(&wake);
+}
+
+static void *deliver(void *unused)
+{
+    (void)unused;
+    pthread_mutex_lock(&lock);
+    for (;;) {
+        while (!head)
+            pthread_cond_wait(&wake, &lock);
+        pending *p = head;
+        head = p->next;
+        if (!head)
+            tail = NULL;
+        softphone *s = &phones[p->handle];
+        event_handler handler = !s->used ? NULL : p->internal ? s->internal_events : s->events;
+        pthread_mutex_unlock(&lock);
+        if (handler)
+            handler(p->event, p->handle);
+        free(p);
+        pthread_mutex_lock(&lock);
+    }
+    return NULL;
+}
+
+/* What the call button means in the headset's call state. */
+static int hook_event(int32_t state)
+{
+    switch (state) {
+    case INCOMING:
+    case ACTIVE_AND_INCOMING:
+        return ANSWER;
+    case OUTGOING:
+    case ACTIVE:
+    case ACTIVE_AND_HELD:
+    case HELD:
+        return TERMINATE;
+    default:
+        return -1;
+    }
+}
+
+static void press(const char *button, const char *serial)
+{
+    int found = 0;
+    pthread_mutex_lock(&lock);
+    for (uint32_t h = 1; h <= MAX_HANDLES; h++) {
+        softphone *s = &phones[h];
+        if (!s->used || !s->connected || (serial && strcasecmp(serial, s->device_id)))
+            continue;
+        found = 1;
+        int event = -1;
+        if (!strcasecmp(button, "hook")) {
+            event = hook_event(s->call_state);
+        } else if (!strcasecmp(button, "mute")) {
+            s->muted = !s->muted;
+            event = s->muted ? MUTE : UNMUTE;
+        } else {
+            for (int e = ANSWER; e <= DISCONNECT; e++)
+                if (!strcasecmp(button, event_names[e]))
+                    event = e;
+        }
+        if (event < 0) {
+            pthread_mutex_unlock(&lock);
+            say("%s: button '%s' does nothing in call state %s", s->device_id, button, state_names[s->call_state]);
+            pthread_mutex_lock(&lock);
+            continue;
+        }
+        if (event == DISCONNECT)
+            s->connected = 0;
+        raise_locked(h, event, 0);
+        pthread_mutex_unlock(&lock);
+        say("%s: button '%s' -> %s", s->device_id, button, event_names[event]);
+        pthread_mutex_lock(&lock);
+    }
+    pthread_mutex_unlock(&lock);
+    if (!found)
+        say("no connected headset %s for button '%s'", serial ? serial : "", button);
+}
+
+static void *read_input(void *path)
+{
+    char line[256];
+    for (;;) {
+        FILE *f = fopen(path, "r"); /* blocks until a writer opens the FIFO */
+        if (!f)
+            return NULL;
+        while (fgets(line, sizeof line, f)) {
+            char *save, *button = strtok_r(line, " \t\r\n", &save);
+            if (button)
+                press(button, strtok_r(NULL, " \t\r\n", &save));
+        }
+        fclose(f);
+    }
+}
+
+/* Starts the delivery thread and the control input once; the caller holds the lock. */
+static void start_locked(void)
+{
+    if (started)
+        return;
+    started = 1;
+    pthread_t thread;
+    pthread_create(&thread, NULL, deliver, NULL);
+    pthread_detach(thread);
+    const char *path = getenv("CALL_CONTROL_SDK_INPUT");
+    static char input[512];
+    snprintf(input, sizeof input, "%s", path && *path ? path : "/tmp/call_control_sdk_input");
+    if (mkfifo(input, 0600) && errno != EEXIST) {
+        fprintf(stderr, "call_control_internal_sdk: no control input %s: %s\n", input, strerror(errno));
+        return;
+    }
+    pthread_create(&thread, NULL, read_input, input);
+    pthread_detach(thread);
+}
+
+static softphone *lookup(uint32_t handle)
+{
+    return handle >= 1 && handle <= MAX_HANDLES && phones[handle].used ? &phones[handle] : NULL;
+}
+
+API uint32_t ccsdk_internal_create_softphone_handle(event_handler events)
+{
+    pthread_mutex_lock(&lock);
+    start_locked();
+    uint32_t handle = 0;
+    for (uint32_t h = 1; h <= MAX_HANDLES && !handle; h++)
+        if (!phones[h].used)
+            handle = h;
+    if (handle)
+        phones[handle] = (softphone){ .used = 1, .events = events };
+    pthread_mutex_unlock(&lock);
+    return handle;
+}
+
+static uint8_t connect(uint32_t handle, const char *device_id, event_handler internal_events)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int ok = s && device_id && *device_id;
+    if (ok) {
+        snprintf(s->device_id, sizeof s->device_id, "%s", device_id);
+        s->internal_events = internal_events;
+        s->connected = 1;
+        s->muted = 0;
+        s->exclusive = 0;
+        s->call_state = IDLE;
+        raise_locked(handle, CONNECT_SUCCESS, 0);
+    }
+    pthread_mutex_unlock(&lock);
+    if (ok)
+        say("%s: headset connected on handle %u", device_id, handle);
+    return ok;
+}
+
+API uint8_t ccsdk_internal_connect_softphone(uint32_t handle, const char *serial_number, event_handler internal_events)
+{
+    return connect(handle, serial_number, internal_events);
+}
+
+API uint8_t ccsdk_internal_connect_ble_softphone(uint32_t handle, const char *ble_address)
+{
+    return connect(handle, ble_address, NULL);
+}
+
+API uint8_t ccsdk_internal_connect_ble_softphone_by_name(uint32_t handle, const char *ble_name)
+{
+    return connect(handle, ble_name, NULL);
+}
+
+API uint8_t ccsdk_internal_disconnect_softphone(uint32_t handle)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int ok = s && s->connected;
+    if (ok)
+        s->connected = 0;
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+API uint8_t ccsdk_internal_destroy_softphone_handle(uint32_t handle)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    if (s)
+        *s = (softphone){ 0 };
+    pthread_mutex_unlock(&lock);
+    return s != NULL;
+}
+
+API uint8_t ccsdk_internal_set_call_state(uint32_t handle, int32_t call_state)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int ok = s && s->connected && call_state >= IDLE && call_state <= HELD;
+    if (ok)
+        s->call_state = call_state;
+    pthread_mutex_unlock(&lock);
+    if (ok)
+        say("%s: call state %s", s->device_id, state_names[call_state]);
+    return ok;
+}
+
+API uint8_t ccsdk_internal_set_mute_state(uint32_t handle, int32_t mute)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int ok = s && s->connected;
+    if (ok)
+        s->muted = mute != 0;
+    pthread_mutex_unlock(&lock);
+    if (ok)
+        say("%s: %s", s->device_id, mute ? "muted" : "unmuted");
+    return ok;
+}
+
+API uint8_t ccsdk_internal_hid2_host_vol_control(uint32_t handle, int32_t enable)
+{
+    (void)enable;
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int ok = s && s->connected && s->exclusive;
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+API int32_t ccsdk_internal_get_current_protocol(uint32_t handle)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int32_t protocol = s && s->connected ? (s->exclusive ? EXCLUSIVE : STANDARD) : 0;
+    pthread_mutex_unlock(&lock);
+    return protocol;
+}
+
+API int32_t ccsdk_internal_get_supported_protocols(uint32_t handle)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int32_t protocols = s && s->connected ? STANDARD | EXCLUSIVE : 0;
+    pthread_mutex_unlock(&lock);
+    return protocols;
+}
+
+API const char *ccsdk_internal_get_device_id(uint32_t handle)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    const char *id = s && s->connected ? s->device_id : NULL;
+    pthread_mutex_unlock(&lock);
+    return id;
+}
+
+/* Exclusive mode: the headset takes it on an increment and leaves it on a decrement or clear, then says so. */
+API uint8_t ccsdk_internal_send_command(uint32_t handle, int32_t command)
+{
+    pthread_mutex_lock(&lock);
+    softphone *s = lookup(handle);
+    int ok = s && s->connected && command >= EXCLUSIVE_INC && command <= EXCLUSIVE_CLEAR;
+    if (ok) {
+        s->exclusive = command == EXCLUSIVE_INC;
+        if (s->internal_events)
+            raise_locked(handle, s->exclusive ? EXCLUSIVE_ENABLED : EXCLUSIVE_DISABLED, 1);
+    }
+    pthread_mutex_unlock(&lock);
+    if (s && !ok)
+        say("%s: command %d not supported", s->device_id, command);
+    return ok;
+}
+
+API void ccsdk_internal_set_logging_handler(logging_handler handler)
+{
+    pthread_mutex_lock(&lock);
+    log_handler = handler;
+    pthread_mutex_unlock(&lock);
+}
+
+API void ccsdk_internal_log_msg(int32_t level, const char *message, uint16_t length)
+{
+    static const char *const levels[] = { "debug", "info", "warning", "error" };
+    say("[%s] %.*s", level >= LOG_DEBUG && level <= LOG_ERROR ? levels[level] : "?", (int)length, message);
+}

@@ -1,0 +1,180 @@
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using CallControl.ActiveDevices;
+using CallControl.CallControlProvider;
+using CallControl.Calls;
+using CallControl.Devices;
+using CallControl.Services;
+using CallControl.Softphones;
+using LensControlService.Utilities;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CallControlApp.Tests.Calls;
+
+/// <summary>
+/// A softphone's calls on a headset of the Call Control SDK stand-in, through the app's device connection, call
+/// manager and device action router as the app's start registers them; the headset's buttons are pressed on the
+/// stand-in's control input.
+/// </summary>
+public sealed class HeadsetCallControlTests : IDisposable
+{
+    private static readonly string ControlInput = Path.Combine(Path.GetTempPath(), $"call_control_sdk_test_{Environment.ProcessId}");
+    private static readonly Guid Teams = PluginGuid.TEAMS;
+    private readonly ServiceProvider services;
+    private readonly Softphone softphone = new();
+    private readonly ConcurrentQueue<bool> inCall = new();
+    private readonly ConcurrentQueue<CallStateName> callEvents = new();
+    private readonly ConcurrentQueue<(string DeviceId, bool Muted)> muteStates = new();
+
+    static HeadsetCallControlTests()
+    {
+        // The stand-in reads its control input's path from the process environment when it first starts.
+        setenv("CALL_CONTROL_SDK_INPUT", ControlInput, 1);
+    }
+
+    public HeadsetCallControlTests()
+    {
+        services = new ServiceCollection()
+            .AddLogging()
+            .AddSingleton<IDeviceConnectionManager, DeviceConnectionManager>()
+            .AddSingleton<IDeviceConnectionService, DeviceConnectionService>()
+            .AddSingleton<IActiveDeviceStore, ActiveDeviceStore>()
+            .AddSingleton<IPluginDeviceResolver, PluginDeviceResolver>()
+            .AddSingleton<IDeviceActionRouter, DeviceActionRouter>()
+            .AddSingleton<ICallStateRegistry, CallStateRegistry>()
+            .AddSingleton<ICallFactory, CallFactory>()
+            .AddSingleton<ICallManager, CallManager>()
+            .AddSingleton<ISoftphonePluginsEvents>(softphone)
+            .AddSingleton<ISoftphonePluginsCommands>(softphone)
+            .BuildServiceProvider();
+        var callManager = services.GetRequiredService<ICallManager>();
+        callManager.InCallStateChanged += inCall.Enqueue;
+        callManager.CallControlEvent += call => callEvents.Enqueue(call.StateName);
+        callManager.DeviceMuteStateChanged += (deviceId, muted) => muteStates.Enqueue((deviceId, muted));
+        _ = services.GetRequiredService<IDeviceActionRouter>();
+    }
+
+    public void Dispose() => services.Dispose();
+
+    [Fact]
+    public void HeadsetButtonsAnswerMuteAndEndTheSoftphonesCall()
+    {
+        const string deviceId = "usb:047F:AC27:1-1.2";
+        ConnectHeadset(deviceId, "BW8225A0117");
+        var call = Guid.NewGuid();
+
+        softphone.Ring(call);
+        Press("hook BW8225A0117");
+        Assert.Equal(("Answer", call), softphone.NextCommand());
+
+        softphone.Accept(call);
+        Press("mute BW8225A0117");
+        Assert.Equal(("Mute", Guid.Empty), softphone.NextCommand());
+        softphone.Mute();
+        Assert.True(SpinWait.SpinUntil(() => muteStates.Contains((deviceId, true)), TimeSpan.FromSeconds(5)));
+
+        Press("hold BW8225A0117");
+        Assert.Equal(("Hold", call), softphone.NextCommand());
+        softphone.Hold(call);
+        Press("resume BW8225A0117");
+        Assert.Equal(("Resume", call), softphone.NextCommand());
+        softphone.Resume(call);
+
+        Press("hook BW8225A0117");
+        Assert.Equal(("End", call), softphone.NextCommand());
+        softphone.End(call);
+
+        Assert.True(SpinWait.SpinUntil(() => inCall.Count == 2, TimeSpan.FromSeconds(5)));
+        Assert.Equal([true, false], inCall);
+        Assert.Equal([CallStateName.Active, CallStateName.Ended], callEvents);
+    }
+
+    [Fact]
+    public void ButtonsOfAHeadsetWithoutACallReachNoSoftphone()
+    {
+        ConnectHeadset("usb:047F:AC28:1-1.3", "BW5220B0042");
+
+        Press("hook BW5220B0042");
+        Press("answer BW5220B0042");
+
+        Assert.Null(softphone.NextCommand(TimeSpan.FromMilliseconds(500)));
+        Assert.Empty(inCall);
+    }
+
+    private void ConnectHeadset(string deviceId, string serialNumber)
+    {
+        var connected = new TaskCompletionSource();
+        var connections = services.GetRequiredService<IDeviceConnectionService>();
+        connections.DeviceConnected += id => { if (id == deviceId) connected.TrySetResult(); };
+        connections.RequestDeviceConnection(
+            new LcsDeviceDescriptor { DeviceId = deviceId, SerialNumber = serialNumber, SystemName = "Headset", Attached = true, IsOnline = true },
+            new AudioDevice());
+        Assert.True(connected.Task.Wait(TimeSpan.FromSeconds(10)), "the headset did not connect");
+        services.GetRequiredService<IActiveDeviceStore>().SetActiveDevice(Teams,
+            new ActiveAudioDeviceInfo { PluginId = Teams, DeviceId = deviceId, DeviceName = "Headset", Activated = true });
+    }
+
+    private static void Press(string line)
+    {
+        using var input = new FileStream(ControlInput, FileMode.Open, FileAccess.Write);
+        input.Write(System.Text.Encoding.UTF8.GetBytes(line + "\n"));
+    }
+
+    [DllImport("libc", CharSet = CharSet.Ansi)]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    /// <summary>
+    /// The loaded softphone plugins as the call manager sees them: the calls they report and the commands they get.
+    /// </summary>
+    private sealed class Softphone : ISoftphonePluginsEvents, ISoftphonePluginsCommands
+    {
+        private readonly BlockingCollection<(string, Guid)> commands = new();
+
+        public event Action<Guid, Guid> IncomingCallRinging = delegate { };
+        public event Action<Guid, Guid> OutgoingCallStarted = delegate { };
+        public event Action<Guid, Guid> CallAccepted = delegate { };
+        public event Action<Guid, Guid> CallAcceptedOrDeclined = delegate { };
+        public event Action<Guid, Guid> CallEnded = delegate { };
+        public event Action<Guid, Guid> EndCallConfirmationShowed = delegate { };
+        public event Action<Guid, Guid> CallHeld = delegate { };
+        public event Action<Guid, Guid> CallResumed = delegate { };
+        public event Action<Guid> CallMuted = delegate { };
+        public event Action<Guid> CallUnmuted = delegate { };
+        public event Action<Guid> AllCallsEnded = delegate { };
+
+        public void Ring(Guid call) => IncomingCallRinging(Teams, call);
+        public void Accept(Guid call) => CallAccepted(Teams, call);
+        public void Hold(Guid call) => CallHeld(Teams, call);
+        public void Resume(Guid call) => CallResumed(Teams, call);
+        public void End(Guid call) => CallEnded(Teams, call);
+        public void Mute() => CallMuted(Teams);
+
+        public (string, Guid)? NextCommand(TimeSpan? timeout = null) =>
+            commands.TryTake(out var command, timeout ?? TimeSpan.FromSeconds(5)) ? command : null;
+
+        public void SetMute(Guid pluginId, bool isMuted) => commands.Add((isMuted ? "Mute" : "Unmute", Guid.Empty));
+        public void AnswerCall(Guid pluginId, Guid callId) => commands.Add(("Answer", callId));
+        public void EndCall(Guid pluginId, Guid callId) => commands.Add(("End", callId));
+        public void HoldCall(Guid pluginId, Guid callId) => commands.Add(("Hold", callId));
+        public void Flash(Guid pluginId, Guid callId) => commands.Add(("Flash", callId));
+        public void ResumeCall(Guid pluginId, Guid callId) => commands.Add(("Resume", callId));
+        public void RejectCall(Guid pluginId, Guid callId) => commands.Add(("Reject", callId));
+    }
+
+    /// <summary>
+    /// The headset's audio endpoint, which the controller activates and mutes.
+    /// </summary>
+    private sealed class AudioDevice : ISystemAudioDevice
+    {
+        public IEnumerable<IDeviceAudioSession> Sessions => [];
+        public string GetSystemAudioDeviceId() => "capture-1";
+        public string GetDeviceInterfaceFriendlyName() => "Headset";
+        public void SetActivated() { }
+        public void SetDeactivated() { }
+        public bool SetMuted(bool isMuted) => true;
+        public void VolumeUp() { }
+        public void VolumeDown() { }
+        public Guid? GetContainerId() => null;
+        public void Dispose() { }
+    }
+}
