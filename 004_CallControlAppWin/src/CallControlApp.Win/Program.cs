@@ -1,6 +1,7 @@
 using System.Reflection;
 
 using CallControl.CallControlProvider;
+using CallControl.CallControlApp.Linux;
 using CallControl.CallControlProvider.Services;
 using CallControl.Devices;
 using CallControl.Plugin.AvayaOneXAgent;
@@ -54,12 +55,22 @@ internal sealed class Program : ProgramBase
     {
         services.AddSingleton<IMicrophoneControllerFactory, MicrophoneControllerFactory>();
         services.AddSingleton<IDeviceConnectionManager, DeviceConnectionManager>();
-        services.AddSingleton<ISystemAudioDeviceWatcher, WinSystemAudioDeviceWatcher>();
-        services.AddSingleton<IDeviceContainerIdResolver, WindowsDeviceContainerIdResolver>();
-        services.AddSingleton<IProcessEventWatcher, WmiProcessEventWatcher>();
+        if (OperatingSystem.IsWindows())
+        {
+            services.AddSingleton<IDeviceContainerIdResolver, WindowsDeviceContainerIdResolver>();
+            services.AddSingleton<ISystemAudioDeviceWatcher, WinSystemAudioDeviceWatcher>();
+            services.AddSingleton<IProcessEventWatcher, WmiProcessEventWatcher>();
+            services.AddHostedService<WindowsShutdownSignalService>();
+        }
+        else
+        {
+            // Elsewhere the audio endpoints, container IDs and process traces come from stand-ins (stubs/CallControlLinuxHost).
+            services.AddSingleton<IDeviceContainerIdResolver, LinuxDeviceContainerIdResolver>();
+            services.AddSingleton<ISystemAudioDeviceWatcher, LinuxSystemAudioDeviceWatcher>();
+            services.AddSingleton<IProcessEventWatcher, PollingProcessEventWatcher>();
+        }
         services.AddSingleton<IZoomSdkDll, ZoomSdkDll>();
         services.AddSingleton<IAvayaIpcFactory, AvayaIpcFactory>();
-        services.AddHostedService<WindowsShutdownSignalService>();
 
         services.AddSingleton<ISoftphonePluginFactory>(sp => new AvayaOneXAgentPluginFactory(
             sp.GetRequiredService<ILoggerFactory>(),

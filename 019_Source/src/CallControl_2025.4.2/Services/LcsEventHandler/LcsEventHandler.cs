@@ -152,6 +152,9 @@ public sealed class LcsEventHandler(
                 lcsClientService.SendSoftphoneStatus(softphoneStatus);
             }
 
+            // Ask for the devices, which the service otherwise sends only when they change.
+            lcsClientService.SendGetDeviceList();
+
             // Request the current settings of every connected device.
             foreach (string deviceId in deviceConnectionService.GetConnectedDeviceIds())
             {
