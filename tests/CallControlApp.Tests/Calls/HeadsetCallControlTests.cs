@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using CallControl.ActiveDevices;
 using CallControl.CallControlProvider;
 using CallControl.Calls;
@@ -18,19 +17,12 @@ namespace CallControlApp.Tests.Calls;
 /// </summary>
 public sealed class HeadsetCallControlTests : IDisposable
 {
-    private static readonly string ControlInput = Path.Combine(Path.GetTempPath(), $"call_control_sdk_test_{Environment.ProcessId}");
     private static readonly Guid Teams = PluginGuid.TEAMS;
     private readonly ServiceProvider services;
     private readonly Softphone softphone = new();
     private readonly ConcurrentQueue<bool> inCall = new();
     private readonly ConcurrentQueue<CallStateName> callEvents = new();
     private readonly ConcurrentQueue<(string DeviceId, bool Muted)> muteStates = new();
-
-    static HeadsetCallControlTests()
-    {
-        // The stand-in reads its control input's path from the process environment when it first starts.
-        setenv("CALL_CONTROL_SDK_INPUT", ControlInput, 1);
-    }
 
     public HeadsetCallControlTests()
     {
@@ -64,23 +56,23 @@ public sealed class HeadsetCallControlTests : IDisposable
         var call = Guid.NewGuid();
 
         softphone.Ring(call);
-        Press("hook BW8225A0117");
+        SdkControlInput.Press("hook BW8225A0117");
         Assert.Equal(("Answer", call), softphone.NextCommand());
 
         softphone.Accept(call);
-        Press("mute BW8225A0117");
+        SdkControlInput.Press("mute BW8225A0117");
         Assert.Equal(("Mute", Guid.Empty), softphone.NextCommand());
         softphone.Mute();
         Assert.True(SpinWait.SpinUntil(() => muteStates.Contains((deviceId, true)), TimeSpan.FromSeconds(5)));
 
-        Press("hold BW8225A0117");
+        SdkControlInput.Press("hold BW8225A0117");
         Assert.Equal(("Hold", call), softphone.NextCommand());
         softphone.Hold(call);
-        Press("resume BW8225A0117");
+        SdkControlInput.Press("resume BW8225A0117");
         Assert.Equal(("Resume", call), softphone.NextCommand());
         softphone.Resume(call);
 
-        Press("hook BW8225A0117");
+        SdkControlInput.Press("hook BW8225A0117");
         Assert.Equal(("End", call), softphone.NextCommand());
         softphone.End(call);
 
@@ -94,8 +86,8 @@ public sealed class HeadsetCallControlTests : IDisposable
     {
         ConnectHeadset("usb:047F:AC28:1-1.3", "BW5220B0042");
 
-        Press("hook BW5220B0042");
-        Press("answer BW5220B0042");
+        SdkControlInput.Press("hook BW5220B0042");
+        SdkControlInput.Press("answer BW5220B0042");
 
         Assert.Null(softphone.NextCommand(TimeSpan.FromMilliseconds(500)));
         Assert.Empty(inCall);
@@ -113,15 +105,6 @@ public sealed class HeadsetCallControlTests : IDisposable
         services.GetRequiredService<IActiveDeviceStore>().SetActiveDevice(Teams,
             new ActiveAudioDeviceInfo { PluginId = Teams, DeviceId = deviceId, DeviceName = "Headset", Activated = true });
     }
-
-    private static void Press(string line)
-    {
-        using var input = new FileStream(ControlInput, FileMode.Open, FileAccess.Write);
-        input.Write(System.Text.Encoding.UTF8.GetBytes(line + "\n"));
-    }
-
-    [DllImport("libc", CharSet = CharSet.Ansi)]
-    private static extern int setenv(string name, string value, int overwrite);
 
     /// <summary>
     /// The loaded softphone plugins as the call manager sees them: the calls they report and the commands they get.

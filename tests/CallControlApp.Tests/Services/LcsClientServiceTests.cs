@@ -15,7 +15,7 @@ public class LcsClientServiceTests
     [Fact]
     public void CallEventsAndInCallStateSentWhileDisconnectedFollowTheNextRegistration()
     {
-        var link = new Link();
+        var link = new ServiceLink();
         var service = new LcsClientService(NullLogger<LcsClientService>.Instance, link, "RenvaBex");
         service.Start();
         link.Connect();
@@ -37,56 +37,8 @@ public class LcsClientServiceTests
         link.Deliver(new ClientRegistered());
 
         // At most 50 call events wait: the oldest are dropped.
-        var callIds = link.Sent.OfType<CallEvent>().Select(e => e.CallEventInfo.CallId);
+        var callIds = link.Sent.OfType<CallEvent>().Select(e => e.CallEventInfo!.CallId);
         Assert.Equal(Enumerable.Range(2, 50).Select(i => $"{i}"), callIds);
         Assert.True(Assert.IsType<InCall>(link.Sent[^1]).IsInCall);
-    }
-
-    /// <summary>
-    /// The socket client's side that the service sees: connections come and go, and a send without one throws.
-    /// </summary>
-    private sealed class Link : IMessageClient<JsonMessage>
-    {
-        private readonly Dictionary<Type, Action<JsonMessage>> handlers = [];
-        private bool connected;
-
-        public List<JsonMessage> Sent { get; } = [];
-
-        public bool ReconnectAutomatically { get; set; }
-
-        public event Action? Connected;
-
-        public event Action? Disconnected;
-
-        public void RegisterMessageHandler<T>(Action<T> handler) where T : JsonMessage =>
-            handlers[typeof(T)] = message => handler((T)message);
-
-        public void Start() { }
-
-        public void Stop() { }
-
-        public void Send(JsonMessage message)
-        {
-            if (!connected)
-            {
-                throw new IOException("Not connected");
-            }
-
-            Sent.Add(message);
-        }
-
-        public void Connect()
-        {
-            connected = true;
-            Connected?.Invoke();
-        }
-
-        public void Disconnect()
-        {
-            connected = false;
-            Disconnected?.Invoke();
-        }
-
-        public void Deliver(JsonMessage message) => handlers[message.GetType()](message);
     }
 }
