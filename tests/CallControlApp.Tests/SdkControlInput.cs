@@ -12,7 +12,11 @@ internal static class SdkControlInput
     private static readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"call_control_sdk_test_{Environment.ProcessId}");
 
     [ModuleInitializer]
-    internal static void PointTheStandInHere() => setenv("CALL_CONTROL_SDK_INPUT", Path, 1);
+    internal static void PointTheStandInHere()
+    {
+        setenv("CALL_CONTROL_SDK_INPUT", Path, 1);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(Path);
+    }
 
     public static void Press(string line)
     {

@@ -629,7 +629,7 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
             }
 
             // Unregister SDK event callbacks before closing the HID connection.
-            // After InternalCommand.ExclusiveClear the SDK fires an
+            // After InternalCommand.SET_EXCLUSIVE_MODE_ON the SDK fires an
             // InternalProtocol event when the BCD device resets to its mass-storage
             // PID (081E).  That callback then tries to open a new HID connection
             // with the same context after Disconnect() has already closed it,
