@@ -11,6 +11,8 @@ using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Database;
+using LensControlService.SystemEventMonitor;
+using LensControlService.SystemInformation;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
@@ -127,7 +129,6 @@ public static class Program
         {
             builder.Services.Configure<MemoryCacheConfiguration>(configuration.GetSection("MemoryCache"))
                 .Configure<CloudNetworkAvailabilityOptions>(configuration.GetSection(CloudNetworkAvailabilityOptions.Section))
-                .AddSingleton<IEnvironmentProvider, EnvironmentProvider>()
                 .AddSingleton<IChannelProvider, ChannelProvider>()
                 .AddMemoryCache()
                 .AddSingleton<ICacheConfigurationProvider, CacheConfigurationProvider>()
@@ -136,9 +137,6 @@ public static class Program
                 .AddSingleton<IGraphQlQuery, GraphQlQuery>()
                 .AddSingleton<IHttpClient, LensControlService.Utilities.Wrappers.HttpClient>()
                 .AddSingleton<IHttpClientWrapperFactory, HttpClientWrapperFactory>()
-                .AddSingleton<IDnsWrapper, DnsWrapper>()
-                .AddSingleton<INetworkAvailabilityStateSource, NetworkAvailabilityStateSource>()
-                .AddSingleton<INetworkChangeEvents, NetworkChangeEventsWrapper>()
                 .AddHostedService<CloudNetworkAvailabilityService>();
         }
         else
@@ -149,6 +147,29 @@ public static class Program
 
         builder.Services.UseDevices(configuration);
         builder.Services.UseSocketServer();
+
+        // The host's system information, its power, network and session events, the in-call state and the device
+        // settings monitors; on Linux the Mac modules, with the host's facts and power events from Linux stand-ins.
+        // (These also register the name resolution and the network availability that the cloud's watch uses.)
+        builder.Services.AddSingleton<IEnvironmentProvider, EnvironmentProvider>();
+        if (OperatingSystem.IsWindows())
+        {
+            builder.Services.UseWindowsSystemInformation().UseWindowsSystemEvents().UseWindowsSessionEvents();
+        }
+        else
+        {
+            builder.Services.UseMacSystemInformation();
+            if (OperatingSystem.IsMacOS())
+            {
+                builder.Services.UseMacSystemEvents();
+            }
+            else
+            {
+                builder.Services.AddSingleton<IInfoHelper, LinuxInfoHelper>().AddSingleton<IPowerEventWatcher, LinuxPowerEventWatcher>();
+            }
+        }
+
+        builder.Services.UseSystemEvents().UseInCallStateEvents().UseDeviceSettingsMonitor(configuration);
 
         // Lens messaging when the settings name the cloud: registration with the Lens cloud (with the system
         // database's tenant token) and its IoT hub, device reports, telemetry forwarding, log upload, and the cloud's

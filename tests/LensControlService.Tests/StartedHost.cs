@@ -60,6 +60,9 @@ public sealed class StartedHost : IAsyncDisposable
 
     public void Publish(IEvent request) => probe!.Publish(request);
 
+    /// <summary>The recorded events of one type so far.</summary>
+    public IEnumerable<T> Events<T>() where T : IEvent => events.OfType<T>();
+
     public async Task<T> WaitFor<T>(Func<T, bool>? match = null) where T : IEvent
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
