@@ -1,5 +1,6 @@
 // The Lens cloud stand-in's GraphQL operations: each request is answered by the root field that its query names,
 // from the data file and the request's variables; an unknown field or product gets a GraphQL error.
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -10,7 +11,10 @@ public sealed partial class GraphQlOperations(CloudData data)
 {
     private const int PageLimit = 50;
 
-    private readonly Dictionary<string, string> deviceKeys = [];
+    private readonly ConcurrentDictionary<string, string> deviceKeys = [];
+
+    /// <summary>The key that a registered device signs its IoT hub requests with.</summary>
+    public string? DeviceKey(string deviceId) => deviceKeys.TryGetValue(deviceId, out string? key) ? key : null;
 
     /// <summary>The first field of the query's selection set: the operation asked for.</summary>
     public static string RootField(string query)

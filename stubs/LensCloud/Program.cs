@@ -1,6 +1,7 @@
 // Stand-in for the Lens cloud, so that the Lens Control Service's cloud jobs run on this machine: on 127.0.0.1 it
 // answers the GraphQL operations that the service sends (POST /graphql) from a data file of products, firmware
-// releases and tenants, and the health check that the service probes to tell whether the cloud can be reached.
+// releases and tenants, the health check that the service probes to tell whether the cloud can be reached, and the
+// IoT hub, provisioning and blob requests of registered devices (IotHub).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using LensCloud;
@@ -20,4 +21,5 @@ app.MapPost("/graphql", async (HttpContext context) =>
     app.Logger.LogInformation("GraphQL {Operation} with {Variables}", GraphQlOperations.RootField(query), variables.ToJsonString());
     return Results.Text(operations.Answer(query, variables, context.Connection.RemoteIpAddress?.ToString() ?? "").ToJsonString(), "application/json");
 });
+new IotHub(operations, app.Services.GetRequiredService<ILogger<IotHub>>()).Map(app);
 app.Run();

@@ -4,6 +4,7 @@
 // get a blob address and end with a notification. The connection status handler hears of each change.
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text;
 using Microsoft.Azure.Devices.Client.Exceptions;
 using Microsoft.Azure.Devices.Client.Transport;
@@ -76,7 +77,8 @@ public sealed class DeviceClient : IDisposable, IAsyncDisposable
 
     public async Task CompleteFileUploadAsync(FileUploadCompletionNotification notification, CancellationToken cancellationToken)
     {
-        await this.CallJsonAsync<object>($"{this.devicePath}/files/notifications", notification, cancellationToken);
+        using var _ = await this.CallAsync(HttpMethod.Post, $"{this.devicePath}/files/notifications",
+            JsonContent.Create(notification, options: HubHttpClient.Json), cancellationToken);
     }
 
     public ValueTask DisposeAsync()

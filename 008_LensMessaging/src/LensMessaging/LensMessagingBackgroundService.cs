@@ -20,7 +20,7 @@ namespace LensControlService.LensMessaging;
 /// The bridge between the bus and the Lens cloud. Once the system information is known and the system database holds
 /// a tenant token, it registers the application (loginless, or as a room) and connects to its IoT hub, then announces
 /// the registration on the bus. It reports the application and its devices (state, then each change) and their
-/// settings, and routes the cloud's messages: device policies and names to the bus, log requests to an upload.
+/// settings (read when registered and when a device is plugged in), and routes the cloud's messages: device policies and names to the bus, log requests to an upload.
 /// </summary>
 internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundService
 {
@@ -154,6 +154,11 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
         this.subscription.Publish(new ApplicationDeviceRegistered { ApplicationId = this.lensMessager.DeviceId, Component = this.clientContextProvider.AppName });
         this.subscription.Publish(new LensCloudRegistrationComplete());
         this.SendDeviceInfo();
+        foreach (string deviceId in this.deviceIdsByLensDeviceId.Values)
+        {
+            this.subscription.Publish(new DeviceSettingsRequested { DeviceId = deviceId });
+        }
+
         await this.ReceiveMessagesAsync(cancellationToken);
     }
 
@@ -186,7 +191,7 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
 
     private void HandleDevicesEnumerated(DevicesEnumerated enumerated)
     {
-        foreach (var device in enumerated.DevicesProperties)
+        foreach (var device in enumerated.DevicesProperties.Where(device => device.Attached))
         {
             this.deviceIdsByLensDeviceId[device.LensDeviceId] = device.DeviceId;
         }
@@ -197,9 +202,21 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
 
     private void UpdateDevice(Utilities.DeviceData device, string updateType)
     {
-        this.deviceIdsByLensDeviceId[device.LensDeviceId] = device.DeviceId;
+        if (device.Attached)
+        {
+            this.deviceIdsByLensDeviceId[device.LensDeviceId] = device.DeviceId;
+        }
+        else
+        {
+            this.deviceIdsByLensDeviceId.TryRemove(device.LensDeviceId, out _);
+        }
+
         this.deviceData.UpdateDevice(new DeviceInfoStateEntityData(device) { Connected = device.Attached }, updateType);
         this.SendDeviceInfo();
+        if (updateType == "ADDED" && this.lensMessager.IsLensRegistered)
+        {
+            this.subscription.Publish(new DeviceSettingsRequested { DeviceId = device.DeviceId });
+        }
     }
 
     private void HandleDeviceSettingsRead(DeviceSettingsRead settingsRead)

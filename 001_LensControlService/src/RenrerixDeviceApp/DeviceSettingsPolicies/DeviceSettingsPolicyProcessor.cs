@@ -420,7 +420,8 @@ namespace LensControlService.DeviceSettingsPoliciesService
                             SettingName = settingName,
                             SettingValue = null,
                             SettingValueCompound = compoundValues,
-                            AutoMode = false
+                            AutoMode = false,
+                            Source = UpdateRequestSource.Policy
                         });
                     }
                 }
@@ -468,7 +469,8 @@ namespace LensControlService.DeviceSettingsPoliciesService
                                         SettingName = settingName,
                                         SettingValue = settingValue,
                                         AutoMode = autoValue,
-                                        LockSetting = lockSetting
+                                        LockSetting = lockSetting,
+                                        Source = UpdateRequestSource.Policy
                                     });
 
                                     // Additionally publish device-reset request when Restore Defaults is requested
