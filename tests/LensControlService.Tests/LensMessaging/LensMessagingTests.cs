@@ -1,0 +1,128 @@
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json.Nodes;
+using LensControlService.Events;
+using LensControlService.Events.Devices.Settings;
+using LensControlService.Interfaces.Database;
+using LensControlService.Tests.CloudConnectivity;
+using LensControlService.Utilities;
+
+namespace LensControlService.Tests.LensMessaging;
+
+/// <summary>
+/// The service with the Lens cloud stand-in: registration with a tenant token, the IoT hub, device reports and the
+/// cloud's messages, as the start joins them.
+/// </summary>
+public class LensMessagingTests
+{
+    private const string Headset = "PLT_BW8225A0117";
+
+    [Fact]
+    public async Task TheServiceRegistersReportsItsDevicesAndTheirSettingsAndAPolicySetsAndLocksASetting()
+    {
+        await using var cloud = await RegisteredService.StartAsync();
+
+        var state = await cloud.WaitForMessageAsync(message => EventType(message) == "DeviceInfo.deviceInfoState");
+        var settings = await cloud.WaitForMessageAsync(message => EventType(message) == "Zoo.entityUpdate"
+            && message["payload"]!["value"]!["eventData"]!["entity_id"]!.GetValue<string>() == "bw8225a0117");
+        await cloud.QueueAsync(new JsonObject
+        {
+            ["name"] = "devicePolicy",
+            ["frameId"] = "frame-1",
+            ["payload"] = JsonNode.Parse("""
+                {"deviceIds": ["BW8225A0117"],
+                 "input": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "off"}}}},
+                 "lockedCapabilities": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "true"}}}}}
+                """),
+        });
+        await cloud.Service.WaitFor<DeviceSettingUpdated>(updated => updated is { DeviceId: Headset, SettingName: "Online Indicator", Status: true });
+        cloud.Service.Publish(new DeviceSettingUpdateRequested { DeviceId = Headset, SettingName = "Online Indicator", SettingValue = true });
+
+        var entities = state["payload"]!["value"]!["eventData"]!["entities"]!.AsArray().Select(entity => entity!["device_id"]!.GetValue<string>().ToLowerInvariant());
+        Assert.Equal(new[] { cloud.ApplicationId.ToLowerInvariant(), "bw8225a0117", "p15c00342" }.Order(), entities.Order());
+        // The device's "true" is the cloud's "on", through the translation file DataModel/DeviceSetting.json.
+        Assert.Equal("on", settings["payload"]!["value"]!["eventData"]!["data"]!["com"]!["valnenex"]!["general"]!["online_indicator"]!["_data"]!["value"]!.GetValue<string>());
+        await cloud.WaitForMessageAsync(message => message["name"]?.GetValue<string>() == "devicePolicyResponse");
+        var refused = await cloud.Service.WaitFor<DeviceSettingUpdated>(updated => updated is { SettingName: "Online Indicator", Status: false });
+        Assert.Contains("locked by policy", refused.ErrorDesc);
+        cloud.Service.Publish(new DeviceSettingValueRequested { DeviceId = Headset, SettingName = "Online Indicator" });
+        var read = await cloud.Service.WaitFor<DeviceSettingValueRead>(read => read.Setting.Name == "Online Indicator");
+        Assert.False(read.Setting.ValueBool);
+        Assert.Contains(SettingStatus.PolicyLocked, read.Setting.Meta.Statuses);
+    }
+
+    [Fact]
+    public async Task ALogRequestFromTheCloudEndsInAnUploadedArchive()
+    {
+        await using var cloud = await RegisteredService.StartAsync();
+
+        await cloud.QueueAsync(new JsonObject { ["name"] = "uploadDiagnostics", ["payload"] = new JsonObject { ["frameId"] = "frame-2" } });
+        var response = await cloud.WaitForMessageAsync(message => message["name"]?.GetValue<string>() == "uploadDiagnosticsResponse");
+
+        Assert.Equal("frame-2", response["frameId"]!.GetValue<string>());
+        Assert.True(response["payload"]!["statusCode"]!.GetValue<int>() == 200, response.ToJsonString());
+        var blobs = await cloud.Http.GetFromJsonAsync<Dictionary<string, int>>($"{cloud.Process.Address}/iothub/blobs");
+        var archive = Assert.Single(blobs!);
+        Assert.Matches($"^logs/{cloud.ApplicationId}/pcroom-.*-diag.zip$", archive.Key);
+        Assert.True(archive.Value > 0);
+    }
+
+    private static string? EventType(JsonNode message) => message["payload"]?["value"]?["eventType"]?.GetValue<string>();
+
+    /// <summary>The cloud stand-in and the service registered with it by the system database's tenant token.</summary>
+    private sealed class RegisteredService : IAsyncDisposable
+    {
+        private RegisteredService(LensCloudProcess process, StartedHost service)
+        {
+            Process = process;
+            Service = service;
+        }
+
+        public LensCloudProcess Process { get; }
+
+        public StartedHost Service { get; }
+
+        public HttpClient Http { get; } = new();
+
+        public string ApplicationId => Service.Get<IKeyValueDatabase>().Read(Keys.DeviceId);
+
+        public static async Task<RegisteredService> StartAsync()
+        {
+            var process = new LensCloudProcess();
+            await process.StartAsync();
+            var service = new StartedHost([.. process.ServiceSettings, $"--Lens:Production:ProvisioningEndPoint={new Uri(process.Address).Authority}",
+                "--SystemDatabase:RoomTenantToken=example-tenant-token", "--SystemDatabase:ProductVersion=1.0.0"]);
+            await service.StartAsync(typeof(LensCloudRegistrationComplete), typeof(DeviceSettingUpdated), typeof(DeviceSettingValueRead));
+            await service.WaitFor<LensCloudRegistrationComplete>();
+            return new RegisteredService(process, service);
+        }
+
+        public async Task QueueAsync(JsonObject message)
+        {
+            var content = new StringContent(message.ToJsonString(), Encoding.UTF8, "application/json");
+            (await Http.PostAsync($"{Process.Address}/iothub/devices/{ApplicationId}/messages", content)).EnsureSuccessStatusCode();
+        }
+
+        /// <summary>The first message that the application sent to its hub and that matches.</summary>
+        public async Task<JsonNode> WaitForMessageAsync(Func<JsonNode, bool> match)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < deadline; await Task.Delay(100))
+            {
+                var sent = await Http.GetFromJsonAsync<JsonArray>($"{Process.Address}/iothub/devices/{ApplicationId}/messages");
+                if (sent!.OfType<JsonObject>().FirstOrDefault(match) is { } found)
+                {
+                    return found;
+                }
+            }
+
+            throw new TimeoutException("The hub received no such message");
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Service.DisposeAsync();
+            Process.Dispose();
+            Http.Dispose();
+        }
+    }
+}
