@@ -1,7 +1,8 @@
 // Stand-in for the Lens cloud, so that the Lens Control Service's cloud jobs run on this machine: on 127.0.0.1 it
 // answers the GraphQL operations that the service sends (POST /graphql) from a data file of products, firmware
 // releases and tenants, the health check that the service probes to tell whether the cloud can be reached, and the
-// IoT hub, provisioning and blob requests of registered devices (IotHub).
+// IoT hub, provisioning and blob requests of registered devices (IotHub), and gives a tenant's client credentials a
+// JSON Web Token (POST /oauth/token).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using LensCloud;
@@ -20,6 +21,16 @@ app.MapPost("/graphql", async (HttpContext context) =>
     var variables = request?["variables"] as JsonObject ?? [];
     app.Logger.LogInformation("GraphQL {Operation} with {Variables}", GraphQlOperations.RootField(query), variables.ToJsonString());
     return Results.Text(operations.Answer(query, variables, context.Connection.RemoteIpAddress?.ToString() ?? "").ToJsonString(), "application/json");
+});
+app.MapPost("/oauth/token", async (HttpContext context) =>
+{
+    var request = await JsonSerializer.DeserializeAsync<JsonObject>(context.Request.Body) ?? [];
+    string? clientId = request["client_id"]?.GetValue<string>();
+    var tenant = data.Tenants.FirstOrDefault(tenant => tenant.ClientId == clientId && tenant.ClientSecret == request["client_secret"]?.GetValue<string>());
+    app.Logger.LogInformation("Token for {ClientId}: {Outcome}", clientId, tenant is null ? "refused" : "granted");
+    return tenant is null
+        ? Results.Json(new { error = "access_denied" }, statusCode: StatusCodes.Status401Unauthorized)
+        : Results.Json(new { access_token = Jwt.Create(tenant, request["audience"]?.GetValue<string>(), TimeSpan.FromHours(1)), token_type = "Bearer", expires_in = 3600 });
 });
 new IotHub(operations, app.Services.GetRequiredService<ILogger<IotHub>>()).Map(app);
 app.Run();

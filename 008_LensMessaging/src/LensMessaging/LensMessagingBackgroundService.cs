@@ -6,6 +6,7 @@ using LensControlService.Events;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Database;
+using LensControlService.LensMessaging.Authentication;
 using LensControlService.LensMessaging.DeviceData;
 using LensControlService.LensMessaging.DeviceSettings;
 using LensControlService.LensMessaging.LogFiles;
@@ -19,12 +20,13 @@ namespace LensControlService.LensMessaging;
 /// <summary>
 /// The bridge between the bus and the Lens cloud. Once the system information is known and the system database holds
 /// a tenant token, it registers the application (loginless, or as a room) and connects to its IoT hub, then announces
-/// the registration on the bus. It reports the application and its devices (state, then each change) and their
+/// the registration on the bus (with, for a loginless application, the tenant's JSON Web Token for the clients). It reports the application and its devices (state, then each change) and their
 /// settings (read when registered and when a device is plugged in), and routes the cloud's messages: device policies and names to the bus, log requests to an upload.
 /// </summary>
 internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundService
 {
     private readonly ILensMessager lensMessager;
+    private readonly ILensAuthLoginless lensAuthLoginless;
     private readonly LensMessageSender lensMessageSender;
     private readonly ILensDeviceClient lensDeviceClient;
     private readonly ILogFilesUploader logFilesUploader;
@@ -43,6 +45,7 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
         ILoggerFactory loggerFactory,
         IBus eventBus,
         ILensMessager lensMessager,
+        ILensAuthLoginless lensAuthLoginless,
         LensMessageSender lensMessageSender,
         ILensDeviceClient lensDeviceClient,
         ILogFilesUploader logFilesUploader,
@@ -54,6 +57,7 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
         : base(logger, nameof(LensMessagingBackgroundService), eventBus, ShutdownTimeouts.LensMessagingBackgroundService)
     {
         this.lensMessager = lensMessager;
+        this.lensAuthLoginless = lensAuthLoginless;
         this.lensMessageSender = lensMessageSender;
         this.lensDeviceClient = lensDeviceClient;
         this.logFilesUploader = logFilesUploader;
@@ -153,6 +157,11 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
 
         this.subscription.Publish(new ApplicationDeviceRegistered { ApplicationId = this.lensMessager.DeviceId, Component = this.clientContextProvider.AppName });
         this.subscription.Publish(new LensCloudRegistrationComplete());
+        if (!this.clientContextProvider.IsRoom)
+        {
+            await this.PublishTenantTokenJwtAsync(tenantToken, cancellationToken);
+        }
+
         this.SendDeviceInfo();
         foreach (string deviceId in this.deviceIdsByLensDeviceId.Values)
         {
@@ -160,6 +169,20 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
         }
 
         await this.ReceiveMessagesAsync(cancellationToken);
+    }
+
+    private async Task PublishTenantTokenJwtAsync(string tenantToken, CancellationToken cancellationToken)
+    {
+        try
+        {
+            string jwt = await this.lensAuthLoginless.GetJWTForTenantTokenAsync(tenantToken, cancellationToken) ?? "";
+            this.subscription.Publish(new GetJWTForTenantTokenResponse { TenantToken = tenantToken, JWT = jwt });
+        }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            this.logger.LogWarning(exception, "Getting the tenant's JSON Web Token failed");
+            this.subscription.Publish(new GetJWTForTenantTokenResponse { TenantToken = tenantToken, ErrorMessage = exception.Message });
+        }
     }
 
     private async Task ReceiveMessagesAsync(CancellationToken cancellationToken)

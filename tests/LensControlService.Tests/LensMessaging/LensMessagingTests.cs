@@ -18,10 +18,11 @@ public class LensMessagingTests
     private const string Headset = "PLT_BW8225A0117";
 
     [Fact]
-    public async Task TheServiceRegistersReportsItsDevicesAndTheirSettingsAndAPolicySetsAndLocksASetting()
+    public async Task TheServiceRegistersGetsTheTenantsTokenReportsItsDevicesAndTheirSettingsAndAPolicySetsAndLocksASetting()
     {
         await using var cloud = await RegisteredService.StartAsync();
 
+        var jwt = await cloud.Service.WaitFor<GetJWTForTenantTokenResponse>();
         var state = await cloud.WaitForMessageAsync(message => EventType(message) == "DeviceInfo.deviceInfoState");
         var settings = await cloud.WaitForMessageAsync(message => EventType(message) == "Zoo.entityUpdate"
             && message["payload"]!["value"]!["eventData"]!["entity_id"]!.GetValue<string>() == "bw8225a0117");
@@ -38,6 +39,7 @@ public class LensMessagingTests
         await cloud.Service.WaitFor<DeviceSettingUpdated>(updated => updated is { DeviceId: Headset, SettingName: "Online Indicator", Status: true });
         cloud.Service.Publish(new DeviceSettingUpdateRequested { DeviceId = Headset, SettingName = "Online Indicator", SettingValue = true });
 
+        Assert.Equal(("example-tenant-token", 3, ""), (jwt.TenantToken, jwt.JWT.Split('.').Length, jwt.ErrorMessage));
         var entities = state["payload"]!["value"]!["eventData"]!["entities"]!.AsArray().Select(entity => entity!["device_id"]!.GetValue<string>().ToLowerInvariant());
         Assert.Equal(new[] { cloud.ApplicationId.ToLowerInvariant(), "bw8225a0117", "p15c00342" }.Order(), entities.Order());
         // The device's "true" is the cloud's "on", through the translation file DataModel/DeviceSetting.json.
@@ -90,9 +92,9 @@ public class LensMessagingTests
         {
             var process = new LensCloudProcess();
             await process.StartAsync();
-            var service = new StartedHost([.. process.ServiceSettings, $"--Lens:Production:ProvisioningEndPoint={new Uri(process.Address).Authority}",
+            var service = new StartedHost([.. process.ServiceSettings, $"--Lens:Production:ProvisioningEndPoint={new Uri(process.Address).Authority}", $"--Lens:Production:AuthEndPoint={process.Address}/oauth/token",
                 "--SystemDatabase:RoomTenantToken=example-tenant-token", "--SystemDatabase:ProductVersion=1.0.0"]);
-            await service.StartAsync(typeof(LensCloudRegistrationComplete), typeof(DeviceSettingUpdated), typeof(DeviceSettingValueRead));
+            await service.StartAsync(typeof(LensCloudRegistrationComplete), typeof(GetJWTForTenantTokenResponse), typeof(DeviceSettingUpdated), typeof(DeviceSettingValueRead));
             await service.WaitFor<LensCloudRegistrationComplete>();
             return new RegisteredService(process, service);
         }
