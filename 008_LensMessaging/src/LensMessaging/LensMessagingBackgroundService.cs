@@ -38,6 +38,7 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
     private readonly ConcurrentDictionary<string, string> deviceIdsByLensDeviceId = new(StringComparer.OrdinalIgnoreCase);
     private string applicationId = "";
     private bool registrationStarted;
+    private int reRegistering;
     private bool deviceInfoStateSent;
 
     public LensMessagingBackgroundService(
@@ -136,21 +137,7 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
 
     private async Task RegisterAndReceiveAsync(string tenantToken, SystemInformationData systemInformation, CancellationToken cancellationToken)
     {
-        try
-        {
-            string hub = this.clientContextProvider.IsRoom
-                ? await this.lensMessager.RegisterRoomLoginlessWithLensAsync(tenantToken, systemInformation.SystemName,
-                    this.clientContextProvider.Context.ToString(), systemInformation, cancellationToken)
-                : await this.lensMessager.RegisterLoginlessWithLensAsync(tenantToken, systemInformation, cancellationToken);
-            this.logger.LogInformation("Registered with the Lens cloud as {DeviceId}, IoT hub {Hub}", this.lensMessager.DeviceId, hub);
-            await this.lensMessager.ConnectIoTAsync(cancellationToken);
-        }
-        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
-        {
-            this.logger.LogError(exception, "Registering with the Lens cloud failed");
-            return;
-        }
-        catch (OperationCanceledException)
+        if (!await this.RegisterAsync(tenantToken, systemInformation, cancellationToken))
         {
             return;
         }
@@ -168,7 +155,40 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
             this.subscription.Publish(new DeviceSettingsRequested { DeviceId = deviceId });
         }
 
+        // The cloud no longer knows the application's key: register again; the queued messages wait for the new link.
+        this.lensMessageSender.ReRegisterNeeded += () =>
+        {
+            if (Interlocked.Exchange(ref this.reRegistering, 1) == 0)
+            {
+                this.tasksTracker.Add(this.RegisterAsync(tenantToken, systemInformation, cancellationToken)
+                    .ContinueWith(_ => this.reRegistering = 0, TaskScheduler.Default));
+            }
+        };
         await this.ReceiveMessagesAsync(cancellationToken);
+    }
+
+    /// <summary>Registers the application with the Lens cloud and connects it to its IoT hub; false when that failed.</summary>
+    private async Task<bool> RegisterAsync(string tenantToken, SystemInformationData systemInformation, CancellationToken cancellationToken)
+    {
+        try
+        {
+            string hub = this.clientContextProvider.IsRoom
+                ? await this.lensMessager.RegisterRoomLoginlessWithLensAsync(tenantToken, systemInformation.SystemName,
+                    this.clientContextProvider.Context.ToString(), systemInformation, cancellationToken)
+                : await this.lensMessager.RegisterLoginlessWithLensAsync(tenantToken, systemInformation, cancellationToken);
+            this.logger.LogInformation("Registered with the Lens cloud as {DeviceId}, IoT hub {Hub}", this.lensMessager.DeviceId, hub);
+            await this.lensMessager.ConnectIoTAsync(cancellationToken);
+            return true;
+        }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            this.logger.LogError(exception, "Registering with the Lens cloud failed");
+            return false;
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
+        }
     }
 
     private async Task PublishTenantTokenJwtAsync(string tenantToken, CancellationToken cancellationToken)
