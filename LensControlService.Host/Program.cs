@@ -1,11 +1,13 @@
 using System.Reflection;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
+using LensControlService.DfuValidation;
 using LensControlService.Events;
 using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Database;
+using LensControlService.Utilities;
 using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Networking;
@@ -116,6 +118,29 @@ public static class Program
         builder.Services.UseDevices(configuration);
         builder.Services.UseSocketServer();
 
+        // Firmware updates (parts 009, 011, 013, 017, 021, 031): availability, policies, execution through the
+        // executors of {Constants:NugetRootPath}/eDfu, stuck-DFU recovery, analytics; firmware files from the catalogue.
+        builder.Services.UseDfuOptions(configuration).UseServiceOptions(configuration).UseAutomaticUpdateWindowOptions(configuration)
+            .UseSilentAudioOptions(configuration).UseServiceUpdateOptions(configuration)
+            .Configure<StandaloneDfuOptions>(configuration.GetSection(StandaloneDfuOptions.SectionName))
+            .AddSingleton<IChannelProvider, ChannelProvider>()
+            .AddSingleton<ITaskHelper, TaskHelper>()
+            .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>()
+            .AddSingleton<ITargetFirmwareResolver, TargetFirmwareResolver>()
+            .AddSingleton<IDfuAvailabilityWarningsProcessor, DfuAvailabilityWarningsProcessor>()
+            .AddSingleton<IPostponeDfuManager, PostponeDfuManager>()
+            .AddHostedService<DfuBatteryReadinessBackgroundService>()
+            .AddHostedService<DfuAvailabilityBackgroundService>()
+            .UseDfuExecution().UseStuckDfuRecovery().UseDevicePolicies().UseAnalyticsTelemetry();
+        if (OperatingSystem.IsWindows())
+        {
+            builder.Services.UseWindowsDesktopInstaller().UseWUSDfuExecution();
+        }
+        else if (OperatingSystem.IsMacOS())
+        {
+            builder.Services.UseMacDesktopInstaller();
+        }
+
         return builder;
     }
 
@@ -147,6 +172,7 @@ public static class Program
             ["Constants:InstallerLogsTempPath"] = Path.Combine(Path.GetTempPath(), "Valnenex"),
             ["Constants:NightlyInstallerLogsPath"] = Path.Combine(programDataPath, "Installer", "Nightly"),
             ["Constants:AdminInstallerLogsPath"] = Path.Combine(programDataPath, "Installer", "Admin"),
+            ["Constants:NugetRootPath"] = AppContext.BaseDirectory,
             ["Constants:LocalDataPath"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valnenex"),
         };
         configuration.AddInMemoryCollection(defaults.Where(entry => configuration[entry.Key] is null));

@@ -31,7 +31,7 @@ public record DeviceData
     public DateTime LastAttachedUtc { get; init; }
     public DeviceState State { get; init; }
     public MultiComponentState? MultiComponentState { get; init; }
-    public string LensProductId { get; init; } = "";
+    public string LensProductId { get; set; } = "";
     public DeviceDfuProtocol DfuProtocol { get; init; }
     public string Address { get; init; } = "";
     public string DeviceConnectionTypeToHostPc { get; init; } = "";

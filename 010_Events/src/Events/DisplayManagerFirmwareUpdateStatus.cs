@@ -7,6 +7,7 @@ namespace LensControlService.Events;
 /// </summary>
 public record DisplayManagerFirmwareUpdateStatus : IEvent
 {
+    public Guid Id { get; init; }
     public string DeviceId { get; init; } = "";
     public DeviceDFUState State { get; init; }
     public bool Success { get; init; }

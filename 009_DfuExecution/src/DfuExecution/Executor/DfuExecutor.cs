@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using DeviceDfuProtocol = LensControlService.Utilities.DeviceDfuProtocol;
 using Microsoft.Extensions.DependencyInjection;
-using LensControlService.Utilities.Models;
 
 namespace LensControlService.DfuExecution.Executor;
 

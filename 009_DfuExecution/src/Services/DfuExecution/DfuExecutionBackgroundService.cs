@@ -21,6 +21,9 @@ namespace LensControlService.DfuExecution
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.Logging;
     using Microsoft.Extensions.Options;
+    using DeviceAttached = LensControlService.Events.DeviceAttached;
+    using DeviceDetached = LensControlService.Events.DeviceDetached;
+    using DeviceUpdated = LensControlService.Events.DeviceUpdated;
 
     /// <summary>
     /// Handles DFU execution.
@@ -310,6 +313,8 @@ namespace LensControlService.DfuExecution
             {
                 cancellationTokenSource.Cancel();
             }
+
+            this.dfuScheduler.CancelDfu(obj.DfuRequestId);
         }
 
         public void HandleDevicesEnumerated(DevicesEnumerated devicesEnumerated)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LensControlService.CloudConnectivity.GraphQl;
+using DataModel = LensControlService.CloudConnectivity.GraphQl.DataModel;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 

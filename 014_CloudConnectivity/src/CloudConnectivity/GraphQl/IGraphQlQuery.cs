@@ -11,5 +11,9 @@ public interface IGraphQlQuery
 
     Task<FirmwareResponse?> GetAllFirmwareVersionsAsync(string pid, CancellationToken cancellationToken);
 
+    Task<FirmwareResponse?> GetFirmwareInfoByVersionAsync(string pid, string firmwareVersion, CancellationToken cancellationToken);
+
+    Task<FirmwareResponse?> GetSteppedFirmwareInfoAsync(string pid, string currentVersion, string targetVersion, CancellationToken cancellationToken);
+
     Task<MatchedFirmwareResponse?> GetMatchedFirmwareVersionAsync(List<DeviceComponentInput> deviceComponentsJson, string pid, string version, CancellationToken cancellationToken);
 }

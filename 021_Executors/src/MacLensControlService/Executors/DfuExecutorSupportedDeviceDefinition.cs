@@ -84,6 +84,21 @@ namespace LensControlService.Executors
         public int Vid { get; set; } 
     }
 
+    public sealed class BluetoothId
+    {
+        /// <summary>
+        /// The Bluetooth PID (Product ID) of the device.
+        /// </summary>
+        [JsonPropertyName("pid")]
+        public int Pid { get; set; }
+
+        /// <summary>
+        /// The Bluetooth VID (Vendor ID) of the device.
+        /// </summary>
+        [JsonPropertyName("vid")]
+        public int Vid { get; set; }
+    }
+
     public sealed class PipeId
     {
         /// <summary>

@@ -1,5 +1,3 @@
-using LensControlService.DfuExecution.Helpers;
-
 namespace LensControlService.DfuExecution.SoftwareUpdate.LensDesktop;
 
 public interface ILensDesktopInstaller

@@ -249,6 +249,23 @@ internal sealed class ClientHandler : IMessageSender, IDisposable
             case RequestPrimaryDevice:
                 subscription.Publish(new GetPrimaryDeviceRequested());
                 break;
+            case GetAvailableDeviceFirmware request:
+                subscription.Publish(new GetAvailableDeviceFirmwareRequested { Request = request });
+                break;
+            case ScheduleDfu request:
+                subscription.Publish(new ScheduleDfuRequested
+                {
+                    Id = Guid.NewGuid(), DeviceId = request.DeviceId, DfuType = request.DfuType, IsTimeToExecuteDfu = true,
+                    FirmwareVersion = request.FirmwareVersion, FirmwareId = request.FirmwareId, FirmwareUrl = request.FirmwareUrl,
+                    FirmwareFile = request.FirmwareFile, LanguageId = request.LanguageId,
+                });
+                break;
+            case CancelDfu request:
+                subscription.Publish(new DfuCancellationRequested { DfuRequestId = request.DfuRequestId });
+                break;
+            case PostponeDfu request:
+                subscription.Publish(new PostponeDFURequested { DeviceId = request.DeviceId });
+                break;
             case CollectMIRIVOLogs request:
                 subscription.Publish(new RequestMIRIVOLogs { RequestId = request.RequestId });
                 break;

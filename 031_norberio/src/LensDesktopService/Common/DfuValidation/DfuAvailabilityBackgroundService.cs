@@ -10,7 +10,13 @@ using LensControlService.LensServiceApi.Messages;
 using LensControlService.Utilities;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Device;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using ClientRegistered = LensControlService.Events.ClientRegistered;
+using DeviceAttached = LensControlService.Events.DeviceAttached;
+using DeviceDetached = LensControlService.Events.DeviceDetached;
+using DeviceUpdated = LensControlService.Events.DeviceUpdated;
 
 namespace LensControlService.DfuValidation;
 
@@ -1135,8 +1141,8 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
             try
             {
                 var awaitForEventData = new AwaitForEventData(policyReceived, $"{PolicyReceivedEventName} {deviceData.DeviceId}",
-                    maxLengthInSeconds: dfuOptions.Value.AwaitForPoliciesMaxLengthInSeconds,
-                    retryIntervalInSeconds: dfuOptions.Value.AwaitForPoliciesRetryIntervalInSeconds);
+                    AwaitForEventMaxLengthInSeconds: dfuOptions.Value.AwaitForPoliciesMaxLengthInSeconds,
+                    AwaitForEventRetryIntervalInSeconds: dfuOptions.Value.AwaitForPoliciesRetryIntervalInSeconds);
 
                 var awaiter = serviceProvider.GetRequiredService<IEventAwaiter>();
                 if (!await awaiter.AwaitForEventAsync(awaitForEventData, gracefulShutdownToken))

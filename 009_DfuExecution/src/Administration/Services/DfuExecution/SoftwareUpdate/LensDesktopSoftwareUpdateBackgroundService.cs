@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using LensControlService.Events;
+using ClientRegistered = LensControlService.Events.ClientRegistered;
 using LensControlService.Interfaces;
 using LensControlService.Interfaces.ClientContext;
 using LensControlService.Interfaces.Configuration;

@@ -11,7 +11,7 @@ public static partial class DependencyInjection
 {
     public static IServiceCollection UseWUSDfuExecution(this IServiceCollection services)
     {
-        services.AddSingleton<IFileSystemWatcher, FileSystemWatcher>();
+        services.AddSingleton<IFileSystemWatcher, LensControlService.Utilities.Wrappers.FileSystemWatcher>();
         services.AddSingleton<IImpersonationImportedMethodsHelper, ImpersonationImportedMethodsHelper>();
         services.AddSingleton<IProcessServices, WindowsProcessServices>();
         services.AddSingleton<IWindowsIdentity, WindowsIdentity>();

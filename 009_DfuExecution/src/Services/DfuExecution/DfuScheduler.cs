@@ -1,0 +1,153 @@
+using System.Collections.Concurrent;
+using LensControlService.Events;
+using LensControlService.Interfaces.Configuration;
+using LensControlService.LensServiceApi.Messages;
+using LensControlService.Utilities;
+using LensControlService.Utilities.ConfigurationOptions;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace LensControlService.DfuExecution;
+
+/// <summary>
+/// Keeps the devices that can take a firmware update and runs their update requests one after another, each through
+/// a <see cref="DfuRequestHandler"/>. A request is announced Scheduled; at its turn the device is prepared (Preparing),
+/// and after StandaloneDfu:AdditionalDelayBeforeDfuInSeconds the handler gets the firmware and runs the executor. The
+/// request ends Completed, Failed or Cancelled; it can be cancelled until the executor runs.
+/// </summary>
+internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
+{
+    private readonly IServiceProvider serviceProvider;
+    private readonly ISubscription subscription;
+    private readonly ConstantsOptions constantsOptions;
+    private readonly ILogger<DfuScheduler> logger;
+    private readonly TimeSpan delayBeforeDfu;
+    private readonly ConcurrentDictionary<string, DeviceData> devices = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<Guid, DfuData> requests = new();
+    private readonly SemaphoreSlim oneDfuAtATime = new(1, 1);
+
+    public DfuScheduler(IServiceProvider serviceProvider, ISubscription subscription, ConstantsOptions constantsOptions)
+    {
+        this.serviceProvider = serviceProvider;
+        this.subscription = subscription;
+        this.constantsOptions = constantsOptions;
+        this.logger = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<DfuScheduler>();
+        var standaloneDfuOptions = serviceProvider.GetService<IOptions<StandaloneDfuOptions>>()?.Value;
+        this.delayBeforeDfu = TimeSpan.FromSeconds(standaloneDfuOptions?.AdditionalDelayBeforeDfuInSeconds ?? 0);
+    }
+
+    public void AddDevice(DeviceData deviceData) => this.devices[deviceData.DeviceId] = deviceData;
+
+    public void RemoveDevice(string deviceId) => this.devices.TryRemove(deviceId, out _);
+
+    public DeviceData? GetDevice(string deviceId) => this.devices.GetValueOrDefault(deviceId);
+
+    public IReadOnlyList<DeviceData> GetAllDevices() => [.. this.devices.Values];
+
+    public void ScheduleDfu(ScheduleDfuRequested request)
+    {
+        var status = new DfuStatusChanged
+        {
+            DfuRequestId = request.Id,
+            DeviceId = request.DeviceId,
+            FirmwareVersion = request.FirmwareVersion,
+            ScheduleStatus = DfuStatus.Scheduled,
+        };
+        if (this.GetDevice(request.DeviceId) is not { } deviceData)
+        {
+            this.logger.LogWarning("[Device Update] [{DeviceId}] Cannot schedule DFU {DfuRequestId}: the device is not attached", request.DeviceId, request.Id);
+            this.subscription.Publish(status with { ScheduleStatus = DfuStatus.Failed, FailedToStartStatus = DfuFailedToStartEvents.ConfiguringDeviceFailed });
+            return;
+        }
+
+        var dfuData = new DfuData
+        {
+            Request = request,
+            DeviceData = deviceData,
+            LanguageId = request.LanguageId,
+            StatusChange = status with { LensDeviceId = deviceData.LensDeviceId },
+        };
+        if (!this.requests.TryAdd(request.Id, dfuData))
+        {
+            return;
+        }
+
+        this.logger.LogInformation("[Device Update] [{DeviceId}] DFU {DfuRequestId} scheduled ({DfuType})", request.DeviceId, request.Id, request.DfuType);
+        this.subscription.Publish(dfuData.StatusChange);
+        _ = Task.Run(() => this.RunAsync(dfuData));
+    }
+
+    /// <summary>
+    /// Cancels a request that waits for its turn, is being prepared or downloads its firmware.
+    /// </summary>
+    public void CancelDfu(Guid dfuRequestId)
+    {
+        if (this.requests.TryGetValue(dfuRequestId, out var dfuData))
+        {
+            this.logger.LogInformation("[Device Update] [{DeviceId}] Cancelling DFU {DfuRequestId}", dfuData.DeviceData.DeviceId, dfuRequestId);
+            dfuData.Cancellation.Cancel();
+        }
+    }
+
+    /// <summary>
+    /// The device of a request could not be prepared for its update: the request fails before it starts.
+    /// </summary>
+    public void PreparingForDfuFailedStatusUpdate(string deviceId)
+    {
+        foreach (var dfuData in this.requests.Values.Where(d => d.DeviceData.DeviceId == deviceId))
+        {
+            dfuData.StatusChange = dfuData.StatusChange with { FailedToStartStatus = DfuFailedToStartEvents.ConfiguringDeviceFailed };
+            dfuData.Cancellation.Cancel();
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var dfuData in this.requests.Values)
+        {
+            dfuData.Cancellation.Cancel();
+        }
+    }
+
+    private async Task RunAsync(DfuData dfuData)
+    {
+        var result = DfuStatus.Cancelled;
+        try
+        {
+            await this.oneDfuAtATime.WaitAsync(dfuData.Cancellation.Token);
+            try
+            {
+                this.subscription.Publish(dfuData.StatusChange with { ScheduleStatus = DfuStatus.Preparing });
+                await Task.Delay(this.delayBeforeDfu, dfuData.Cancellation.Token);
+                var handler = new DfuRequestHandler(this.serviceProvider, this.subscription, dfuData, dfuData.Cancellation, this.constantsOptions);
+                result = await handler.ExecuteDfuRequest();
+            }
+            finally
+            {
+                this.oneDfuAtATime.Release();
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            this.logger.LogError(ex, "[Device Update] [{DeviceId}] DFU {DfuRequestId} failed", dfuData.DeviceData.DeviceId, dfuData.Request.Id);
+            result = DfuStatus.Failed;
+        }
+        finally
+        {
+            this.requests.TryRemove(dfuData.Request.Id, out _);
+        }
+
+        var finalStatus = result switch
+        {
+            DfuStatus.Finished or DfuStatus.NotNeeded => DfuStatus.Completed,
+            DfuStatus.Cancelled when dfuData.StatusChange.FailedToStartStatus is null => DfuStatus.Cancelled,
+            _ => DfuStatus.Failed,
+        };
+        this.logger.LogInformation("[Device Update] [{DeviceId}] DFU {DfuRequestId} ended {Result}", dfuData.DeviceData.DeviceId, dfuData.Request.Id, finalStatus);
+        this.subscription.Publish(dfuData.StatusChange with { ScheduleStatus = finalStatus });
+    }
+}

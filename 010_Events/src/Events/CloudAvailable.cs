@@ -1,0 +1,8 @@
+namespace LensControlService.Events;
+
+/// <summary>
+/// The Lens cloud can be reached again.
+/// </summary>
+public record CloudAvailable : IEvent
+{
+}

@@ -1,0 +1,29 @@
+namespace LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
+
+/// <summary>
+/// A device policy from the Lens cloud: the devices it is for and, under input.com.valnenex, the policy itself.
+/// </summary>
+public sealed class C10Policy
+{
+    public string DeviceToUpdateId { get; init; } = "";
+    public List<string> DeviceIds { get; init; } = [];
+    public InputSchema Input { get; init; } = new();
+
+    public List<string> GetDeviceIds() => [.. DeviceIds];
+
+    public sealed class InputSchema
+    {
+        public ComSchema Com { get; init; } = new();
+    }
+
+    public sealed class ComSchema
+    {
+        public string DeviceToUpdateId { get; init; } = "";
+        public ValnenexSchema Valnenex { get; init; } = new();
+    }
+
+    public sealed class ValnenexSchema
+    {
+        public SoftwareUpdateSchema? SoftwareUpdate { get; init; }
+    }
+}
