@@ -81,10 +81,11 @@ public static class Program
         builder.Services.UseConstantsOptions(configuration);
         builder.Services.AddSingleton<IBus, ConcurrentBus>();
 
-        // Storage: files only in the allowed folders, which include the configured ProgramData folder.
+        // Storage: files only in the allowed folders, which include the configured ProgramData folder and product catalogue.
         builder.Services.AddSingleton(Options.Create(new FileSystemSecurityOptions
         {
-            AllowedBasePaths = [.. PathSafety.DefaultAllowedBasePaths, configuration["Constants:ProgramDataPath"]!],
+            AllowedBasePaths = [.. PathSafety.DefaultAllowedBasePaths, configuration["Constants:ProgramDataPath"]!,
+                .. configuration["Lens:ProductCatalogPath"] is { Length: > 0 } catalogPath ? [catalogPath] : Array.Empty<string>()],
         }));
         builder.Services.AddSingleton<IFileSystem, SecureFileSystem>();
         builder.Services.UseProgramDataDatabase(configuration).UseObjectDatabase().UseProtectedStorage();

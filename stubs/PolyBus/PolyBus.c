@@ -5,7 +5,8 @@
  * it lists the attached ones, keeps their settings in memory, answers each request from that state and reports
  * attach, detach, updates and setting changes through the registered callback, from a thread of its own.
  * Own code, written from the callers' requests and wire format, not from the vendor's library.
- * POST /simulator/attach and /simulator/detach plug the file's devices in and out.
+ * POST /simulator/attach and /simulator/detach plug the file's devices in and out. A firmware version that the
+ * firmware updater stand-in (stubs/Updater) records in the file is taken over: the device restarts (detach, attach).
  */
 #define _GNU_SOURCE
 #include <cjson/cJSON.h>
@@ -16,6 +17,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/stat.h>
+#include <time.h>
 
 #define API __attribute__((visibility("default")))
 #define get cJSON_GetObjectItemCaseSensitive
@@ -79,6 +82,43 @@ static void post(bus *b, cJSON *msg)
     cJSON_Delete(msg);
 }
 
+static cJSON *load_devices(void);
+static cJSON *device_json(const cJSON *d, const char *event);
+static char devices_path[4096]; /* the device file, as load_devices found it */
+static struct timespec devices_changed;
+
+/* Takes over the firmware versions that the firmware updater stand-in wrote into the device file: the device
+   restarts with it, gone (detached) until the next call, a second later. */
+static void firmware_from_file(bus *b)
+{
+    struct stat st;
+    cJSON *d;
+    cJSON_ArrayForEach(d, b->devices) {
+        if (cJSON_IsTrue(get(d, "restarting"))) {
+            cJSON_DeleteItemFromObjectCaseSensitive(d, "restarting");
+            put(d, "attached", cJSON_CreateTrue());
+            post(b, device_json(d, "DEVICE_ATTACHED"));
+        }
+    }
+    if (!*devices_path || stat(devices_path, &st) ||
+        (st.st_mtim.tv_sec == devices_changed.tv_sec && st.st_mtim.tv_nsec == devices_changed.tv_nsec))
+        return;
+    cJSON *file = load_devices();
+    cJSON_ArrayForEach(d, b->devices) {
+        cJSON *props = get(d, "properties");
+        const char *now = str(get(find(get(file, "devices"), "device_id", str(d, "device_id")), "properties"), "FirmwareVersion");
+        if (props && now && !is(now, str(props, "FirmwareVersion"))) {
+            put(props, "FirmwareVersion", cJSON_CreateString(now));
+            if (cJSON_IsTrue(get(d, "attached"))) {
+                put(d, "attached", cJSON_CreateFalse());
+                put(d, "restarting", cJSON_CreateTrue());
+                post(b, device_json(d, "DEVICE_DETACHED"));
+            }
+        }
+    }
+    cJSON_Delete(file);
+}
+
 static void *pump(void *arg)
 {
     bus *b = arg;
@@ -86,7 +126,11 @@ static void *pump(void *arg)
     while (!b->stop) {
         note *n = b->head;
         if (!n) {
-            pthread_cond_wait(&b->wake, &b->lock);
+            struct timespec until;
+            clock_gettime(CLOCK_REALTIME, &until);
+            until.tv_sec++;
+            if (pthread_cond_timedwait(&b->wake, &b->lock, &until))
+                firmware_from_file(b);
             continue;
         }
         if (!(b->head = n->next))
@@ -419,6 +463,10 @@ static cJSON *load_devices(void)
                  info.dli_fname);
         path = here;
     }
+    struct stat st;
+    snprintf(devices_path, sizeof devices_path, "%s", path);
+    if (!stat(path, &st))
+        devices_changed = st.st_mtim;
     FILE *f = fopen(path, "rb");
     if (!f)
         return NULL;

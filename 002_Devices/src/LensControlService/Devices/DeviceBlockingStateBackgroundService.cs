@@ -189,6 +189,7 @@ namespace LensControlService.Devices
             }
             // when the schedule status is in a terminal state, set the device dfu in progress state to false.
             else if (status.ScheduleStatus == DfuStatus.Success ||
+                     status.ScheduleStatus == DfuStatus.Completed ||
                      status.ScheduleStatus == DfuStatus.Failed ||
                      status.ScheduleStatus == DfuStatus.Cancelled ||
                      status.ScheduleStatus == DfuStatus.None ||

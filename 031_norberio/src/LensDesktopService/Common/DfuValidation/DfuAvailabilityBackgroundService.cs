@@ -550,7 +550,7 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
     {
         logger.LogDebug("[{DeviceId}] DfuStatusChanged received: ScheduleStatus={ScheduleStatus}", changed.DeviceId, changed.ScheduleStatus);
 
-        if (changed.ScheduleStatus == DfuStatus.Success)
+        if (changed.ScheduleStatus is DfuStatus.Success or DfuStatus.Completed)
         {
             logger.LogInformation("[{DeviceId}] DFU succeeded - clearing postpone status", changed.DeviceId);
             postponeManager.HandleDfuSucceeded(changed.DeviceId);
