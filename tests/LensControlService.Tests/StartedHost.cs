@@ -53,6 +53,8 @@ public sealed class StartedHost : IAsyncDisposable
 
     public void Publish(IEvent request) => probe!.Publish(request);
 
+    public bool Received<T>(Func<T, bool> match) where T : IEvent => events.OfType<T>().Any(match);
+
     public async Task<T> WaitFor<T>(Func<T, bool>? match = null) where T : IEvent
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);

@@ -49,7 +49,7 @@ public class SocketServerTests
         return client;
     }
 
-    private static async Task<T> WaitFor<T>(ConcurrentQueue<JsonMessage> received, Func<T, bool> match)
+    internal static async Task<T> WaitFor<T>(ConcurrentQueue<JsonMessage> received, Func<T, bool> match)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < deadline; await Task.Delay(20))
         {

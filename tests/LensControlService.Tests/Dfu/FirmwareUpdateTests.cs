@@ -1,0 +1,149 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using LensControlService.Events;
+using LensControlService.Interfaces.Database;
+using LensControlService.JsonMessageClient;
+using LensControlService.LensServiceApi.Messages;
+using LensControlService.Utilities;
+using Microsoft.Extensions.Logging.Abstractions;
+using ClientRegistered = LensControlService.LensServiceApi.Messages.ClientRegistered;
+
+namespace LensControlService.Tests.Dfu;
+
+/// <summary>
+/// Firmware updates as the service's start joins them: availability, the updater stand-in's runs, postpone and
+/// cancel, over the PolyBus stand-in and the local product catalogue.
+/// </summary>
+public class FirmwareUpdateTests
+{
+    private static JsonSocketClient Connect(StartedHost host, ConcurrentQueue<JsonMessage> received)
+    {
+        Assembly.Load("Messages");
+        var client = new JsonSocketClient(NullLogger<JsonSocketClient>.Instance, host.Get<IKeyValueDatabase>());
+        var registration = new RegisterClient { Name = "firmware test" };
+        void Receive<T>() where T : JsonMessage
+        {
+            client.RegisterMessageHandler<T>(received.Enqueue);
+            registration.SubscribeTo<T>();
+        }
+
+        Receive<ClientRegistered>();
+        Receive<DeviceDFUStatus>();
+        Receive<DfuExecutionStatus>();
+        client.Connected += () => client.Send(registration);
+        client.Start();
+        return client;
+    }
+
+    private static Task<T> WaitFor<T>(ConcurrentQueue<JsonMessage> received, Func<T, bool> match) => SocketServer.SocketServerTests.WaitFor(received, match);
+
+    [Fact]
+    public async Task AClientSeesNewerFirmwareUpdatesTheHeadsetAndASecondUpdateIsNotNeeded()
+    {
+        await using var started = await FirmwareUpdateHost.StartAsync();
+        var received = new ConcurrentQueue<JsonMessage>();
+        var client = Connect(started.Host, received);
+        await WaitFor<ClientRegistered>(received, _ => true);
+
+        client.Send(new GetAvailableNewerDFU());
+        await WaitFor<DeviceDFUStatus>(received, s => s.DeviceId == started.HeadsetId && s.Version == "1.5.2" && s.Statuses.Contains(DFUWarning.IsNewerFirmwareAvailable));
+        client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.Latest });
+        await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Progress == "50");
+        await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.Completed);
+        // The headset restarted with 1.5.2, the newest firmware of the catalogue.
+        await WaitFor<DeviceDFUStatus>(received, s => s.DeviceId == started.HeadsetId && s.Version == "1.5.2" && s.Statuses.Contains(DFUWarning.IsDeviceFirmwareSameAsNewestAvailable));
+
+        await started.WaitUntilNoDfuRunsAsync();
+        client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.Latest });
+        await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.NotNeeded);
+        client.Stop();
+    }
+
+    [Fact]
+    public async Task APostponedUpdateIsOfferedAsPostponedAndACancelledOneNeverRuns()
+    {
+        await using var started = await FirmwareUpdateHost.StartAsync("--StandaloneDfu:AdditionalDelayBeforeDfuInSeconds=3");
+        var received = new ConcurrentQueue<JsonMessage>();
+        var client = Connect(started.Host, received);
+        await WaitFor<ClientRegistered>(received, _ => true);
+
+        client.Send(new PostponeDfu { DeviceId = started.HeadsetId });
+        await WaitFor<DeviceDFUStatus>(received, s => s.DeviceId == started.HeadsetId && s.Statuses.Contains(DFUWarning.Postponed));
+
+        client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.Latest });
+        var scheduled = await WaitFor<DfuExecutionStatus>(received, s => s.Status == DfuStatus.Preparing);
+        client.Send(new CancelDfu { DfuRequestId = scheduled.DfuRequestId });
+        await WaitFor<DfuExecutionStatus>(received, s => s.DfuRequestId == scheduled.DfuRequestId && s.Status == DfuStatus.Cancelled);
+        await Task.Delay(TimeSpan.FromSeconds(4));
+        Assert.DoesNotContain(received.OfType<DfuExecutionStatus>(), s => s.DfuRequestId == scheduled.DfuRequestId && s.Status == DfuStatus.InProcess);
+        client.Stop();
+    }
+
+    [Fact]
+    public async Task TheUpdatersExitCodesAndOutputBecomeTheUpdatesStatuses()
+    {
+        await using var started = await FirmwareUpdateHost.StartAsync();
+        var host = started.Host;
+
+        async Task<DfuStatusChanged> UpdateAsync(string firmwareFile, DfuStatus expected, string languageId = "")
+        {
+            await started.WaitUntilNoDfuRunsAsync();
+            var id = Guid.NewGuid();
+            host.Publish(new ScheduleDfuRequested
+            {
+                Id = id, DeviceId = started.HeadsetId, DfuType = DfuExecutionType.CustomFile, FirmwareFile = firmwareFile,
+                LanguageId = languageId, IsTimeToExecuteDfu = true,
+            });
+            var status = await host.WaitFor<DfuStatusChanged>(s => s.DfuRequestId == id && s.ExecutorReturn is not null);
+            Assert.Equal(expected, status.ScheduleStatus);
+            await host.WaitFor<DfuStatusChanged>(s => s.DfuRequestId == id && s.ScheduleStatus is DfuStatus.Completed or DfuStatus.Failed);
+            return status;
+        }
+
+        Assert.Equal(42, (await UpdateAsync(FirmwareUpdateHost.Package(new { version = "1.4.0", seconds = 0 }), DfuStatus.NotNeeded)).ExecutorReturn);
+        Assert.Equal(49, (await UpdateAsync(FirmwareUpdateHost.Package(new { version = "1.5.2", languages = new[] { "en-US" }, seconds = 0 }), DfuStatus.FirmwareMissingLanguage, "fr-FR")).ExecutorReturn);
+        string notAPackage = Path.Combine(Directory.CreateTempSubdirectory("lcs-firmware-").FullName, "dfu.zip");
+        File.WriteAllText(notAPackage, "not a zip archive");
+        var failed = await UpdateAsync(notAPackage, DfuStatus.Failed);
+        Assert.Equal((1, DfuFailedInProcessEvents.GenericDfuFailure), (failed.ExecutorReturn, failed.DfuFailedInProcessStatus));
+
+        var finished = await UpdateAsync(FirmwareUpdateHost.Package(new { version = "1.5.2", replug = true, seconds = 0 }), DfuStatus.Finished);
+        Assert.Equal(0, finished.ExecutorReturn);
+        await host.WaitFor<DfuStatusChanged>(s => s.DfuRequestId == finished.DfuRequestId && s.Progress == "100");
+        await host.WaitFor<DeviceRequestedToBeReplugged>(r => r.RequestId == finished.DfuRequestId);
+    }
+
+    [Fact]
+    public async Task ACallOrALowBatteryBlocksTheUpdateAndAPolicyLimitsThePostpones()
+    {
+        await using var started = await FirmwareUpdateHost.StartAsync("--Service:ConfigurationFlavor=Lens Desktop");
+        var host = started.Host;
+        string headset = started.HeadsetId;
+        await host.WaitFor<DeviceDFUStatusResponse>(s => s.DeviceId == headset && s.Statuses.Contains(DFUWarning.IsNewerFirmwareAvailable));
+
+        // A check that is running when the state changes misses it: ask again until the answer shows it.
+        async Task RecheckUntilAsync(DFUWarning warning)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); !host.Received<DeviceDFUStatusResponse>(s => s.DeviceId == headset && s.Statuses.Contains(warning)); await Task.Delay(300))
+            {
+                Assert.True(DateTime.UtcNow < deadline, $"no {warning} was reported");
+                host.Publish(new GetAvailableNewerDFURequest { DeviceId = headset });
+            }
+        }
+
+        host.Publish(new SoftphoneInCallUpdated { InCall = true });
+        await RecheckUntilAsync(DFUWarning.CallInProgressError);
+        host.Publish(new SoftphoneInCallUpdated { InCall = false });
+        host.Publish(new DfuBatterySufficiencyChanged { DeviceId = headset, Sufficient = false });
+        await RecheckUntilAsync(DFUWarning.BatteryLowError);
+        host.Publish(new DfuBatterySufficiencyChanged { DeviceId = headset, Sufficient = true });
+
+        // Lens Desktop registered with the cloud, a policy that allows one postpone: the first postpones, the second updates.
+        host.Publish(new ApplicationDeviceRegistered { ApplicationId = "lens-desktop", Component = "Lens Desktop" });
+        host.Publish(new PoliciesUpdatePostponeChanged { DeviceId = headset, LensDeviceId = "lens-headset", AllowUpdatePostponeTimes = 1, UseLatest = true });
+        host.Publish(new PostponeDFURequested { DeviceId = headset });
+        await host.WaitFor<DeviceDFUStatusResponse>(s => s.DeviceId == headset && s.Statuses.Contains(DFUWarning.Postponed) && s.Statuses.Contains(DFUWarning.UserInPolicyExperience));
+        host.Publish(new PostponeDFURequested { DeviceId = headset });
+        await host.WaitFor<ScheduleDfuRequested>(r => r.DeviceId == headset && r.PolicyRequested);
+    }
+}
