@@ -1,8 +1,6 @@
 namespace LensControlService.Events;
 
 /// <summary>
-/// The Lens cloud can be reached again.
+/// The Lens cloud can be reached.
 /// </summary>
-public record CloudAvailable : IEvent
-{
-}
+public record CloudAvailable : IEvent;

@@ -1,7 +1,7 @@
 namespace LensControlService.Interfaces;
 
 /// <summary>
-/// The release channel that this installation follows, if any.
+/// The release channel whose software this machine takes, or null for the general release.
 /// </summary>
 public interface IChannelProvider
 {
