@@ -190,6 +190,9 @@ public static class Program
         if (OperatingSystem.IsWindows())
         {
             builder.Services.UseWindowsDesktopInstaller().UseWUSDfuExecution();
+
+            // The HP pairing filter driver's watcher starts the pairing app through UseWUSDfuExecution's UiAppStarter.
+            builder.Services.UseBluetoothDeviceWatcher();
         }
         else if (OperatingSystem.IsMacOS())
         {
