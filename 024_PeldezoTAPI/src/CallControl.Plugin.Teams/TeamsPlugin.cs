@@ -120,7 +120,7 @@ namespace CallControl.Plugin.Teams
                 //Answer call only if ringing
                 if (callState.Ringing)
                 {
-                    SendTeamsCommand(TeamsCommand.HOOK_OFF);
+                    SendTeamsCommand(TeamsCommand.HookOff);
                 }
             }
             catch (Exception ex)
@@ -139,7 +139,7 @@ namespace CallControl.Plugin.Teams
                 //Can only end if in call - not on hold
                 if (callState.InCall && callState.OnHold == false)
                 {
-                    SendTeamsCommand(TeamsCommand.HOOK_ON);
+                    SendTeamsCommand(TeamsCommand.HookOn);
                 }
             }
             catch (Exception ex)
@@ -158,7 +158,7 @@ namespace CallControl.Plugin.Teams
                 //Flash only if already in call - send hold command
                 if (callState.InCall)
                 {
-                    SendTeamsCommand(TeamsCommand.HOLD_ON);
+                    SendTeamsCommand(TeamsCommand.Flash);
                 }
             }
             catch (Exception ex)
@@ -177,7 +177,7 @@ namespace CallControl.Plugin.Teams
                 //Can only put on hold if in call - not on hold already
                 if (callState.InCall && callState.OnHold == false)
                 {
-                    SendTeamsCommand(TeamsCommand.HOLD_ON);
+                    SendTeamsCommand(TeamsCommand.Flash);
                 }
             }
             catch (Exception ex)
@@ -197,7 +197,7 @@ namespace CallControl.Plugin.Teams
                 //Reject call only if ringing
                 if (callState.Ringing)
                 {
-                    SendTeamsCommand(TeamsCommand.REJECT);
+                    SendTeamsCommand(TeamsCommand.Reject);
                 }
             }
             catch (Exception ex)
@@ -216,7 +216,7 @@ namespace CallControl.Plugin.Teams
                 //Resume only if on hold
                 if (callState.InCall && callState.OnHold)
                 {
-                    SendTeamsCommand(TeamsCommand.HOLD_ON); // Send Hold ON to toggle on resume
+                    SendTeamsCommand(TeamsCommand.Flash); // Send Hold ON to toggle on resume
                 }
             }
             catch (Exception ex)
@@ -332,35 +332,35 @@ namespace CallControl.Plugin.Teams
 
                 switch (teamsEvent)
                 {
-                    case TeamsEvent.HOOK_OFF:
+                    case TeamsEvent.HookOff:
                         OnTeamsHookOff();
                         return;
 
-                    case TeamsEvent.HOOK_ON:
+                    case TeamsEvent.HookOn:
                         OnTeamsHookOn();
                         return;
 
-                    case TeamsEvent.RING_ON:
+                    case TeamsEvent.RingOn:
                         OnTeamsRingOn();
                         return;
 
-                    case TeamsEvent.RING_OFF:
+                    case TeamsEvent.RingOff:
                         OnTeamsRingOff();
                         return;
 
-                    case TeamsEvent.HOLD_ON:
+                    case TeamsEvent.HoldOn:
                         OnTeamsHoldOn();
                         return;
 
-                    case TeamsEvent.HOLD_OFF:
+                    case TeamsEvent.HoldOff:
                         OnTeamsHoldOff();
                         return;
 
-                    case TeamsEvent.MUTE_ON:
+                    case TeamsEvent.MuteOn:
                         OnTeamsMuteOn();
                         return;
 
-                    case TeamsEvent.MUTE_OFF:
+                    case TeamsEvent.MuteOff:
                         OnTeamsMuteOff();
                         return;
                 }

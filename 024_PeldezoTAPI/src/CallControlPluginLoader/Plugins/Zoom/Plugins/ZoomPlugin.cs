@@ -1,4 +1,3 @@
-using CallControl.Common;
 using CallControl.Utilities.Event;
 using Microsoft.Extensions.Logging;
 

@@ -1,0 +1,11 @@
+namespace CallControl.Plugin.Webex
+{
+    /// <summary>
+    /// The kind of a <see cref="WebexMessage"/>.
+    /// </summary>
+    public enum WebexMessageType
+    {
+        CallEvent,
+        DeviceEvent
+    }
+}
