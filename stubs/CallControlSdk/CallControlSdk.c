@@ -9,6 +9,10 @@
  *   hook    the call button: answers an incoming call, ends an active, outgoing or held one
  *   mute    the mute button: toggles the headset's mute and reports Mute or Unmute
  *   answer terminate reject hold resume redial flash disconnect: that SDK event as it stands
+ *   teams <hookoff|hookon|ringon|ringoff|holdon|holdoff|muteon|muteoff>: Microsoft Teams' call state, which the
+ *           headset mirrors to the app as an internal event (the Teams stand-in writes these lines)
+ * The Teams commands that the app sends through the headset (hook off, hook on, flash, reject) go to Teams over the
+ * headset's HID link; here Teams' answer is played too: the headset mirrors the state Teams then takes.
  * Own code, written from the binding's calls and comments, not from the vendor's library.
  */
 #define _GNU_SOURCE
@@ -27,20 +31,22 @@
 
 /* The binding's enums, in their order (023). */
 enum sdk_event { ANSWER, TERMINATE, REJECT, HOLD, RESUME, REDIAL, FLASH, MUTE, UNMUTE, DISCONNECT, CONNECT_SUCCESS, CONNECT_FAILED };
-enum internal_event { EXCLUSIVE_ENABLED, EXCLUSIVE_DISABLED };
-enum internal_command { EXCLUSIVE_INC, EXCLUSIVE_DEC, EXCLUSIVE_CLEAR };
+enum internal_event { EXCLUSIVE_ENABLED, EXCLUSIVE_DISABLED, MIRROR_HOOK_OFF, MIRROR_HOOK_ON, MIRROR_RING_ON, MIRROR_RING_OFF,
+                      MIRROR_HOLD_ON, MIRROR_HOLD_OFF, MIRROR_MUTE_ON, MIRROR_MUTE_OFF };
+enum internal_command { EXCLUSIVE_INC, EXCLUSIVE_DEC, EXCLUSIVE_CLEAR, MOC_HOOK_OFF, MOC_HOOK_ON, MOC_FLASH, HID2_REJECT };
 enum protocol { STANDARD = 1, EXCLUSIVE = 2 };
 enum call_state { IDLE, INCOMING, OUTGOING, ACTIVE, ACTIVE_AND_INCOMING, ACTIVE_AND_HELD, HELD };
 enum log_level { LOG_DEBUG, LOG_INFO, LOG_WARNING, LOG_ERROR };
 static const char *const event_names[] = { "answer", "terminate", "reject", "hold", "resume", "redial", "flash",
                                             "mute", "unmute", "disconnect", "connectsuccess", "connectfailed" };
+static const char *const mirror_names[] = { "hookoff", "hookon", "ringon", "ringoff", "holdon", "holdoff", "muteon", "muteoff" };
 static const char *const state_names[] = { "Idle", "Incoming", "Outgoing", "Active", "ActiveAndIncoming", "ActiveAndHeld", "Held" };
 
 typedef void (*event_handler)(int event, uint32_t handle);
 typedef void (*logging_handler)(const char *message);
 
 typedef struct {
-    int used, connected, muted, exclusive;
+    int used, connected, muted, exclusive, teams_held;
     int32_t call_state;
     char device_id[128];
     event_handler events;
@@ -166,6 +172,30 @@ static void press(const char *button, const char *serial)
         say("no connected headset %s for button '%s'", serial ? serial : "", button);
 }
 
+/* Teams' call state, mirrored by the headsets to the app. */
+static void mirror(const char *name, const char *serial)
+{
+    int event = -1;
+    for (int m = 0; name && m < 8; m++)
+        if (!strcasecmp(name, mirror_names[m]))
+            event = MIRROR_HOOK_OFF + m;
+    if (event < 0) {
+        say("unknown Teams state '%s'", name ? name : "");
+        return;
+    }
+    pthread_mutex_lock(&lock);
+    for (uint32_t h = 1; h <= MAX_HANDLES; h++) {
+        softphone *s = &phones[h];
+        if (!s->used || !s->connected || !s->internal_events || (serial && strcasecmp(serial, s->device_id)))
+            continue;
+        if (event == MIRROR_HOLD_ON || event == MIRROR_HOLD_OFF || event == MIRROR_HOOK_ON)
+            s->teams_held = event == MIRROR_HOLD_ON;
+        raise_locked(h, event, 1);
+    }
+    pthread_mutex_unlock(&lock);
+    say("Teams: %s", name);
+}
+
 static void *read_input(void *path)
 {
     char line[256];
@@ -175,8 +205,11 @@ static void *read_input(void *path)
             return NULL;
         while (fgets(line, sizeof line, f)) {
             char *save, *button = strtok_r(line, " \t\r\n", &save);
-            if (button)
-                press(button, strtok_r(NULL, " \t\r\n", &save));
+            char *argument = button ? strtok_r(NULL, " \t\r\n", &save) : NULL;
+            if (button && !strcasecmp(button, "teams"))
+                mirror(argument, strtok_r(NULL, " \t\r\n", &save));
+            else if (button)
+                press(button, argument);
         }
         fclose(f);
     }
@@ -340,16 +373,27 @@ API const char *ccsdk_internal_get_device_id(uint32_t handle)
     return id;
 }
 
-/* Exclusive mode: the headset takes it on an increment and leaves it on a decrement or clear, then says so. */
+/* Exclusive mode: the headset takes it on an increment and leaves it on a decrement or clear, then says so.
+ * Teams commands: Teams follows them, and the headset mirrors the state it takes. */
 API uint8_t ccsdk_internal_send_command(uint32_t handle, int32_t command)
 {
+    static const char *const teams_commands[] = { "hook off", "hook on", "flash", "reject" };
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
-    int ok = s && s->connected && command >= EXCLUSIVE_INC && command <= EXCLUSIVE_CLEAR;
-    if (ok) {
+    int ok = s && s->connected && command >= EXCLUSIVE_INC && command <= HID2_REJECT;
+    if (ok && command <= EXCLUSIVE_CLEAR) {
         s->exclusive = command == EXCLUSIVE_INC;
         if (s->internal_events)
             raise_locked(handle, s->exclusive ? EXCLUSIVE_ENABLED : EXCLUSIVE_DISABLED, 1);
+    } else if (ok && s->internal_events) {
+        int event = command == MOC_HOOK_OFF ? MIRROR_HOOK_OFF : command == MOC_HOOK_ON ? MIRROR_HOOK_ON
+                  : command == HID2_REJECT ? MIRROR_RING_OFF : s->teams_held ? MIRROR_HOLD_OFF : MIRROR_HOLD_ON;
+        if (command == MOC_FLASH || command == MOC_HOOK_ON)
+            s->teams_held = command == MOC_FLASH && !s->teams_held;
+        raise_locked(handle, event, 1);
+        pthread_mutex_unlock(&lock);
+        say("%s: to Teams: %s; Teams: %s", s->device_id, teams_commands[command - MOC_HOOK_OFF], mirror_names[event - MIRROR_HOOK_OFF]);
+        return ok;
     }
     pthread_mutex_unlock(&lock);
     if (s && !ok)
