@@ -33,7 +33,8 @@
 enum sdk_event { ANSWER, TERMINATE, REJECT, HOLD, RESUME, REDIAL, FLASH, MUTE, UNMUTE, DISCONNECT, CONNECT_SUCCESS, CONNECT_FAILED };
 enum internal_event { EXCLUSIVE_ENABLED, EXCLUSIVE_DISABLED, MIRROR_HOOK_OFF, MIRROR_HOOK_ON, MIRROR_RING_ON, MIRROR_RING_OFF,
                       MIRROR_HOLD_ON, MIRROR_HOLD_OFF, MIRROR_MUTE_ON, MIRROR_MUTE_OFF };
-enum internal_command { EXCLUSIVE_INC, EXCLUSIVE_DEC, EXCLUSIVE_CLEAR, MOC_HOOK_OFF, MOC_HOOK_ON, MOC_FLASH, HID2_REJECT };
+enum internal_command { EXCLUSIVE_INC, EXCLUSIVE_DEC, EXCLUSIVE_CLEAR, MOC_HOOK_OFF, MOC_HOOK_ON, MOC_FLASH, HID2_REJECT,
+                        HID2_LINK_UP, HID2_LINK_DOWN };
 enum protocol { STANDARD = 1, EXCLUSIVE = 2 };
 enum call_state { IDLE, INCOMING, OUTGOING, ACTIVE, ACTIVE_AND_INCOMING, ACTIVE_AND_HELD, HELD };
 enum log_level { LOG_DEBUG, LOG_INFO, LOG_WARNING, LOG_ERROR };
@@ -374,13 +375,18 @@ API const char *ccsdk_internal_get_device_id(uint32_t handle)
 }
 
 /* Exclusive mode: the headset takes it on an increment and leaves it on a decrement or clear, then says so.
- * Teams commands: Teams follows them, and the headset mirrors the state it takes. */
+ * Teams commands: Teams follows them, and the headset mirrors the state it takes. The radio link just goes up or down. */
 API uint8_t ccsdk_internal_send_command(uint32_t handle, int32_t command)
 {
     static const char *const teams_commands[] = { "hook off", "hook on", "flash", "reject" };
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
-    int ok = s && s->connected && command >= EXCLUSIVE_INC && command <= HID2_REJECT;
+    int ok = s && s->connected && command >= EXCLUSIVE_INC && command <= HID2_LINK_DOWN;
+    if (ok && command >= HID2_LINK_UP) {
+        pthread_mutex_unlock(&lock);
+        say("%s: radio link %s", s->device_id, command == HID2_LINK_UP ? "up" : "down");
+        return ok;
+    }
     if (ok && command <= EXCLUSIVE_CLEAR) {
         s->exclusive = command == EXCLUSIVE_INC;
         if (s->internal_events)

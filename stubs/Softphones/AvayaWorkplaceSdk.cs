@@ -48,7 +48,7 @@ public sealed class AvayaWorkplaceSdk(string device) : SoftphonePeer("Avaya Work
 
     protected override void Report(CallAction action)
     {
-        muted = action == CallAction.Mute || (muted && action != CallAction.Unmute);
+        muted = action == CallAction.Mute || (muted && action is not (CallAction.Unmute or CallAction.Ring or CallAction.Dial));
         Send(new AvayaResponse { UpdatedEvent = new CallUpdatedEvent { Call = Call(action) } });
     }
 

@@ -24,20 +24,20 @@ if (args.Length == 0 || !peers.TryGetValue(args[0], out var create))
 }
 
 var peer = create(args.Length > 1 ? args[1] : "Poly Blackwire 8225");
+using var stop = new CancellationTokenSource();
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, e => { e.Cancel = true; stop.Cancel(); });
+Console.WriteLine($"{peer.ProcessName} stand-in for {args[0]} with headset \"{peer.Device}\"; actions: ring, dial, answer, hold, resume, mute, unmute, end");
+var running = peer.RunAsync(stop.Token);
 try
 {
-    // The process name that the app's process watcher looks for (Linux: the name of the process's main thread).
+    // Once the link is up: the process name that the app's process watcher looks for (Linux: the main thread's name).
     File.WriteAllText("/proc/self/comm", peer.ProcessName);
 }
 catch (IOException)
 {
 }
 
-using var stop = new CancellationTokenSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
-using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, e => { e.Cancel = true; stop.Cancel(); });
-Console.WriteLine($"{peer.ProcessName} stand-in for {args[0]} with headset \"{peer.Device}\"; actions: ring, dial, answer, hold, resume, mute, unmute, end");
-var running = peer.RunAsync(stop.Token);
 _ = Task.Run(() =>
 {
     while (Console.ReadLine() is { } line)
