@@ -9,7 +9,11 @@ namespace Softphones;
 public abstract class BinaryPipePeer<T>(string processName, string device) : SoftphonePeer(processName, device) where T : struct
 {
     private readonly object writeLock = new();
+    private readonly TaskCompletionSource linked = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private Stream? pipe;
+
+    /// <summary>Done once the link to the plugin is up for the first time.</summary>
+    public Task Linked => linked.Task;
 
     /// <summary>Connects to the plugin's pipe, or waits until the plugin connects.</summary>
     protected abstract Task<Stream> ConnectAsync(CancellationToken token);
@@ -27,6 +31,7 @@ public abstract class BinaryPipePeer<T>(string processName, string device) : Sof
         {
             await using var connected = await ConnectAsync(token);
             pipe = connected;
+            linked.TrySetResult();
             Print("connected to the plugin");
             OnConnected();
             try

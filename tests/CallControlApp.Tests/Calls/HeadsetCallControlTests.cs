@@ -3,17 +3,19 @@ using CallControl.ActiveDevices;
 using CallControl.CallControlProvider;
 using CallControl.Calls;
 using CallControl.Devices;
+using CallControl.Plugin.Teams;
 using CallControl.Services;
 using CallControl.Softphones;
 using LensControlService.Utilities;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CallControlApp.Tests.Calls;
 
 /// <summary>
 /// A softphone's calls on a headset of the Call Control SDK stand-in, through the app's device connection, call
 /// manager and device action router as the app's start registers them; the headset's buttons are pressed on the
-/// stand-in's control input.
+/// stand-in's control input. The headset mirrors Microsoft Teams' call state, which the Teams plugin follows.
 /// </summary>
 public sealed class HeadsetCallControlTests : IDisposable
 {
@@ -91,6 +93,39 @@ public sealed class HeadsetCallControlTests : IDisposable
 
         Assert.Null(softphone.NextCommand(TimeSpan.FromMilliseconds(500)));
         Assert.Empty(inCall);
+    }
+
+    [Fact]
+    public void TeamsPluginFollowsTeamsCallMirroredByTheHeadset()
+    {
+        const string deviceId = "usb:047F:AC27:1-1.4";
+        var teamsApi = new TeamsApi(services.GetRequiredService<IDeviceConnectionManager>(), NullLogger<TeamsApi>.Instance);
+        ConnectHeadset(deviceId, "BW8225T0009");
+        using var plugin = new TeamsPlugin(NullLogger<TeamsPlugin>.Instance, Teams, PluginId.TEAMS, "Microsoft Teams", teamsApi);
+        var reports = new BlockingCollection<string>();
+        plugin.IncomingCallRinging += (_, _) => reports.Add("Ringing");
+        plugin.CallAccepted += (_, _) => reports.Add("Accepted");
+        plugin.CallHeld += (_, _) => reports.Add("Held");
+        plugin.CallResumed += (_, _) => reports.Add("Resumed");
+        plugin.Muted += _ => reports.Add("Muted");
+        plugin.AllCallsEnded += _ => reports.Add("Ended");
+        string Next() => reports.TryTake(out var report, TimeSpan.FromSeconds(5)) ? report : "nothing";
+        Assert.True(plugin.Initialize());
+        plugin.SetActiveDevice(new SoftphoneActiveDeviceInfo { DeviceId = deviceId, DeviceName = "Headset", DevicePid = 0, SerialNumber = "BW8225T0009", SystemPath = "" });
+
+        // Teams rings; the plugin answers through the headset; Teams holds; the plugin resumes; Teams mutes; the plugin ends.
+        SdkControlInput.Press("teams ringon BW8225T0009");
+        Assert.Equal("Ringing", Next());
+        plugin.SendAnswerCallRequest(Guid.Empty);
+        Assert.Equal("Accepted", Next());
+        SdkControlInput.Press("teams holdon BW8225T0009");
+        Assert.Equal("Held", Next());
+        plugin.SendResumeCallRequest(Guid.Empty);
+        Assert.Equal("Resumed", Next());
+        SdkControlInput.Press("teams muteon BW8225T0009");
+        Assert.Equal("Muted", Next());
+        plugin.SendEndCallRequest(Guid.Empty);
+        Assert.Equal("Ended", Next());
     }
 
     private void ConnectHeadset(string deviceId, string serialNumber)
