@@ -124,6 +124,10 @@ public sealed class AvayaWorkplaceSdk(string device) : SoftphonePeer("Avaya Work
             {
                 pipe?.Write(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(response, JsonOptions) + "\0"));
                 pipe?.Flush();
+
+                // The plugin reads one message at a time, as a Windows message-mode pipe delivers them; a Unix socket
+                // joins messages sent together, so the stand-in leaves a pause after each.
+                Thread.Sleep(100);
             }
             catch (IOException e)
             {

@@ -1,6 +1,6 @@
 // Stand-in for the Zoom client, which the Zoom SDK library connects to (here the library's stand-in, stubs/ZoomSdk,
-// over the Unix socket of env ZOOM_SDK_CHANNEL, else /tmp/zoom_sdk_channel): it tells the library its version and
-// selected headset, reports its call as audio events and follows the plugin's audio commands.
+// over the Unix socket of env ZOOM_SDK_CHANNEL, else /tmp/zoom_sdk_channel): it tells the library its version,
+// names its headset when asked, reports its call as audio events and follows the plugin's audio commands.
 using System.Net.Sockets;
 using CallControl.Plugin.Zoom;
 
@@ -28,7 +28,6 @@ public sealed class ZoomClient(string device) : SoftphonePeer("Zoom", device)
             channel = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
             Print("the Zoom SDK library connected");
             Write($"version {typeof(ZoomClient).Assembly.GetName().Version}");
-            Event(ZoomAudioCmdData.ZoomAudio_SelectDevice, Device);
             while (await reader.ReadLineAsync(token) is { } line)
             {
                 OnLine(line);

@@ -16,6 +16,7 @@ namespace CallControlApp.Tests.Plugins;
 /// the plugin answers it, the softphone holds and resumes it, the plugin mutes and ends it; the plugin reports each
 /// step as the call manager expects it.
 /// </summary>
+[Collection("Softphone pipes")]
 public sealed class SoftphonePluginTests : IDisposable
 {
     private const string Headset = "Poly Blackwire 8225";
@@ -98,7 +99,6 @@ public sealed class SoftphonePluginTests : IDisposable
         Record(plugin);
 
         Assert.True(plugin.Initialize());
-        Assert.Equal("DeviceSelected", Next().Event);
         Assert.Equal("DeviceSelected", Next().Event);
 
         FollowACall(plugin, zoom, ended: "CallEnded");
