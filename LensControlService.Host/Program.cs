@@ -6,6 +6,7 @@ using LensControlService.CloudConnectivity;
 using LensControlService.CloudConnectivity.GraphQl;
 using LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 using LensControlService.CloudConnectivity.GraphQl.MemoryCache;
+using LensControlService.DfuValidation;
 using LensControlService.Events;
 using LensControlService.Events.Implementation;
 using LensControlService.Interfaces;
@@ -21,6 +22,7 @@ using LensControlService.Utilities.Security;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -89,10 +91,11 @@ public static class Program
         builder.Services.UseConstantsOptions(configuration);
         builder.Services.AddSingleton<IBus, ConcurrentBus>();
 
-        // Storage: files only in the allowed folders, which include the configured ProgramData folder.
+        // Storage: files only in the allowed folders, which include the configured ProgramData folder and product catalogue.
         builder.Services.AddSingleton(Options.Create(new FileSystemSecurityOptions
         {
-            AllowedBasePaths = [.. PathSafety.DefaultAllowedBasePaths, configuration["Constants:ProgramDataPath"]!],
+            AllowedBasePaths = [.. PathSafety.DefaultAllowedBasePaths, configuration["Constants:ProgramDataPath"]!,
+                .. configuration["Lens:ProductCatalogPath"] is { Length: > 0 } catalogPath ? [catalogPath] : Array.Empty<string>()],
         }));
         builder.Services.AddSingleton<IFileSystem, SecureFileSystem>();
         builder.Services.UseProgramDataDatabase(configuration).UseObjectDatabase().UseProtectedStorage();
@@ -171,6 +174,32 @@ public static class Program
 
         builder.Services.UseSystemEvents().UseInCallStateEvents().UseDeviceSettingsMonitor(configuration);
 
+        // Firmware updates (parts 009, 011, 013, 017, 021, 031): availability, policies, execution through the
+        // executors of {Constants:NugetRootPath}/eDfu, stuck-DFU recovery, analytics; firmware files from the catalogue.
+        builder.Services.UseDfuOptions(configuration).UseServiceOptions(configuration).UseAutomaticUpdateWindowOptions(configuration)
+            .UseSilentAudioOptions(configuration).UseServiceUpdateOptions(configuration)
+            .Configure<StandaloneDfuOptions>(configuration.GetSection(StandaloneDfuOptions.SectionName))
+            .AddSingleton<ITaskHelper, TaskHelper>()
+            .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>()
+            .AddSingleton<ITargetFirmwareResolver, TargetFirmwareResolver>()
+            .AddSingleton<IDfuAvailabilityWarningsProcessor, DfuAvailabilityWarningsProcessor>()
+            .AddSingleton<IPostponeDfuManager, PostponeDfuManager>()
+            .AddHostedService<DfuBatteryReadinessBackgroundService>()
+            .AddHostedService<DfuAvailabilityBackgroundService>()
+            .UseDfuExecution().UseStuckDfuRecovery().UseDevicePolicies().UseAnalyticsTelemetry()
+            .TryAddSingleton<IChannelProvider, ChannelProvider>();
+        if (OperatingSystem.IsWindows())
+        {
+            builder.Services.UseWindowsDesktopInstaller().UseWUSDfuExecution();
+
+            // The HP pairing filter driver's watcher starts the pairing app through UseWUSDfuExecution's UiAppStarter.
+            builder.Services.UseBluetoothDeviceWatcher();
+        }
+        else if (OperatingSystem.IsMacOS())
+        {
+            builder.Services.UseMacDesktopInstaller();
+        }
+
         // Lens messaging when the settings name the cloud: registration with the Lens cloud (with the system
         // database's tenant token) and its IoT hub, device reports, telemetry forwarding, log upload, and the cloud's
         // device settings policies.
@@ -229,6 +258,7 @@ public static class Program
             ["Constants:InstallerLogsTempPath"] = Path.Combine(Path.GetTempPath(), "Valnenex"),
             ["Constants:NightlyInstallerLogsPath"] = Path.Combine(programDataPath, "Installer", "Nightly"),
             ["Constants:AdminInstallerLogsPath"] = Path.Combine(programDataPath, "Installer", "Admin"),
+            ["Constants:NugetRootPath"] = AppContext.BaseDirectory,
             ["Constants:LocalDataPath"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valnenex"),
         };
         configuration.AddInMemoryCollection(defaults.Where(entry => configuration[entry.Key] is null));

@@ -6,8 +6,9 @@
  * attach, detach, updates and setting changes through the registered callback, from a thread of its own.
  * Own code, written from the callers' requests and wire format, not from the vendor's library.
  * POST /simulator/attach and /simulator/detach plug the file's devices in and out, and so does changing a
- * device's "attached" flag in the file while it runs: the file is read again when it changes (only that flag).
- * A rebooted device detaches and attaches again a few seconds later.
+ * device's "attached" flag in the file while it runs: the file is read again when it changes (that flag only, and
+ * the firmware version below). A rebooted device detaches and attaches again a few seconds later. A device's firmware
+ * version changed in the file (by the firmware updater stand-in, stubs/Updater) is taken over: the device reboots.
  */
 #define _GNU_SOURCE
 #include <cjson/cJSON.h>
@@ -87,6 +88,9 @@ static void post(bus *b, cJSON *msg)
 static void replug_from_file(bus *b);
 
 static void restart_rebooted(bus *b);
+
+/* The device leaves, and pump() brings it back when it has restarted. */
+static void reboot(bus *b, cJSON *d);
 
 static void *pump(void *arg)
 {
@@ -338,10 +342,8 @@ static int device_request(bus *b, cJSON *d, const char *method, const char *res,
     }
     if (!is(method, "POST"))
         FAIL(NOT_IMPLEMENTED, "unknown request");
-    if (is(res, "/device/reboot")) { /* the device leaves, and pump() brings it back when it has restarted */
-        put(d, "attached", cJSON_CreateFalse());
-        put(d, "rebooted_at", cJSON_CreateNumber((double)time(NULL)));
-        post(b, device_json(d, "DEVICE_DETACHED"));
+    if (is(res, "/device/reboot")) {
+        reboot(b, d);
         return OK;
     }
     if (is(res, "/device/reset")) {
@@ -467,6 +469,13 @@ static cJSON *load_devices(const char *path, struct timespec *changed)
     return doc;
 }
 
+static void reboot(bus *b, cJSON *d)
+{
+    put(d, "attached", cJSON_CreateFalse());
+    put(d, "rebooted_at", cJSON_CreateNumber((double)time(NULL)));
+    post(b, device_json(d, "DEVICE_DETACHED"));
+}
+
 /* Under the lock: attaches again each device whose reboot began REBOOT_SECONDS ago. */
 #define REBOOT_SECONDS 3
 static void restart_rebooted(bus *b)
@@ -482,7 +491,8 @@ static void restart_rebooted(bus *b)
     }
 }
 
-/* Under the lock: when the device file has changed, plugs each device in or out as its "attached" flag says. */
+/* Under the lock: when the device file has changed, plugs each device in or out as its "attached" flag says, and
+   takes over a new firmware version, with which the device reboots. */
 static void replug_from_file(bus *b)
 {
     struct stat st;
@@ -500,6 +510,13 @@ static void replug_from_file(bus *b)
         if (mine && cJSON_IsBool(get(d, "attached")) && cJSON_IsTrue(get(mine, "attached")) != attach) {
             put(mine, "attached", cJSON_CreateBool(attach));
             post(b, device_json(mine, attach ? "DEVICE_ATTACHED" : "DEVICE_DETACHED"));
+        }
+        cJSON *props = get(mine, "properties");
+        const char *firmware = str(get(d, "properties"), "FirmwareVersion");
+        if (props && firmware && !is(firmware, str(props, "FirmwareVersion"))) {
+            put(props, "FirmwareVersion", cJSON_CreateString(firmware));
+            if (cJSON_IsTrue(get(mine, "attached")))
+                reboot(b, mine);
         }
     }
     cJSON_Delete(file);

@@ -25,7 +25,8 @@ public class LensMessagingTests
         var jwt = await cloud.Service.WaitFor<GetJWTForTenantTokenResponse>();
         var state = await cloud.WaitForMessageAsync(message => EventType(message) == "DeviceInfo.deviceInfoState");
         var settings = await cloud.WaitForMessageAsync(message => EventType(message) == "Zoo.entityUpdate"
-            && message["payload"]!["value"]!["eventData"]!["entity_id"]!.GetValue<string>() == "bw8225a0117");
+            && message["payload"]!["value"]!["eventData"]!["entity_id"]!.GetValue<string>() == "bw8225a0117"
+            && message["payload"]!["value"]!["eventData"]!["data"]!["com"]!["valnenex"]!["general"] is not null);
         await cloud.QueueAsync(new JsonObject
         {
             ["name"] = "devicePolicy",
