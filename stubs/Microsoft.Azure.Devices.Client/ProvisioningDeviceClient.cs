@@ -36,11 +36,7 @@ public sealed class ProvisioningDeviceClient
 /// <summary>Stand-in for the provisioning service's answer: the device and the hub it is assigned to.</summary>
 public sealed class DeviceRegistrationResult
 {
-    public string RegistrationId { get; set; } = "";
-
     public string? DeviceId { get; set; }
 
     public string? AssignedHub { get; set; }
-
-    public string Status { get; set; } = "";
 }

@@ -15,7 +15,7 @@ public static class SharedAccessSignature
         return $"SharedAccessSignature sr={encodedResource}&sig={WebUtility.UrlEncode(Sign(base64Key, encodedResource, expiry))}&se={expiry}";
     }
 
-    public static string Sign(string base64Key, string encodedResource, long expiry)
+    private static string Sign(string base64Key, string encodedResource, long expiry)
     {
         using var hmac = new HMACSHA256(Convert.FromBase64String(base64Key));
         return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes($"{encodedResource}\n{expiry}")));
