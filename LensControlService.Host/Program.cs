@@ -127,8 +127,9 @@ public static class Program
         // else to the local product catalogue.
         var lensSection = configuration.GetSection("Lens");
         builder.Services.Configure<LensOptions>(lensSection);
-        if (!lensSection.GetValue<bool>(nameof(LensOptions.DisableCloudConnectivity))
-            && lensSection.GetChildren().Any(environment => !string.IsNullOrEmpty(environment["GraphQlEndPoint"])))
+        bool cloudConnected = !lensSection.GetValue<bool>(nameof(LensOptions.DisableCloudConnectivity))
+            && lensSection.GetChildren().Any(environment => !string.IsNullOrEmpty(environment["GraphQlEndPoint"]));
+        if (cloudConnected)
         {
             builder.Services.Configure<MemoryCacheConfiguration>(configuration.GetSection("MemoryCache"))
                 .Configure<CloudNetworkAvailabilityOptions>(configuration.GetSection(CloudNetworkAvailabilityOptions.Section))
@@ -203,8 +204,7 @@ public static class Program
         // Lens messaging when the settings name the cloud: registration with the Lens cloud (with the system
         // database's tenant token) and its IoT hub, device reports, telemetry forwarding, log upload, and the cloud's
         // device settings policies.
-        if (!lensSection.GetValue<bool>(nameof(LensOptions.DisableCloudConnectivity))
-            && lensSection.GetChildren().Any(environment => !string.IsNullOrEmpty(environment["GraphQlEndPoint"])))
+        if (cloudConnected)
         {
             builder.Services.UseLensOptions(configuration)
                 .UseTelemetryForwarderCompliance(configuration)

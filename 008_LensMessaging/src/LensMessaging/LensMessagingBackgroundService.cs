@@ -85,7 +85,8 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
             .RegisterBlocking<DevicePolicyUpdateReceived>(this.deviceSettingsProcessor.ProcessTelemetrySettings)
             .RegisterBlocking<ApplicationSettingsUpdated>(settings => this.deviceSettingsProcessor.ProcessAppSettings(this.applicationId, settings))
             .RegisterBlocking<DeviceSoftwareSettingsUpdated>(settings => this.deviceSettingsProcessor.ProcessDeviceSoftwareSettings(this.applicationId, settings))
-            .RegisterBlocking<LensAnalyticsReport>(this.lensMessageSender.SendLensAnalyticsMessage);
+            .RegisterBlocking<LensAnalyticsReport>(this.lensMessageSender.SendLensAnalyticsMessage)
+            .RegisterBlocking<DeviceFaceTrackingUpdated>(this.lensMessageSender.SendFaceTrackingInfoMessage);
     }
 
     protected override void Shutdown(CancellationToken ungracefulShutdownToken)

@@ -122,11 +122,11 @@ public class FirmwareUpdateTests
         await host.WaitFor<DeviceDFUStatusResponse>(s => s.DeviceId == headset && s.Statuses.Contains(DFUWarning.IsNewerFirmwareAvailable));
 
         // A check that is running when the state changes misses it: ask again until the answer shows it.
-        async Task RecheckUntilAsync(DFUWarning warning)
+        async Task RecheckUntilAsync(params DFUWarning[] warnings)
         {
-            for (var deadline = DateTime.UtcNow.AddSeconds(20); !host.Events<DeviceDFUStatusResponse>().Any(s => s.DeviceId == headset && s.Statuses.Contains(warning)); await Task.Delay(300))
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); !host.Events<DeviceDFUStatusResponse>().Any(s => s.DeviceId == headset && warnings.All(s.Statuses.Contains)); await Task.Delay(300))
             {
-                Assert.True(DateTime.UtcNow < deadline, $"no {warning} was reported");
+                Assert.True(DateTime.UtcNow < deadline, $"no {string.Join(", ", warnings)} was reported");
                 host.Publish(new GetAvailableNewerDFURequest { DeviceId = headset });
             }
         }
@@ -142,7 +142,7 @@ public class FirmwareUpdateTests
         host.Publish(new ApplicationDeviceRegistered { ApplicationId = "lens-desktop", Component = "Lens Desktop" });
         host.Publish(new PoliciesUpdatePostponeChanged { DeviceId = headset, LensDeviceId = "lens-headset", AllowUpdatePostponeTimes = 1, UseLatest = true });
         host.Publish(new PostponeDFURequested { DeviceId = headset });
-        await host.WaitFor<DeviceDFUStatusResponse>(s => s.DeviceId == headset && s.Statuses.Contains(DFUWarning.Postponed) && s.Statuses.Contains(DFUWarning.UserInPolicyExperience));
+        await RecheckUntilAsync(DFUWarning.Postponed, DFUWarning.UserInPolicyExperience);
         Assert.DoesNotContain(host.Events<ScheduleDfuRequested>(), r => r.DeviceId == headset);
         host.Publish(new PostponeDFURequested { DeviceId = headset });
         await host.WaitFor<ScheduleDfuRequested>(r => r.DeviceId == headset && r.PolicyRequested);

@@ -28,6 +28,7 @@ internal sealed class ValnenexBusLibrary : IDeviceLibrary, IDeviceOperations, ID
     private readonly IPolyBusDll dll;
     private readonly ValnenexBusNotificationsRouter router;
     private readonly ValnenexBusRequestBuilder requestBuilder = new();
+    private readonly ReaderWriterLockSlim contextInUse = new(); // requests read the context, Dispose frees it
     private IntPtr context;
 
     public ValnenexBusLibrary(ILogger<ValnenexBusLibrary> logger, ISettingsMetadataCache settingsMetadataCache,
@@ -180,10 +181,18 @@ internal sealed class ValnenexBusLibrary : IDeviceLibrary, IDeviceOperations, ID
     public void Dispose()
     {
         router.Dispose();
-        if (context != IntPtr.Zero)
+        contextInUse.EnterWriteLock();
+        try
         {
-            dll.poly_cleanup_context(context);
-            context = IntPtr.Zero;
+            if (context != IntPtr.Zero)
+            {
+                dll.poly_cleanup_context(context);
+                context = IntPtr.Zero;
+            }
+        }
+        finally
+        {
+            contextInUse.ExitWriteLock();
         }
     }
 
@@ -205,6 +214,7 @@ internal sealed class ValnenexBusLibrary : IDeviceLibrary, IDeviceOperations, ID
     {
         byte[] json = [.. JsonSerializer.SerializeToUtf8Bytes<object>(request, DefaultJsonOptions.Serialize), 0];
         IntPtr response = IntPtr.Zero;
+        contextInUse.EnterReadLock();
         var result = dll.poly_bus_request(context, json, ref response);
         try
         {
@@ -220,6 +230,8 @@ internal sealed class ValnenexBusLibrary : IDeviceLibrary, IDeviceOperations, ID
             {
                 dll.poly_bus_free(context, response);
             }
+
+            contextInUse.ExitReadLock();
         }
     }
 
