@@ -2,6 +2,7 @@
 // connects to: it takes the plugin's registration and JSON call requests (each ended by a NUL), answers them with the
 // call's new state and reports the user's calls as call updated events.
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -12,10 +13,11 @@ namespace Softphones;
 public sealed class AvayaWorkplaceSdk(string device) : SoftphonePeer("Avaya Workplace", device)
 {
     private const string Vendor = "vnd.avaya.clientresources.";
+    private const ulong TIOCOUTQ = 0x5411;
     private static readonly JsonSerializerOptions JsonOptions = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
     private readonly object writeLock = new();
     private bool muted;
-    private Stream? pipe;
+    private NamedPipeServerStream? pipe;
 
     public override async Task RunAsync(CancellationToken token)
     {
@@ -99,6 +101,13 @@ public sealed class AvayaWorkplaceSdk(string device) : SoftphonePeer("Avaya Work
         Send(answer);
     }
 
+    /// <summary>The bytes sent on the pipe's socket that the plugin has not read yet.</summary>
+    private static int Unread(NamedPipeServerStream pipe) =>
+        ioctl((int)pipe.SafePipeHandle.DangerousGetHandle(), TIOCOUTQ, out int queued) == 0 ? queued : 0;
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int ioctl(int fd, ulong request, out int value);
+
     private AvayaCallInfo Call(CallAction action) => new()
     {
         CallId = CallId.ToString(),
@@ -126,8 +135,11 @@ public sealed class AvayaWorkplaceSdk(string device) : SoftphonePeer("Avaya Work
                 pipe?.Flush();
 
                 // The plugin reads one message at a time, as a Windows message-mode pipe delivers them; a Unix socket
-                // joins messages sent together, so the stand-in leaves a pause after each.
-                Thread.Sleep(100);
+                // joins messages sent together, so the stand-in sends the next one only when the plugin has read this one.
+                for (var waited = 0; pipe is { IsConnected: true } && Unread(pipe) > 0 && waited < 5000; waited += 5)
+                {
+                    Thread.Sleep(5);
+                }
             }
             catch (IOException e)
             {
