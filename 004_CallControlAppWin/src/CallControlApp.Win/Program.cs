@@ -48,7 +48,7 @@ internal sealed class Program : ProgramBase
 
     protected override string GetProgramDataPath()
     {
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fabrikam");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valnenex");
     }
 
     protected override void AddPlatformServices(IServiceCollection services)
