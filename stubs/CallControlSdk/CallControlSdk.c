@@ -7,12 +7,13 @@
  * The headsets' buttons are a control input: a FIFO (env CALL_CONTROL_SDK_INPUT, else /tmp/call_control_sdk_input)
  * that takes lines "<button> [serial]" (the serial picks one headset, else every connected one):
  *   hook    the call button: answers an incoming call, ends an active, outgoing or held one
- *   mute    the mute button: toggles the headset's mute and reports Mute or Unmute
+ *   mute    the mute button: toggles the headset's mute and reports Mute or Unmute (the call state Idle unmutes it)
  *   answer terminate reject hold resume redial flash disconnect: that SDK event as it stands
  *   teams <hookoff|hookon|ringon|ringoff|holdon|holdoff|muteon|muteoff>: Microsoft Teams' call state, which the
  *           headset mirrors to the app as an internal event (the Teams stand-in writes these lines)
  * The Teams commands that the app sends through the headset (hook off, hook on, flash, reject) go to Teams over the
- * headset's HID link; here Teams' answer is played too: the headset mirrors the state Teams then takes.
+ * headset's HID link; here Teams' answer is played too: the headset mirrors the state Teams then takes. Each command
+ * also goes as a datagram to the Unix socket "<control input>.teams", where the Teams stand-in follows it.
  * Own code, written from the binding's calls and comments, not from the vendor's library.
  */
 #define _GNU_SOURCE
@@ -24,7 +25,10 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/socket.h>
 #include <sys/stat.h>
+#include <sys/un.h>
+#include <unistd.h>
 
 #define API __attribute__((visibility("default")))
 #define MAX_HANDLES 64
@@ -62,6 +66,7 @@ static softphone phones[MAX_HANDLES + 1]; /* handle 0 means failure */
 static logging_handler log_handler;
 static pending *head, *tail;
 static int started;
+static char input[512];
 
 static void say(const char *format, ...)
 {
@@ -226,7 +231,6 @@ static void start_locked(void)
     pthread_create(&thread, NULL, deliver, NULL);
     pthread_detach(thread);
     const char *path = getenv("CALL_CONTROL_SDK_INPUT");
-    static char input[512];
     snprintf(input, sizeof input, "%s", path && *path ? path : "/tmp/call_control_sdk_input");
     if (mkfifo(input, 0600) && errno != EEXIST) {
         fprintf(stderr, "call_control_internal_sdk: no control input %s: %s\n", input, strerror(errno));
@@ -255,7 +259,7 @@ API uint32_t ccsdk_internal_create_softphone_handle(event_handler events)
     return handle;
 }
 
-static uint8_t connect(uint32_t handle, const char *device_id, event_handler internal_events)
+static uint8_t connect_headset(uint32_t handle, const char *device_id, event_handler internal_events)
 {
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
@@ -277,17 +281,17 @@ static uint8_t connect(uint32_t handle, const char *device_id, event_handler int
 
 API uint8_t ccsdk_internal_connect_softphone(uint32_t handle, const char *serial_number, event_handler internal_events)
 {
-    return connect(handle, serial_number, internal_events);
+    return connect_headset(handle, serial_number, internal_events);
 }
 
 API uint8_t ccsdk_internal_connect_ble_softphone(uint32_t handle, const char *ble_address)
 {
-    return connect(handle, ble_address, NULL);
+    return connect_headset(handle, ble_address, NULL);
 }
 
 API uint8_t ccsdk_internal_connect_ble_softphone_by_name(uint32_t handle, const char *ble_name)
 {
-    return connect(handle, ble_name, NULL);
+    return connect_headset(handle, ble_name, NULL);
 }
 
 API uint8_t ccsdk_internal_disconnect_softphone(uint32_t handle)
@@ -316,8 +320,11 @@ API uint8_t ccsdk_internal_set_call_state(uint32_t handle, int32_t call_state)
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
     int ok = s && s->connected && call_state >= IDLE && call_state <= HELD;
-    if (ok)
+    if (ok) {
         s->call_state = call_state;
+        if (call_state == IDLE) /* a headset drops its mute when its call ends */
+            s->muted = 0;
+    }
     pthread_mutex_unlock(&lock);
     if (ok)
         say("%s: call state %s", s->device_id, state_names[call_state]);
@@ -374,6 +381,19 @@ API const char *ccsdk_internal_get_device_id(uint32_t handle)
     return id;
 }
 
+/* Tells the Teams stand-in, when one listens, a command that the app sent Teams through a headset. */
+static void tell_teams(const char *command)
+{
+    struct sockaddr_un address = { .sun_family = AF_UNIX };
+    if (snprintf(address.sun_path, sizeof address.sun_path, "%s.teams", input) >= (int)sizeof address.sun_path)
+        return;
+    int fd = socket(AF_UNIX, SOCK_DGRAM, 0);
+    if (fd < 0)
+        return;
+    sendto(fd, command, strlen(command), 0, (struct sockaddr *)&address, sizeof address);
+    close(fd);
+}
+
 /* Exclusive mode: the headset takes it on an increment and leaves it on a decrement or clear, then says so.
  * Teams commands: Teams follows them, and the headset mirrors the state it takes. The radio link just goes up or down. */
 API uint8_t ccsdk_internal_send_command(uint32_t handle, int32_t command)
@@ -398,6 +418,7 @@ API uint8_t ccsdk_internal_send_command(uint32_t handle, int32_t command)
             s->teams_held = command == MOC_FLASH && !s->teams_held;
         raise_locked(handle, event, 1);
         pthread_mutex_unlock(&lock);
+        tell_teams(teams_commands[command - MOC_HOOK_OFF]);
         say("%s: to Teams: %s; Teams: %s", s->device_id, teams_commands[command - MOC_HOOK_OFF], mirror_names[event - MIRROR_HOOK_OFF]);
         return ok;
     }

@@ -28,6 +28,9 @@ public abstract class SoftphonePeer(string processName, string device)
     /// <summary>Whether the current call rings and is not answered yet.</summary>
     protected bool Ringing { get; private set; }
 
+    /// <summary>Whether the current call is on hold.</summary>
+    protected bool Held { get; private set; }
+
     /// <summary>Whether the softphone reports a mute change that its plugin asked for (some plugins note it themselves).</summary>
     protected virtual bool ReportsRequestedMute => false;
 
@@ -46,15 +49,16 @@ public abstract class SoftphonePeer(string processName, string device)
         Apply(callAction, true);
     }
 
-    /// <summary>A change that the plugin asked for: the softphone makes it and reports it as it reports the user's.</summary>
-    protected void Follow(CallAction? action)
+    /// <summary>A change that the plugin asked for: the softphone makes it and reports it as it reports the user's,
+    /// unless the plugin's side already has it (<paramref name="report"/> false).</summary>
+    protected void Follow(CallAction? action, bool report = true)
     {
         if (action is not { } callAction || (CallId == 0 && callAction is not (CallAction.Ring or CallAction.Dial)))
         {
             return;
         }
 
-        Apply(callAction, callAction is not (CallAction.Mute or CallAction.Unmute) || ReportsRequestedMute);
+        Apply(callAction, report && (callAction is not (CallAction.Mute or CallAction.Unmute) || ReportsRequestedMute));
     }
 
     /// <summary>Sends the plugin the event of an action on the current call.</summary>
@@ -76,6 +80,7 @@ public abstract class SoftphonePeer(string processName, string device)
         }
 
         Ringing = action == CallAction.Ring || (Ringing && action is CallAction.Mute or CallAction.Unmute);
+        Held = action == CallAction.Hold || (Held && action is CallAction.Mute or CallAction.Unmute);
         if (action == CallAction.End)
         {
             CallId = 0;
