@@ -1,13 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
 using CallControl.CallControlApp;
-using CallControl.CallControlApp.Linux;
-using CallControl.CallControlProvider;
-using CallControl.Devices;
-using CallControl.Plugin.AvayaWorkplace;
-using CallControl.Plugin.Jabber;
-using CallControl.Plugin.Zoom;
-using CallControl.Softphones;
-using CallControl.Utilities;
 using LensControlService.JsonMessageClient;
 using LensControlService.LensServiceApi.Messages;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,8 +10,9 @@ using Softphones;
 namespace CallControlApp.Tests;
 
 /// <summary>
-/// The app's services as its start registers them (004's AppHostBuilder, and the platform services that Program
-/// registers off Windows): once the service has registered the app, a softphone's process starting loads its plugin.
+/// The app as its start builds it (004's ProgramBase, AppHostBuilder and the platform services that Program adds),
+/// with only the service link replaced: once the service has registered the app, a softphone's process starting
+/// loads its plugin.
 /// </summary>
 [Collection("Softphone pipes")]
 public class AppStartTests
@@ -26,40 +20,73 @@ public class AppStartTests
     [Fact]
     public async Task RegisteredAppLoadsThePluginOfASoftphoneThatStarts()
     {
-        var link = new ServiceLink();
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
-        builder.Services.AddCommonServices(builder.Configuration);
-        builder.Services
-            .AddSingleton<IDeviceConnectionManager, DeviceConnectionManager>()
-            .AddSingleton<IDeviceContainerIdResolver, LinuxDeviceContainerIdResolver>()
-            .AddSingleton<ISystemAudioDeviceWatcher, LinuxSystemAudioDeviceWatcher>()
-            .AddSingleton<IProcessEventWatcher, PollingProcessEventWatcher>()
-            .AddSingleton<IZoomSdkDll, ZoomSdkDll>()
-            .AddSingleton<IAvayaIpcFactory, AvayaIpcFactory>()
-            .AddSingleton<ISoftphonePluginFactory, JabberPluginFactory>()
-            .AddSingleton<IMessageClient<JsonMessage>>(link);
-        using var host = builder.Build();
-        await host.StartAsync();
-        using var stop = new CancellationTokenSource();
         var directory = Directory.CreateTempSubdirectory("softphone-");
-        var softphone = Path.Combine(directory.FullName, "CiscoJabber");
-        File.Copy("/bin/sleep", softphone);
-        using var jabberProcess = Process.Start(softphone, "30");
         try
         {
-            link.Connect();
-            link.Deliver(new ClientRegistered { ServiceProductName = "Lens Control Service", ServiceVersion = "1.0" });
-            var jabber = new JabberAddIn("Poly Blackwire 8225");
-            _ = jabber.RunAsync(stop.Token);
+            await new StartedApp(directory.FullName, async link =>
+            {
+                using var stop = new CancellationTokenSource();
+                var softphone = Path.Combine(directory.FullName, "CiscoJabber");
+                File.Copy("/bin/sleep", softphone);
+                using var jabberProcess = Process.Start(softphone, "30");
+                try
+                {
+                    link.Connect();
+                    link.Deliver(new ClientRegistered { ServiceProductName = "Lens Control Service", ServiceVersion = "1.0" });
+                    var jabber = new JabberAddIn("Poly Blackwire 8225");
+                    _ = jabber.RunAsync(stop.Token);
 
-            await jabber.Linked.WaitAsync(TimeSpan.FromSeconds(15));
+                    await jabber.Linked.WaitAsync(TimeSpan.FromSeconds(15));
+                }
+                finally
+                {
+                    jabberProcess.Kill();
+                    stop.Cancel();
+                }
+            }).RunAsync();
         }
         finally
         {
-            jabberProcess.Kill();
-            stop.Cancel();
-            await host.StopAsync();
             directory.Delete(true);
+        }
+    }
+
+    /// <summary>
+    /// The app's start, with its logs and data in a folder of the test, Program's platform services and the test's
+    /// service link; the test runs while the host does.
+    /// </summary>
+    private sealed class StartedApp(string directory, Func<ServiceLink, Task> test) : ProgramBase
+    {
+        private static readonly Type Program = typeof(ProgramBase).Assembly.GetType("CallControl.CallControlApp.Win.Program", true)!;
+        private readonly ServiceLink link = new();
+
+        public Task RunAsync() => RunHostAsync([]);
+
+        protected override string GetLogsDirectory() => directory;
+
+        protected override string GetProgramDataPath() => directory;
+
+        protected override void AddPlatformServices(IServiceCollection services)
+        {
+            Program.GetMethod(nameof(AddPlatformServices), BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(Activator.CreateInstance(Program, true), [services]);
+            services.AddSingleton<IMessageClient<JsonMessage>>(link);
+        }
+
+        protected override async Task OnHostBuiltAsync(IHost host)
+        {
+            using (host)
+            {
+                await host.StartAsync();
+                try
+                {
+                    await test(link);
+                }
+                finally
+                {
+                    await host.StopAsync();
+                }
+            }
         }
     }
 }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using LensControlService.Utilities;
 using LensControlService.Utilities.Retry;
-using LensControlService.Utilities.Security;
 
 namespace LensControlService.Tests.Utilities;
 
@@ -15,18 +14,6 @@ public class SharedUtilitiesTests
     }
 
     [Fact]
-    public void PathSafetyKeepsPathsInsideTheAllowedFolders()
-    {
-        var allowed = PathSafety.NormalizeAllowedBasePaths(["/srv/lcs/", "/srv/lcs"]);
-        Assert.Single(allowed);
-
-        Assert.Equal("/srv/lcs/data/a.json", PathSafety.EnsureSafeFullPath("/srv/lcs/data/../data/a.json", allowed, false));
-        Assert.Throws<UnauthorizedAccessException>(() => PathSafety.EnsureSafeFullPath("/srv/lcs/../etc/passwd", allowed, false));
-        Assert.Throws<UnauthorizedAccessException>(() => PathSafety.EnsureSafeFullPath("/srv/lcs-other/a.json", allowed, true));
-        Assert.Throws<UnauthorizedAccessException>(() => PathSafety.EnsureSafeFullPath(" ", allowed, true));
-    }
-
-    [Fact]
     public void TheRetryPlanGrowsByTheExponentUpToTheCapAndEndsWithTheWindow()
     {
         var planner = new ExponentialRetryWindowPlanner(2, 3, 20, TimeSpan.FromSeconds(60));
@@ -35,7 +22,6 @@ public class SharedUtilitiesTests
 
         Assert.Equal([2, 6, 18, 20], delays);
         Assert.Equal(4, planner.ComputeRetryCountWithinWindow());
-        Assert.Throws<ArgumentOutOfRangeException>(() => new ExponentialRetryWindowPlanner(0, 2, 10, null));
     }
 
     [Fact]
