@@ -13,6 +13,6 @@ public record DeviceSettingUpdateRequested : IEvent
     public List<BusListSettingsValueCompound>? SettingValueCompound { get; init; } = new();
     public bool AutoMode { get; init; }
     public bool? LockSetting { get; init; }
-    public UpdateRequestSource Source { get; init; } = UpdateRequestSource.Client;
+    public UpdateRequestSource Source { get; init; } = UpdateRequestSource.User;
     public string RequestId { get; init; } = "";
 }

@@ -2,6 +2,6 @@ namespace LensControlService.Events;
 
 public enum UpdateRequestSource
 {
-    Client,
+    User,
     Policy,
 }

@@ -636,7 +636,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
 
     private bool CheckIfSettingIsLocked(DeviceSettingUpdateRequested incomingEvent)
     {
-        if (incomingEvent.Source != UpdateRequestSource.Client)
+        if (incomingEvent.Source != UpdateRequestSource.User)
         {
             return false;
         }
