@@ -111,7 +111,7 @@ public sealed class IotHub(GraphQlOperations operations, ILogger<IotHub> logger)
             var device = this.Device(deviceId);
             device.Queued.Enqueue((Guid.NewGuid().ToString("N"), body));
             device.Available.Release();
-            logger.LogInformation("Queued for {DeviceId}: {Kind}", deviceId, Kind(JsonNode.Parse(body)));
+            logger.LogInformation("Queued for {DeviceId}: {Body}", deviceId, body);
             return Results.Accepted();
         });
         app.MapGet("/iothub/blobs", () => Results.Json(this.blobs.ToDictionary(blob => blob.Key, blob => blob.Value.Length)));

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text.Json;
 using LensControlService.CloudConnectivity.LensMessaging;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel;
 using LensControlService.CloudConnectivity.LensMessaging.DataModel.Incoming;
@@ -218,7 +219,15 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
                     continue;
                 }
 
-                await this.router.Route(message, cancellationToken);
+                try
+                {
+                    await this.router.Route(message, cancellationToken);
+                }
+                catch (JsonException exception)
+                {
+                    this.logger.LogWarning(exception, "A Lens cloud message that cannot be read is dropped");
+                }
+
                 await this.lensDeviceClient.CompleteAsync(message, cancellationToken);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)

@@ -27,6 +27,7 @@ public class LensMessagingTests
         var settings = await cloud.WaitForMessageAsync(message => EventType(message) == "Zoo.entityUpdate"
             && message["payload"]!["value"]!["eventData"]!["entity_id"]!.GetValue<string>() == "bw8225a0117"
             && message["payload"]!["value"]!["eventData"]!["data"]!["com"]!["valnenex"]!["general"] is not null);
+        await cloud.QueueAsync("not json");
         await cloud.QueueAsync(new JsonObject
         {
             ["name"] = "devicePolicy",
@@ -100,9 +101,11 @@ public class LensMessagingTests
             return new RegisteredService(process, service);
         }
 
-        public async Task QueueAsync(JsonObject message)
+        public Task QueueAsync(JsonObject message) => QueueAsync(message.ToJsonString());
+
+        public async Task QueueAsync(string message)
         {
-            var content = new StringContent(message.ToJsonString(), Encoding.UTF8, "application/json");
+            var content = new StringContent(message, Encoding.UTF8, "application/json");
             (await Http.PostAsync($"{Process.Address}/iothub/devices/{ApplicationId}/messages", content)).EnsureSuccessStatusCode();
         }
 
