@@ -83,7 +83,6 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
             .RegisterBlocking<DeviceUpdated>(updated => this.UpdateDevice(updated.Properties, "CHANGED"))
             .RegisterBlocking<DeviceDetached>(detached => this.UpdateDevice(detached.Properties with { Attached = false }, "REMOVED"))
             .RegisterBlocking<DeviceSettingsRead>(this.HandleDeviceSettingsRead)
-            .RegisterBlocking<DevicePolicyUpdateReceived>(this.deviceSettingsProcessor.ProcessTelemetrySettings)
             .RegisterBlocking<ApplicationSettingsUpdated>(settings => this.deviceSettingsProcessor.ProcessAppSettings(this.applicationId, settings))
             .RegisterBlocking<DeviceSoftwareSettingsUpdated>(settings => this.deviceSettingsProcessor.ProcessDeviceSoftwareSettings(this.applicationId, settings))
             .RegisterBlocking<LensAnalyticsReport>(this.lensMessageSender.SendLensAnalyticsMessage)
@@ -314,7 +313,9 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
     private Task HandleDevicePolicyAsync(LensDeviceC10PolicyMessage message, CancellationToken cancellationToken)
     {
         this.logger.LogInformation("Device policy {FrameId} from the Lens cloud", message.FrameId);
-        this.subscription.Publish(new DevicePolicyUpdateReceived { Policy = message.Payload.GetRawText() });
+        var policy = new DevicePolicyUpdateReceived { Policy = message.Payload.GetRawText() };
+        this.subscription.Publish(policy);
+        this.deviceSettingsProcessor.ProcessTelemetrySettings(policy);
         this.lensMessageSender.SendC10MessageResponse(message);
         return Task.CompletedTask;
     }

@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using LensControlService.Events;
 using LensControlService.Events.Devices.Settings;
 using LensControlService.Interfaces.Database;
+using LensControlService.LensMessaging.TelemetryForwarder;
 using LensControlService.Tests.CloudConnectivity;
 using LensControlService.Utilities;
 
@@ -18,7 +19,7 @@ public class LensMessagingTests
     private const string Headset = "PLT_BW8225A0117";
 
     [Fact]
-    public async Task TheServiceRegistersGetsTheTenantsTokenReportsItsDevicesAndTheirSettingsAndAPolicySetsAndLocksASetting()
+    public async Task TheServiceRegistersGetsTheTenantsTokenReportsItsDevicesAndTheirSettingsAndAPolicySetsTelemetryAndSetsAndLocksASetting()
     {
         await using var cloud = await RegisteredService.StartAsync();
 
@@ -34,7 +35,8 @@ public class LensMessagingTests
             ["frameId"] = "frame-1",
             ["payload"] = JsonNode.Parse("""
                 {"deviceIds": ["BW8225A0117"],
-                 "input": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "off"}}}},
+                 "input": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "off"},
+                    "management": {"reports_enabled": {"_data": {"value": false}}, "reports_server": {"_data": {"value": "http://127.0.0.1:9/reports"}}}}}},
                  "lockedCapabilities": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "true"}}}}}
                 """),
         });
@@ -47,6 +49,8 @@ public class LensMessagingTests
         // The device's "true" is the cloud's "on", through the translation file DataModel/DeviceSetting.json.
         Assert.Equal("on", settings["payload"]!["value"]!["eventData"]!["data"]!["com"]!["valnenex"]!["general"]!["online_indicator"]!["_data"]!["value"]!.GetValue<string>());
         await cloud.WaitForMessageAsync(message => message["name"]?.GetValue<string>() == "devicePolicyResponse");
+        var telemetry = cloud.Service.Get<ITelemetryConfigurationService>();
+        Assert.Equal((false, "http://127.0.0.1:9/reports"), (telemetry.GetCurrentTelemetryEnabled(), telemetry.GetCurrentTelemetryServer()));
         var refused = await cloud.Service.WaitFor<DeviceSettingUpdated>(updated => updated is { SettingName: "Online Indicator", Status: false });
         Assert.Contains("locked by policy", refused.ErrorDesc);
         cloud.Service.Publish(new DeviceSettingValueRequested { DeviceId = Headset, SettingName = "Online Indicator" });
