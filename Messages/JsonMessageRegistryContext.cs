@@ -48,6 +48,7 @@ namespace Messages;
 [JsonSerializable(typeof(GetDeviceSettingsMetadata))]
 [JsonSerializable(typeof(GetDfuAutomaticUpdateSettings))]
 [JsonSerializable(typeof(GetDfuExecutionStatuses))]
+[JsonSerializable(typeof(GetJWTForTenantToken))]
 [JsonSerializable(typeof(GetMtrOnboardingStatus))]
 [JsonSerializable(typeof(GetMtrSettings))]
 [JsonSerializable(typeof(GetNetworkInformation))]

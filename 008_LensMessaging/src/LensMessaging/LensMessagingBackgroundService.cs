@@ -21,7 +21,7 @@ namespace LensControlService.LensMessaging;
 /// <summary>
 /// The bridge between the bus and the Lens cloud. Once the system information is known and the system database holds
 /// a tenant token, it registers the application (loginless, or as a room) and connects to its IoT hub, then announces
-/// the registration on the bus (with, for a loginless application, the tenant's JSON Web Token for the clients). It reports the application and its devices (state, then each change) and their
+/// the registration on the bus (with, for a loginless application, the tenant's JSON Web Token for the clients, which a client can also ask for). It reports the application and its devices (state, then each change) and their
 /// settings (read when registered and when a device is plugged in), and routes the cloud's messages: device policies and names to the bus, log requests to an upload.
 /// </summary>
 internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundService
@@ -83,6 +83,7 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
             .RegisterBlocking<DeviceUpdated>(updated => this.UpdateDevice(updated.Properties, "CHANGED"))
             .RegisterBlocking<DeviceDetached>(detached => this.UpdateDevice(detached.Properties with { Attached = false }, "REMOVED"))
             .RegisterBlocking<DeviceSettingsRead>(this.HandleDeviceSettingsRead)
+            .RegisterNonBlocking<GetJWTForTenantTokenRequested>(request => this.PublishTenantTokenJwtAsync(request.TenantToken, this.gracefulShutdownToken))
             .RegisterBlocking<ApplicationSettingsUpdated>(settings => this.deviceSettingsProcessor.ProcessAppSettings(this.applicationId, settings))
             .RegisterBlocking<DeviceSoftwareSettingsUpdated>(settings => this.deviceSettingsProcessor.ProcessDeviceSoftwareSettings(this.applicationId, settings))
             .RegisterBlocking<LensAnalyticsReport>(this.lensMessageSender.SendLensAnalyticsMessage)

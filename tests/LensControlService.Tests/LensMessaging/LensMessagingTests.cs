@@ -1,4 +1,7 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using LensControlService.Events;
@@ -19,11 +22,21 @@ public class LensMessagingTests
     private const string Headset = "PLT_BW8225A0117";
 
     [Fact]
-    public async Task TheServiceRegistersGetsTheTenantsTokenReportsItsDevicesAndTheirSettingsAndAPolicySetsTelemetryAndSetsAndLocksASetting()
+    public async Task TheServiceRegistersGetsTheTenantsTokenForALaterClientReportsItsDevicesAndTheirSettingsAndAPolicySetsTelemetryAndSetsAndLocksASetting()
     {
         await using var cloud = await RegisteredService.StartAsync();
 
-        var jwt = await cloud.Service.WaitFor<GetJWTForTenantTokenResponse>();
+        await cloud.Service.WaitFor<GetJWTForTenantTokenResponse>();
+        Assembly.Load("Messages");
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, int.Parse(cloud.Service.Get<IKeyValueDatabase>().Read("SocketPortNumber")));
+        using var reader = new StreamReader(client.GetStream());
+        await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes("""
+            {"Type":"RegisterClient","Message":{"Name":"later","Subscriptions":["TenantTokenJWT"]}}
+            {"Type":"GetJWTForTenantToken","Message":{"TenantToken":"example-tenant-token"}}
+
+            """));
+        var jwt = JsonNode.Parse((await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)))!)!["Message"]!;
         var state = await cloud.WaitForMessageAsync(message => EventType(message) == "DeviceInfo.deviceInfoState");
         var settings = await cloud.WaitForMessageAsync(message => EventType(message) == "Zoo.entityUpdate"
             && message["payload"]!["value"]!["eventData"]!["entity_id"]!.GetValue<string>() == "bw8225a0117"
@@ -43,7 +56,7 @@ public class LensMessagingTests
         await cloud.Service.WaitFor<DeviceSettingUpdated>(updated => updated is { DeviceId: Headset, SettingName: "Online Indicator", Status: true });
         cloud.Service.Publish(new DeviceSettingUpdateRequested { DeviceId = Headset, SettingName = "Online Indicator", SettingValue = true });
 
-        Assert.Equal(("example-tenant-token", 3, ""), (jwt.TenantToken, jwt.JWT.Split('.').Length, jwt.ErrorMessage));
+        Assert.Equal(("example-tenant-token", 3, ""), (jwt["TenantToken"]!.GetValue<string>(), jwt["JWT"]!.GetValue<string>().Split('.').Length, jwt["ErrorMessage"]!.GetValue<string>()));
         var entities = state["payload"]!["value"]!["eventData"]!["entities"]!.AsArray().Select(entity => entity!["device_id"]!.GetValue<string>().ToLowerInvariant());
         Assert.Equal(new[] { cloud.ApplicationId.ToLowerInvariant(), "bw8225a0117", "p15c00342" }.Order(), entities.Order());
         // The device's "true" is the cloud's "on", through the translation file DataModel/DeviceSetting.json.

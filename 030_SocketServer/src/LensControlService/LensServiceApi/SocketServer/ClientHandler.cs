@@ -266,6 +266,9 @@ internal sealed class ClientHandler : IMessageSender, IDisposable
             case PostponeDfu request:
                 subscription.Publish(new PostponeDFURequested { DeviceId = request.DeviceId });
                 break;
+            case GetJWTForTenantToken request:
+                subscription.Publish(new GetJWTForTenantTokenRequested { TenantToken = request.TenantToken });
+                break;
             case CollectMIRIVOLogs request:
                 subscription.Publish(new RequestMIRIVOLogs { RequestId = request.RequestId });
                 break;
