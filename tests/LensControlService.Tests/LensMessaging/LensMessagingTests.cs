@@ -1,9 +1,13 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using LensControlService.Events;
 using LensControlService.Events.Devices.Settings;
 using LensControlService.Interfaces.Database;
+using LensControlService.LensMessaging.TelemetryForwarder;
 using LensControlService.Tests.CloudConnectivity;
 using LensControlService.Utilities;
 
@@ -18,34 +22,48 @@ public class LensMessagingTests
     private const string Headset = "PLT_BW8225A0117";
 
     [Fact]
-    public async Task TheServiceRegistersGetsTheTenantsTokenReportsItsDevicesAndTheirSettingsAndAPolicySetsAndLocksASetting()
+    public async Task TheServiceRegistersGetsTheTenantsTokenForALaterClientReportsItsDevicesAndTheirSettingsAndAPolicySetsTelemetryAndSetsAndLocksASetting()
     {
         await using var cloud = await RegisteredService.StartAsync();
 
-        var jwt = await cloud.Service.WaitFor<GetJWTForTenantTokenResponse>();
+        await cloud.Service.WaitFor<GetJWTForTenantTokenResponse>();
+        Assembly.Load("Messages");
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, int.Parse(cloud.Service.Get<IKeyValueDatabase>().Read("SocketPortNumber")));
+        using var reader = new StreamReader(client.GetStream());
+        await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes("""
+            {"Type":"RegisterClient","Message":{"Name":"later","Subscriptions":["TenantTokenJWT"]}}
+            {"Type":"GetJWTForTenantToken","Message":{"TenantToken":"example-tenant-token"}}
+
+            """));
+        var jwt = JsonNode.Parse((await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)))!)!["Message"]!;
         var state = await cloud.WaitForMessageAsync(message => EventType(message) == "DeviceInfo.deviceInfoState");
         var settings = await cloud.WaitForMessageAsync(message => EventType(message) == "Zoo.entityUpdate"
             && message["payload"]!["value"]!["eventData"]!["entity_id"]!.GetValue<string>() == "bw8225a0117"
             && message["payload"]!["value"]!["eventData"]!["data"]!["com"]!["valnenex"]!["general"] is not null);
+        await cloud.QueueAsync("not json");
         await cloud.QueueAsync(new JsonObject
         {
             ["name"] = "devicePolicy",
             ["frameId"] = "frame-1",
             ["payload"] = JsonNode.Parse("""
                 {"deviceIds": ["BW8225A0117"],
-                 "input": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "off"}}}},
+                 "input": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "off"},
+                    "management": {"reports_enabled": {"_data": {"value": false}}, "reports_server": {"_data": {"value": "http://127.0.0.1:9/reports"}}}}}},
                  "lockedCapabilities": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "true"}}}}}
                 """),
         });
         await cloud.Service.WaitFor<DeviceSettingUpdated>(updated => updated is { DeviceId: Headset, SettingName: "Online Indicator", Status: true });
         cloud.Service.Publish(new DeviceSettingUpdateRequested { DeviceId = Headset, SettingName = "Online Indicator", SettingValue = true });
 
-        Assert.Equal(("example-tenant-token", 3, ""), (jwt.TenantToken, jwt.JWT.Split('.').Length, jwt.ErrorMessage));
+        Assert.Equal(("example-tenant-token", 3, ""), (jwt["TenantToken"]!.GetValue<string>(), jwt["JWT"]!.GetValue<string>().Split('.').Length, jwt["ErrorMessage"]!.GetValue<string>()));
         var entities = state["payload"]!["value"]!["eventData"]!["entities"]!.AsArray().Select(entity => entity!["device_id"]!.GetValue<string>().ToLowerInvariant());
         Assert.Equal(new[] { cloud.ApplicationId.ToLowerInvariant(), "bw8225a0117", "p15c00342" }.Order(), entities.Order());
         // The device's "true" is the cloud's "on", through the translation file DataModel/DeviceSetting.json.
         Assert.Equal("on", settings["payload"]!["value"]!["eventData"]!["data"]!["com"]!["valnenex"]!["general"]!["online_indicator"]!["_data"]!["value"]!.GetValue<string>());
         await cloud.WaitForMessageAsync(message => message["name"]?.GetValue<string>() == "devicePolicyResponse");
+        var telemetry = cloud.Service.Get<ITelemetryConfigurationService>();
+        Assert.Equal((false, "http://127.0.0.1:9/reports"), (telemetry.GetCurrentTelemetryEnabled(), telemetry.GetCurrentTelemetryServer()));
         var refused = await cloud.Service.WaitFor<DeviceSettingUpdated>(updated => updated is { SettingName: "Online Indicator", Status: false });
         Assert.Contains("locked by policy", refused.ErrorDesc);
         cloud.Service.Publish(new DeviceSettingValueRequested { DeviceId = Headset, SettingName = "Online Indicator" });
@@ -100,9 +118,11 @@ public class LensMessagingTests
             return new RegisteredService(process, service);
         }
 
-        public async Task QueueAsync(JsonObject message)
+        public Task QueueAsync(JsonObject message) => QueueAsync(message.ToJsonString());
+
+        public async Task QueueAsync(string message)
         {
-            var content = new StringContent(message.ToJsonString(), Encoding.UTF8, "application/json");
+            var content = new StringContent(message, Encoding.UTF8, "application/json");
             (await Http.PostAsync($"{Process.Address}/iothub/devices/{ApplicationId}/messages", content)).EnsureSuccessStatusCode();
         }
 
