@@ -19,6 +19,7 @@ using LensControlService.Utilities.ClientContext;
 using LensControlService.Utilities.ConfigurationOptions;
 using LensControlService.Utilities.Networking;
 using LensControlService.Utilities.Security;
+using LensControlService.Utilities.Web;
 using LensControlService.Utilities.Wrappers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -123,8 +124,9 @@ public static class Program
         }
 
         // Product catalogue and firmware queries go to the Lens cloud when the settings name its GraphQL endpoint
-        // ("Lens:<Lens environment>:GraphQlEndPoint") and do not disable it, with the cloud's reachability watched;
-        // else to the local product catalogue.
+        // ("Lens:<Lens environment>:GraphQlEndPoint") and do not disable it, with the cloud's reachability watched, and
+        // firmware archives are downloaded from the addresses that it names; else to the local product catalogue,
+        // whose files are copied.
         var lensSection = configuration.GetSection("Lens");
         builder.Services.Configure<LensOptions>(lensSection);
         bool cloudConnected = !lensSection.GetValue<bool>(nameof(LensOptions.DisableCloudConnectivity))
@@ -141,12 +143,14 @@ public static class Program
                 .AddSingleton<IGraphQlQuery, GraphQlQuery>()
                 .AddSingleton<IHttpClient, LensControlService.Utilities.Wrappers.HttpClient>()
                 .AddSingleton<IHttpClientWrapperFactory, HttpClientWrapperFactory>()
+                .AddTransient<IWebFileDownloader, WebFileDownloader>()
                 .AddHostedService<CloudNetworkAvailabilityService>();
         }
         else
         {
             builder.Services.AddSingleton<IGraphQlQuery, LocalProductCatalogQuery>()
-                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>();
+                .AddSingleton<ILocalProductCatalogReader, LocalProductCatalogReader>()
+                .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>();
         }
 
         builder.Services.UseDevices(configuration);
@@ -176,12 +180,11 @@ public static class Program
         builder.Services.UseSystemEvents().UseInCallStateEvents().UseDeviceSettingsMonitor(configuration);
 
         // Firmware updates (parts 009, 011, 013, 017, 021, 031): availability, policies, execution through the
-        // executors of {Constants:NugetRootPath}/eDfu, stuck-DFU recovery, analytics; firmware files from the catalogue.
+        // executors of {Constants:NugetRootPath}/eDfu, stuck-DFU recovery, analytics.
         builder.Services.UseDfuOptions(configuration).UseServiceOptions(configuration).UseAutomaticUpdateWindowOptions(configuration)
             .UseSilentAudioOptions(configuration).UseServiceUpdateOptions(configuration)
             .Configure<StandaloneDfuOptions>(configuration.GetSection(StandaloneDfuOptions.SectionName))
             .AddSingleton<ITaskHelper, TaskHelper>()
-            .AddTransient<IWebFileDownloader, LocalProductCatalogFileDownloader>()
             .AddSingleton<ITargetFirmwareResolver, TargetFirmwareResolver>()
             .AddSingleton<IDfuAvailabilityWarningsProcessor, DfuAvailabilityWarningsProcessor>()
             .AddSingleton<IPostponeDfuManager, PostponeDfuManager>()

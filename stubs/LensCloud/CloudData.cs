@@ -1,5 +1,6 @@
 // The Lens cloud stand-in's data: the hardware products with their catalogue entries and firmware releases, and the
 // tenants that devices register with, read from a JSON file (cloud.json).
+using System.IO.Compression;
 using System.Text.Json;
 
 namespace LensCloud;
@@ -36,7 +37,24 @@ public sealed record Release(
     string ReleaseNotes,
     string? Channel,
     bool Stepping,
-    List<ReleaseComponent> Components);
+    List<ReleaseComponent> Components)
+{
+    /// <summary>
+    /// The release's firmware archive, a package that the firmware updater stand-in takes: manifest.json, stored,
+    /// with the release's version and its components' versions.
+    /// </summary>
+    public byte[] Archive()
+    {
+        using var archive = new MemoryStream();
+        using (var zip = new ZipArchive(archive, ZipArchiveMode.Create))
+        using (var manifest = zip.CreateEntry("manifest.json", CompressionLevel.NoCompression).Open())
+        {
+            JsonSerializer.Serialize(manifest, new { version = Version, components = Components.ToDictionary(component => component.Type, component => component.Version) });
+        }
+
+        return archive.ToArray();
+    }
+}
 
 public sealed record ReleaseComponent(string Type, string Version, string? Description);
 

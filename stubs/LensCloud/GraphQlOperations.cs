@@ -1,5 +1,6 @@
 // The Lens cloud stand-in's GraphQL operations: each request is answered by the root field that its query names,
-// from the data file and the request's variables; an unknown field or product gets a GraphQL error.
+// from the data file and the request's variables; an unknown field or product gets a GraphQL error. The data file's
+// addresses are paths on the stand-in, answered as URLs of the address that the request came to.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -23,15 +24,15 @@ public sealed partial class GraphQlOperations(CloudData data)
         return selection < 0 ? "" : FieldName().Match(query, selection + 1).Groups[1].Value;
     }
 
-    public JsonObject Answer(string query, JsonObject variables, string remoteAddress)
+    public JsonObject Answer(string query, JsonObject variables, string remoteAddress, Uri address)
     {
         string field = RootField(query);
         try
         {
             JsonNode? answer = field switch
             {
-                "hardwareProduct" => HardwareProduct(query, variables),
-                "getSteppedProductSoftwareByDeviceId" => SteppedProductSoftware(variables),
+                "hardwareProduct" => HardwareProduct(query, variables, address),
+                "getSteppedProductSoftwareByDeviceId" => SteppedProductSoftware(variables, address),
                 "getSoftServeMatchedVersion" => MatchedVersion(variables),
                 "getMyIp" => new JsonObject { ["ip"] = remoteAddress },
                 "registerEndUserDeviceForTenant" => Register(Text(variables, "deviceId"), Text(variables, "tenantToken")),
@@ -47,7 +48,7 @@ public sealed partial class GraphQlOperations(CloudData data)
         }
     }
 
-    private JsonObject HardwareProduct(string query, JsonObject variables)
+    private JsonObject HardwareProduct(string query, JsonObject variables, Uri address)
     {
         string id = Text(variables, "id") ?? Text(variables, "hardwareProductId") ?? "";
         Product product = FindProduct(id);
@@ -63,8 +64,8 @@ public sealed partial class GraphQlOperations(CloudData data)
             ["name"] = product.Name,
             ["metadata"] = new JsonObject
             {
-                ["quickStartUrl"] = product.QuickStartUrl,
-                ["userGuideUrl"] = product.UserGuideUrl,
+                ["quickStartUrl"] = new Uri(address, product.QuickStartUrl).ToString(),
+                ["userGuideUrl"] = new Uri(address, product.UserGuideUrl).ToString(),
                 ["analyticsKey"] = product.AnalyticsKey,
             },
             ["productImages"] = new JsonObject
@@ -73,7 +74,7 @@ public sealed partial class GraphQlOperations(CloudData data)
                 {
                     ["node"] = new JsonObject
                     {
-                        ["url"] = image.Url,
+                        ["url"] = new Uri(address, image.Url).ToString(),
                         ["tags"] = new JsonArray([.. image.Tags.Select(tag => new JsonObject { ["key"] = tag.Key, ["value"] = tag.Value })]),
                     },
                 })]),
@@ -84,7 +85,7 @@ public sealed partial class GraphQlOperations(CloudData data)
                 ["endOfLifeDate"] = product.EndOfLifeDate,
                 ["supportedByClients"] = new JsonArray(),
             },
-            ["availableProductSoftware"] = Software(Newest(product, channel)),
+            ["availableProductSoftware"] = Software(Newest(product, channel), address),
             ["softwareReleases"] = new JsonObject
             {
                 ["pageInfo"] = new JsonObject
@@ -92,7 +93,7 @@ public sealed partial class GraphQlOperations(CloudData data)
                     ["endCursor"] = hasNextPage ? (start + page.Count).ToString() : null,
                     ["hasNextPage"] = hasNextPage,
                 },
-                ["edges"] = new JsonArray([.. page.Select(release => new JsonObject { ["node"] = Software(release) })]),
+                ["edges"] = new JsonArray([.. page.Select(release => new JsonObject { ["node"] = Software(release, address) })]),
             },
         };
     }
@@ -101,7 +102,7 @@ public sealed partial class GraphQlOperations(CloudData data)
     /// The release to install next on the way from the current version to the target (the newest release of the
     /// channel when no target is named): the first stepping release between them, else the target itself.
     /// </summary>
-    private JsonObject SteppedProductSoftware(JsonObject variables)
+    private JsonObject SteppedProductSoftware(JsonObject variables, Uri address)
     {
         Product product = FindProduct(Text(variables, "pid") ?? "");
         string? current = Text(variables, "currentVersion");
@@ -126,7 +127,7 @@ public sealed partial class GraphQlOperations(CloudData data)
 
         return new JsonObject
         {
-            ["productSoftware"] = Software(steps.FirstOrDefault()),
+            ["productSoftware"] = Software(steps.FirstOrDefault(), address),
             ["steppedUpgradeVersionList"] = new JsonArray([.. steps.Select(release => JsonValue.Create(release.Version))]),
             ["isExplicitTarget"] = isExplicitTarget,
             ["foundSoftware"] = target is not null,
@@ -186,15 +187,15 @@ public sealed partial class GraphQlOperations(CloudData data)
     private static Release? Newest(Product product, string? channel)
         => product.Releases.LastOrDefault(release => release.Channel == channel);
 
-    private static JsonObject? Software(Release? release) => release is null ? null : new JsonObject
+    private static JsonObject? Software(Release? release, Uri address) => release is null ? null : new JsonObject
     {
         ["id"] = release.Id,
         ["version"] = release.Version,
         ["productBuild"] = new JsonObject
         {
             ["version"] = release.Version,
-            ["archiveUrl"] = release.ArchiveUrl,
-            ["url"] = release.ArchiveUrl,
+            ["archiveUrl"] = new Uri(address, release.ArchiveUrl).ToString(),
+            ["url"] = new Uri(address, release.ArchiveUrl).ToString(),
             ["rules"] = new JsonObject
             {
                 ["releaseNotes"] = release.ReleaseNotes,

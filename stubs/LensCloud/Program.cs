@@ -1,8 +1,8 @@
 // Stand-in for the Lens cloud, so that the Lens Control Service's cloud jobs run on this machine: on 127.0.0.1 it
 // answers the GraphQL operations that the service sends (POST /graphql) from a data file of products, firmware
 // releases and tenants, the health check that the service probes to tell whether the cloud can be reached, and the
-// IoT hub, provisioning and blob requests of registered devices (IotHub), and gives a tenant's client credentials a
-// JSON Web Token (POST /oauth/token).
+// IoT hub, provisioning and blob requests of registered devices (IotHub), gives a tenant's client credentials a
+// JSON Web Token (POST /oauth/token) and serves each firmware release's archive (GET /firmware/<file>).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using LensCloud;
@@ -20,8 +20,13 @@ app.MapPost("/graphql", async (HttpContext context) =>
     string query = request?["query"]?.GetValue<string>() ?? "";
     var variables = request?["variables"] as JsonObject ?? [];
     app.Logger.LogInformation("GraphQL {Operation} with {Variables}", GraphQlOperations.RootField(query), variables.ToJsonString());
-    return Results.Text(operations.Answer(query, variables, context.Connection.RemoteIpAddress?.ToString() ?? "").ToJsonString(), "application/json");
+    var address = new Uri($"{context.Request.Scheme}://{context.Request.Host}");
+    return Results.Text(operations.Answer(query, variables, context.Connection.RemoteIpAddress?.ToString() ?? "", address).ToJsonString(), "application/json");
 });
+app.MapGet("/firmware/{file}", (string file) =>
+    data.Products.SelectMany(product => product.Releases).FirstOrDefault(release => release.ArchiveUrl == $"/firmware/{file}") is { } release
+        ? Results.File(release.Archive(), "application/zip", file)
+        : Results.NotFound());
 app.MapPost("/oauth/token", async (HttpContext context) =>
 {
     var request = await JsonSerializer.DeserializeAsync<JsonObject>(context.Request.Body) ?? [];

@@ -1,4 +1,5 @@
 using LensControlService.Interfaces;
+using LensControlService.Utilities.Web;
 using Microsoft.Extensions.Logging;
 
 namespace LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
@@ -9,8 +10,6 @@ namespace LensControlService.CloudConnectivity.GraphQl.LocalProductCatalog;
 /// </summary>
 public sealed class LocalProductCatalogFileDownloader(ILogger<LocalProductCatalogFileDownloader> logger) : IWebFileDownloader
 {
-    private const int ChunkSize = 64 * 1024;
-
     public event Action<long>? Started;
     public event Action<long>? ProgressChanged;
     public event Action? Canceled;
@@ -28,13 +27,7 @@ public sealed class LocalProductCatalogFileDownloader(ILogger<LocalProductCatalo
             await using (var output = File.Create(destination))
             {
                 Started?.Invoke(input.Length);
-                var buffer = new byte[ChunkSize];
-                int read;
-                while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
-                {
-                    await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                    ProgressChanged?.Invoke(output.Length);
-                }
+                await WebFileDownloader.CopyAsync(input, output, ProgressChanged, cancellationToken);
             }
 
             logger.LogInformation("Copied {Source} to {Destination}", source, destination);
