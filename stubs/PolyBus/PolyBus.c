@@ -8,7 +8,8 @@
  * POST /simulator/attach and /simulator/detach plug the file's devices in and out, and so does changing a
  * device's "attached" flag in the file while it runs: the file is read again when it changes (that flag only, and
  * the firmware version below). A rebooted device detaches and attaches again a few seconds later. A device's firmware
- * version changed in the file (by the firmware updater stand-in, stubs/Updater) is taken over: the device reboots.
+ * version changed in the file (by the firmware updater stand-in, stubs/Updater) is taken over with its firmware
+ * components' versions: the device reboots.
  */
 #define _GNU_SOURCE
 #include <cjson/cJSON.h>
@@ -492,7 +493,7 @@ static void restart_rebooted(bus *b)
 }
 
 /* Under the lock: when the device file has changed, plugs each device in or out as its "attached" flag says, and
-   takes over a new firmware version, with which the device reboots. */
+   takes over a new firmware version and its components' versions, with which the device reboots. */
 static void replug_from_file(bus *b)
 {
     struct stat st;
@@ -515,6 +516,9 @@ static void replug_from_file(bus *b)
         const char *firmware = str(get(d, "properties"), "FirmwareVersion");
         if (props && firmware && !is(firmware, str(props, "FirmwareVersion"))) {
             put(props, "FirmwareVersion", cJSON_CreateString(firmware));
+            const char *components = str(get(d, "properties"), "FirmwareComponents");
+            if (components)
+                put(props, "FirmwareComponents", cJSON_CreateString(components));
             if (cJSON_IsTrue(get(mine, "attached")))
                 reboot(b, mine);
         }

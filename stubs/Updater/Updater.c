@@ -7,12 +7,12 @@
  *   LensControlDfu -v VID [-p PID] [-l LANGUAGE] -f FIRMWARE (--serial SN | --address ADDR) [--force] ...
  *
  * FIRMWARE is a zip archive holding, stored uncompressed, manifest.json: {"version": "1.5.2", "languages": ["en"],
- * "replug": false, "seconds": 2}. The update prints "DFU Complete: N %" lines over "seconds" (and "state: Replug
- * Device" halfway when "replug" is true) and exits 0 when done, 42 when the device already runs that version,
- * 49 when LANGUAGE is not among "languages", 1 when the archive cannot be read, 2 when the device is not in the
- * device file. The device file is the one that the PolyBus stand-in reads (env POLYBUS_DEVICES, else
- * ../clockwork/devices.json beside this program); the new version is recorded there, and the stand-in reports the
- * device updated.
+ * "replug": false, "seconds": 2, "components": {"usb": "1.5.2"}}. The update prints "DFU Complete: N %" lines over
+ * "seconds" (and "state: Replug Device" halfway when "replug" is true) and exits 0 when done, 42 when the device
+ * already runs that version, 49 when LANGUAGE is not among "languages", 1 when the archive cannot be read, 2 when
+ * the device is not in the device file. The device file is the one that the PolyBus stand-in reads (env
+ * POLYBUS_DEVICES, else ../clockwork/devices.json beside this program); the new version, and the components'
+ * versions when the package gives them, are recorded there, and the stand-in reports the device updated.
  */
 #define _GNU_SOURCE
 #include <cjson/cJSON.h>
@@ -166,6 +166,11 @@ int main(int argc, char **argv)
     }
     if (properties) {
         cJSON_ReplaceItemInObjectCaseSensitive(properties, "FirmwareVersion", cJSON_CreateString(version));
+        if (cJSON_IsObject(get(manifest, "components"))) {
+            char *components = cJSON_PrintUnformatted(get(manifest, "components"));
+            cJSON_ReplaceItemInObjectCaseSensitive(properties, "FirmwareComponents", cJSON_CreateString(components));
+            free(components);
+        }
         char *updated = cJSON_Print(file);
         FILE *out = updated ? fopen(path, "w") : NULL;
         if (out) {
