@@ -11,7 +11,8 @@ namespace LensControlService.Tests.Dfu;
 
 /// <summary>
 /// The service started over the PolyBus stand-in, whose device file the updater stand-in changes (it is restored at
-/// the end), and the local product catalogue of stubs/, which holds firmware 1.5.2 for the Blackwire headset (1.4.0).
+/// the end), and the local product catalogue of stubs/, which holds firmware 1.5.2 for the Blackwire headset (1.4.0),
+/// unless the test's settings point it at the Lens cloud.
 /// </summary>
 internal sealed class FirmwareUpdateHost(StartedHost host, string headsetId) : IAsyncDisposable
 {

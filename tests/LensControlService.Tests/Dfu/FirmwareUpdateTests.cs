@@ -4,6 +4,7 @@ using LensControlService.Events;
 using LensControlService.Interfaces.Database;
 using LensControlService.JsonMessageClient;
 using LensControlService.LensServiceApi.Messages;
+using LensControlService.Tests.CloudConnectivity;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging.Abstractions;
 using ClientRegistered = LensControlService.LensServiceApi.Messages.ClientRegistered;
@@ -12,7 +13,7 @@ namespace LensControlService.Tests.Dfu;
 
 /// <summary>
 /// Firmware updates as the service's start joins them: availability, the updater stand-in's runs, postpone and
-/// cancel, over the PolyBus stand-in and the local product catalogue.
+/// cancel, over the PolyBus stand-in and the local product catalogue (or the Lens cloud stand-in).
 /// </summary>
 public class FirmwareUpdateTests
 {
@@ -28,6 +29,7 @@ public class FirmwareUpdateTests
         }
 
         Receive<ClientRegistered>();
+        Receive<DeviceList>();
         Receive<DeviceDFUStatus>();
         Receive<DfuExecutionStatus>();
         client.Connected += () => client.Send(registration);
@@ -37,25 +39,44 @@ public class FirmwareUpdateTests
 
     private static Task<T> WaitFor<T>(ConcurrentQueue<JsonMessage> received, Func<T, bool> match) => SocketServer.SocketServerTests.WaitFor(received, match);
 
-    [Fact]
-    public async Task AClientSeesNewerFirmwareUpdatesTheHeadsetAndASecondUpdateIsNotNeeded()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task AClientSeesNewerFirmwareUpdatesTheHeadsetAndASecondUpdateIsNotNeeded(bool fromTheCloud)
     {
-        await using var started = await FirmwareUpdateHost.StartAsync();
+        using var cloud = new LensCloudProcess();
+        if (fromTheCloud)
+        {
+            await cloud.StartAsync();
+        }
+
+        await using var started = await FirmwareUpdateHost.StartAsync(fromTheCloud
+            ? [.. cloud.ServiceSettings, "--Lens:DisableCloudConnectivity=false", "--Dfu:AwaitForPoliciesMaxLengthInSeconds=0"]
+            : []);
         var received = new ConcurrentQueue<JsonMessage>();
         var client = Connect(started.Host, received);
         await WaitFor<ClientRegistered>(received, _ => true);
 
+        // From the cloud, the update goes by the stepping release 1.5.0, downloaded from the cloud, and then on by
+        // itself to 1.5.2.
         client.Send(new GetAvailableNewerDFU());
         await WaitFor<DeviceDFUStatus>(received, s => s.DeviceId == started.HeadsetId && s.Version == "1.5.2" && s.Statuses.Contains(DFUWarning.IsNewerFirmwareAvailable));
         client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.Latest });
         await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Progress == "50");
         await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.Completed);
-        // The headset restarted with 1.5.2, the newest firmware of the catalogue.
+        // The headset restarted with 1.5.2, the newest firmware, which the device list shows.
         await WaitFor<DeviceDFUStatus>(received, s => s.DeviceId == started.HeadsetId && s.Version == "1.5.2" && s.Statuses.Contains(DFUWarning.IsDeviceFirmwareSameAsNewestAvailable));
+        client.Send(new GetDeviceList());
+        await WaitFor<DeviceList>(received, l => l.Devices.Any(d => d.DeviceId == started.HeadsetId && d.FirmwareVersion == "1.5.2"));
 
-        await started.WaitUntilNoDfuRunsAsync();
-        client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.Latest });
-        await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.NotNeeded);
+        // The catalogue offers its firmware again, which the headset already runs.
+        if (!fromTheCloud)
+        {
+            await started.WaitUntilNoDfuRunsAsync();
+            client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.Latest });
+            await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.NotNeeded);
+        }
+
         client.Stop();
     }
 

@@ -124,6 +124,9 @@ namespace LensControlService.DfuExecution
             this.automaticFirmwareUpdater.ExecuteDfuRequestedNow += this.OnExecuteScheduledDfuRequest;
 
             this.dfuScheduler = new DfuScheduler(serviceProvider, subscription, this.constantsOptions);
+            subscription
+                .RegisterBlocking<FirmwareUpdateRequestChanged>(this.dfuScheduler.SetSteppedUpgrade)
+                .RegisterBlocking<SteppedUpgradesTerminated>(this.dfuScheduler.EndSteppedUpgrade);
             this.silentUpdateManager = silentUpdateManagerFactory.Create(this.dfuScheduler, subscription);
         }
 

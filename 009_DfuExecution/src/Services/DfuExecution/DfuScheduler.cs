@@ -14,7 +14,9 @@ namespace LensControlService.DfuExecution;
 /// Keeps the devices that can take a firmware update and runs their update requests one after another, each through
 /// a <see cref="DfuRequestHandler"/>. A request is announced Scheduled; at its turn the device is prepared (Preparing),
 /// and after StandaloneDfu:AdditionalDelayBeforeDfuInSeconds the handler gets the firmware and runs the executor. The
-/// request ends Completed, Failed or Cancelled; it can be cancelled until the executor runs.
+/// request ends Completed, Failed or Cancelled; it can be cancelled until the executor runs. When the update of a
+/// device on a stepped upgrade path (<see cref="FirmwareUpdateRequestChanged"/>) has completed and the device is back
+/// with its new firmware, <see cref="DfuStepSucceeded"/> goes out, until the path ends (<see cref="SteppedUpgradesTerminated"/>).
 /// </summary>
 internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
 {
@@ -25,6 +27,7 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
     private readonly TimeSpan delayBeforeDfu;
     private readonly ConcurrentDictionary<string, DeviceData> devices = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<Guid, DfuData> requests = new();
+    private readonly ConcurrentDictionary<string, SteppedDfuExecutionState> steppedUpgrades = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim oneDfuAtATime = new(1, 1);
 
     public DfuScheduler(IServiceProvider serviceProvider, ISubscription subscription, ConstantsOptions constantsOptions)
@@ -37,7 +40,44 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
         this.delayBeforeDfu = TimeSpan.FromSeconds(standaloneDfuOptions?.AdditionalDelayBeforeDfuInSeconds ?? 0);
     }
 
-    public void AddDevice(DeviceData deviceData) => this.devices[deviceData.DeviceId] = deviceData;
+    public void AddDevice(DeviceData deviceData)
+    {
+        this.devices[deviceData.DeviceId] = deviceData;
+        if (this.steppedUpgrades.TryGetValue(deviceData.DeviceId, out var stepped) && stepped.DFUStatus.ScheduleStatus == DfuStatus.Completed
+            && !string.IsNullOrEmpty(deviceData.FirmwareVersion) && deviceData.FirmwareVersion != stepped.DFUStatus.FirmwareVersion
+            && this.steppedUpgrades.TryUpdate(deviceData.DeviceId, stepped with { DFUStatus = new() }, stepped))
+        {
+            this.logger.LogInformation("[Device Update] [{DeviceId}] Step to {FirmwareVersion} of the stepped upgrade to {TargetVersion} succeeded",
+                deviceData.DeviceId, deviceData.FirmwareVersion, stepped.SteppedVersionsList[^1]);
+            this.subscription.Publish(new DfuStepSucceeded
+            {
+                DeviceId = deviceData.DeviceId,
+                Pid = deviceData.LensProductId,
+                CurrentVersion = deviceData.FirmwareVersion,
+                TargetVersion = stepped.SteppedVersionsList[^1],
+            });
+        }
+    }
+
+    /// <summary>
+    /// The firmware that a device is to be updated to changed: with upgrade steps, the device is on a stepped path
+    /// to the last of them.
+    /// </summary>
+    public void SetSteppedUpgrade(FirmwareUpdateRequestChanged changed)
+    {
+        if (changed.SteppedVersionsList.Count == 0)
+        {
+            this.steppedUpgrades.TryRemove(changed.DeviceId, out _);
+            return;
+        }
+
+        this.steppedUpgrades.AddOrUpdate(
+            changed.DeviceId,
+            _ => new SteppedDfuExecutionState { DeviceId = changed.DeviceId, SteppedVersionsList = changed.SteppedVersionsList },
+            (_, stepped) => stepped with { SteppedVersionsList = changed.SteppedVersionsList });
+    }
+
+    public void EndSteppedUpgrade(SteppedUpgradesTerminated terminated) => this.steppedUpgrades.TryRemove(terminated.DeviceId, out _);
 
     public void RemoveDevice(string deviceId) => this.devices.TryRemove(deviceId, out _);
 
@@ -149,5 +189,14 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
         };
         this.logger.LogInformation("[Device Update] [{DeviceId}] DFU {DfuRequestId} ended {Result}", dfuData.DeviceData.DeviceId, dfuData.Request.Id, finalStatus);
         this.subscription.Publish(dfuData.StatusChange with { ScheduleStatus = finalStatus });
+
+        // A completed step of a stepped upgrade (not a language change), with the firmware that the device ran before:
+        // announced when the device runs another.
+        if (finalStatus == DfuStatus.Completed && string.IsNullOrEmpty(dfuData.Request.LanguageId)
+            && this.steppedUpgrades.TryGetValue(dfuData.DeviceData.DeviceId, out var stepped))
+        {
+            this.steppedUpgrades.TryUpdate(dfuData.DeviceData.DeviceId,
+                stepped with { DFUStatus = dfuData.StatusChange with { ScheduleStatus = finalStatus, FirmwareVersion = dfuData.DeviceData.FirmwareVersion } }, stepped);
+        }
     }
 }
