@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using LensControlService.Executors;
+using LensControlService.Interfaces;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging;
 
@@ -10,7 +11,7 @@ namespace LensControlService.DfuValidation;
 /// device, a low battery, a call, a postpone, a device state in which it cannot be updated.
 /// </summary>
 public sealed class DfuAvailabilityWarningsProcessor(ILogger<DfuAvailabilityWarningsProcessor> logger, IDfuSupportedDevicesHelper dfuSupportedDevicesHelper,
-    TimeProvider? timeProvider = null) : IDfuAvailabilityWarningsProcessor
+    IDeviceBlockingState deviceBlockingState, TimeProvider? timeProvider = null) : IDfuAvailabilityWarningsProcessor
 {
     private readonly ConcurrentDictionary<string, DeviceData> devices = new();
     private readonly TimeProvider timeProvider = timeProvider ?? TimeProvider.System;
@@ -76,7 +77,9 @@ public sealed class DfuAvailabilityWarningsProcessor(ILogger<DfuAvailabilityWarn
     }
 
     /// <summary>
-    /// Adds the warnings of the device's state; true when the device is gone and needs no more checks.
+    /// Adds the warnings of the device's state; true when the device is gone and needs no more checks. A DFU state
+    /// counts while a firmware update is in progress: the check that follows its end may still see the state that
+    /// the device is being released from.
     /// </summary>
     public bool CheckStatuses(DeviceData currentDeviceData, List<DFUWarning> statuses)
     {
@@ -85,7 +88,8 @@ public sealed class DfuAvailabilityWarningsProcessor(ILogger<DfuAvailabilityWarn
             case DeviceState.Offline or DeviceState.Detached or DeviceState.Removed or DeviceState.NotAttached:
                 statuses.Add(DFUWarning.DeviceOffline);
                 return true;
-            case DeviceState.DfuMode or DeviceState.RestartingDfuMode or DeviceState.PreparingForDFU or DeviceState.Upgrading:
+            case DeviceState.DfuMode or DeviceState.RestartingDfuMode or DeviceState.PreparingForDFU or DeviceState.Upgrading
+                when deviceBlockingState.IsDeviceDfuInProgress:
                 statuses.Add(DFUWarning.DFUInProgress);
                 return false;
             case DeviceState.Unresponsive or DeviceState.DfuUnresponsive or DeviceState.Restricted:
