@@ -77,6 +77,15 @@ public class FirmwareUpdateTests
             await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.NotNeeded);
         }
 
+        // An older firmware file of the user's own is installed, and no update follows it.
+        await started.WaitUntilNoDfuRunsAsync();
+        received.Clear();
+        client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.CustomFile, FirmwareFile = FirmwareUpdateHost.Package(new { version = "1.4.0", seconds = 0 }) });
+        await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.Completed);
+        await WaitFor<DeviceDFUStatus>(received, s => s.DeviceId == started.HeadsetId && s.Statuses.Contains(DFUWarning.IsNewerFirmwareAvailable));
+        await Task.Delay(TimeSpan.FromSeconds(5));
+        Assert.Single(received.OfType<DfuExecutionStatus>(), s => s.Status == DfuStatus.Scheduled);
+
         client.Stop();
     }
 
@@ -132,6 +141,7 @@ public class FirmwareUpdateTests
         Assert.Equal(0, finished.ExecutorReturn);
         await host.WaitFor<DfuStatusChanged>(s => s.DfuRequestId == finished.DfuRequestId && s.Progress == "100");
         await host.WaitFor<DeviceRequestedToBeReplugged>(r => r.RequestId == finished.DfuRequestId);
+        Assert.Single(host.Events<DfuStatusChanged>(), s => s.DfuRequestId == failed.DfuRequestId && s.ScheduleStatus == DfuStatus.Failed);
     }
 
     [Fact]

@@ -14,9 +14,10 @@ namespace LensControlService.DfuExecution;
 /// Keeps the devices that can take a firmware update and runs their update requests one after another, each through
 /// a <see cref="DfuRequestHandler"/>. A request is announced Scheduled; at its turn the device is prepared (Preparing),
 /// and after StandaloneDfu:AdditionalDelayBeforeDfuInSeconds the handler gets the firmware and runs the executor. The
-/// request ends Completed, Failed or Cancelled; it can be cancelled until the executor runs. When the update of a
-/// device on a stepped upgrade path (<see cref="FirmwareUpdateRequestChanged"/>) has completed and the device is back
-/// with its new firmware, <see cref="DfuStepSucceeded"/> goes out, until the path ends (<see cref="SteppedUpgradesTerminated"/>).
+/// request ends Completed, Failed or Cancelled (once: the handler's own Failed or Cancelled, else the scheduler's); it can
+/// be cancelled until the executor runs. When the update of a device on a stepped upgrade path
+/// (<see cref="FirmwareUpdateRequestChanged"/>) has completed and the device is back with one of the path's versions,
+/// <see cref="DfuStepSucceeded"/> goes out, until the path ends (<see cref="SteppedUpgradesTerminated"/>).
 /// </summary>
 internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
 {
@@ -44,7 +45,7 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
     {
         this.devices[deviceData.DeviceId] = deviceData;
         if (this.steppedUpgrades.TryGetValue(deviceData.DeviceId, out var stepped) && stepped.DFUStatus.ScheduleStatus == DfuStatus.Completed
-            && !string.IsNullOrEmpty(deviceData.FirmwareVersion) && deviceData.FirmwareVersion != stepped.DFUStatus.FirmwareVersion
+            && stepped.SteppedVersionsList.Contains(deviceData.FirmwareVersion) && deviceData.FirmwareVersion != stepped.DFUStatus.FirmwareVersion
             && this.steppedUpgrades.TryUpdate(deviceData.DeviceId, stepped with { DFUStatus = new() }, stepped))
         {
             this.logger.LogInformation("[Device Update] [{DeviceId}] Step to {FirmwareVersion} of the stepped upgrade to {TargetVersion} succeeded",
@@ -153,6 +154,7 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
     private async Task RunAsync(DfuData dfuData)
     {
         var result = DfuStatus.Cancelled;
+        var handlerSubscription = new HandlerSubscription(this.subscription);
         try
         {
             await this.oneDfuAtATime.WaitAsync(dfuData.Cancellation.Token);
@@ -160,7 +162,7 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
             {
                 this.subscription.Publish(dfuData.StatusChange with { ScheduleStatus = DfuStatus.Preparing });
                 await Task.Delay(this.delayBeforeDfu, dfuData.Cancellation.Token);
-                var handler = new DfuRequestHandler(this.serviceProvider, this.subscription, dfuData, dfuData.Cancellation, this.constantsOptions);
+                var handler = new DfuRequestHandler(this.serviceProvider, handlerSubscription, dfuData, dfuData.Cancellation, this.constantsOptions);
                 result = await handler.ExecuteDfuRequest();
             }
             finally
@@ -188,7 +190,10 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
             _ => DfuStatus.Failed,
         };
         this.logger.LogInformation("[Device Update] [{DeviceId}] DFU {DfuRequestId} ended {Result}", dfuData.DeviceData.DeviceId, dfuData.Request.Id, finalStatus);
-        this.subscription.Publish(dfuData.StatusChange with { ScheduleStatus = finalStatus });
+        if (!handlerSubscription.EndedRequest)
+        {
+            this.subscription.Publish(dfuData.StatusChange with { ScheduleStatus = finalStatus });
+        }
 
         // A completed step of a stepped upgrade (not a language change), with the firmware that the device ran before:
         // announced when the device runs another.
@@ -197,6 +202,31 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
         {
             this.steppedUpgrades.TryUpdate(dfuData.DeviceData.DeviceId,
                 stepped with { DFUStatus = dfuData.StatusChange with { ScheduleStatus = finalStatus, FirmwareVersion = dfuData.DeviceData.FirmwareVersion } }, stepped);
+        }
+    }
+
+    /// <summary>
+    /// The bus as a request's <see cref="DfuRequestHandler"/> publishes on it, noting when the handler itself ended the
+    /// request (Failed or Cancelled, with its details), which then gets no second final status.
+    /// </summary>
+    private sealed class HandlerSubscription(ISubscription subscription) : ISubscription
+    {
+        public bool EndedRequest { get; private set; }
+
+        public void Publish(IEvent outgoingEvent)
+        {
+            this.EndedRequest |= outgoingEvent is DfuStatusChanged { ScheduleStatus: DfuStatus.Failed or DfuStatus.Cancelled };
+            subscription.Publish(outgoingEvent);
+        }
+
+        public ISubscription RegisterBlocking<T>(Action<T> handler) where T : IEvent => subscription.RegisterBlocking(handler);
+
+        public ISubscription RegisterNonBlocking<T>(Func<T, Task> handler) where T : IEvent => subscription.RegisterNonBlocking(handler);
+
+        public Task WaitForEventsAsync(CancellationToken cancellationToken) => subscription.WaitForEventsAsync(cancellationToken);
+
+        public void Dispose()
+        {
         }
     }
 }
