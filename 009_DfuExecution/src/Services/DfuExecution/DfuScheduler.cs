@@ -62,7 +62,7 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
 
     /// <summary>
     /// The firmware that a device is to be updated to changed: with upgrade steps, the device is on a stepped path
-    /// to the last of them.
+    /// to the last of them (while a completed step waits for the device to come back, the path keeps its versions).
     /// </summary>
     public void SetSteppedUpgrade(FirmwareUpdateRequestChanged changed)
     {
@@ -75,7 +75,11 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
         this.steppedUpgrades.AddOrUpdate(
             changed.DeviceId,
             _ => new SteppedDfuExecutionState { DeviceId = changed.DeviceId, SteppedVersionsList = changed.SteppedVersionsList },
-            (_, stepped) => stepped with { SteppedVersionsList = changed.SteppedVersionsList });
+            (_, stepped) => stepped with
+            {
+                SteppedVersionsList = stepped.DFUStatus.ScheduleStatus == DfuStatus.Completed
+                    ? [.. stepped.SteppedVersionsList.Union(changed.SteppedVersionsList)] : changed.SteppedVersionsList,
+            });
     }
 
     public void EndSteppedUpgrade(SteppedUpgradesTerminated terminated) => this.steppedUpgrades.TryRemove(terminated.DeviceId, out _);
