@@ -14,6 +14,9 @@
  * The Teams commands that the app sends through the headset (hook off, hook on, flash, reject) go to Teams over the
  * headset's HID link; here Teams' answer is played too: the headset mirrors the state Teams then takes. Each command
  * also goes as a datagram to the Unix socket "<control input>.teams", where the Teams stand-in follows it.
+ * The headsets that env CALL_CONTROL_SDK_REPLICANT names (a comma-separated list of the ids that the app connects them
+ * by: serial numbers, Bluetooth addresses or names) run the Replicant protocol, supported and current while they are
+ * not in exclusive mode; the others Standard.
  * Own code, written from the binding's calls and comments, not from the vendor's library.
  */
 #define _GNU_SOURCE
@@ -39,7 +42,7 @@ enum internal_event { EXCLUSIVE_ENABLED, EXCLUSIVE_DISABLED, MIRROR_HOOK_OFF, MI
                       MIRROR_HOLD_ON, MIRROR_HOLD_OFF, MIRROR_MUTE_ON, MIRROR_MUTE_OFF };
 enum internal_command { EXCLUSIVE_INC, EXCLUSIVE_DEC, EXCLUSIVE_CLEAR, MOC_HOOK_OFF, MOC_HOOK_ON, MOC_FLASH, HID2_REJECT,
                         HID2_LINK_UP, HID2_LINK_DOWN };
-enum protocol { STANDARD = 1, EXCLUSIVE = 2 };
+enum protocol { STANDARD = 1, EXCLUSIVE = 2, REPLICANT = 4 };
 enum call_state { IDLE, INCOMING, OUTGOING, ACTIVE, ACTIVE_AND_INCOMING, ACTIVE_AND_HELD, HELD };
 enum log_level { LOG_DEBUG, LOG_INFO, LOG_WARNING, LOG_ERROR };
 static const char *const event_names[] = { "answer", "terminate", "reject", "hold", "resume", "redial", "flash",
@@ -51,7 +54,7 @@ typedef void (*event_handler)(int event, uint32_t handle);
 typedef void (*logging_handler)(const char *message);
 
 typedef struct {
-    int used, connected, muted, exclusive, teams_held;
+    int used, connected, muted, exclusive, teams_held, replicant;
     int32_t call_state;
     char device_id[128];
     event_handler events;
@@ -259,23 +262,39 @@ API uint32_t ccsdk_internal_create_softphone_handle(event_handler events)
     return handle;
 }
 
+/* Whether env CALL_CONTROL_SDK_REPLICANT names the headset. */
+static int is_replicant(const char *device_id)
+{
+    const char *p = getenv("CALL_CONTROL_SDK_REPLICANT");
+    size_t n = strlen(device_id);
+    while (p && *p) {
+        const char *end = strchr(p, ',');
+        size_t length = end ? (size_t)(end - p) : strlen(p);
+        if (length == n && !strncasecmp(p, device_id, n))
+            return 1;
+        p = end ? end + 1 : NULL;
+    }
+    return 0;
+}
+
 static uint8_t connect_headset(uint32_t handle, const char *device_id, event_handler internal_events)
 {
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
-    int ok = s && device_id && *device_id;
+    int ok = s && device_id && *device_id, replicant = ok && is_replicant(device_id);
     if (ok) {
         snprintf(s->device_id, sizeof s->device_id, "%s", device_id);
         s->internal_events = internal_events;
         s->connected = 1;
         s->muted = 0;
         s->exclusive = 0;
+        s->replicant = replicant;
         s->call_state = IDLE;
         raise_locked(handle, CONNECT_SUCCESS, 0);
     }
     pthread_mutex_unlock(&lock);
     if (ok)
-        say("%s: headset connected on handle %u", device_id, handle);
+        say("%s: headset connected on handle %u%s", device_id, handle, replicant ? ", Replicant" : "");
     return ok;
 }
 
@@ -349,7 +368,7 @@ API uint8_t ccsdk_internal_hid2_host_vol_control(uint32_t handle, int32_t enable
     (void)enable;
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
-    int ok = s && s->connected && s->exclusive;
+    int ok = s && s->connected && (s->exclusive || s->replicant);
     pthread_mutex_unlock(&lock);
     return ok;
 }
@@ -358,7 +377,7 @@ API int32_t ccsdk_internal_get_current_protocol(uint32_t handle)
 {
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
-    int32_t protocol = s && s->connected ? (s->exclusive ? EXCLUSIVE : STANDARD) : 0;
+    int32_t protocol = !s || !s->connected ? 0 : s->exclusive ? EXCLUSIVE : s->replicant ? REPLICANT : STANDARD;
     pthread_mutex_unlock(&lock);
     return protocol;
 }
@@ -367,7 +386,7 @@ API int32_t ccsdk_internal_get_supported_protocols(uint32_t handle)
 {
     pthread_mutex_lock(&lock);
     softphone *s = lookup(handle);
-    int32_t protocols = s && s->connected ? STANDARD | EXCLUSIVE : 0;
+    int32_t protocols = s && s->connected ? STANDARD | EXCLUSIVE | (s->replicant ? REPLICANT : 0) : 0;
     pthread_mutex_unlock(&lock);
     return protocols;
 }

@@ -10,6 +10,8 @@
  * the firmware version below). A rebooted device detaches and attaches again a few seconds later. A device's firmware
  * version changed in the file (by the firmware updater stand-in, stubs/Updater) is taken over with its firmware
  * components' versions: the device reboots.
+ * A setting's value has the field of its meta type ("valueEnum", ...); a compound's fields each have theirs, and a
+ * struct array (meta type "structArray": entries, each an array of fields) is given as "valueStructArray" and "value".
  */
 #define _GNU_SOURCE
 #include <cjson/cJSON.h>
@@ -145,7 +147,7 @@ static cJSON *device_json(const cJSON *d, const char *event)
 /* ---- settings ---- */
 
 static const char *const value_fields[] = {"value", "valueString", "valueBool", "valueInt", "valueLong", "valueEnum",
-                                           "valueCompound"};
+                                           "valueCompound", "valueStructArray"};
 
 static const char *type_of(const cJSON *s)
 {
@@ -161,7 +163,24 @@ static cJSON *setting_json(const cJSON *s, int values)
     return o;
 }
 
-/* Stores v (owned) as the setting's value: "value" plus the one typed field, or "valueCompound". */
+/* Gives each field of a compound value the typed field ("valueEnum", ...) of the type that meta.compound names. */
+static void type_fields(const cJSON *s, cJSON *fields)
+{
+    static const char *const types[] = {"string", "bool", "int", "enum"},
+                             *const typed[] = {"valueString", "valueBool", "valueInt", "valueEnum"};
+    cJSON *f;
+    cJSON_ArrayForEach(f, fields) {
+        const char *type = str(find(get(get(s, "meta"), "compound"), "name", str(f, "name")), "type");
+        for (size_t i = 0; i < sizeof types / sizeof *types; i++) {
+            cJSON_DeleteItemFromObjectCaseSensitive(f, typed[i]);
+            if (is(type, types[i]) && get(f, "value"))
+                cJSON_AddItemToObject(f, typed[i], cJSON_Duplicate(get(f, "value"), 1));
+        }
+    }
+}
+
+/* Stores v (owned) as the setting's value: "value" plus the one typed field, or "valueCompound", or a struct array
+   as both "valueStructArray" and "value". */
 static void store(cJSON *s, cJSON *v)
 {
     static const char *const types[] = {"string", "bool", "int", "long", "enum"};
@@ -169,9 +188,12 @@ static void store(cJSON *s, cJSON *v)
     for (size_t i = 0; i < sizeof value_fields / sizeof *value_fields; i++)
         cJSON_DeleteItemFromObjectCaseSensitive(s, value_fields[i]);
     if (is(type, "compound")) {
+        type_fields(s, v);
         cJSON_AddItemToObject(s, "valueCompound", v);
         return;
     }
+    if (is(type, "structArray"))
+        cJSON_AddItemToObject(s, "valueStructArray", cJSON_Duplicate(v, 1));
     for (size_t i = 0; i < sizeof types / sizeof *types; i++)
         if (is(type, types[i]))
             cJSON_AddItemToObject(s, value_fields[i + 1], cJSON_Duplicate(v, 1));
@@ -248,12 +270,30 @@ refuse:
     return NULL;
 }
 
+/* A copy of v when it is a struct array (an array of entries, each an array of field objects), else NULL. */
+static cJSON *convert_struct_array(const cJSON *v)
+{
+    const cJSON *entry, *field;
+    if (!cJSON_IsArray(v))
+        return NULL;
+    cJSON_ArrayForEach(entry, v) {
+        if (!cJSON_IsArray(entry))
+            return NULL;
+        cJSON_ArrayForEach(field, entry) {
+            if (!cJSON_IsObject(field))
+                return NULL;
+        }
+    }
+    return cJSON_Duplicate(v, 1);
+}
+
 /* Back to meta.defaultValue. */
 static void reset(cJSON *s)
 {
     const cJSON *meta = get(s, "meta"), *def = get(meta, "defaultValue");
     cJSON *v = !def                         ? NULL
                : is(type_of(s), "compound") ? (cJSON_IsArray(def) ? cJSON_Duplicate(def, 1) : NULL)
+               : is(type_of(s), "structArray") ? convert_struct_array(def)
                                             : convert(meta, def);
     if (v)
         store(s, v);
@@ -298,8 +338,9 @@ static int device_request(bus *b, cJSON *d, const char *method, const char *res,
             if (cJSON_IsTrue(get(p, "auto_mode")))
                 put(s, "autoMode", cJSON_CreateTrue());
             else {
-                cJSON *v = is(type_of(s), "compound") ? convert_compound(s, get(p, "value_compound"))
-                                                      : convert(meta, get(p, "value"));
+                cJSON *v = is(type_of(s), "compound")      ? convert_compound(s, get(p, "value_compound"))
+                           : is(type_of(s), "structArray") ? convert_struct_array(get(p, "value"))
+                                                           : convert(meta, get(p, "value"));
                 if (!v)
                     FAIL(ILLEGAL_ARGUMENT, "the value is not one the setting allows");
                 store(s, v);
@@ -545,7 +586,11 @@ API int poly_initialize_context_ex2(void **ctx, uint32_t flags, const char *filt
     cJSON_ArrayForEach(d, devices) {
         cJSON_ArrayForEach(s, get(d, "settings")) { /* the file gives "value": add its typed field */
             const cJSON *v = get(s, "value");
-            if (v && !is(type_of(s), "compound")) {
+            if (is(type_of(s), "compound"))
+                type_fields(s, get(s, "valueCompound"));
+            else if (v && is(type_of(s), "structArray"))
+                store(s, cJSON_Duplicate(v, 1));
+            else if (v) {
                 cJSON *typed = convert(get(s, "meta"), v);
                 store(s, typed ? typed : cJSON_Duplicate(v, 1));
             }

@@ -53,10 +53,10 @@ internal sealed class Program : ProgramBase
 
     protected override void AddPlatformServices(IServiceCollection services)
     {
-        services.AddSingleton<IMicrophoneControllerFactory, MicrophoneControllerFactory>();
         services.AddSingleton<IDeviceConnectionManager, DeviceConnectionManager>();
         if (OperatingSystem.IsWindows())
         {
+            services.AddSingleton<IMicrophoneControllerFactory, MicrophoneControllerFactory>();
             services.AddSingleton<IDeviceContainerIdResolver, WindowsDeviceContainerIdResolver>();
             services.AddSingleton<ISystemAudioDeviceWatcher, WinSystemAudioDeviceWatcher>();
             services.AddSingleton<IProcessEventWatcher, WmiProcessEventWatcher>();
@@ -64,7 +64,8 @@ internal sealed class Program : ProgramBase
         }
         else
         {
-            // Elsewhere the audio endpoints, container IDs and process traces come from stand-ins (stubs/CallControlLinuxHost).
+            // Elsewhere the microphone, audio endpoints, container IDs and process traces come from stand-ins (stubs/CallControlLinuxHost).
+            services.AddSingleton<IMicrophoneControllerFactory, LinuxMicrophoneControllerFactory>();
             services.AddSingleton<IDeviceContainerIdResolver, LinuxDeviceContainerIdResolver>();
             services.AddSingleton<ISystemAudioDeviceWatcher, LinuxSystemAudioDeviceWatcher>();
             services.AddSingleton<IProcessEventWatcher, PollingProcessEventWatcher>();

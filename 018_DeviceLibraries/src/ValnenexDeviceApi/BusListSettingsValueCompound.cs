@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace LensControlService.ValnenexDeviceApi;
 
 /// <summary>
@@ -12,4 +14,13 @@ public record BusListSettingsValueCompound
     public bool? ValueBool { get; set; }
     public int? ValueInt { get; set; }
     public string? ValueString { get; set; }
+
+    /// <summary>
+    /// Two fields are equal when they give the same name, type and values: <see cref="Value"/> (a JSON element from
+    /// the device library or a client) is compared by its JSON text.
+    /// </summary>
+    public virtual bool Equals(BusListSettingsValueCompound? other) =>
+        other is not null && JsonSerializer.Serialize(this) == JsonSerializer.Serialize(other);
+
+    public override int GetHashCode() => JsonSerializer.Serialize(this).GetHashCode();
 }
