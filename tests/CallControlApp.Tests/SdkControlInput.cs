@@ -5,7 +5,8 @@ namespace CallControlApp.Tests;
 
 /// <summary>
 /// The Call Control SDK stand-in's control input, where the tests press the headsets' buttons: a FIFO of this test
-/// run, which the stand-in reads from the process environment when the first softphone handle is created.
+/// run, which the stand-in reads from the process environment when the first softphone handle is created. The
+/// Bluetooth headset 00:25:B5:A1:C3:E7 runs the Replicant protocol there.
 /// </summary>
 internal static class SdkControlInput
 {
@@ -15,6 +16,7 @@ internal static class SdkControlInput
     internal static void PointTheStandInHere()
     {
         setenv("CALL_CONTROL_SDK_INPUT", Path, 1);
+        setenv("CALL_CONTROL_SDK_REPLICANT", "00:25:B5:A1:C3:E7", 1);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(Path);
     }
 

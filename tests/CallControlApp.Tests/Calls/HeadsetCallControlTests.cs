@@ -96,6 +96,23 @@ public sealed class HeadsetCallControlTests : IDisposable
     }
 
     [Fact]
+    public void QuickDisconnectHoldResumeHoldsAndResumesTheHeadsetsCall()
+    {
+        const string deviceId = "usb:047F:AC27:1-1.5";
+        ConnectHeadset(deviceId, "BW8225Q0005");
+        var call = Guid.NewGuid();
+        softphone.Ring(call);
+        softphone.Accept(call);
+        var callManager = services.GetRequiredService<ICallManager>();
+
+        callManager.HandleQuickDisconnectHoldResume(deviceId, "Hold");
+        Assert.Equal(("Hold", call), softphone.NextCommand());
+        softphone.Hold(call);
+        callManager.HandleQuickDisconnectHoldResume(deviceId, "Resume");
+        Assert.Equal(("Resume", call), softphone.NextCommand());
+    }
+
+    [Fact]
     public void TeamsPluginFollowsTeamsCallMirroredByTheHeadset()
     {
         const string deviceId = "usb:047F:AC27:1-1.4";

@@ -168,4 +168,19 @@ public class FirmwareUpdateTests
         host.Publish(new PostponeDFURequested { DeviceId = headset });
         await host.WaitFor<ScheduleDfuRequested>(r => r.DeviceId == headset && r.PolicyRequested);
     }
+    [Fact]
+    public async Task ALowBatteryInfoOfTheBluetoothHeadsetBlocksItsUpdate()
+    {
+        await using var started = await FirmwareUpdateHost.StartAsync();
+        var host = started.Host;
+        host.Bus.Attach("bt:047F:AC3B:0025B5A1C3E7");
+        string headset = (await host.WaitFor<LensControlService.Events.DeviceAttached>(e => e.Properties.ProductName == "Poly Voyager Free 60")).Properties.DeviceId;
+
+        host.Publish(new DeviceSettingUpdateRequested { DeviceId = headset, SettingName = "Battery Info", SettingValueCompound = [new() { Name = "Level", Value = 30 }] });
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); !host.Events<DeviceDFUStatusResponse>().Any(s => s.DeviceId == headset && s.Statuses.Contains(DFUWarning.BatteryLowError)); await Task.Delay(300))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "no BatteryLowError was reported");
+            host.Publish(new GetAvailableNewerDFURequest { DeviceId = headset });
+        }
+    }
 }

@@ -1,4 +1,6 @@
+using System.Text.Json;
 using LensControlService.Events;
+using LensControlService.Events.Devices.Settings;
 using LensControlService.Interfaces;
 
 namespace LensControlService.Tests.InCallState;
@@ -27,5 +29,20 @@ public class InCallStateTests
         await host.WaitFor<InCallUpdated>(e => !e.IsInCall);
         await unblocked.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.False(await blockingState.IsBlockedAsync());
+    }
+    [Fact]
+    public async Task ABluetoothHeadsetsCallStatusPutsTheServiceInCall()
+    {
+        await using var host = new StartedHost();
+        await host.StartAsync(typeof(DeviceAttached), typeof(InCallUpdated), typeof(DeviceSettingUpdated));
+        await host.WaitFor<DeviceAttached>(e => e.Properties.ProductName == "Poly Blackwire 8225");
+        host.Bus.Attach("bt:047F:AC3B:0025B5A1C3E7");
+        var headset = await host.WaitFor<DeviceAttached>(e => e.Properties.ProductName == "Poly Voyager Free 60");
+
+        // As a client sends it: a struct array whose entries each give a State.
+        var active = JsonDocument.Parse("""[[{"Name":"State","Value":"Active"}]]""").RootElement;
+        host.Publish(new DeviceSettingUpdateRequested { DeviceId = headset.Properties.DeviceId, SettingName = "Headset Call Status", SettingValue = active });
+        await host.WaitFor<InCallUpdated>(e => e.IsInCall);
+        Assert.True((await host.WaitFor<DeviceSettingUpdated>(e => e.SettingName == "Headset Call Status")).Status);
     }
 }
