@@ -178,6 +178,7 @@ public class FirmwareUpdateTests
         host.Publish(new PostponeDFURequested { DeviceId = headset });
         await host.WaitFor<ScheduleDfuRequested>(r => r.DeviceId == headset && r.PolicyRequested);
     }
+
     [Fact]
     public async Task ALowBatteryInfoOfTheBluetoothHeadsetBlocksItsUpdate()
     {

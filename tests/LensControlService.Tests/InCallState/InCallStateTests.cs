@@ -30,6 +30,7 @@ public class InCallStateTests
         await unblocked.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.False(await blockingState.IsBlockedAsync());
     }
+
     [Fact]
     public async Task ABluetoothHeadsetsCallStatusPutsTheServiceInCall()
     {
