@@ -41,7 +41,7 @@ public sealed record Release(
 {
     /// <summary>
     /// The release's firmware archive, a package that the firmware updater stand-in takes: manifest.json, stored,
-    /// with the release's version and its components' versions.
+    /// with the release's version, its components' versions and its languages (the language components' ids).
     /// </summary>
     public byte[] Archive()
     {
@@ -49,14 +49,20 @@ public sealed record Release(
         using (var zip = new ZipArchive(archive, ZipArchiveMode.Create))
         using (var manifest = zip.CreateEntry("manifest.json", CompressionLevel.NoCompression).Open())
         {
-            JsonSerializer.Serialize(manifest, new { version = Version, components = Components.ToDictionary(component => component.Type, component => component.Version) });
+            JsonSerializer.Serialize(manifest, new
+            {
+                version = Version,
+                components = Components.Where(component => component.LanguageId == 0).ToDictionary(component => component.Type, component => component.Version),
+                languages = Components.Where(component => component.LanguageId != 0).Select(component => component.LanguageId.ToString()),
+            });
         }
 
         return archive.ToArray();
     }
 }
 
-public sealed record ReleaseComponent(string Type, string Version, string? Description);
+/// <summary>A component of a release; a language component (its language's Windows language id) is no device component.</summary>
+public sealed record ReleaseComponent(string Type, string Version, string? Description, int LanguageId = 0);
 
 /// <summary>A tenant, its token (which devices register with) and its client credentials.</summary>
 public sealed record Tenant(string Id, string Name, string Token, string ClientId, string ClientSecret);

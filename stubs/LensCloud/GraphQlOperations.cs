@@ -145,7 +145,7 @@ public sealed partial class GraphQlOperations(CloudData data)
             .Select(component => (Name: Text(component, "name"), Version: Text(component, "version")))
             .ToList();
         Release? matched = components.Count == 0 ? null : product.Releases.LastOrDefault(release => release.Components.Count > 0
-            && release.Components.All(component => components.Contains((component.Type, component.Version))));
+            && release.Components.All(component => component.LanguageId != 0 || components.Contains((component.Type, component.Version))));
         matched ??= product.Releases.FirstOrDefault(release => release.Version == Text(variables, "version"));
         return matched is null ? null : JsonValue.Create(matched.Version);
     }
@@ -206,6 +206,7 @@ public sealed partial class GraphQlOperations(CloudData data)
                         ["type"] = component.Type,
                         ["version"] = component.Version,
                         ["description"] = component.Description ?? "",
+                        ["languageId"] = component.LanguageId,
                     })]),
                 },
             },

@@ -9,7 +9,8 @@
  * device's "attached" flag in the file while it runs: the file is read again when it changes (that flag only, and
  * the firmware version below). A rebooted device detaches and attaches again a few seconds later. A device's firmware
  * version changed in the file (by the firmware updater stand-in, stubs/Updater) is taken over with its firmware
- * components' versions: the device reboots.
+ * components' versions: the device reboots. A dock's "Dock Time" (Unix seconds) runs on as a clock does: it is read back
+ * as the value last stored plus the whole seconds since.
  */
 #define _GNU_SOURCE
 #include <cjson/cJSON.h>
@@ -156,9 +157,17 @@ static const char *type_of(const cJSON *s)
 static cJSON *setting_json(const cJSON *s, int values)
 {
     cJSON *o = cJSON_Duplicate(s, 1);
+    cJSON_DeleteItemFromObjectCaseSensitive(o, "clock_at");
     for (size_t i = 0; !values && i < sizeof value_fields / sizeof *value_fields; i++)
         cJSON_DeleteItemFromObjectCaseSensitive(o, value_fields[i]);
     return o;
+}
+
+static double now_seconds(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_REALTIME, &t);
+    return (double)t.tv_sec + t.tv_nsec / 1e9;
 }
 
 /* Stores v (owned) as the setting's value: "value" plus the one typed field, or "valueCompound". */
@@ -166,6 +175,8 @@ static void store(cJSON *s, cJSON *v)
 {
     static const char *const types[] = {"string", "bool", "int", "long", "enum"};
     const char *type = type_of(s);
+    if (is(str(s, "name"), "Dock Time")) /* the clock runs from now */
+        put(s, "clock_at", cJSON_CreateNumber(now_seconds()));
     for (size_t i = 0; i < sizeof value_fields / sizeof *value_fields; i++)
         cJSON_DeleteItemFromObjectCaseSensitive(s, value_fields[i]);
     if (is(type, "compound")) {
@@ -248,6 +259,17 @@ refuse:
     return NULL;
 }
 
+/* A clock setting's value moves on by the whole seconds since it was last stored or moved on. */
+static void run_clock(cJSON *s)
+{
+    const cJSON *at = get(s, "clock_at"), *v = get(s, "value");
+    if (!cJSON_IsNumber(at) || !cJSON_IsNumber(v))
+        return;
+    double from = at->valuedouble, seconds = (double)(long long)(now_seconds() - from);
+    store(s, cJSON_CreateNumber(v->valuedouble + seconds));
+    put(s, "clock_at", cJSON_CreateNumber(from + seconds));
+}
+
 /* Back to meta.defaultValue. */
 static void reset(cJSON *s)
 {
@@ -282,6 +304,7 @@ static int device_request(bus *b, cJSON *d, const char *method, const char *res,
     if (is(res, "/device/settings") && is(method, "LIST")) {
         *data = cJSON_CreateArray();
         cJSON_ArrayForEach(s, settings) {
+            run_clock(s);
             cJSON_AddItemToArray(*data, setting_json(s, cJSON_IsTrue(get(p, "get_values"))));
         }
         return OK;
@@ -307,6 +330,7 @@ static int device_request(bus *b, cJSON *d, const char *method, const char *res,
             }
             setting_changed(b, d, s);
         }
+        run_clock(s);
         *data = setting_json(s, 1);
         return OK;
     }

@@ -1,6 +1,7 @@
 using LensControlService.DeviceLibraries;
 using LensControlService.DeviceLibraries.PolyBus.Settings;
 using LensControlService.DeviceLibraries.ValnenexBus;
+using LensControlService.DeviceLanguages;
 using LensControlService.Devices;
 using LensControlService.Devices.Configuration;
 using LensControlService.Devices.Device;
@@ -41,6 +42,7 @@ public static partial class DependencyInjection
             .AddSingleton<IDevicesRepository, DevicesRepository>()
             .AddHostedService<DevicesBackgroundService>()
             .AddHostedService<DeviceBlockingStateBackgroundService>()
-            .AddHostedService<SettingsStatusesBackgroundService>();
+            .AddHostedService<SettingsStatusesBackgroundService>()
+            .AddHostedService<DeviceLanguagesBackgroundService>();
     }
 }
