@@ -1,16 +1,21 @@
+using System.Collections.Concurrent;
 using System.Text;
+using System.Text.Json.Nodes;
 using LensControlService.DeviceLibraries.PolyBus.Dll;
 
 namespace LensControlService.Tests;
 
 /// <summary>
 /// The real PolyBus library (the stand-in in the test's output), remembering the service's context so that a test
-/// can plug and unplug the stand-in's devices with its simulator requests.
+/// can plug and unplug the stand-in's devices with its simulator requests, and recording the service's requests.
 /// </summary>
 public sealed class SimulatedPolyBus : IPolyBusDll
 {
     private readonly IPolyBusDll dll = new PolyBusDll();
     private IntPtr context;
+
+    /// <summary>The requests that the service sent to the library, in order.</summary>
+    public ConcurrentQueue<JsonNode> Requests { get; } = new();
 
     public void Attach(string busDeviceId) => Simulate("/simulator/attach", busDeviceId);
 
@@ -32,8 +37,11 @@ public sealed class SimulatedPolyBus : IPolyBusDll
     public PolyBusDllResult poly_bus_unregister_notification_callback(IntPtr apiNativeContext, BusDeviceNotificationCallback Notification) =>
         dll.poly_bus_unregister_notification_callback(apiNativeContext, Notification);
 
-    public PolyBusDllResult poly_bus_request(IntPtr apiNativeContext, byte[] request, ref IntPtr response) =>
-        dll.poly_bus_request(apiNativeContext, request, ref response);
+    public PolyBusDllResult poly_bus_request(IntPtr apiNativeContext, byte[] request, ref IntPtr response)
+    {
+        Requests.Enqueue(JsonNode.Parse(request.AsSpan().TrimEnd((byte)0))!);
+        return dll.poly_bus_request(apiNativeContext, request, ref response);
+    }
 
     public string poly_bus_get_utf8(IntPtr apiNativeContext, IntPtr response) => dll.poly_bus_get_utf8(apiNativeContext, response);
 

@@ -1,3 +1,4 @@
+using LensControlService.DeviceLibraries;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
 using Microsoft.Extensions.DependencyInjection;
@@ -5,8 +6,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace LensControlService.Tests.DeviceSettingsMonitor;
 
 /// <summary>
-/// The settings monitor of a Room PC as the service's start joins it, polling the participant count of the PolyBus
-/// stand-in's camera (every "Participant Count Interval", 2 s there).
+/// The settings monitors as the service's start joins them: a Room PC's, polling the participant count of the PolyBus
+/// stand-in's camera (every "Participant Count Interval", 2 s there), and the docks' telemetry monitor.
 /// </summary>
 public class DeviceSettingsMonitorTests
 {
@@ -37,5 +38,32 @@ public class DeviceSettingsMonitorTests
         var reported = await host.WaitFor<DeviceFaceTrackingUpdated>(e => e.Count == 3);
         Assert.Equal(camera.Properties.LensDeviceId, reported.DeviceId);
         Assert.Single(host.Events<DeviceFaceTrackingUpdated>(), e => e.Count == 0);
+    }
+
+    [Fact]
+    public async Task APluggedInDocksTelemetryIsReadEachPollAndItsClockSetOnce()
+    {
+        const string DockPath = "usb:03F0:0488:1-1.5";
+        const string Monitor = "--Lens:DocksTelemetrySettingsMonitor:";
+        await using var host = new StartedHost(
+            $"{Monitor}Enabled=true", $"{Monitor}PollingIntervalSeconds=0.5", $"{Monitor}MaxAcceptableDockTimeDriftSeconds=60",
+            $"{Monitor}DockTimeSynchronizationRetryIntervalSeconds=0.5", $"{Monitor}MaxDockTimeSynchronizationAttempts=3");
+        await host.StartAsync(typeof(DeviceAttached));
+        await host.WaitFor<DeviceAttached>();
+        host.Bus.Attach(DockPath);
+        await host.WaitFor<DeviceAttached>(e => e.Properties.PrimaryConnectionBusDeviceId == DockPath);
+
+        int Requests(string method, string setting) =>
+            host.Bus.Requests.Count(r => (string?)r["method"] == method && (string?)r["device_id"] == DockPath && (string?)r["params"]?["name"] == setting);
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); Requests("GET", "Get PCM Snapshot Data") < 4; await Task.Delay(50))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "the dock's telemetry was not polled");
+        }
+
+        Assert.True(Requests("GET", "Get Snapshot Data") >= 4);
+        Assert.Equal(1, Requests("SET", "Dock Time"));
+        var clock = await host.Get<IDeviceOperations>().GetSettingAsync(DockPath, "Dock Time");
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        Assert.InRange(clock.ValueLong!.Value, now - 60, now + 60);
     }
 }

@@ -47,6 +47,8 @@ internal sealed class FirmwareUpdateHost(StartedHost host, string headsetId) : I
 
     public async ValueTask DisposeAsync()
     {
+        // An update that still runs would change the device file after it is restored.
+        await WaitUntilNoDfuRunsAsync();
         await host.DisposeAsync();
         File.WriteAllText(DevicesFile, DevicesFileContent);
     }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Reflection;
+using LensControlService.Devices;
 using LensControlService.Events;
 using LensControlService.Interfaces.Database;
 using LensControlService.JsonMessageClient;
@@ -78,6 +79,30 @@ public class FirmwareUpdateTests
         }
 
         client.Stop();
+    }
+
+    [Fact]
+    public async Task TheHeadsetsLanguagesAreItsFirmwaresAndOneOfThemIsInstalledByAnUpdate()
+    {
+        using var cloud = new LensCloudProcess();
+        await cloud.StartAsync();
+        await using var started = await FirmwareUpdateHost.StartAsync([.. cloud.ServiceSettings, "--Lens:DisableCloudConnectivity=false", "--Dfu:AwaitForPoliciesMaxLengthInSeconds=0"]);
+        var host = started.Host;
+        var headset = host.Get<IDevicesRepository>().GetAttachedDevice(started.HeadsetId);
+
+        // Reading the setting asks for the languages of the headset's firmware, 1.4.0, whose release has two.
+        var language = await headset.GetSettingAsync("Language Selection", CancellationToken.None);
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); language.Meta.PossibleValues.Count < 2; language = await headset.GetSettingAsync("Language Selection", CancellationToken.None))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "the firmware's languages did not arrive");
+            await Task.Delay(50);
+        }
+
+        Assert.Equal(["English US", "German"], language.Meta.PossibleValues);
+        host.Publish(new DeviceSettingUpdateRequested { DeviceId = started.HeadsetId, SettingName = "Language Selection", SettingValue = "German" });
+        var scheduled = await host.WaitFor<ScheduleDfuRequested>(r => r.DeviceId == started.HeadsetId);
+        Assert.Equal(("1.4.0", "1031"), (scheduled.FirmwareVersion, scheduled.LanguageId));
+        await host.WaitFor<DfuStatusChanged>(s => s.DfuRequestId == scheduled.Id && s.ScheduleStatus == DfuStatus.Completed);
     }
 
     [Fact]
