@@ -218,5 +218,9 @@ public class FirmwareUpdateTests
             Assert.True(DateTime.UtcNow < deadline, "no BatteryLowError was reported");
             host.Publish(new GetAvailableNewerDFURequest { DeviceId = headset });
         }
+
+        var id = Guid.NewGuid();
+        host.Publish(new ScheduleDfuRequested { Id = id, DeviceId = headset, DfuType = DfuExecutionType.Latest, IsTimeToExecuteDfu = true });
+        await host.WaitFor<DfuStatusChanged>(s => s.DfuRequestId == id && s.ScheduleStatus == DfuStatus.DfuFailed);
     }
 }
