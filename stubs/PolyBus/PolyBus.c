@@ -9,8 +9,8 @@
  * device's "attached" flag in the file while it runs: the file is read again when it changes (that flag only, and
  * the firmware version below). A rebooted device detaches and attaches again a few seconds later. A device's firmware
  * version changed in the file (by the firmware updater stand-in, stubs/Updater) is taken over with its firmware
- * components' versions: the device reboots. A dock's "Dock Time" (Unix seconds) runs on as a clock does: it is read back
- * as the value last stored plus the whole seconds since.
+ * components' versions: the device reboots, as one released from its firmware-update mode does. A dock's "Dock
+ * Time" (Unix seconds) runs on as a clock does: it is read back as the value last stored plus the whole seconds since.
  * A setting's value has the field of its meta type ("valueEnum", ...); a compound's fields each have theirs, and a
  * struct array (meta type "structArray": entries, each an array of fields) is given as "valueStructArray" and "value".
  */
@@ -427,7 +427,10 @@ static int device_request(bus *b, cJSON *d, const char *method, const char *res,
         if (!cJSON_IsObject(info))
             FAIL(FAILURE, "the device file gives no data for the device");
         put(info, "device_state", cJSON_CreateString(is(res, "/device/dfu/prepare") ? "DfuMode" : "Online"));
-        post(b, device_json(d, "DEVICE_UPDATED"));
+        if (is(res, "/device/dfu/prepare"))
+            post(b, device_json(d, "DEVICE_UPDATED"));
+        else if (!get(d, "rebooted_at"))
+            reboot(b, d);
         return OK;
     }
     FAIL(NOT_IMPLEMENTED, "unknown request");

@@ -205,6 +205,24 @@ public class FirmwareUpdateTests
     }
 
     [Fact]
+    public async Task ACameraUpdateThatFailsBeforeItStartsLeavesTheCameraOutOfDfuMode()
+    {
+        // The local catalogue has no firmware for the Studio P15, which the device library puts in DFU mode.
+        await using var started = await FirmwareUpdateHost.StartAsync();
+        var host = started.Host;
+        string camera = (await host.WaitFor<LensControlService.Events.DeviceAttached>(e => e.Properties.ProductName == "Poly Studio P15 Camera")).Properties.DeviceId;
+
+        var id = Guid.NewGuid();
+        host.Publish(new ScheduleDfuRequested { Id = id, DeviceId = camera, DfuType = DfuExecutionType.Latest, IsTimeToExecuteDfu = true });
+        await host.WaitFor<DfuStatusChanged>(s => s.DfuRequestId == id && s.ScheduleStatus == DfuStatus.Failed);
+        var devices = host.Get<IDevicesRepository>();
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); devices.GetAttachedDevices().FirstOrDefault(d => d.DeviceId == camera)?.State != DeviceState.Online; await Task.Delay(100))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "the camera stayed in DFU mode");
+        }
+    }
+
+    [Fact]
     public async Task ALowBatteryInfoOfTheBluetoothHeadsetBlocksItsUpdate()
     {
         await using var started = await FirmwareUpdateHost.StartAsync();

@@ -12,8 +12,9 @@ namespace LensControlService.DfuExecution;
 
 /// <summary>
 /// Keeps the devices that can take a firmware update and runs their update requests one after another, each through
-/// a <see cref="DfuRequestHandler"/>. A request is announced Scheduled; at its turn the device is prepared (Preparing),
-/// and after StandaloneDfu:AdditionalDelayBeforeDfuInSeconds the handler gets the firmware and runs the executor. The
+/// a <see cref="DfuRequestHandler"/>. A request is announced Scheduled; at its turn the device is prepared (Preparing;
+/// one that the device library prepares, PolyBusDfu, until the library has put it in DFU mode), and after
+/// StandaloneDfu:AdditionalDelayBeforeDfuInSeconds the handler gets the firmware and runs the executor. The
 /// request ends Completed, Failed or Cancelled (once: the handler's own Failed or Cancelled, else the scheduler's); it can
 /// be cancelled until the executor runs. When the update of a device on a stepped upgrade path
 /// (<see cref="FirmwareUpdateRequestChanged"/>) has completed and the device is back with one of the path's versions,
@@ -165,6 +166,12 @@ internal sealed class DfuScheduler : IDfuDeviceProvider, IDisposable
             try
             {
                 this.subscription.Publish(dfuData.StatusChange with { ScheduleStatus = DfuStatus.Preparing });
+                while (dfuData.DeviceData.DfuProtocol == DeviceDfuProtocol.PolyBusDfu
+                    && this.GetDevice(dfuData.DeviceData.DeviceId) is { State: not DeviceState.DfuMode })
+                {
+                    await Task.Delay(100, dfuData.Cancellation.Token);
+                }
+
                 await Task.Delay(this.delayBeforeDfu, dfuData.Cancellation.Token);
                 var handler = new DfuRequestHandler(this.serviceProvider, handlerSubscription, dfuData, dfuData.Cancellation, this.constantsOptions);
                 result = await handler.ExecuteDfuRequest();
