@@ -85,7 +85,20 @@ public sealed class StartedHost : IAsyncDisposable
         stop.Cancel();
         probe?.Dispose();
         host.Dispose();
-        Directory.Delete(ProgramDataPath, recursive: true);
+
+        // A write that the stopped service had begun can still add a file while the folder is deleted.
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                Directory.Delete(ProgramDataPath, recursive: true);
+                return;
+            }
+            catch (IOException) when (attempt < 10)
+            {
+                await Task.Delay(100);
+            }
+        }
     }
 
     private void Record<T>(T incoming) where T : IEvent => events.Enqueue(incoming);
