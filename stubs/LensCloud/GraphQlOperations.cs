@@ -198,7 +198,7 @@ public sealed partial class GraphQlOperations(CloudData data)
             ["url"] = new Uri(address, release.ArchiveUrl).ToString(),
             ["rules"] = new JsonObject
             {
-                ["releaseNotes"] = release.ReleaseNotes,
+                ["releaseNotes"] = new Uri(address, release.ReleaseNotes).ToString(),
                 ["document"] = new JsonObject
                 {
                     ["components"] = new JsonArray([.. release.Components.Select(component => new JsonObject

@@ -560,8 +560,9 @@ static void restart_rebooted(bus *b)
     }
 }
 
-/* Under the lock: when the device file has changed, plugs each device in or out as its "attached" flag says, and
-   takes over a new firmware version and its components' versions, with which the device reboots. */
+/* Under the lock: when the device file has changed, plugs each device in or out as its "attached" flag says (one
+   that is restarting only by its restart), and takes over a new firmware version and its components' versions, with
+   which the device reboots. */
 static void replug_from_file(bus *b)
 {
     struct stat st;
@@ -576,7 +577,8 @@ static void replug_from_file(bus *b)
     cJSON_ArrayForEach(d, get(file, "devices")) {
         cJSON *mine = find(b->devices, "device_id", str(d, "device_id"));
         int attach = cJSON_IsTrue(get(d, "attached"));
-        if (mine && cJSON_IsBool(get(d, "attached")) && cJSON_IsTrue(get(mine, "attached")) != attach) {
+        if (mine && !get(mine, "rebooted_at") && cJSON_IsBool(get(d, "attached")) &&
+            cJSON_IsTrue(get(mine, "attached")) != attach) {
             put(mine, "attached", cJSON_CreateBool(attach));
             post(b, device_json(mine, attach ? "DEVICE_ATTACHED" : "DEVICE_DETACHED"));
         }
