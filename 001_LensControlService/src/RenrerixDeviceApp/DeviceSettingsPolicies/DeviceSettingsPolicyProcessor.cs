@@ -87,7 +87,7 @@ namespace LensControlService.DeviceSettingsPoliciesService
             }
 
             logger.LogInformation("Re-applying stored policy for reconnected device {LensDeviceId}", lensDeviceId);
-            Process(storedPolicyData);
+            Process(storedPolicyData, lensDeviceId);
         }
 
         /// <summary>
@@ -100,6 +100,18 @@ namespace LensControlService.DeviceSettingsPoliciesService
 
         public void Process(string policyData)
         {
+            Process(policyData, null);
+        }
+
+        private static List<string> SelectDeviceIds(List<string> deviceIds, string targetLensDeviceId)
+        {
+            return targetLensDeviceId == null
+                ? deviceIds
+                : deviceIds.Where(id => string.Equals(id, targetLensDeviceId, StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
+        private void Process(string policyData, string targetLensDeviceId)
+        {
             logger.LogTrace("Received PolicyData from cloud: {PolicyData}", policyData);
 
             var policy = JsonSerializer.Deserialize<C10Policy>(policyData, DefaultJsonOptions.DeserializeLensCloudStringKeyValuePairs);
@@ -109,7 +121,7 @@ namespace LensControlService.DeviceSettingsPoliciesService
             }
 
             // Store the latest policy data per device (as it references lens service IDs)
-            foreach (var deviceId in policy.GetDeviceIds())
+            foreach (var deviceId in targetLensDeviceId == null ? policy.GetDeviceIds() : new List<string>())
             {
                 latestPolicyPerDevice[deviceId] = policyData;
             }
@@ -145,7 +157,7 @@ namespace LensControlService.DeviceSettingsPoliciesService
             // Always process telemetry settings if Management schema is present
             if (polySchema.ManagementSchema != null)
             {
-                ProcessTelemetrySettings(policy.GetDeviceIds(), polySchema.ManagementSchema);
+                ProcessTelemetrySettings(SelectDeviceIds(policy.GetDeviceIds(), targetLensDeviceId), polySchema.ManagementSchema);
             }
 
             var policyUpdates = new List<object>
@@ -172,7 +184,7 @@ namespace LensControlService.DeviceSettingsPoliciesService
                 polySchema.VideoPolicyUpdates?.PresenterTracking
             };
 
-            var lensDeviceIds = policy.GetDeviceIds();
+            var lensDeviceIds = SelectDeviceIds(policy.GetDeviceIds(), targetLensDeviceId);
             foreach (var deviceId in lensDeviceIds)
             {
                 ClearAndUpdateLockedSettings(deviceId);
