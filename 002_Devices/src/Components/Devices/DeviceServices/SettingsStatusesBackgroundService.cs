@@ -114,7 +114,7 @@ public sealed class SettingsStatusesBackgroundService : EventHandlingBackgroundS
 			subscription.Publish(new DeviceStatusUpdate()
 			{
 				DeviceId = deviceId,
-				Statuses = deviceStatuses
+				Statuses = new HashSet<SettingStatus>(deviceStatuses)
 			});
 		}
 	}
