@@ -254,7 +254,7 @@ internal sealed class FuzzyCloudFirmwareMatcher
     {
         foreach (var (cloudVersion, cloudComponents) in allCloudFirmwareData)
         {
-            versionToScore.Add(cloudVersion, 0);
+            versionToScore.TryAdd(cloudVersion, 0);
 
             // Cloudless compare
 
@@ -331,7 +331,7 @@ internal sealed class FuzzyCloudFirmwareMatcher
         var parsedDeviceComponentHexAsNumber = int.Parse(deviceComponent, NumberStyles.HexNumber);
 #pragma warning disable S3060 // Only performing "if something looks like a hex, then treat it like an int" match
         // Device components may be reported either as hex or as decimal.
-        var parsedDeviceComponentIntAsNumber = int.Parse(deviceComponent, NumberStyles.Integer);
+        int? parsedDeviceComponentIntAsNumber = int.TryParse(deviceComponent, NumberStyles.Integer, CultureInfo.InvariantCulture, out var decimalValue) ? decimalValue : null;
 #pragma warning restore S3060
 
         if (parsedComponentHexAsNumber == parsedDeviceComponentHexAsNumber ||
