@@ -687,7 +687,7 @@ internal sealed class AttachedDevice : IAttachedDevice
             Updated?.Invoke(this);
             subscription.Publish(new DeviceUpdatedFromProductCatalog
             {
-                DidMatchFirmwareVersionToCloud = MatchedFirmwareDetails[DeviceId],
+                DidMatchFirmwareVersionToCloud = MatchedFirmwareDetails.GetValueOrDefault(DeviceId),
                 DeviceId = DeviceId,
                 FirmwareVersion = FirmwareVersion,
                 Pid = LensProductId,
