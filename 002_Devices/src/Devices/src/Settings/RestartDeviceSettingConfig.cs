@@ -21,7 +21,7 @@ internal sealed class RestartDeviceSettingConfig : DependentCameraSettingConfigB
         RenamedSettingName = "Restart Device";
         DefaultCameraSettingName = "Reboot";
         DependentSettingName = "Simple Password Value";
-        OriginalCameraSettingName = "Factory Reset";
+        OriginalCameraSettingName = "Reboot";
     }
 
     public override async Task<bool?> SetAsync(DeviceSettingRequestData data, IAttachedDevice device, System.Threading.CancellationToken cancellationToken)
