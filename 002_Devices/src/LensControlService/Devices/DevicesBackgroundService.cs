@@ -152,7 +152,7 @@ public sealed class DevicesBackgroundService : EventHandlingBackgroundService
             return;
         }
 
-        if (callStateUpdated.Name is CallStateName.Created or CallStateName.Active || callStateUpdated.Name >= CallStateName.Disconnecting)
+        if (callStateUpdated.Name is not (CallStateName.Created or CallStateName.Active) || callStateUpdated.Name >= CallStateName.Disconnecting)
         {
             device.ActiveCallId = "";
         }
