@@ -169,7 +169,7 @@ internal abstract class SettingConfigBase(string settingName) : IDisposable
         {
             return (await Task.WhenAll(settingsTasks)).Where(setting => !setting.Empty).ToList();
         }
-        catch (AggregateException)
+        catch (Exception)
         {
             var settings = new List<Setting>();
             foreach (var task in settingsTasks)
