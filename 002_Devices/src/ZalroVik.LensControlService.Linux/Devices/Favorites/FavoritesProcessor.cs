@@ -314,7 +314,7 @@ public sealed class FavoritesProcessor : IFavoritesProcessor
             return null;
 
         favoriteEntry.PossibleValues.Remove(favoriteEntry.Value);
-        favoriteEntry.FavoriteSettings.Remove(favoriteEntry.FavoriteSettings.First(x => x.FavoriteName == favoriteEntry.Value));
+        favoriteEntry.FavoriteSettings.Remove(favoriteEntry.FavoriteSettings.FirstOrDefault(x => x.FavoriteName == favoriteEntry.Value));
 
         var updatedEntry = favoriteEntry with { };
         updatedEntry.Value = "None";
