@@ -89,10 +89,10 @@ public sealed class WindowsAppLauncher(
         }
         catch (ArgumentException noLongerRunning)
         {
-            logger.LogError(noLongerRunning,
-                "Failed to terminate process. ProcessId={ProcessId}",
+            logger.LogInformation(noLongerRunning,
+                "Process not running. ProcessId={ProcessId}",
                 processId);
-            return false;
+            return true;
         }
         return true;
     }
