@@ -40,6 +40,12 @@ public sealed class WebFileDownloader(ILogger<WebFileDownloader> logger, IHttpCl
             File.Delete(destination);
             Canceled?.Invoke();
         }
+        catch (OperationCanceledException ex)
+        {
+            File.Delete(destination);
+            logger.LogError(ex, "Downloading {Url} failed", url);
+            Failed?.Invoke(ex.Message);
+        }
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             logger.LogError(ex, "Downloading {Url} failed", url);
