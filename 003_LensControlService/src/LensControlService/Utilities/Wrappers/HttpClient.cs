@@ -134,7 +134,7 @@ public sealed class HttpClient : IHttpClient
         {
             return await ((HttpMessageInvoker)client).SendAsync(request, cancellation);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // IMPORTANT: Request context is intentionally omitted to prevent exposure of sensitive parameters
             // per CWE-201 (Exposure of Sensitive Data Through SendAsync Request). Do not modify.
