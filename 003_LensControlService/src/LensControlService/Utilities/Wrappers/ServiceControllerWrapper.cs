@@ -76,7 +76,6 @@ public sealed class ServiceControllerWrapper : IServiceControllerWrapper
         {
             if (disposing)
             {
-                baseServiceController?.Stop();
                 baseServiceController?.Dispose();
             }
 
