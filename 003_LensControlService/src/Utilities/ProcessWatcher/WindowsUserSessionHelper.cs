@@ -243,6 +243,8 @@ namespace LensControlService.Utilities.ProcessWatcher
         [SupportedOSPlatform("windows")]
         public bool IsUserAnAdministrator(string username)
         {
+            var separatorIndex = username.LastIndexOf('\\');
+            var domain = username.Substring(0, Math.Max(separatorIndex, 0));
             username = username.Substring(username.LastIndexOf('\\') + 1);
             var machineName = Environment.MachineName;
             using DirectoryEntry localMachine = new ("WinNT://" + machineName);
@@ -254,7 +256,8 @@ namespace LensControlService.Utilities.ProcessWatcher
                 {
                     using DirectoryEntry member = new DirectoryEntry(groupMember);
                     var name = member.Name;
-                    if (username.Equals(name, StringComparison.CurrentCultureIgnoreCase))
+                    if (username.Equals(name, StringComparison.CurrentCultureIgnoreCase)
+                        && (domain.Length == 0 || member.Path.EndsWith("/" + domain + "/" + name, StringComparison.OrdinalIgnoreCase)))
                     {
                         return true;
                     }
@@ -464,7 +467,7 @@ namespace LensControlService.Utilities.ProcessWatcher
 
                             if (waitForProcResult == true)
                             {
-                                if (0xFFFFFFFF == this.wtsMethods.CallWaitForSingleObject(procInfo.hProcess, 0xFFFFFFFF))
+                                if (0xFFFFFFFF == this.wtsMethods.CallWaitForSingleObject(procInfo.hProcess, timeInSecondsToWaitFor.HasValue ? timeInSecondsToWaitFor.Value * 1000 : 0xFFFFFFFF))
                                 {
                                     var error = Marshal.GetLastWin32Error();
                                     this.logger.LogInformation("WaitForSingleObject failed. Error Code: {Errorcode}", error);
