@@ -82,6 +82,11 @@ public sealed class ExponentialRetryWindowPlanner(
     /// <returns>Total retry attempts planned within the configured window.</returns>
     public int ComputeRetryCountWithinWindow()
     {
+        if (!window.HasValue)
+        {
+            throw new InvalidOperationException("A positive retry window is required to count planned retries.");
+        }
+
         var count = 0;
         foreach (var _ in GetPlan())
         {
