@@ -276,5 +276,10 @@ public sealed class LogFileCompressor : ILogFileCompressor
             logger.LogError(e, "Error reading file {Filepath}", filePath);
             return false;
         }
+        catch (IOException e)
+        {
+            logger.LogError(e, "Error reading file {Filepath}", filePath);
+            return false;
+        }
     }
 }
