@@ -99,8 +99,8 @@ public sealed class SensitiveDataDestructuringPolicy : IDestructuringPolicy
             }
 
             var typeInfo = parentType.GetTypeInfo();
-            var keyProperty = typeInfo.DeclaredProperties.First(x => x.Name == "Name");
-            var nameValue = keyProperty.GetValue(value);
+            var keyProperty = typeInfo.DeclaredProperties.FirstOrDefault(x => x.Name == "Name");
+            var nameValue = keyProperty?.GetValue(value);
             if (SensitiveDataProperties.PropertiesToMask.Contains(nameValue!))
             {
                 logEventProperties.Add(new LogEventProperty(propertyInfo.Name, propertyValueFactory.CreatePropertyValue("******")));
