@@ -49,7 +49,7 @@ public sealed class SessionWindow : ISessionWindow
     [DllImport("user32.dll")]
     private static extern IntPtr DispatchMessage(ref MSG lpMsg);
 
-    [DllImport("user32.dll")]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern ushort RegisterClass(ref WNDCLASS lpWndClass);
 
     [StructLayout(LayoutKind.Sequential)]
