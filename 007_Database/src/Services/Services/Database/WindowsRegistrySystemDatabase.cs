@@ -141,7 +141,7 @@ public sealed class WindowsRegistrySystemDatabase : ISystemDatabase
             string[] currentPaths = _registryTool.GetValue(subKey, valueName) as string[];
             if (currentPaths == null)
             {
-                return;
+                currentPaths = Array.Empty<string>();
             }
 
             var pathsList = currentPaths.ToList();
