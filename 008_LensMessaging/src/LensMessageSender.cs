@@ -109,7 +109,11 @@ public class LensMessageSender : IDisposable
         }
 
         this.sendingTask = Task.CompletedTask;
-        this.messages.Clear();
+        while (this.messages.TryDequeue(out var pending))
+        {
+            pending.sent?.TrySetCanceled();
+        }
+
         this.logger.LogDebug("Stopped sending Lens Cloud messages");
     }
 
@@ -318,7 +322,10 @@ public class LensMessageSender : IDisposable
 
     public void ClearMessages()
     {
-        this.messages.Clear();
+        while (this.messages.TryDequeue(out var pending))
+        {
+            pending.sent?.TrySetCanceled();
+        }
     }
 
     /// <summary>
