@@ -97,6 +97,7 @@ internal sealed class LensAuthLoginless : ILensAuthLoginless, IDisposable
                     catch (Exception ex)
                     {
                         m_logger.LogError(ex, "Problem refreshing JWT");
+                        throw;
                     }
                     if (jwt != null)
                     {
