@@ -139,9 +139,18 @@ internal sealed class LensMessagingBackgroundService : EventHandlingBackgroundSe
 
     private async Task RegisterAndReceiveAsync(string tenantToken, SystemInformationData systemInformation, CancellationToken cancellationToken)
     {
-        if (!await this.RegisterAsync(tenantToken, systemInformation, cancellationToken))
+        while (!await this.RegisterAsync(tenantToken, systemInformation, cancellationToken))
         {
-            return;
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+
+            await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken).ContinueWith(_ => { }, TaskScheduler.Default);
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
         }
 
         this.subscription.Publish(new ApplicationDeviceRegistered { ApplicationId = this.lensMessager.DeviceId, Component = this.clientContextProvider.AppName });
