@@ -611,7 +611,7 @@ internal sealed class LensDeviceDataCollection : ILensDeviceDataCollection
                 continue;
             }
 
-            UpdateDevice(device with { Connected = connected }, "CHANGED");
+            UpdateDevice(device with { Connected = connected, State = connected ? (device.State == DeviceState.Offline ? DeviceState.Online : device.State) : DeviceState.Offline }, "CHANGED");
         }
     }
 
