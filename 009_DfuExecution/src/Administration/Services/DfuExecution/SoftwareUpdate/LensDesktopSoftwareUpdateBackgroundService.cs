@@ -647,8 +647,8 @@ public sealed class LensDesktopSoftwareUpdateBackgroundService : EventHandlingBa
     {
         try
         {
-            await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, publishStatusEvents: false);
-            subscription.Publish(new LensDesktopUpdateStatusEvent { UpdateInProgress = false, Version = request.TargetVersion, Success = true });
+            var updateExecuted = await ExecuteUpdateIfNewer(request.Component, request.TargetVersion, publishStatusEvents: false);
+            subscription.Publish(new LensDesktopUpdateStatusEvent { UpdateInProgress = false, Version = request.TargetVersion, Success = updateExecuted });
         }
         catch (Exception e)
         {
