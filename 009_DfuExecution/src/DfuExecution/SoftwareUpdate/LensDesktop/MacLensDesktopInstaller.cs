@@ -159,7 +159,7 @@ public class MacLensDesktopInstaller(IServiceProvider serviceProvider, IStaticPr
                     {
                         await Task.Delay(3000, gracefulShutdownToken);
                     }
-                    catch (TaskCanceledException) { }
+                    catch (TaskCanceledException) { break; }
                 }
             }
             
