@@ -252,7 +252,7 @@ internal sealed class DfuRequestHandler
             var (firmwareInfoList, _) = await firmwareVersionGetter.GetAvailableFirmwareVersions(deviceData.LensProductId);
             firmwareInfo = firmwareInfoList.FirstOrDefault(i => i.Id == dfuRequest.FirmwareId) is { } info
                 ? new SteppedFirmwareInfo
-                    { Url = info.Url, Id = info.Id ?? "" }
+                    { Url = info.Url, Id = info.Id ?? "", Version = info.Version ?? "" }
                 : null!;
             return;
         }
