@@ -98,14 +98,22 @@ namespace LensControlService.DfuExecution
 
         public void AddOrUpdateDeviceFirmwareVersion(string deviceId, DeviceData deviceData)
         {
-            this.deviceFirmwareVersions[deviceId] = deviceData.FirmwareVersion;
+            lock (this.deviceFirmwareVersions)
+            {
+                this.deviceFirmwareVersions[deviceId] = deviceData.FirmwareVersion;
+            }
             UntenantedDevicesDfuMap[deviceId] = deviceData;
         }
 
         private bool IsInTimeWindow()
         {
             TimeSpan deviceTime = timeProvider.GetLocalNow().TimeOfDay;
-            return deviceTime >= StartTime && deviceTime <= EndTime;
+            if (StartTime <= EndTime)
+            {
+                return deviceTime >= StartTime && deviceTime <= EndTime;
+            }
+
+            return deviceTime >= StartTime || deviceTime <= EndTime;
         }
 
         /// <summary>
@@ -335,10 +343,16 @@ namespace LensControlService.DfuExecution
                     continue;
                 }
 
-                string deviceFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(deviceFirmwareVersions[scheduleDfuRequested.DeviceId]);
+                string storedFirmwareVersion;
+                lock (this.deviceFirmwareVersions)
+                {
+                    storedFirmwareVersion = this.deviceFirmwareVersions[scheduleDfuRequested.DeviceId];
+                }
+
+                string deviceFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(storedFirmwareVersion);
                 SteppedFirmwareInfo? newerFirmwareInfo = await firmwareVersionGetter.TryGetNewerSteppedFirmwareVersion(lensProductId, deviceFirmwareVersion);
                 string? newerFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(newerFirmwareInfo?.ProductSoftwareVersion);
-                this.logger.LogDebug("Newest firmware for device {ScheduledfurequestedDeviceid} is {Version} and current device firmware is {} ", scheduleDfuRequested.DeviceId, newerFirmwareInfo?.Version, this.deviceFirmwareVersions[scheduleDfuRequested.DeviceId]);
+                this.logger.LogDebug("Newest firmware for device {ScheduledfurequestedDeviceid} is {Version} and current device firmware is {} ", scheduleDfuRequested.DeviceId, newerFirmwareInfo?.Version, storedFirmwareVersion);
 
                 if (VersionsHelper.Compare(newerFirmwareVersion, deviceFirmwareVersion) != 0 && !string.IsNullOrEmpty(newerFirmwareVersion))
                 {
@@ -428,7 +442,14 @@ namespace LensControlService.DfuExecution
         public void TryScheduleDeviceForFirmwareUpdate(ScheduleDfuRequested scheduleDfuRequested, DeviceData deviceData)
         {
             string deviceId = scheduleDfuRequested.DeviceId;
-            if (this.deviceFirmwareVersions.Count == 0 || scheduleDfuRequested.FirmwareVersion?.Length == 0)
+            string? storedFirmwareVersion;
+            bool isVersionKnown;
+            lock (this.deviceFirmwareVersions)
+            {
+                isVersionKnown = this.deviceFirmwareVersions.TryGetValue(deviceId, out storedFirmwareVersion);
+            }
+
+            if (!isVersionKnown || scheduleDfuRequested.FirmwareVersion?.Length == 0)
             {
                 this.logger.LogDebug("TryScheduleDeviceForFirmwareUpdate: Firmware version is not available for device {ScheduledfurequestedDeviceid}. Skipping scheduling DFU.", deviceId);
                 return;
@@ -436,7 +457,7 @@ namespace LensControlService.DfuExecution
 
             RemovePreviousPolicyForDevice(deviceData);
 
-            string deviceFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(this.deviceFirmwareVersions[scheduleDfuRequested.DeviceId]);
+            string deviceFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(storedFirmwareVersion);
             string targetFirmwareVersion = VersionsHelper.TrimPrecedingLetterVFromVersionString(scheduleDfuRequested.FirmwareVersion);
 
             string targetedFirmwareVersion = targetFirmwareVersion;
