@@ -106,9 +106,9 @@ internal sealed class DeviceFirmwareUpdatePolicyProcessor
             foreach (var lensDeviceId in lensDeviceIds)
             {
                 if (lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToLower(), out var id) ||
-                        lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out id) || lensDeviceIds.Contains(appDeviceId.ToLower()))
+                        lensDeviceIdToDeviceIdMapping.TryGetValue(lensDeviceId.ToUpper(), out id) || lensDeviceId == appDeviceId.ToLower())
                 {
-                    if (lensDeviceIds.Contains(appDeviceId.ToLower()))
+                    if (lensDeviceId == appDeviceId.ToLower())
                     {
                         id = appDeviceId;
                     }
