@@ -125,11 +125,12 @@ public sealed class FilterDriverNotificationListener : IFilterDriverNotification
     {
         lock (deviceLock)
         {
-            if (device != IntPtr.Zero)
+            if (device != IntPtr.Zero && !reader.IsCompleted)
             {
                 return true;
             }
 
+            CloseControlDevice();
             try
             {
                 device = interop.CallCreateFile(ControlDevicePath,
