@@ -65,6 +65,7 @@ public sealed class DfuStatusReporter : IDfuStatusReporter
         {
             case DfuStatus.ScheduledOnDevice:
                 logger.LogInformation("Reporting DFU scheduled to cloud for lens device {deviceID}", DeviceId);
+                DfuDownloadStartedTimestamp = DfuDownloadFinishedTimestamp = DfuInstallationStartedTimestamp = DfuInstallationFinishedTimestamp = null;
                 shouldReport = true;
                 break;
             case DfuStatus.Executing:
