@@ -235,14 +235,14 @@ public sealed class LocalProductCatalogQuery : IGraphQlQuery, IDisposable
     public Task<ProductImagesCatalogResponse?> GetProductImagesDataAsync(string pid, CancellationToken cancellationToken)
     {
         logger.LogWarning("Network communication disabled, will not get product image data");
-        return null!;
+        return Task.FromResult<ProductImagesCatalogResponse?>(null);
     }
 
     /// <inheritdoc/>
     public Task<GlobalSettingsResponse?> GetCloudSupportedSettingsForDeviceAsync(string pid, string firmwareVersion, CancellationToken cancellationToken)
     {
         logger.LogWarning("Network communication disabled, will not get global settings");
-        return null!;
+        return Task.FromResult<GlobalSettingsResponse?>(null);
     }
 
     private MatchedFirmwareResponse? GetMatchedFirmwareResponseByPid(string pid, string version)
@@ -304,7 +304,7 @@ public sealed class LocalProductCatalogQuery : IGraphQlQuery, IDisposable
     public Task<AnalyticsKeyResponse> GetAnalyticsKeyAsync(string pid, CancellationToken cancellationToken)
     {
         logger.LogWarning("Network communication disabled, reading analytics key is not available");
-        return null!;
+        return Task.FromResult<AnalyticsKeyResponse>(null!);
     }
 
     /// <inheritdoc/>
