@@ -234,8 +234,8 @@ namespace LensControlService.CloudConnectivity.GraphQl
                     tenantId,
                     timeRange = new
                     {
-                        start = timeEnd,
-                        end = timeStart
+                        start = timeStart,
+                        end = timeEnd
                     }
                 }
             };
