@@ -59,7 +59,7 @@ public sealed class DfuMetadataWUSFilesWatcherBackgroundService : EventHandlingB
     {
         fileSystem.CreateDirectory(observedPath);
 
-        fileSystemWatcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.CreationTime;
+        fileSystemWatcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.CreationTime | NotifyFilters.FileName | NotifyFilters.LastWrite;
         fileSystemWatcher.Path = observedPath;
         fileSystemWatcher.Created += OnDfuMetadataFileEvent;
         fileSystemWatcher.Changed += OnDfuMetadataFileEvent;
@@ -187,7 +187,10 @@ public sealed class DfuMetadataWUSFilesWatcherBackgroundService : EventHandlingB
 
         var metadataContent = await TryReadMetadataFileContentAsync(filePath);
         if (metadataContent == null)
+        {
+            dateTimeDictionary.TryRemove(filePath, out _);
             return null;
+        }
 
         if (string.IsNullOrEmpty(metadataContent.FileName))
         {
