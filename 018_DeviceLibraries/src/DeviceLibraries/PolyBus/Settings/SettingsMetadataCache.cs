@@ -364,7 +364,7 @@ public sealed class SettingsMetadataCache : ISettingsMetadataCache, IDisposable
         {
             // Another thread initiated the fetch - wait for it
             logger.LogTrace("[SettingCache] Request coalescing: Another thread initiated fetch for {SettingName} on device {DeviceId}", settingName, deviceId);
-            return await actualEntry.FetchTask!;
+            return actualEntry.FetchTask is not null ? await actualEntry.FetchTask : actualEntry.CachedResult;
         }
 
         logger.LogTrace("[SettingCache] Cache miss: Fetching {SettingName} from device {DeviceId}", settingName, deviceId);
