@@ -225,7 +225,7 @@ public sealed class SettingVerifier : ISettingVerifier
 
         return metaDict is null || metaDict.Count == 0
             ? settingRequested
-            : settingRequested.Where(item => metaDict.GetValueOrDefault(item.Name, new()).IsReadable == true);
+            : settingRequested.Where(item => metaDict.GetValueOrDefault(item.Name, new()).IsReadable != true);
     }
 
     /// <summary>
