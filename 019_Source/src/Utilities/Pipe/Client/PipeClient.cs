@@ -16,6 +16,7 @@ namespace CallControl.Utilities.Pipe.Client
         private readonly IMessageCodec<TMessage> _codec;
 
         private readonly object _clientTaskLock = new();
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
         private Task? _clientTask;
         private NamedPipeClientStream? _pipeClient;
         private CancellationTokenSource _cts = new();
@@ -89,11 +90,28 @@ namespace CallControl.Utilities.Pipe.Client
                     return;
                 }
 
-                _ = _codec.WriteAsync(_pipeClient, message, CancellationToken.None);
+                _ = SendCoreAsync(_pipeClient, message);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error occurred while sending message on '{ClientName}'", _config.ClientName);
+            }
+        }
+
+        private async Task SendCoreAsync(NamedPipeClientStream pipe, TMessage message)
+        {
+            await _sendLock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await _codec.WriteAsync(pipe, message, CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error occurred while sending message on '{ClientName}'", _config.ClientName);
+            }
+            finally
+            {
+                _sendLock.Release();
             }
         }
 
