@@ -19,7 +19,7 @@ namespace CallControl.Utilities.Pipe.Message
             var chars = new char[Encoding.UTF8.GetMaxCharCount(DefaultBufferSize)];
             while (!cancellationToken.IsCancellationRequested)
             {
-                var bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
+                var bytesRead = await stream.ReadAsync(buffer, 0, 1, cancellationToken);
                 if (bytesRead == 0)
                     throw new EndOfStreamException();
 
