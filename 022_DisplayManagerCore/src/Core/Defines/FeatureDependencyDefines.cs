@@ -21,10 +21,13 @@ namespace DisplayManagerCore.Defines
 
         public static bool WaitAndCheckPendingRequest(FeatureName feature, int waitTime)
         {
-            _pendingFeatureRequests.Add(feature);
+            lock (_pendingFeatureRequests) { _pendingFeatureRequests.Add(feature); }
             Thread.Sleep(waitTime);
-            _pendingFeatureRequests.Remove(feature);
-            return _pendingFeatureRequests.Contains(feature);
+            lock (_pendingFeatureRequests)
+            {
+                _pendingFeatureRequests.Remove(feature);
+                return _pendingFeatureRequests.Contains(feature);
+            }
         }
 
         public static void CollectDependentFeatures(
