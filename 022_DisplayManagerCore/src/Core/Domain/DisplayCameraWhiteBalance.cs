@@ -183,28 +183,29 @@ namespace DisplayManagerCore.DisplayCamera
             var isAuto = results?.FirstOrDefault(s => s.Name == CameraFeatureNameDefines.GetCameraFeatureLabel(CameraFeatureName.CameraWhiteBalanceAuto))?.Value;
             var manualValue = results.FirstOrDefault(s => s.Name == CameraFeatureNameDefines.GetCameraFeatureLabel(CameraFeatureName.CameraWhiteBalanceManual))?.Value;
 
+            var success = false;
             if (isAuto is bool autoVal)
             {
                 if (autoVal)
                 {
-                    _device.GetDisplayControlsV2().CameraHandler.SetWhiteBalanceStatus(deviceId, 1);
+                    success = _device.GetDisplayControlsV2().CameraHandler.SetWhiteBalanceStatus(deviceId, 1);
                 }
                 else
                 {
                     var manualWhiteBalance = manualValue is int i ? i : (int)Settings.FirstOrDefault(s => (CameraFeatureName)s.Name == CameraFeatureName.CameraWhiteBalanceManual)?.GetValue();
-                    _device.GetDisplayControlsV2().CameraHandler.SetWhiteBalanceStatus(deviceId, manualWhiteBalance);
+                    success = _device.GetDisplayControlsV2().CameraHandler.SetWhiteBalanceStatus(deviceId, manualWhiteBalance);
                 }
             }
             else
             {
                 if (manualValue is int manualInt)
                 {
-                    _device.GetDisplayControlsV2().CameraHandler.SetWhiteBalanceStatus(deviceId, manualInt);
+                    success = _device.GetDisplayControlsV2().CameraHandler.SetWhiteBalanceStatus(deviceId, manualInt);
                 }
             }
             Log.Information("Setting white balance auto mode to {IsAuto} and manual value to {ManualValue}", isAuto, manualValue);
 
-            return true;
+            return success;
         }
     }
 }
