@@ -556,19 +556,23 @@ namespace DisplayManagerCore
                     {
                         // Disable all callbacks before a display change
                         OSDSyncManager.DisableAll();
-
-                        var monitorInfos = EnumerateDisplays();
-                        if (monitorInfos == null)
+                        try
                         {
-                            Log.Warning("No display information returned from EnumerateDisplays after device change event.");
-                            return;
+                            var monitorInfos = EnumerateDisplays();
+                            if (monitorInfos == null)
+                            {
+                                Log.Warning("No display information returned from EnumerateDisplays after device change event.");
+                                return;
+                            }
+
+                            ProcessDisplayUpdates(monitorInfos);
                         }
-
-                        ProcessDisplayUpdates(monitorInfos);
-
-                        // Enable all callbacks after the display change
-                        OSDSyncManager.EnableAll();
-                        AttachAllDisplays();
+                        finally
+                        {
+                            // Enable all callbacks after the display change
+                            OSDSyncManager.EnableAll();
+                            AttachAllDisplays();
+                        }
                     }
                 }
                 else
@@ -620,7 +624,10 @@ namespace DisplayManagerCore
                 }
 
                 // inform all listners that the display is not available at this time
-                DetachAllDisplays();
+                using (new ReaderWriterLockScope(_lock, ReaderWriterLockScope.LockType.Read))
+                {
+                    DetachAllDisplays();
+                }
             }
             else if (deviceType == DeviceType.Camera)
             {
@@ -671,9 +678,12 @@ namespace DisplayManagerCore
             if (shouldWaitForGetSettings) // should not be true if it's running on main thread on DisplayManagerBasic
             {
                 // Wait for all displays to finish getting their settings
-                foreach (var display in _displays.Values)
+                using (new ReaderWriterLockScope(_lock, ReaderWriterLockScope.LockType.Read))
                 {
-                    display.WaitForGetSettingsRequest(_stateEventProcessingDelay);
+                    foreach (var display in _displays.Values)
+                    {
+                        display.WaitForGetSettingsRequest(_stateEventProcessingDelay);
+                    }
                 }
 
                 Task.Delay(_stateEventProcessingDelay).Wait();
