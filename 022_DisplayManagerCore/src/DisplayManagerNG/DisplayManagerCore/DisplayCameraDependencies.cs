@@ -25,10 +25,16 @@ public static class CameraFeatureDependencyDefines
 
     private static bool WaitAndCheckPendingRequest(CameraFeatureName feature)
     {
-        _pendingFeatureRequests.Add(feature);
+        lock (_pendingFeatureRequests)
+        {
+            _pendingFeatureRequests.Add(feature);
+        }
         Thread.Sleep(_requestProcessingWaitTime);
-        _pendingFeatureRequests.Remove(feature);
-        return _pendingFeatureRequests.Contains(feature);
+        lock (_pendingFeatureRequests)
+        {
+            _pendingFeatureRequests.Remove(feature);
+            return _pendingFeatureRequests.Contains(feature);
+        }
     }
 
     public static void HandleCameraDependentFeatures(string cameraDeviceId, IFeatureDevice display, CameraFeatureName feature, Action<string, DisplaySetting> updateNotification)
