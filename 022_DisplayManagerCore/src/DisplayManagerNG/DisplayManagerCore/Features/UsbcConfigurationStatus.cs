@@ -51,8 +51,11 @@ namespace DisplayManagerCore.Features
 
             foreach (VCPSubFunction subfeature in supportedSubFeatures)
             {
-                FeatureValuesDefines.GetVCPSubFunctionString(FeatureName.UsbcConfigurationStatus, subfeature, out string str);
-                _usbcConfigMappings[str] = subfeature;
+                if (FeatureValuesDefines.GetVCPSubFunctionString(FeatureName.UsbcConfigurationStatus, subfeature, out string str)
+                    && !string.IsNullOrEmpty(str))
+                {
+                    _usbcConfigMappings[str] = subfeature;
+                }
             }
 
             if (!UpdatePossibleValues(_usbcConfigMappings.Keys.ToList()))
