@@ -518,13 +518,20 @@ namespace CallControl.Plugin.Teams
 
         private void TeamsMuteEventHandler(bool isMuted)
         {
-            if (isMuted)
+            try
             {
-                OnCallMuted();
+                if (isMuted)
+                {
+                    OnCallMuted();
+                }
+                else
+                {
+                    OnCallUnmuted();
+                }
             }
-            else
+            catch (Exception ex)
             {
-                OnCallUnmuted();
+                logger.LogError(ex, "TeamsMuteEventHandler() Exception thrown!");
             }
         }
     }
