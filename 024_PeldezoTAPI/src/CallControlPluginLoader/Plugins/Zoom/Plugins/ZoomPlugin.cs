@@ -46,6 +46,9 @@ public class ZoomPlugin : BaseSoftphonePlugin, IDisposable
     private Task? backOffProcessingTask;
     private bool backOffProcessingActive;
     private CancellationTokenSource? backOffProcessingCts;
+    // Entry taken off backOffQueue that the loop is currently waiting on, and whether it was canceled meanwhile.
+    private ZoomAudioCmdData? backOffInFlightCmd;
+    private bool backOffInFlightCancelled;
 
     // How long Dispose() waits for the backoff task to finish before giving up.
     private const int BackgroundTaskShutdownTimeoutSeconds = 5;
@@ -435,6 +438,9 @@ public class ZoomPlugin : BaseSoftphonePlugin, IDisposable
                         return;
                     }
                     next = backOffQueue[0];
+                    backOffQueue.RemoveAt(0);
+                    backOffInFlightCmd = next.cmd;
+                    backOffInFlightCancelled = false;
                 }
 
                 // Guard against negative or out-of-range delay values. .NET's Task.Delay(int)
@@ -460,20 +466,17 @@ public class ZoomPlugin : BaseSoftphonePlugin, IDisposable
                     break;
                 }
 
-                // Process the event OUTSIDE the lock to prevent blocking Add() and Clear() calls
-                ProcessBackoffEvent(next.cmd, token);
-
-                // Safely remove the processed event
+                bool inFlightCancelled;
                 lock (backOffLock)
                 {
-                    if (backOffQueue.Count > 0)
-                    {
-                        var firstItem = backOffQueue[0];
-                        if (firstItem.cmd.Equals(next.cmd) && backOffQueue[0].delay == next.delay)
-                        {
-                            backOffQueue.RemoveAt(0);
-                        }
-                    }
+                    inFlightCancelled = backOffInFlightCancelled;
+                    backOffInFlightCmd = null;
+                }
+
+                // Process the event OUTSIDE the lock to prevent blocking Add() and Clear() calls
+                if (!inFlightCancelled)
+                {
+                    ProcessBackoffEvent(next.cmd, token);
                 }
             }
         }
@@ -489,6 +492,7 @@ public class ZoomPlugin : BaseSoftphonePlugin, IDisposable
             lock (backOffLock)
             {
                 backOffProcessingActive = false;
+                backOffInFlightCmd = null;
             }
         }
     }
@@ -530,6 +534,11 @@ public class ZoomPlugin : BaseSoftphonePlugin, IDisposable
                 {
                     logger.LogInformation("Canceled backoff event: {cmd}.", cmd);
                     backOffQueue.Remove(foundCmd);
+                }
+                else if (backOffInFlightCmd == cmd)
+                {
+                    logger.LogInformation("Canceled backoff event: {cmd}.", cmd);
+                    backOffInFlightCancelled = true;
                 }
                 else
                 {
