@@ -656,6 +656,7 @@ public class JabberPlugin : BaseSoftphonePlugin, IDisposable
             // Ignore that terminate call event.
             if (lastAcceptedCallId == jabberMessage.id)
             {
+                lastAcceptedCallId = 0;
                 logger.LogInformation(
                     "HandleTerminateCall() Ignored unexpected terminate call event for the call accepted using headset button." +
                     "AnsweredCall event was expected instead. This is bug in Jabber app.");
