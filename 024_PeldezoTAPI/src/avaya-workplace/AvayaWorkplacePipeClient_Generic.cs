@@ -183,14 +183,17 @@ public abstract class AvayaWorkplacePipeClientBase : IAvayaWorkplacePipeClient, 
         var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead).TrimEnd('\0');
         messageBuilder.Append(chunk);
 
-        // Check if we have a complete JSON message
-        var currentMessage = messageBuilder.ToString();
-        if (IsCompleteJsonMessage(currentMessage))
+        // Check if we have complete JSON messages
+        var currentMessage = messageBuilder.ToString().TrimStart('\0');
+        int messageLength;
+        while ((messageLength = GetCompleteJsonLength(currentMessage)) > 0)
         {
-          logger.LogInformation("AVAYA_Workplace Avaya --> Lens: {Message}", currentMessage);
-          OnMessageReceived?.Invoke(currentMessage);
-          messageBuilder.Clear();
+          var message = currentMessage.Substring(0, messageLength).Trim();
+          logger.LogInformation("AVAYA_Workplace Avaya --> Lens: {Message}", message);
+          OnMessageReceived?.Invoke(message);
+          currentMessage = currentMessage.Substring(messageLength).TrimStart('\0');
         }
+        messageBuilder.Clear().Append(currentMessage);
       }
       catch (OperationCanceledException)
       {
@@ -205,16 +208,27 @@ public abstract class AvayaWorkplacePipeClientBase : IAvayaWorkplacePipeClient, 
     }
   }
 
-  private static bool IsCompleteJsonMessage(string message)
+  private static int GetCompleteJsonLength(string message)
   {
     try
     {
-      using var document = JsonDocument.Parse(message);
-      return true;
+      var bytes = Encoding.UTF8.GetBytes(message);
+      var reader = new Utf8JsonReader(bytes, isFinalBlock: false, state: default);
+      if (!reader.Read())
+      {
+        return -1;
+      }
+
+      if ((reader.TokenType == JsonTokenType.StartObject || reader.TokenType == JsonTokenType.StartArray) && !reader.TrySkip())
+      {
+        return -1;
+      }
+
+      return Encoding.UTF8.GetString(bytes, 0, (int)reader.BytesConsumed).Length;
     }
-    catch
+    catch (JsonException)
     {
-      return false;
+      return -1;
     }
   }
 
