@@ -75,6 +75,7 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
         if (AnyStatusSupported())
         {
             cancelPollingTask = CancellationTokenSource.CreateLinkedTokenSource(gracefulShutdownToken);
+            CancellationToken pollingToken = cancelPollingTask.Token;
 
             int frequencyMilliseconds = onBattery
                 ? OnBatteryCallMonitorFrequencyMilliseconds
@@ -90,7 +91,7 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
                                 frequencyMilliseconds);
 
                             await Task.Delay(TimeSpan.FromMilliseconds(frequencyMilliseconds),
-                                cancelPollingTask.Token);
+                                pollingToken);
                         }
                         catch (TaskCanceledException)
                         {
@@ -101,9 +102,9 @@ public sealed class InCallStateBackgroundService : EventHandlingBackgroundServic
                         }
 
                         await deviceBlockingState.RefreshCallState(false);
-                    } while (!cancelPollingTask.IsCancellationRequested);
+                    } while (!pollingToken.IsCancellationRequested);
                 },
-                cancelPollingTask.Token));
+                pollingToken));
         }
         else
         {
