@@ -47,7 +47,8 @@ public sealed class MacDeviceIdResolver : IDeviceIdResolver
                 logger.LogInformation("Generated DeviceId [{Deviceid}] client application", deviceId);
             }
 
-            keyValueDatabase.Save(nameof(DeviceId), deviceId.Trim('"'));
+            deviceId = deviceId.Trim('"');
+            keyValueDatabase.Save(nameof(DeviceId), deviceId);
             return deviceId;
         }
         set => deviceId = value;
