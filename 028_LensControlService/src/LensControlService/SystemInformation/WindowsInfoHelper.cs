@@ -74,7 +74,33 @@ public class WindowsInfoHelper : IInfoHelper
     public string GetInstalledRamGb()
     {
         // Win32_PhysicalMemory.Capacity is announced in bytes
-        return Units.BytesToHumanReadableGibibytes(Convert.ToDouble(GetMoStringValue(PhysicalMemoryClass, Capacity) ?? ZERO));
+        return Units.BytesToHumanReadableGibibytes(GetMoSumValue(PhysicalMemoryClass, Capacity));
+    }
+
+    private double GetMoSumValue(string moClass, string value)
+    {
+        try
+        {
+#pragma warning disable CA1416 // This call site is reachable on all platforms. 'ManagementObjectSearcher' is unsupported on: 'ios', 'maccatalyst', 'tvos'
+            using ManagementObjectSearcher searcher = new("select " + value + " from " + moClass);
+
+            double sum = 0;
+            foreach (ManagementObject queryObj in searcher.Get())
+            {
+                if (queryObj[value] != null)
+                {
+                    sum += Convert.ToDouble(queryObj[value]);
+                }
+            }
+#pragma warning restore
+            return sum;
+        }
+        catch (Exception e)
+        {
+            logger.LogWarning(e, "Failed to get {Value} from {Moclass}", value, moClass);
+        }
+
+        return Convert.ToDouble(GetMoStringValue(moClass, value) ?? ZERO);
     }
 
     public string GetUsableRamGb()
