@@ -632,10 +632,10 @@ public sealed class DfuAvailabilityBackgroundService : EventHandlingBackgroundSe
     {
         if (dfuWorkerSynchronizers.TryGetValue(deviceId, out SemaphoreSlim? synchronizer))
         {
-            return !(synchronizer?.CurrentCount == 0);
+            return synchronizer?.CurrentCount == 0;
         }
 
-        return true;
+        return false;
     }
 
     private SemaphoreSlim GetDfuCheckSynchronizer(string deviceId)
