@@ -85,9 +85,12 @@ namespace DisplayManagerCore.Features
                     continue;
                 }
 
-                FeatureValuesDefines.GetVCPSubFunctionString(FeatureName.ColorPreset,
+                if (!FeatureValuesDefines.GetVCPSubFunctionString(FeatureName.ColorPreset,
                     value,
-                    out string strValue);
+                    out string strValue))
+                {
+                    continue;
+                }
 
                 IncludeValueIntoMappings(strValue, value);
             }
