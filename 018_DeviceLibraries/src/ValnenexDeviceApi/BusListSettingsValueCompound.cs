@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LensControlService.ValnenexDeviceApi;
 
 /// <summary>
@@ -16,11 +14,13 @@ public record BusListSettingsValueCompound
     public string? ValueString { get; set; }
 
     /// <summary>
-    /// Two fields are equal when they give the same name, type and values: <see cref="Value"/> (a JSON element from
-    /// the device library or a client) is compared by its JSON text.
+    /// Two fields are equal when they give the same name and value: the typed value where a field has one, else
+    /// <see cref="Value"/> (a JSON element from the device library or a client), compared as text in any case.
     /// </summary>
     public virtual bool Equals(BusListSettingsValueCompound? other) =>
-        other is not null && JsonSerializer.Serialize(this) == JsonSerializer.Serialize(other);
+        other is not null && Name == other.Name && string.Equals(ValueText, other.ValueText, StringComparison.OrdinalIgnoreCase);
 
-    public override int GetHashCode() => JsonSerializer.Serialize(this).GetHashCode();
+    public override int GetHashCode() => HashCode.Combine(Name, ValueText?.ToLowerInvariant());
+
+    private string? ValueText => ValueString ?? ValueEnum ?? ValueInt?.ToString() ?? ValueBool?.ToString() ?? Value?.ToString();
 }
