@@ -31,13 +31,17 @@ public class DeviceSettingsPolicyTests
                 "videoPolicyUpdates": {"brightness": "100", "brightnessAuto": "true"}}}},
              "lockedCapabilities": {"com": {"poly": {"generalSettingsPolicyUpdate": {"onlineIndicator": "true"}}}}}
             """);
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); published.Count < 4 && DateTime.UtcNow < deadline;)
+        async Task WaitForTheHeadsetsFourEvents()
         {
-            await Task.Delay(20);
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); published.Count < 4 && DateTime.UtcNow < deadline;)
+            {
+                await Task.Delay(20);
+            }
+
+            await Task.Delay(200);
         }
 
-        await Task.Delay(200);
-        stop.Cancel();
+        await WaitForTheHeadsetsFourEvents();
         Assert.Equal("PLT_BW8225A0117", Assert.IsType<ClearLockedSettings>(published.First()).DeviceId);
         var requests = published.OfType<DeviceSettingUpdateRequested>().ToDictionary(request => request.SettingName);
         Assert.Equal(["Brightness", "Online Indicator", "Ringtone"], requests.Keys.Order());
@@ -45,5 +49,14 @@ public class DeviceSettingsPolicyTests
         Assert.Equal(("false", true), (requests["Online Indicator"].SettingValue, requests["Online Indicator"].LockSetting));
         Assert.Equal(("Sound 2", false), (requests["Ringtone"].SettingValue, requests["Ringtone"].LockSetting));
         Assert.Equal(("100", true), (requests["Brightness"].SettingValue, requests["Brightness"].AutoMode));
+
+        // The other device that the policy names comes later: when the headset reconnects, only it gets the policy again.
+        processor.AddOrUpdateDevice("UNKNOWN1", "PLT_S20B01877");
+        published.Clear();
+        processor.ReapplyStoredPolicy("BW8225A0117");
+        await WaitForTheHeadsetsFourEvents();
+        stop.Cancel();
+        Assert.Equal(4, published.Count);
+        Assert.All(published, e => Assert.Equal("PLT_BW8225A0117", e is ClearLockedSettings clear ? clear.DeviceId : ((DeviceSettingUpdateRequested)e).DeviceId));
     }
 }
