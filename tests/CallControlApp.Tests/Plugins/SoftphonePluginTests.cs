@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.Text;
 using CallControl.Plugin.AvayaOneXAgent;
 using CallControl.Plugin.AvayaWorkplace;
 using CallControl.Plugin.Jabber;
@@ -85,6 +87,28 @@ public sealed class SoftphonePluginTests : IDisposable
         Assert.Equal(("StatusChanged", Guid.Empty), Next());
 
         FollowACall(plugin, workplace, ended: "CallEnded");
+    }
+
+    /// <summary>Avaya Workplace's pipe may join messages, each ended by a NUL, in one read: the plugin takes each.</summary>
+    [Fact]
+    public async Task AvayaWorkplacePluginTakesEachOfTwoMessagesThatComeInOneRead()
+    {
+        await using var sdk = new NamedPipeServerStream($"AvayaCSDK-{Environment.UserName}", PipeDirection.InOut, 1,
+            PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+        using var plugin = new AvayaWorkplacePlugin(NullLoggerFactory.Instance, PluginGuid.AVAYA_WORKPLACE, PluginId.AVAYA_WORKPLACE,
+            "Avaya IX Workplace", new AvayaIpcFactory());
+        Record(plugin);
+        Assert.True(plugin.Initialize());
+        await sdk.WaitForConnectionAsync(stop.Token);
+        var request = new byte[4096];
+        Assert.Contains("RegisterRequest.v1", Encoding.UTF8.GetString(request, 0, await sdk.ReadAsync(request, stop.Token)));
+
+        const string registered = """{"vnd.avaya.clientresources.RegisterResponse.v1":{}}""";
+        const string ringing = """{"vnd.avaya.clientresources.call.UpdatedEvent.v1":{"vnd.avaya.clientresources.Call.v1":"""
+            + """{"callId":"1","callState":"alerting","muted":"false","remotePartyNumber":"1001"}}}""";
+        await sdk.WriteAsync(Encoding.UTF8.GetBytes(registered + "\0" + ringing + "\0"), stop.Token);
+        Assert.Equal(("StatusChanged", Guid.Empty), Next());
+        Assert.Equal("IncomingCallRinging", Next().Event);
     }
 
     [Fact]
