@@ -93,15 +93,17 @@ public class FirmwareUpdateRulesTests
         stop.Cancel();
     }
 
-    [Fact]
-    public async Task TheRoomUpdaterUpdatesDevicesOnlyInsideItsMaintenanceWindow()
+    [Theory]
+    [InlineData("01:00:00", "03:00:00")]
+    [InlineData("23:00:00", "03:00:00")]
+    public async Task TheRoomUpdaterUpdatesDevicesOnlyInsideItsMaintenanceWindow(string start, string end)
     {
         await using var host = new StartedHost($"--Lens:ProductCatalogPath={FirmwareUpdateHost.Catalog}");
         var time = new FakeTimeProvider(new DateTimeOffset(2026, 1, 1, 12, 0, 0, TimeSpan.Zero));
         time.SetLocalTimeZone(TimeZoneInfo.Utc);
         using var updater = new AutomaticFirmwareUpdater(NullLogger<AutomaticFirmwareUpdater>.Instance, host.Get<IFirmwareVersionGetter>(),
             host.Get<ISoftwareComponentUpdater>(), host.Get<ILensControlServiceUpdater>(), host.Get<IKeyValueDatabase>(), host.Get<IObjectDatabase>(),
-            Options.Create(new AutomaticUpdateWindowOptions { StartTime = "01:00:00", EndTime = "03:00:00", CheckInterval = "01:00:00", DisableUpdate = true }),
+            Options.Create(new AutomaticUpdateWindowOptions { StartTime = start, EndTime = end, CheckInterval = "01:00:00", DisableUpdate = true }),
             new DeviceBlockingState(NullLogger<DeviceBlockingState>.Instance), new ConstantsOptions(), time);
         updater.AddOrUpdateDeviceFirmwareVersion("headset", new DeviceData { DeviceId = "headset", LensProductId = "AC27", FirmwareVersion = "1.4.0" });
         var requested = new ConcurrentQueue<ScheduleDfuRequested>();
