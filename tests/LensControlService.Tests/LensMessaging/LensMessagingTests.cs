@@ -88,6 +88,18 @@ public class LensMessagingTests
         Assert.True(archive.Value > 0);
     }
 
+    [Fact]
+    public async Task AServiceThatCannotRegisterWhileTheCloudIsDownRegistersOnceTheCloudIsUp()
+    {
+        await using var cloud = await RegisteredService.StartAsync(whileTheCloudIsDown: async service =>
+        {
+            await Task.Delay(TimeSpan.FromSeconds(3));
+            Assert.Empty(service.Events<LensCloudRegistrationComplete>());
+        });
+
+        Assert.Single(cloud.Service.Events<LensCloudRegistrationComplete>());
+    }
+
     private static string? EventType(JsonNode message) => message["payload"]?["value"]?["eventType"]?.GetValue<string>();
 
     /// <summary>The cloud stand-in and the service registered with it by the system database's tenant token.</summary>
@@ -107,13 +119,26 @@ public class LensMessagingTests
 
         public string ApplicationId => Service.Get<IKeyValueDatabase>().Read(Keys.DeviceId);
 
-        public static async Task<RegisteredService> StartAsync()
+        /// <param name="whileTheCloudIsDown">A step of the test with the service started before the cloud, which starts after it.</param>
+        public static async Task<RegisteredService> StartAsync(Func<StartedHost, Task>? whileTheCloudIsDown = null)
         {
             var process = new LensCloudProcess();
-            await process.StartAsync();
+            if (whileTheCloudIsDown is null)
+            {
+                await process.StartAsync();
+            }
+
+            // A registration that the cloud does not answer fails within a moment.
             var service = new StartedHost([.. process.ServiceSettings, $"--Lens:Production:ProvisioningEndPoint={new Uri(process.Address).Authority}", $"--Lens:Production:AuthEndPoint={process.Address}/oauth/token",
-                "--SystemDatabase:RoomTenantToken=example-tenant-token", "--SystemDatabase:ProductVersion=1.0.0"]);
+                "--SystemDatabase:RoomTenantToken=example-tenant-token", "--SystemDatabase:ProductVersion=1.0.0",
+                "--Lens:GraphQlRetryIntervalInSeconds=0.1", "--Lens:GraphQlRetryJitterMaxMilliseconds=0", "--Lens:GraphQlLoginRetryWindowInHours=0.0001"]);
             await service.StartAsync(typeof(LensCloudRegistrationComplete), typeof(GetJWTForTenantTokenResponse), typeof(DeviceSettingUpdated), typeof(DeviceSettingValueRead));
+            if (whileTheCloudIsDown is not null)
+            {
+                await whileTheCloudIsDown(service);
+                await process.StartAsync();
+            }
+
             await service.WaitFor<LensCloudRegistrationComplete>();
             return new RegisteredService(process, service);
         }
