@@ -82,7 +82,7 @@ namespace IXVEVO.ExternalDisplayControl
                 {
                     Properties[name] = Copy(_defaults[name]);
                 }
-                FieldOfView = FieldOfView.HasValue ? FOVType.Wide : (FOVType?)null;
+                FieldOfView = FieldOfView.HasValue ? FOVType.Wide : null;
                 foreach (var name in AIFeatures.Keys.ToList())
                 {
                     AIFeatures[name] = false;

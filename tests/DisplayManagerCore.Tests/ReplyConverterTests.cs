@@ -24,7 +24,7 @@ public class ReplyConverterTests
             Assert.Equal(80, reply.GetProperty("value").GetInt32());
         }
         var setting = Assert.IsType<DeviceSetting>(JsonSerializer.Deserialize<CwResponse>(json)!.Reply);
-        Assert.Equal(("Display Brightness", (object)80), (setting.Name, setting.Value));
+        Assert.Equal(("Display Brightness", 80), (setting.Name, setting.Value));
     }
 
     [Fact]

@@ -48,7 +48,7 @@ internal sealed class ClientHandler : IMessageSender, IDisposable
         {
             var type = providerEvent.EventHandlerType!;
             var handler = providerEvent.Name == nameof(IMessageProvider.DeviceSettingUpdated)
-                ? (Action<DeviceSetting>)SendSettingUpdate
+                ? SendSettingUpdate
                 : send.MakeGenericMethod(type.GetGenericArguments()).CreateDelegate(type, this);
             providerEvent.AddEventHandler(provider, handler);
             pushes.Add((providerEvent, handler));
