@@ -117,7 +117,7 @@ public sealed class SessionWindow : ISessionWindow
         WNDCLASS wndClass = new WNDCLASS
         {
             lpfnWndProc = Marshal.GetFunctionPointerForDelegate(
-                (WndProcDelegate)ndProcDelegate),
+                ndProcDelegate),
             lpszClassName = "HiddenSessionMonitorWindow"
         };
 

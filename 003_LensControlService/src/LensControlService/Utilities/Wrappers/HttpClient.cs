@@ -132,7 +132,7 @@ public sealed class HttpClient : IHttpClient
 
         try
         {
-            return await ((HttpMessageInvoker)client).SendAsync(request, cancellation);
+            return await client.SendAsync(request, cancellation);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
