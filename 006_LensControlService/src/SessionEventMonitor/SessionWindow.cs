@@ -80,7 +80,7 @@ public sealed class SessionWindow : ISessionWindow
     }
 
     private delegate IntPtr WndProcDelegate(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
-    private WndProcDelegate ndProcDelegate;
+    private WndProcDelegate wndProcDelegate;
 
     public SessionWindow(ILogger<SessionWindow> logger)
     {
@@ -113,11 +113,11 @@ public sealed class SessionWindow : ISessionWindow
     public void CreateHiddenWindow()
     {
         // Define window class
-        ndProcDelegate = new WndProcDelegate(WindowProc);
+        wndProcDelegate = new WndProcDelegate(WindowProc);
         WNDCLASS wndClass = new WNDCLASS
         {
             lpfnWndProc = Marshal.GetFunctionPointerForDelegate(
-                ndProcDelegate),
+                wndProcDelegate),
             lpszClassName = "HiddenSessionMonitorWindow"
         };
 
