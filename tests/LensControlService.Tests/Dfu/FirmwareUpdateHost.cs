@@ -24,7 +24,8 @@ internal sealed class FirmwareUpdateHost(StartedHost host, string headsetId) : I
     {
         File.WriteAllText(DevicesFile, DevicesFileContent);
         var started = new StartedHost([$"--Lens:ProductCatalogPath={Catalog}", "--Lens:DisableCloudConnectivity=true", "--Dfu:SilentUpdateInitialDelayInSeconds=0", .. args]);
-        await started.StartAsync(typeof(DeviceAttached), typeof(DfuStatusChanged), typeof(DeviceDFUStatusResponse), typeof(DeviceRequestedToBeReplugged), typeof(ScheduleDfuRequested));
+        await started.StartAsync(typeof(DeviceAttached), typeof(DfuStatusChanged), typeof(DeviceDFUStatusResponse), typeof(DeviceRequestedToBeReplugged), typeof(ScheduleDfuRequested),
+            typeof(LensControlService.Events.Devices.Settings.DeviceSettingUpdated));
         var headset = await started.WaitFor<DeviceAttached>(e => e.Properties.ProductName == "Poly Blackwire 8225");
         return new FirmwareUpdateHost(started, headset.Properties.DeviceId);
     }

@@ -77,6 +77,18 @@ public class FirmwareUpdateTests
             client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.Latest });
             await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.NotNeeded);
         }
+        else
+        {
+            // The user picks an older release from the cloud's list by its id, which is installed: the headset restarts
+            // with 1.3.1, for which a newer firmware is offered.
+            await started.WaitUntilNoDfuRunsAsync();
+            received.Clear();
+            client.Send(new ScheduleDfu { DeviceId = started.HeadsetId, DfuType = DfuExecutionType.UserSelected, FirmwareId = "ac27-1.3.1" });
+            await WaitFor<DfuExecutionStatus>(received, s => s.DeviceId == started.HeadsetId && s.Status == DfuStatus.Completed);
+            await WaitFor<DeviceDFUStatus>(received, s => s.DeviceId == started.HeadsetId && s.Statuses.Contains(DFUWarning.IsNewerFirmwareAvailable));
+            client.Send(new GetDeviceList());
+            await WaitFor<DeviceList>(received, l => l.Devices.Any(d => d.DeviceId == started.HeadsetId && d.FirmwareVersion == "1.3.1"));
+        }
 
         // An older firmware file of the user's own is installed, and no update follows it.
         await started.WaitUntilNoDfuRunsAsync();
@@ -231,6 +243,7 @@ public class FirmwareUpdateTests
         string headset = (await host.WaitFor<LensControlService.Events.DeviceAttached>(e => e.Properties.ProductName == "Poly Voyager Free 60")).Properties.DeviceId;
 
         host.Publish(new DeviceSettingUpdateRequested { DeviceId = headset, SettingName = "Battery Info", SettingValueCompound = [new() { Name = "Level", Value = 30 }] });
+        Assert.True((await host.WaitFor<LensControlService.Events.Devices.Settings.DeviceSettingUpdated>(u => u.DeviceId == headset && u.SettingName == "Battery Info")).Status);
         for (var deadline = DateTime.UtcNow.AddSeconds(20); !host.Events<DeviceDFUStatusResponse>().Any(s => s.DeviceId == headset && s.Statuses.Contains(DFUWarning.BatteryLowError)); await Task.Delay(300))
         {
             Assert.True(DateTime.UtcNow < deadline, "no BatteryLowError was reported");
