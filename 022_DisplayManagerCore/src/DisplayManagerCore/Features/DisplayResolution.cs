@@ -36,8 +36,8 @@ namespace DisplayManagerCore.Features
 
         public override bool GetFeatureValueFromDisplay(out object? value)
         {
-            var retressVal = _device!.GetDisplayControlsV2().GetResolution(_device.GetDeviceId(), out string resolution);
-            if (!retressVal)
+            var retCode = _device!.GetDisplayControlsV2().GetResolution(_device.GetDeviceId(), out string resolution);
+            if (!retCode)
             {
                 value = null;
                 return false;
