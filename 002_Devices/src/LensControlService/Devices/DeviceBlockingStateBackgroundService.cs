@@ -215,10 +215,10 @@ namespace LensControlService.Devices
             }
             else
             {
-                string updateUnsuccessfullyfully = updateStatusEvent.Success ? "successfully" : "unsuccessfully";
+                string result = updateStatusEvent.Success ? "successfully" : "unsuccessfully";
 
                 logger.LogInformation("Orbit Console update to version {Version} completed {Result}. Any pending DFU operations can now resume if needed.",
-                    updateStatusEvent.Version, updateUnsuccessfullyfully);
+                    updateStatusEvent.Version, result);
             }
         }
 
