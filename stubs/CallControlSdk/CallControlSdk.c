@@ -208,20 +208,21 @@ static void mirror(const char *name, const char *serial)
 static void *read_input(void *path)
 {
     char line[256];
-    for (;;) {
-        FILE *f = fopen(path, "r"); /* blocks until a writer opens the FIFO */
-        if (!f)
-            return NULL;
-        while (fgets(line, sizeof line, f)) {
-            char *save, *button = strtok_r(line, " \t\r\n", &save);
-            char *argument = button ? strtok_r(NULL, " \t\r\n", &save) : NULL;
-            if (button && !strcasecmp(button, "teams"))
-                mirror(argument, strtok_r(NULL, " \t\r\n", &save));
-            else if (button)
-                press(button, argument);
-        }
-        fclose(f);
+    /* Opened for reading and writing, so that the FIFO never lacks a writer: the reader never meets its end and
+       never closes it under a writer that has just opened it. */
+    FILE *f = fopen(path, "r+");
+    if (!f)
+        return NULL;
+    while (fgets(line, sizeof line, f)) {
+        char *save, *button = strtok_r(line, " \t\r\n", &save);
+        char *argument = button ? strtok_r(NULL, " \t\r\n", &save) : NULL;
+        if (button && !strcasecmp(button, "teams"))
+            mirror(argument, strtok_r(NULL, " \t\r\n", &save));
+        else if (button)
+            press(button, argument);
     }
+    fclose(f);
+    return NULL;
 }
 
 /* Starts the delivery thread and the control input once; the caller holds the lock. */
