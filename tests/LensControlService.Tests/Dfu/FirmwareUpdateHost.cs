@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text.Json;
 using LensControlService.Events;
+using LensControlService.Events.Devices.Settings;
 using LensControlService.Interfaces;
 
 // The firmware updater stand-in records new firmware in the device file of the PolyBus stand-in (clockwork/devices.json
@@ -25,7 +26,7 @@ internal sealed class FirmwareUpdateHost(StartedHost host, string headsetId) : I
         File.WriteAllText(DevicesFile, DevicesFileContent);
         var started = new StartedHost([$"--Lens:ProductCatalogPath={Catalog}", "--Lens:DisableCloudConnectivity=true", "--Dfu:SilentUpdateInitialDelayInSeconds=0", .. args]);
         await started.StartAsync(typeof(DeviceAttached), typeof(DfuStatusChanged), typeof(DeviceDFUStatusResponse), typeof(DeviceRequestedToBeReplugged), typeof(ScheduleDfuRequested),
-            typeof(LensControlService.Events.Devices.Settings.DeviceSettingUpdated));
+            typeof(DeviceSettingUpdated));
         var headset = await started.WaitFor<DeviceAttached>(e => e.Properties.ProductName == "Poly Blackwire 8225");
         return new FirmwareUpdateHost(started, headset.Properties.DeviceId);
     }

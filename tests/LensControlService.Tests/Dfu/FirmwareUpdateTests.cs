@@ -9,6 +9,7 @@ using LensControlService.Tests.CloudConnectivity;
 using LensControlService.Utilities;
 using Microsoft.Extensions.Logging.Abstractions;
 using ClientRegistered = LensControlService.LensServiceApi.Messages.ClientRegistered;
+using DeviceSettingUpdated = LensControlService.Events.Devices.Settings.DeviceSettingUpdated;
 
 namespace LensControlService.Tests.Dfu;
 
@@ -243,7 +244,7 @@ public class FirmwareUpdateTests
         string headset = (await host.WaitFor<LensControlService.Events.DeviceAttached>(e => e.Properties.ProductName == "Poly Voyager Free 60")).Properties.DeviceId;
 
         host.Publish(new DeviceSettingUpdateRequested { DeviceId = headset, SettingName = "Battery Info", SettingValueCompound = [new() { Name = "Level", Value = 30 }] });
-        Assert.True((await host.WaitFor<LensControlService.Events.Devices.Settings.DeviceSettingUpdated>(u => u.DeviceId == headset && u.SettingName == "Battery Info")).Status);
+        Assert.True((await host.WaitFor<DeviceSettingUpdated>(u => u.DeviceId == headset && u.SettingName == "Battery Info")).Status);
         for (var deadline = DateTime.UtcNow.AddSeconds(20); !host.Events<DeviceDFUStatusResponse>().Any(s => s.DeviceId == headset && s.Statuses.Contains(DFUWarning.BatteryLowError)); await Task.Delay(300))
         {
             Assert.True(DateTime.UtcNow < deadline, "no BatteryLowError was reported");
