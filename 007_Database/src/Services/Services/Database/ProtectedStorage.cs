@@ -65,12 +65,11 @@ public sealed class ProtectedStorage : IProtectedStorage
 
                 using Aes aes = GenerateAes();
                 byte[] encrypted = EncryptData(plainData, aes);
+                using CngKey key = GetOrCreateCngKey(useMicrosoftSoftwareKeyStorageProvider);
+                await SaveEncryptedAesKeyToDatabaseAsync(database, aes.Key, key, cancellationToken);
                 await SaveEncryptedDataToDatabaseAsync(database, logger, encrypted, aes.IV, cancellationToken);
 
                 await ClearFileContentsAsync(fs);
-
-                using CngKey key = GetOrCreateCngKey(useMicrosoftSoftwareKeyStorageProvider);
-                await SaveEncryptedAesKeyToDatabaseAsync(database, aes.Key, key, cancellationToken);
                 break;
             }
             catch (CryptographicException ex)
