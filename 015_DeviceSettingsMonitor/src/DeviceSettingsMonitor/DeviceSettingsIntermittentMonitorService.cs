@@ -72,6 +72,7 @@ public sealed class DeviceSettingsIntermittentMonitorService : EventHandlingBack
 
 	protected override Task InitializeAsync(CancellationToken cancellationToken)
 	{
+		DetectAllMonitors();
 		tasksTracker.Add(Task.Run(async () =>
 		{
 			if (!ShouldMonitor())
@@ -79,8 +80,6 @@ public sealed class DeviceSettingsIntermittentMonitorService : EventHandlingBack
 				logger.LogDebug("Not starting {ServiceName} in non-Room flavor", ServiceName);
 				return;
 			}
-
-			DetectAllMonitors();
 
 			logger.LogInformation("Starting {ServiceName}", ServiceName);
 			await Task.Delay(Timeout.Infinite, cancellationToken);

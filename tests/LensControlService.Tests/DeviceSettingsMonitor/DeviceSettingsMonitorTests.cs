@@ -1,7 +1,12 @@
 using LensControlService.DeviceLibraries;
+using LensControlService.DeviceSettingsMonitor;
 using LensControlService.Events;
 using LensControlService.Interfaces.ClientContext;
+using LensControlService.Utilities.ConfigurationOptions;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace LensControlService.Tests.DeviceSettingsMonitor;
 
@@ -38,6 +43,36 @@ public class DeviceSettingsMonitorTests
         var reported = await host.WaitFor<DeviceFaceTrackingUpdated>(e => e.Count == 3);
         Assert.Equal(camera.Properties.LensDeviceId, reported.DeviceId);
         Assert.Single(host.Events<DeviceFaceTrackingUpdated>(), e => e.Count == 0);
+    }
+
+    /// <summary>The service's own monitors, found only once the given condition holds (or after 10 s).</summary>
+    private sealed class LateMonitors(Func<bool> foundWhen) : ISettingMonitorProvider
+    {
+        public IReadOnlyCollection<SettingMonitorBase> CreateMonitors()
+        {
+            SpinWait.SpinUntil(foundWhen, TimeSpan.FromSeconds(10));
+            Thread.Sleep(500);
+            return new ReflectionSettingMonitorProvider().CreateMonitors();
+        }
+    }
+
+    [Fact]
+    public async Task ACameraReadBeforeTheMonitorsAreFoundIsStillPolled()
+    {
+        StartedHost? host = null;
+        await using var started = host = new StartedHost(services =>
+        {
+            services.AddSingleton<IClientContextProvider, RoomContext>();
+            services.Remove(services.Single(d => d.ImplementationType == typeof(DeviceSettingsIntermittentMonitorService)));
+            services.AddHostedService(provider => new DeviceSettingsIntermittentMonitorService(
+                provider.GetRequiredService<ILogger<DeviceSettingsIntermittentMonitorService>>(), provider.GetRequiredService<IBus>(),
+                provider.GetRequiredService<IClientContextProvider>(), provider.GetRequiredService<IDeviceOperations>(),
+                provider.GetRequiredService<IOptions<SettingsMonitoringOptions>>(),
+                new LateMonitors(() => host!.Events<DeviceSettingsMetadataRead>().Any(e => e.DeviceId == "PLT_P15C00342"))));
+        }, "--SettingsMonitoring:Enabled=true");
+        await host.StartAsync(typeof(DeviceSettingsMetadataRead), typeof(DeviceFaceTrackingUpdated));
+
+        await host.WaitFor<DeviceFaceTrackingUpdated>(e => e.DeviceId == "P15C00342");
     }
 
     [Fact]
