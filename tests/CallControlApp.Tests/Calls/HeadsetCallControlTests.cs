@@ -25,6 +25,7 @@ public sealed class HeadsetCallControlTests : IDisposable
     private readonly ConcurrentQueue<bool> inCall = new();
     private readonly ConcurrentQueue<CallStateName> callEvents = new();
     private readonly ConcurrentQueue<(string DeviceId, bool Muted)> muteStates = new();
+    private readonly Microphone microphone = new();
 
     public HeadsetCallControlTests()
     {
@@ -40,6 +41,7 @@ public sealed class HeadsetCallControlTests : IDisposable
             .AddSingleton<ICallManager, CallManager>()
             .AddSingleton<ISoftphonePluginsEvents>(softphone)
             .AddSingleton<ISoftphonePluginsCommands>(softphone)
+            .AddSingleton<IMicrophoneControllerFactory>(microphone)
             .BuildServiceProvider();
         var callManager = services.GetRequiredService<ICallManager>();
         callManager.InCallStateChanged += inCall.Enqueue;
@@ -113,6 +115,21 @@ public sealed class HeadsetCallControlTests : IDisposable
     }
 
     [Fact]
+    public void ABluetoothHeadsetsMicrophoneClosesWhenItsActiveCallEndsAndAnotherStillRings()
+    {
+        ConnectHeadset("bt:047F:AC3B:0025B5A1C3E7", "VF60A0231", "BTH:0025B5A1C3E7");
+        var (active, ringing) = (Guid.NewGuid(), Guid.NewGuid());
+        softphone.Ring(active);
+        softphone.Accept(active);
+        Assert.True(SpinWait.SpinUntil(() => microphone.IsOpen, TimeSpan.FromSeconds(5)));
+
+        softphone.Ring(ringing);
+        softphone.End(active);
+
+        Assert.True(SpinWait.SpinUntil(() => !microphone.IsOpen, TimeSpan.FromSeconds(5)), "the microphone stayed open");
+    }
+
+    [Fact]
     public void TeamsPluginFollowsTeamsCallMirroredByTheHeadset()
     {
         const string deviceId = "usb:047F:AC27:1-1.4";
@@ -145,13 +162,13 @@ public sealed class HeadsetCallControlTests : IDisposable
         Assert.Equal("Ended", Next());
     }
 
-    private void ConnectHeadset(string deviceId, string serialNumber)
+    private void ConnectHeadset(string deviceId, string serialNumber, string bluetoothAddress = "")
     {
         var connected = new TaskCompletionSource();
         var connections = services.GetRequiredService<IDeviceConnectionService>();
         connections.DeviceConnected += id => { if (id == deviceId) connected.TrySetResult(); };
         connections.RequestDeviceConnection(
-            new LcsDeviceDescriptor { DeviceId = deviceId, SerialNumber = serialNumber, SystemName = "Headset", Attached = true, IsOnline = true },
+            new LcsDeviceDescriptor { DeviceId = deviceId, SerialNumber = serialNumber, SystemName = "Headset", Attached = true, IsOnline = true, BluetoothAddress = bluetoothAddress },
             new AudioDevice());
         Assert.True(connected.Task.Wait(TimeSpan.FromSeconds(10)), "the headset did not connect");
         services.GetRequiredService<IActiveDeviceStore>().SetActiveDevice(Teams,
@@ -194,6 +211,21 @@ public sealed class HeadsetCallControlTests : IDisposable
         public void Flash(Guid pluginId, Guid callId) => commands.Add(("Flash", callId));
         public void ResumeCall(Guid pluginId, Guid callId) => commands.Add(("Resume", callId));
         public void RejectCall(Guid pluginId, Guid callId) => commands.Add(("Reject", callId));
+    }
+
+    /// <summary>
+    /// The microphone that the controller of a Bluetooth headset opens during its calls.
+    /// </summary>
+    private sealed class Microphone : IMicrophoneControllerFactory, IMicrophoneController
+    {
+        public bool IsOpen { get; private set; }
+
+        public IMicrophoneController Create() => this;
+        public void Connect(ISystemAudioDevice device) { }
+        public void Disconnect() => IsOpen = false;
+        public void Open() => IsOpen = true;
+        public void Close() => IsOpen = false;
+        public void Dispose() { }
     }
 
     /// <summary>

@@ -694,6 +694,7 @@ internal class DeviceCallController : IDeviceCallController, IDisposable
 
     public void Incoming()
     {
+        microphoneController?.Close();
         softphoneHandle?.SetCallState(CallState.Incoming);
     }
 
