@@ -121,6 +121,6 @@ public sealed class LensControlServiceUpdater : ILensControlServiceUpdater
             return null;
         }
         
-        return filePath;
+        return File.Exists(filePath) ? filePath : null;
     }
 }

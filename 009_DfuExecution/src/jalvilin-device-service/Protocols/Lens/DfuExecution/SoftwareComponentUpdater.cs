@@ -99,7 +99,7 @@ internal class SoftwareComponentUpdater : ISoftwareComponentUpdater
             logger.LogError(ex, "Failed to download firmware file");
             return null;
         }
-        return filePath;
+        return fileSystem.FileExists(filePath) ? filePath : null;
     }
 
     private async Task StartUpdateProcessAsync(string path, string arguments)
